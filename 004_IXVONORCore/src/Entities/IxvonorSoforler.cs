@@ -1,0 +1,26 @@
+using IXVONOR.Core.Interfaces;
+using System;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace IXVONOR.Core.Entities
+{
+    public class IxvonorSoforler : IEntity, IAuditable
+    {
+        public int LogicalRef { get; set; }
+        public DateTime KayitZamani { get; set; }
+        public int? KayitEdenKullanici { get; set; }
+        public DateTime? GuncellemeZamani { get; set; }
+        public int? GuncelleyenKullanici { get; set; }
+
+        public int PlakaId { get; set; }
+        public string AdSoyad { get; set; }
+        public string TcKimlikNo { get; set; }
+        public bool Aktif { get; set; }
+
+        [NotMapped]
+        public string DisplayText =>
+            !string.IsNullOrWhiteSpace(TcKimlikNo)
+                ? $"{AdSoyad} ({TcKimlikNo})"
+                : AdSoyad;
+    }
+}

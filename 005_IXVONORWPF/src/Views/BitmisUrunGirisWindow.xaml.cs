@@ -1,0 +1,23 @@
+using System.Windows;
+using System.Windows.Input;
+
+namespace IXVONOR.WPF.Views;
+
+public partial class BitmisUrunGirisWindow : Window
+{
+    public BitmisUrunGirisWindow()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// Escape closes the window; the key is not marked handled.
+    /// </summary>
+    private void Window_KeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Escape)
+        {
+            Close();
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System.Windows;
+using System.Windows.Controls;
+using IXVONOR.WPF.ViewModels;
+
+namespace IXVONOR.WPF.Views;
+
+public partial class BolgeListView : UserControl
+{
+    public BolgeListView()
+    {
+        InitializeComponent();
+        // Runs on every Loaded, so re-attaching reloads; other DataContexts skip loading.
+        Loaded += async (_, _) =>
+        {
+            if (DataContext is BolgeListViewModel vm)
+                await vm.LoadAsync();
+        };
+    }
+}

@@ -1,0 +1,19 @@
+using System.Windows;
+using System.Windows.Input;
+
+namespace IXVONOR.WPF.Views;
+
+public partial class CariSevkMarketWindow : Window
+{
+    public CariSevkMarketWindow()
+    {
+        InitializeComponent();
+    }
+
+    private void Window_KeyDown(object sender, KeyEventArgs e)
+    {
+        // Escape closes the window; the key is not marked handled.
+        if (e.Key == Key.Escape)
+            Close();
+    }
+}

@@ -1,0 +1,24 @@
+using System.Windows;
+using System.Windows.Input;
+
+namespace IXVONOR.WPF.Views;
+
+/// <summary>
+/// FD (Fason Depo) raporlarının açıldığı pencere. Bu code-behind yalnızca XAML'ı ayağa kaldırır
+/// ve Esc ile kapatmayı sağlar.
+/// </summary>
+public partial class FdRaporlariWindow : Window
+{
+    public FdRaporlariWindow()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// Escape closes the window; other keys are not marked handled and reach the focused control.
+    /// </summary>
+    private void Window_KeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Escape) Close();
+    }
+}

@@ -1,0 +1,16 @@
+using System.Windows;
+using IXVONOR.Data;
+
+namespace IXVONOR.WPF.Views
+{
+    public partial class HalUretimWindow : Window
+    {
+        /// <summary>
+        /// Only loads the XAML; this code-behind holds no other logic.
+        /// </summary>
+        public HalUretimWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}

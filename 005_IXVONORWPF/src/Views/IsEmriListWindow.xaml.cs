@@ -1,0 +1,10 @@
+namespace IXVONOR.WPF.Views
+{
+    public partial class IsEmriListWindow
+    {
+        public IsEmriListWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}

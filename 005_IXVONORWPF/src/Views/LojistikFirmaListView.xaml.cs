@@ -1,0 +1,26 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using IXVONOR.WPF.ViewModels;
+
+namespace IXVONOR.WPF.Views
+{
+    public partial class LojistikFirmaListView : UserControl
+    {
+        public LojistikFirmaListView()
+        {
+            InitializeComponent();
+
+            // Load data when view is loaded
+            Loaded += async (s, e) =>
+            {
+                // Loaded fires each time the view is attached, so the list reloads on every
+                // re-display.
+                if (DataContext is LojistikFirmaListViewModel viewModel)
+                {
+                    await viewModel.LoadAsync();
+                }
+            };
+        }
+    }
+}

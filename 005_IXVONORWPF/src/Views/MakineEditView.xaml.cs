@@ -1,0 +1,16 @@
+using System.Windows;
+using IXVONOR.WPF.ViewModels;
+
+namespace IXVONOR.WPF.Views
+{
+    public partial class MakineEditView : BaseEditDialog
+    {
+        /// <summary>
+        /// Dialog behaviour comes from BaseEditDialog; this class only loads its markup.
+        /// </summary>
+        public MakineEditView()
+        {
+            InitializeComponent();
+        }
+    }
+}

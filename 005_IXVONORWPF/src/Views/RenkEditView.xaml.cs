@@ -1,0 +1,19 @@
+using IXVONOR.Core.Extensions;
+using System.Windows;
+using System.Windows.Controls;
+using IXVONOR.Services;
+using IXVONOR.Data.Models;
+
+namespace IXVONOR.WPF.Views
+{
+    public partial class RenkEditView : BaseEditDialog
+    {
+        /// <summary>
+        /// Colour edit dialog on BaseEditDialog; the constructor only loads the markup.
+        /// </summary>
+        public RenkEditView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using IXVONOR.Core.Extensions;
+using System.Windows;
+using System.Windows.Controls;
+using IXVONOR.Services;
+using IXVONOR.Data.Models;
+using IXVONOR.WPF.Helpers;
+
+namespace IXVONOR.WPF.Views
+{
+    public partial class SeleEditView : BaseEditDialog
+    {
+        /// <summary>
+        /// Saddle edit dialog on BaseEditDialog; the constructor only loads the markup.
+        /// </summary>
+        public SeleEditView()
+        {
+            InitializeComponent();
+        }
+    }
+}
