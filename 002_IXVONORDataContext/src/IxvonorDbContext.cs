@@ -65,6 +65,17 @@ namespace IXVONOR.Data.Context
             }
         }
 
+        /// <summary>
+        /// Metni büyük harfe çevrilen tanım tabloları (menüdeki Tanımlar grubu).
+        /// </summary>
+        private static readonly System.Collections.Generic.HashSet<Type> _buyukHarfeNormalizeTipleri = new System.Collections.Generic.HashSet<Type>
+        {
+            typeof(IxvonorPartiler), typeof(IxvonorAdresler), typeof(IxvonorBolgeler), typeof(IxvonorMakineler),
+            typeof(IxvonorVardiyalar), typeof(IxvonorLojistikFirmasi), typeof(IxvonorPlakalar), typeof(IxvonorPaletler),
+            typeof(IxvonorTransPaletler), typeof(IxvonorSeleler), typeof(IxvonorKaliteKodlari), typeof(IxvonorCesitler),
+            typeof(IxvonorRenkler), typeof(IxvonorGgnLotNolar), typeof(IxvonorUreticiler)
+        };
+
         public override int SaveChanges()
         {
             // Conversion must run before base.SaveChanges so the upper-case values are the ones

@@ -5,7 +5,7 @@ using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using IXVONOR.Core.DTO.AI;
+using IXVONOR.Services.AI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -132,7 +132,7 @@ namespace IXVONOR.Services.AI.Providers
         /// Sends a minimal prompt with a copy of the settings capped at 10 tokens, so the test is
         /// cheap. The caller's ayar object is left unchanged.
         /// </summary>
-        public async Task<(bool Basari, string Mesaj)> BaglantiTestAsync(AiModelAyar ayar)
+        public async Task<(bool basarili, string mesaj)> BaglantiTestAsync(AiModelAyar ayar)
         {
             try
             {

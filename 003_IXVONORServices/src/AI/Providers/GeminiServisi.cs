@@ -5,7 +5,7 @@ using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using IXVONOR.Core.DTO.AI;
+using IXVONOR.Services.AI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -136,7 +136,7 @@ namespace IXVONOR.Services.AI.Providers
         /// failure by ParseTamYanit, so a very low cap can make this test fail even when the
         /// connection works.
         /// </summary>
-        public async Task<(bool Basari, string Mesaj)> BaglantiTestAsync(AiModelAyar ayar)
+        public async Task<(bool basarili, string mesaj)> BaglantiTestAsync(AiModelAyar ayar)
         {
             try
             {
