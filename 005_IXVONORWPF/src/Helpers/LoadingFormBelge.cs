@@ -9,6 +9,9 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
+using Paragraph = System.Windows.Documents.Paragraph;
+using Section = System.Windows.Documents.Section;
+using Table = System.Windows.Documents.Table;
 
 namespace IXVONOR.WPF.Helpers
 {
