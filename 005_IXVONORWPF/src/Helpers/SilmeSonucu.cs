@@ -1,6 +1,5 @@
 using System.Windows;
 using IXVONOR.Core.Entities;
-using IXVONOR.Core.Loglama;
 using IXVONOR.Data.Repositories;
 
 namespace IXVONOR.WPF.Helpers

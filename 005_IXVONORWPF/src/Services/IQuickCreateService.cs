@@ -1,5 +1,4 @@
 using System;
-using IXVONOR.Core.ViewModels;
 
 namespace IXVONOR.WPF.Services
 {

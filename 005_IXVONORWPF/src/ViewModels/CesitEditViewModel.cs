@@ -7,7 +7,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using IXVONOR.Core.Entities;
-using IXVONOR.Data;
 using IXVONOR.Data.Context;
 using IXVONOR.Data.Repositories;
 

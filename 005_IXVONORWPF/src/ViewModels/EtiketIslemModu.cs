@@ -2,9 +2,6 @@ using System.Runtime.CompilerServices;
 using Microsoft.Win32;
 using IXVONOR.Core.Entities;
 using IXVONOR.Core.Helpers;
-using IXVONOR.Core.Loglama;
-using IXVONOR.Core.ViewModels;
-using IXVONOR.Data.BarcodeParsers;
 using IXVONOR.Data.Repositories;
 using IXVONOR.WPF.Helpers;
 

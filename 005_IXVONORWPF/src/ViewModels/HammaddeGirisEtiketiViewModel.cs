@@ -8,7 +8,6 @@ using IXVONOR.Core.Entities;
 using IXVONOR.Core.Enums;
 using IXVONOR.Data.Context;
 using IXVONOR.Services.Auth;
-using IXVONOR.Services.Logo;
 using IXVONOR.WPF.Helpers;
 using IXVONOR.WPF.Services;
 

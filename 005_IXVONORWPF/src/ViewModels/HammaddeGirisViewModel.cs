@@ -11,7 +11,6 @@ using IXVONOR.Data.Context;
 using IXVONOR.Services.Auth;
 using IXVONOR.WPF.Views;
 using IXVONOR.Core.Entities;
-using IXVONOR.Core.Services;
 using IXVONOR.WPF.Services;
 using IXVONOR.WPF.Helpers;
 using System.IO;

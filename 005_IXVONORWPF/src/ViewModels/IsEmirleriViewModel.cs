@@ -8,9 +8,7 @@ using System.Windows.Input;
 using IXVONOR.Core.Entities;
 using IXVONOR.Core.Helpers;
 using IXVONOR.Core.Interfaces;
-using IXVONOR.Core.ViewModels;
 using IXVONOR.Data.Context;
-using IXVONOR.Services.LogoDesktopSql;
 using IXVONOR.WPF.Helpers;
 using IXVONOR.WPF.Views;
 

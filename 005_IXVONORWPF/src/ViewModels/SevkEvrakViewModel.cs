@@ -2,7 +2,6 @@ using System;
 using System.Data.SqlClient;
 using System.Windows;
 using IXVONOR.Core.Entities;
-using IXVONOR.Data;
 using IXVONOR.Data.Context;
 using IXVONOR.Data.Repositories;
 using IXVONOR.WPF.Services;

@@ -10,7 +10,6 @@ using System.Windows.Input;
 using IXVONOR.Core.Entities;
 using IXVONOR.Core.Enums;
 using IXVONOR.Data.Context;
-using IXVONOR.Models;
 using IXVONOR.Services.Auth;
 using IXVONOR.WPF.Helpers;
 using IXVONOR.WPF.Services;

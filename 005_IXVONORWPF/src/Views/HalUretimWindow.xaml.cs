@@ -1,5 +1,4 @@
 using System.Windows;
-using IXVONOR.Data;
 
 namespace IXVONOR.WPF.Views
 {

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Threading;
-using IXVONOR.Data.Models;
 using IXVONOR.WPF.Helpers;
 using IXVONOR.WPF.ViewModels;
 

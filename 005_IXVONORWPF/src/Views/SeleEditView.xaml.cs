@@ -1,8 +1,6 @@
-using IXVONOR.Core.Extensions;
 using System.Windows;
 using System.Windows.Controls;
 using IXVONOR.Services;
-using IXVONOR.Data.Models;
 using IXVONOR.WPF.Helpers;
 
 namespace IXVONOR.WPF.Views

@@ -2,7 +2,6 @@ using System.Printing;
 using System.Windows;
 using System.Windows.Controls;
 using IXVONOR.Core.Entities;
-using IXVONOR.Data;
 using IXVONOR.WPF.Services;
 using IXVONOR.WPF.ViewModels;
 
