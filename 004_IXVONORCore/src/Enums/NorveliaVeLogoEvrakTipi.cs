@@ -58,6 +58,10 @@ namespace IXVONOR.Core.Enums
         BitmisUrunCikis = 29,
         IadeGirisi = 30,
 
+        // Firmanın kendi carisine yazılan bu etiketler de siparişe aktarılabilir (EtiketleriSipariseAktar).
+        SevkiyatEmri = 31,
+        ServisFisi = 32,
+
         /// <summary>
         /// 100 sits outside the 0–30 range so that new types can be added below it.
         /// </summary>

@@ -11,7 +11,7 @@ namespace IXVONOR.WPF.ViewModels
         /// Second-quality shipment screen. It uses no parent type and no branch name.
         /// </summary>
         public CariSevk2KaliteViewModel()
-            : base(NorveliaVeLogoEvrakTipi.CariSevk2Kalite, "Cari Sevk - 2. Kalite")
+            : base(NorveliaVeLogoEvrakTipi.CariSevkIkinciKalite, "Cari Sevk - 2. Kalite")
         {
         }
 

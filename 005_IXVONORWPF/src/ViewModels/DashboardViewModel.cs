@@ -284,7 +284,7 @@ namespace IXVONOR.WPF.ViewModels
                 var evrakTipi = (NorveliaVeLogoEvrakTipi)item.EvrakTipi;
                 // Rows of this type are left out of the distribution. Their movements are still
                 // counted in the totals above.
-                if (evrakTipi != NorveliaVeLogoEvrakTipi.VeriGelmedi)
+                if (evrakTipi != NorveliaVeLogoEvrakTipi.Yok)
                 {
                     // Assigning by key, rather than calling Add, means two codes with the same
                     // name would keep the later count instead of throwing.

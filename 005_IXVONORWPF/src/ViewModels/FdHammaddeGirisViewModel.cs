@@ -12,7 +12,7 @@ namespace IXVONOR.WPF.ViewModels
         /// <summary>
         /// Only the document type and texts differ from the base stock entry form.
         /// </summary>
-        protected override NorveliaVeLogoEvrakTipi EvrakTipiDeger => NorveliaVeLogoEvrakTipi.HammaddeGirisiFreezeDry_25;
+        protected override NorveliaVeLogoEvrakTipi EvrakTipiDeger => NorveliaVeLogoEvrakTipi.HammddeGirisiFreezeDry;
         protected override string EvrakTipiKodu => "HammddeGirisiFreezeDry";
         public override string Baslik => "FD Hammadde Giriş";
         public override string AltBaslik => "Alınan hammadde FD için geldiğinde, yaş meyvede üretim yapılmadan tartılıp FD Hammadde Depoya transfer edilir.";

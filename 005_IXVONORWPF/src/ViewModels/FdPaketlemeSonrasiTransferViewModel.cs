@@ -12,7 +12,7 @@ namespace IXVONOR.WPF.ViewModels
         /// <summary>
         /// Keeps the base form's default unit and document-number rule; only type and texts change.
         /// </summary>
-        protected override NorveliaVeLogoEvrakTipi EvrakTipiDeger => NorveliaVeLogoEvrakTipi.PaketlemeSonrasiTransferFreezeDry_27;
+        protected override NorveliaVeLogoEvrakTipi EvrakTipiDeger => NorveliaVeLogoEvrakTipi.PaketlemeSonrasiTransferFreezeDry;
         protected override string EvrakTipiKodu => "PaketlemeSonrasiTransferFreezeDry";
         public override string Baslik => "Paketleme Sonrası Transfer (FD)";
         public override string AltBaslik => "Paketleme sonrası FD'ye verilecek ürünler stok seçilip tartılarak FD Hammadde Depoya transfer edilir.";

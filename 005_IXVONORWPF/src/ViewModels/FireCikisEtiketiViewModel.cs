@@ -359,7 +359,7 @@ namespace IXVONOR.WPF.ViewModels
 
                     GirisCikisTipi = "C",
                     NormalIade = 0,
-                    EvrakTipi = Core.Enums.NorveliaVeLogoEvrakTipi.EtiketFire,
+                    EvrakTipi = Core.Enums.NorveliaVeLogoEvrakTipi.Fire,
                     EvrakTipiAdi = "Fire",
 
                     ManuelKayit = _isManuelKayit,
@@ -453,7 +453,7 @@ namespace IXVONOR.WPF.ViewModels
                 // highest LogicalRef is treated as the current row.
                 var hareket = _context.Set<IxvonorHareketler>()
                     .Where(h => h.EtiketNumarasi == etiketNumarasi
-                             && h.EvrakTipi == Core.Enums.NorveliaVeLogoEvrakTipi.EtiketFire
+                             && h.EvrakTipi == Core.Enums.NorveliaVeLogoEvrakTipi.Fire
                              && !h.Silindimi)
                     .OrderByDescending(h => h.LogicalRef)
                     .FirstOrDefault();

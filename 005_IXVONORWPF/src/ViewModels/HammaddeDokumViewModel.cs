@@ -489,7 +489,7 @@ namespace IXVONOR.WPF.ViewModels
                         AND h.SILINIDIMI = 0
                         ORDER BY h.ETIKETNUMARASI DESC", conn))
                     {
-                        cmd.Parameters.AddWithValue("@EvrakTipi", (int)NorveliaVeLogoEvrakTipi.HammaddePaletSevk);
+                        cmd.Parameters.AddWithValue("@EvrakTipi", (int)NorveliaVeLogoEvrakTipi.HammaddeGiris);
                         cmd.Parameters.AddWithValue("@Sezon", sezon);
 
                         using (var reader = cmd.ExecuteReader())

@@ -269,7 +269,7 @@ namespace IXVONOR.WPF.ViewModels
             EvrakTipleri.Add("Tümü");
             foreach (NorveliaVeLogoEvrakTipi evrakTipi in Enum.GetValues(typeof(NorveliaVeLogoEvrakTipi)))
             {
-                if (evrakTipi == NorveliaVeLogoEvrakTipi.Unknown) continue;
+                if (evrakTipi == NorveliaVeLogoEvrakTipi.Yok) continue;
                 EvrakTipleri.Add(evrakTipi.ToString());
             }
         }

@@ -354,7 +354,7 @@ namespace IXVONOR.WPF.ViewModels
                     Sezon = _sezon,
                     GirisCikisTipi = "G",
                     NormalIade = 0,
-                    EvrakTipi = NorveliaVeLogoEvrakTipi.KaliteliMalUretimSecime, // 14 Üretim
+                    EvrakTipi = NorveliaVeLogoEvrakTipi.IkinciKaliteUretim, // 14 Üretim
                     EvrakTipiAdi = "IkinciKaliteUretim",
                     ManuelKayit = _isManuelKayit,
                     Aktarildi = false,
@@ -441,7 +441,7 @@ namespace IXVONOR.WPF.ViewModels
                 // duplicate or a deleted row is ignored.
                 var mevcut = _context.Set<IxvonorHareketler>()
                     .Where(h => h.EtiketNumarasi == etiketNumarasi &&
-                                h.EvrakTipi == NorveliaVeLogoEvrakTipi.KaliteliMalUretimSecime &&
+                                h.EvrakTipi == NorveliaVeLogoEvrakTipi.IkinciKaliteUretim &&
                                 !h.Silindimi)
                     .OrderByDescending(h => h.LogicalRef)
                     .FirstOrDefault();

@@ -263,7 +263,7 @@ namespace IXVONOR.WPF.ViewModels
                 using (var ctx = new IxvonorDbContext(connectionString))
                 {
                     ekKriter = ctx.Set<IXVONOR.Core.Entities.IxvonorSezonParametreleri>()
-                        .Where(sp => sp.Kodu == "MARKET" && sp.EvrakTipi == 15 && sp.Aktif)
+                        .Where(sp => sp.Kodu == "MARKET" && (int)sp.EvrakTipi == 15 && sp.Aktif)
                         .Select(sp => sp.MusteriEkKriter)
                         .FirstOrDefault();
                 }

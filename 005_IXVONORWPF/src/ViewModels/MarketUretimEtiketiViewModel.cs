@@ -396,7 +396,7 @@ namespace IXVONOR.WPF.ViewModels
 
                         GirisCikisTipi = "G",
                         NormalIade = 0,
-                        EvrakTipi = IXVONOR.Core.Enums.NorveliaVeLogoEvrakTipi.UretimGiris,
+                        EvrakTipi = IXVONOR.Core.Enums.NorveliaVeLogoEvrakTipi.MarketUretim,
                         EvrakTipiAdi = "MarketUretim",
                         ManuelKayit = _isManuelKayit,
                         Aktarildi = false,
@@ -499,7 +499,7 @@ namespace IXVONOR.WPF.ViewModels
                     // one with the highest LogicalRef is updated.
                     var hareket = _context.Set<IxvonorHareketler>()
                         .Where(h => h.EtiketNumarasi == etiketNumarasi
-                                 && h.EvrakTipi == IXVONOR.Core.Enums.NorveliaVeLogoEvrakTipi.UretimGiris
+                                 && h.EvrakTipi == IXVONOR.Core.Enums.NorveliaVeLogoEvrakTipi.MarketUretim
                                  && !h.Silindimi)
                         .OrderByDescending(h => h.LogicalRef)
                         .FirstOrDefault();
@@ -653,7 +653,7 @@ namespace IXVONOR.WPF.ViewModels
 
             var model = new UretimEtiketGorseli.Model
             {
-                Baslik = EtiketBaslikHelper.Baslik((int)IXVONOR.Core.Enums.NorveliaVeLogoEvrakTipi.UretimGiris, null),
+                Baslik = EtiketBaslikHelper.Baslik((int)IXVONOR.Core.Enums.NorveliaVeLogoEvrakTipi.MarketUretim, null),
                 IsEmriNo = UretimIsEmriNo,
                 SiparisNo = UretimSiparisNo,
                 MusteriNo = UretimMusteriNo,

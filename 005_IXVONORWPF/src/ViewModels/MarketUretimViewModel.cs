@@ -337,7 +337,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var cmd = new System.Data.SqlClient.SqlCommand(
                         "SELECT TOP 1 MUSTERIEKKRITER FROM IXVONOR_EVRAKTIPIKRITER WHERE EVRAKTIPI=@et AND ISNULL(AKTIF,1)=1 ORDER BY LOGICALREF DESC", conn))
                     {
-                        cmd.Parameters.AddWithValue("@et", (int)EvrakTipi.SezonGiris);
+                        cmd.Parameters.AddWithValue("@et", (int)NorveliaVeLogoEvrakTipi.MarketUretim);
                         var sonuc = cmd.ExecuteScalar();
                         // NULL or a missing row means no extra criterion.
                         musteriEkKriter = sonuc == null || sonuc == DBNull.Value ? null : sonuc.ToString();
@@ -568,7 +568,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var cmd = new SqlCommand("SELECT TOP 1 URETICIEKKRITER FROM IXVONOR_SEZONPARAMETRELERI WHERE LTRIM(RTRIM(KODU)) = @Kodu AND EVRAKTIPI = @Tip AND AKTIF = 1 AND ISNULL(URETICIEKKRITER,'') <> '' ORDER BY LOGICALREF DESC", conn))
                     {
                         cmd.Parameters.AddWithValue("@Kodu", (SeciliSezon.DisplayText ?? "").Trim());
-                        cmd.Parameters.AddWithValue("@Tip", (int)EvrakTipi.SezonGiris);
+                        cmd.Parameters.AddWithValue("@Tip", (int)NorveliaVeLogoEvrakTipi.MarketUretim);
                         return KriterGuvenlik.Temizle(cmd.ExecuteScalar()?.ToString(), "UreticiEkKriter");
                     }
                 }
@@ -596,7 +596,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var cmd = new SqlCommand("SELECT TOP 1 CAST(SELENETHESABADAHIL AS INT) FROM IXVONOR_SEZONPARAMETRELERI WHERE LTRIM(RTRIM(KODU)) = @Kodu AND EVRAKTIPI = @Tip AND AKTIF = 1 ORDER BY LOGICALREF DESC", conn))
                     {
                         cmd.Parameters.AddWithValue("@Kodu", (SeciliSezon.DisplayText ?? "").Trim());
-                        cmd.Parameters.AddWithValue("@Tip", (int)EvrakTipi.SezonGiris);
+                        cmd.Parameters.AddWithValue("@Tip", (int)NorveliaVeLogoEvrakTipi.MarketUretim);
                         var sonuc = cmd.ExecuteScalar();
                         if (sonuc != null && sonuc != DBNull.Value)
                             _seleNetHesabaDahil = Convert.ToInt32(sonuc) == 1;
@@ -1670,7 +1670,7 @@ namespace IXVONOR.WPF.ViewModels
                 {
                     musteriEkKriter = ctx.Set<IxvonorSezonParametreleri>()
                         .Where(sp => sp.Kodu == "MARKET"
-                            && sp.EvrakTipi == EvrakTipi.SezonGiris
+                            && sp.EvrakTipi == NorveliaVeLogoEvrakTipi.MarketUretim
                             && sp.Aktif)
                         .Select(sp => sp.MusteriEkKriter)
                         .FirstOrDefault();
@@ -2074,7 +2074,7 @@ namespace IXVONOR.WPF.ViewModels
                     {
                         var sezonParam = ctx.Set<IxvonorSezonParametreleri>()
                             .FirstOrDefault(sp => sp.Kodu == SeciliSezon.DisplayText 
-                                && sp.EvrakTipi == EvrakTipi.SezonGiris 
+                                && sp.EvrakTipi == NorveliaVeLogoEvrakTipi.MarketUretim 
                                 && sp.Aktif);
                         
                         if (sezonParam != null && !string.IsNullOrWhiteSpace(sezonParam.StokEkKriter))
@@ -2381,7 +2381,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var ctx = new IXVONOR.Data.Context.IxvonorDbContext(connectionString))
                     {
                         var uretimParametreleri = ctx.Set<IxvonorSezonParametreleri>()
-                            .Where(sp => sp.EvrakTipi == EvrakTipi.SezonGiris && sp.Aktif)
+                            .Where(sp => sp.EvrakTipi == NorveliaVeLogoEvrakTipi.MarketUretim && sp.Aktif)
                             .ToList();
                         // The first active parameter whose trimmed code matches the season
                         // case-insensitively and that carries a depot criterion is used.

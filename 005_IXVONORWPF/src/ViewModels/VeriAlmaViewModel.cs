@@ -1419,11 +1419,11 @@ namespace IXVONOR.WPF.ViewModels
                             var evrakTipText = row["EVRAKTIPI"]?.ToString()?.Trim();
                             Core.Enums.NorveliaVeLogoEvrakTipi evrakTipi;
                             // The EVRAKTIPI text is parsed as an enum member name, ignoring case.
-                            // Text that does not parse becomes BilinmeyenHareket. The original
+                            // Text that does not parse becomes Yok. The original
                             // text is still kept in EvrakTipiAdi.
                             if (!Enum.TryParse<Core.Enums.NorveliaVeLogoEvrakTipi>(evrakTipText, true, out evrakTipi))
                             {
-                                evrakTipi = Core.Enums.NorveliaVeLogoEvrakTipi.BilinmeyenHareket;
+                                evrakTipi = Core.Enums.NorveliaVeLogoEvrakTipi.Yok;
                             }
 
                             int kaynakDepoNo = 0;
