@@ -10,7 +10,7 @@ namespace IXVONOR.WPF.Helpers
     /// </summary>
     public static class FuzzySearch
     {
-        public static List<T> Search<T>(IEnumerable<T> source, string query, params Func<T, string>[] fieldSelectors)
+        public static List<T> Search<T>(this IEnumerable<T> source, string query, params Func<T, string>[] fieldSelectors)
         {
             // An empty or whitespace query returns all items in their original order.
             if (string.IsNullOrWhiteSpace(query)) return source.ToList();

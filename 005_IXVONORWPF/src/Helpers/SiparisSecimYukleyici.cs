@@ -28,7 +28,7 @@ namespace IXVONOR.WPF.Helpers
                     // Only active orders of the given customer and order type are returned, newest
                     // first. The enum is compared as int on both sides so the query can be
                     // translated to SQL.
-                    var siparisler = ctx.IxvonorSiparisMaster
+                    var siparisler = ctx.SiparisMaster
                         .AsNoTracking()
                         .Where(s => s.Aktif && s.MusteriId == mid && (int)s.SiparisTipi == (int)tip)
                         .OrderByDescending(s => s.Tarih)

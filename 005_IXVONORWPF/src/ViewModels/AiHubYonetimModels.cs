@@ -333,7 +333,7 @@ namespace IXVONOR.WPF.ViewModels
         public override async Task LoadAsync()
         {
             // 🛡️ Giriş 2: Yönetim Paneli erişim koruması
-            AiGuvenlikServisi.MbtAdminGerekiryorsa();
+            AiGuvenlikServisi.MiroliaAdminGerekiryorsa();
             
             await SafeExecuteAsync(async () =>
             {
@@ -455,7 +455,7 @@ namespace IXVONOR.WPF.ViewModels
 
         private async Task YapilandirmaKaydetAsync()
         {
-            AiGuvenlikServisi.MbtAdminGerekiryorsa();
+            AiGuvenlikServisi.MiroliaAdminGerekiryorsa();
             
             // Only the fields below are copied onto the tracked row; any other edit to
             // Yapilandirma is not saved. When no row matches, the bound object itself is added as
@@ -502,7 +502,7 @@ namespace IXVONOR.WPF.ViewModels
 
         private async Task ModelKaydetAsync()
         {
-            AiGuvenlikServisi.MbtAdminGerekiryorsa();
+            AiGuvenlikServisi.MiroliaAdminGerekiryorsa();
             
             if (SeciliModel == null) return;
             if (string.IsNullOrWhiteSpace(SeciliModel.Adi) || string.IsNullOrWhiteSpace(SeciliModel.ModelKodu))
@@ -588,7 +588,7 @@ namespace IXVONOR.WPF.ViewModels
 
         private async Task KullaniciYetkiKaydetAsync()
         {
-            AiGuvenlikServisi.MbtAdminGerekiryorsa();
+            AiGuvenlikServisi.MiroliaAdminGerekiryorsa();
             
             if (SeciliKullaniciYetki == null) return;
             var d = SeciliKullaniciYetki.Yetki;

@@ -202,10 +202,10 @@ namespace IXVONOR.WPF.ViewModels
 
             switch (sonuc)
             {
-                case Core.Helpers.GgnSecimSonucu.Otomatik:
+                case Core.Helpers.GgnSecimSonucu.TekGgnSecildi:
                     SeciliGgnLotNo = otomatik;
                     break;
-                case Core.Helpers.GgnSecimSonucu.Belirsiz:
+                case Core.Helpers.GgnSecimSonucu.CokluGgnSecimBekleniyor:
                     SeciliGgnLotNo = null;
                     StatusMessage = $"{kod} üreticisinin {aday.Count} GGN numarası var — lütfen GGN Lot No seçin.";
                     BilgiMesajWindow.Goster("GGN Seçin",
@@ -214,7 +214,7 @@ namespace IXVONOR.WPF.ViewModels
                         "\n\nDoğru olanı GGN Lot No alanından seçin (listenin en başındadır).",
                         BilgiMesajWindow.BilgiTipi.Uyari);
                     break;
-                case Core.Helpers.GgnSecimSonucu.Temizlendi:
+                case Core.Helpers.GgnSecimSonucu.BaskaUreticininGgnsiTemizlendi:
                     SeciliGgnLotNo = null;
                     StatusMessage = "Seçili GGN önceki üreticiye aitti ve temizlendi — bu üreticinin kayıtlı GGN'si yok.";
                     break;

@@ -559,10 +559,10 @@ namespace IXVONOR.WPF.ViewModels
 
             switch (karar)
             {
-                case IXVONOR.Core.Helpers.GgnSecimSonucu.Sec:
+                case IXVONOR.Core.Helpers.GgnSecimSonucu.TekGgnSecildi:
                     SeciliGgnLotNo = tek;
                     break;
-                case IXVONOR.Core.Helpers.GgnSecimSonucu.BirdenFazla:
+                case IXVONOR.Core.Helpers.GgnSecimSonucu.CokluGgnSecimBekleniyor:
                     // With several candidates nothing is pre-selected, so the user must choose one
                     // and a wrong lot is never used silently.
                     SeciliGgnLotNo = null;
@@ -573,7 +573,7 @@ namespace IXVONOR.WPF.ViewModels
                         "\n\nDoğru olanı GGN Lot No alanından seçin (listenin en başındadır).",
                         IXVONOR.WPF.Views.BilgiMesajWindow.BilgiTipi.Uyari);
                     break;
-                case IXVONOR.Core.Helpers.GgnSecimSonucu.Temizle:
+                case IXVONOR.Core.Helpers.GgnSecimSonucu.BaskaUreticininGgnsiTemizlendi:
                     // Only this outcome clears a previous selection. Any other outcome not listed
                     // here leaves the selection as it is.
                     SeciliGgnLotNo = null;   // seçili GGN önceki üreticiye aitti

@@ -29,10 +29,10 @@ namespace IXVONOR.WPF.ViewModels
         public ObservableCollection<IsEmriTipiFiltreItem> IsEmriTipiList { get; set; } = new()
         {
             new IsEmriTipiFiltreItem { Deger = null, DisplayText = "(Tümü)" },
-            new IsEmriTipiFiltreItem { Deger = IsEmriTipi.Siparisli, DisplayText = "Siparişe Bağlı" },
+            new IsEmriTipiFiltreItem { Deger = IsEmriTipi.SipariseBagli, DisplayText = "Siparişe Bağlı" },
             new IsEmriTipiFiltreItem { Deger = IsEmriTipi.Serbest, DisplayText = "Serbest" },
-            new IsEmriTipiFiltreItem { Deger = IsEmriTipi.LogoMarketSipari, DisplayText = "LOGO Market Sipariş" },
-            new IsEmriTipiFiltreItem { Deger = IsEmriTipi.LogoHalSipari, DisplayText = "LOGO Hal Sipariş" }
+            new IsEmriTipiFiltreItem { Deger = IsEmriTipi.LOGOMarketSiparis, DisplayText = "LOGO Market Sipariş" },
+            new IsEmriTipiFiltreItem { Deger = IsEmriTipi.LOGOHalSiparis, DisplayText = "LOGO Hal Sipariş" }
         };
 
         private IsEmriTipiFiltreItem _seciliIsEmriTipi;
@@ -359,10 +359,10 @@ namespace IXVONOR.WPF.ViewModels
             if (!Enum.IsDefined(typeof(IsEmriTipi), tip)) return $"{tip} - Bilinmiyor";
             switch ((IsEmriTipi)tip)
             {
-                case IsEmriTipi.Siparisli: return "Siparişe Bağlı";
+                case IsEmriTipi.SipariseBagli: return "Siparişe Bağlı";
                 case IsEmriTipi.Serbest: return "Serbest";
-                case IsEmriTipi.LogoMarketSipari: return "LOGO Market Sipariş";
-                case IsEmriTipi.LogoHalSipari: return "LOGO Hal Sipariş";
+                case IsEmriTipi.LOGOMarketSiparis: return "LOGO Market Sipariş";
+                case IsEmriTipi.LOGOHalSiparis: return "LOGO Hal Sipariş";
                 default: return $"{tip} - Bilinmiyor";
             }
         }

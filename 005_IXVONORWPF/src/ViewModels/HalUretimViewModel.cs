@@ -636,7 +636,7 @@ namespace IXVONOR.WPF.ViewModels
             // customer has no such order, the selection becomes null.
             var oncekiRef = SeciliSiparis?.LogicalRef;
             var liste = IXVONOR.WPF.Helpers.SiparisSecimYukleyici.Yukle(
-                SeciliMusteri?.LogicalRef, IXVONOR.Core.Enums.SiparisTipi.HalSati);
+                SeciliMusteri?.LogicalRef, IXVONOR.Core.Enums.SiparisTipi.Hal);
             Siparisler.Clear();
             foreach (var it in liste) Siparisler.Add(it);
             SeciliSiparis = oncekiRef.HasValue
@@ -769,10 +769,10 @@ namespace IXVONOR.WPF.ViewModels
 
             switch (sonuc)
             {
-                case IXVONOR.Core.Helpers.GgnSecimSonucu.TekAdayOtomatikSecildi:
+                case IXVONOR.Core.Helpers.GgnSecimSonucu.TekGgnSecildi:
                     SeciliGgnLotNo = secilecek;
                     break;
-                case IXVONOR.Core.Helpers.GgnSecimSonucu.BirdenFazlaAday:
+                case IXVONOR.Core.Helpers.GgnSecimSonucu.CokluGgnSecimBekleniyor:
                     // With several candidates the current GGN is cleared so it cannot silently
                     // stay on the wrong one. The window lists every candidate.
                     SeciliGgnLotNo = null;
@@ -785,7 +785,7 @@ namespace IXVONOR.WPF.ViewModels
                         + "Doğru olanı GGN Lot No alanından seçin (listenin en başındadır).",
                         IXVONOR.WPF.Views.BilgiMesajWindow.BilgiTipi.Uyari);
                     break;
-                case IXVONOR.Core.Helpers.GgnSecimSonucu.OncekiTemizlendi:
+                case IXVONOR.Core.Helpers.GgnSecimSonucu.BaskaUreticininGgnsiTemizlendi:
                     SeciliGgnLotNo = null;
                     StatusMessage = "Seçili GGN önceki üreticiye aitti ve temizlendi — bu üreticinin kayıtlı GGN'si yok.";
                     break;
@@ -1654,7 +1654,7 @@ namespace IXVONOR.WPF.ViewModels
                     isEmirleri = isEmirleri
                         .Where(ie => ie.SiparisId != 0
                                   && siparisTipleri.TryGetValue(ie.SiparisId, out var t)
-                                  && t == (int)IXVONOR.Core.Enums.SiparisTipi.HalSati)
+                                  && t == (int)IXVONOR.Core.Enums.SiparisTipi.Hal)
                         .ToList();
 
                     // Üretilen miktarlar IXVONOR_URETIM'den türetilmiş tablodan okunur

@@ -579,11 +579,11 @@ namespace IXVONOR.WPF.ViewModels
 
             switch (sonuc)
             {
-                case IXVONOR.Core.Helpers.GgnSecimSonucu.OtomatikSec:
+                case IXVONOR.Core.Helpers.GgnSecimSonucu.TekGgnSecildi:
                     SeciliGgnLotNo = tek;
                     break;
 
-                case IXVONOR.Core.Helpers.GgnSecimSonucu.SecimGerekli:
+                case IXVONOR.Core.Helpers.GgnSecimSonucu.CokluGgnSecimBekleniyor:
                     SeciliGgnLotNo = null;
                     StatusMessage = $"{kod} üreticisinin {ureticininTumu.Count} GGN numarası var — lütfen GGN Lot No seçin.";
                     BilgiMesajWindow.Goster(
@@ -594,7 +594,7 @@ namespace IXVONOR.WPF.ViewModels
                         BilgiMesajWindow.BilgiTipi.Uyari);
                     break;
 
-                case IXVONOR.Core.Helpers.GgnSecimSonucu.BasliklaSec:
+                case IXVONOR.Core.Helpers.GgnSecimSonucu.BaskaUreticininGgnsiTemizlendi:
                     SeciliGgnLotNo = null;
                     StatusMessage = "Seçili GGN önceki üreticiye aitti ve temizlendi — bu üreticinin kayıtlı GGN'si yok.";
                     break;

@@ -683,10 +683,10 @@ namespace IXVONOR.WPF.ViewModels
 
             switch (sonuc)
             {
-                case GgnSecimSonucu.Otomatik:
+                case GgnSecimSonucu.TekGgnSecildi:
                     SeciliGgnLotNo = secim;
                     break;
-                case GgnSecimSonucu.KullaniciSecsin:
+                case GgnSecimSonucu.CokluGgnSecimBekleniyor:
                     // Başka üreticiden kalma GGN seçili tutulmasın — sadece bu üreticinin GGN'lerinden seçilsin
                     SeciliGgnLotNo = null;
                     StatusMessage = $"{ureticiKodu} üreticisinin {eslesenler.Count} GGN numarası var — lütfen GGN Lot No seçin.";
@@ -698,7 +698,7 @@ namespace IXVONOR.WPF.ViewModels
                     break;
                 // The previous GGN belonged to another producer, and this producer has no GGN, so
                 // the selection is cleared.
-                case GgnSecimSonucu.TemizlendiEslesmedi:
+                case GgnSecimSonucu.BaskaUreticininGgnsiTemizlendi:
                     SeciliGgnLotNo = null;
                     StatusMessage = "Seçili GGN önceki üreticiye aitti ve temizlendi — bu üreticinin kayıtlı GGN'si yok.";
                     break;

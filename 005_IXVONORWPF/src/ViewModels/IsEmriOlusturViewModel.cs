@@ -448,7 +448,7 @@ namespace IXVONOR.WPF.ViewModels
                             BirimKodu = x.ie.BirimKodu,
                             Tarih = x.ie.KayitZamani,
                             IsEmriTipi = x.ie.IsEmriTipi,
-                            SiparisTipi = x.master.SiparisTipi
+                            SiparisTipi = (int)x.master.SiparisTipi
                         }).ToList();
 
                     var uretimTablosu = UretilenMiktarTablosu.Yukle(CurrentUserSession.ConnectionString);

@@ -637,10 +637,10 @@ namespace IXVONOR.WPF.ViewModels
 
             switch (sonuc)
             {
-                case Core.Helpers.GgnSecimSonucu.Otomatik:
+                case Core.Helpers.GgnSecimSonucu.TekGgnSecildi:
                     SeciliGgnLotNo = dogru;
                     break;
-                case Core.Helpers.GgnSecimSonucu.SecimGerekli:
+                case Core.Helpers.GgnSecimSonucu.CokluGgnSecimBekleniyor:
                     // Several matching GGNs clear the choice so the user must pick one explicitly.
                     SeciliGgnLotNo = null;
                     StatusMessage = $"{uretici} üreticisinin {dogrularTepede.Count} GGN numarası var — lütfen GGN Lot No seçin.";
@@ -651,7 +651,7 @@ namespace IXVONOR.WPF.ViewModels
                         "\n\nDoğru olanı GGN Lot No alanından seçin (listenin en başındadır).",
                         BilgiMesajWindow.BilgiTipi.Uyari);
                     break;
-                case Core.Helpers.GgnSecimSonucu.Temizlendi:
+                case Core.Helpers.GgnSecimSonucu.BaskaUreticininGgnsiTemizlendi:
                     SeciliGgnLotNo = null;
                     StatusMessage = "Seçili GGN önceki üreticiye aitti ve temizlendi — bu üreticinin kayıtlı GGN'si yok.";
                     break;

@@ -259,7 +259,7 @@ namespace IXVONOR.WPF.ViewModels
         private void LoadSiparisler()
         {
             var oncekiRef = SeciliSiparis?.LogicalRef;
-            var liste = SiparisSecimYukleyici.Yukle(SeciliMusteri?.LogicalRef, SiparisTipi.Sezon);
+            var liste = SiparisSecimYukleyici.Yukle(SeciliMusteri?.LogicalRef, SiparisTipi.Market);
             Siparisler.Clear();
             foreach (var item in liste) Siparisler.Add(item);
             // The previous order stays selected if it is still in the new list. Otherwise the
@@ -915,13 +915,13 @@ namespace IXVONOR.WPF.ViewModels
 
             switch (sonuc)
             {
-                case IXVONOR.Core.Helpers.GgnSecimSonucu.TekEslesme:
+                case IXVONOR.Core.Helpers.GgnSecimSonucu.TekGgnSecildi:
                     // A single GGN owned by the producer is selected automatically.
                     SeciliGgnLotNo = eslesen; // Tek eşleşen otomatik gelir
                     break;
                 // Several candidates clear the selection, so the operator must pick one. The
                 // producer's entries have already been moved to the top.
-                case IXVONOR.Core.Helpers.GgnSecimSonucu.BirdenFazla:
+                case IXVONOR.Core.Helpers.GgnSecimSonucu.CokluGgnSecimBekleniyor:
                     SeciliGgnLotNo = null;
                     StatusMessage = $"{ureticiKodu} üreticisinin {tumSecenekler.Count} GGN numarası var — lütfen GGN Lot No seçin.";
                     BilgiMesajWindow.Goster("GGN Seçin",
@@ -931,7 +931,7 @@ namespace IXVONOR.WPF.ViewModels
                         BilgiMesajWindow.BilgiTipi.Uyari);
                     break;
                 // A GGN belonging to the previous producer is cleared when the new one has none.
-                case IXVONOR.Core.Helpers.GgnSecimSonucu.EskiUreticininGgninDegistir:
+                case IXVONOR.Core.Helpers.GgnSecimSonucu.BaskaUreticininGgnsiTemizlendi:
                     SeciliGgnLotNo = null;
                     StatusMessage = $"Seçili GGN önceki üreticiye aitti ve temizlendi — bu üreticinin kayıtlı GGN'si yok.";
                     break;
@@ -1830,7 +1830,7 @@ namespace IXVONOR.WPF.ViewModels
                     var siparisTipleri = siparisler.ToDictionary(m => m.LogicalRef, m => (int)m.SiparisTipi);
                     // Orders with no order link, an unknown order, or an order whose type is not
                     // the season type are dropped.
-                    rows = rows.Where(ie => ie.SiparisId != 0 && siparisTipleri.TryGetValue(ie.SiparisId, out var tip) && tip == (int)IXVONOR.Core.Enums.SiparisTipi.Sezon).ToList();
+                    rows = rows.Where(ie => ie.SiparisId != 0 && siparisTipleri.TryGetValue(ie.SiparisId, out var tip) && tip == (int)IXVONOR.Core.Enums.SiparisTipi.Market).ToList();
 
                     var uretilenTablosu = IXVONOR.WPF.Helpers.UretilenMiktarTablosu.Yukle(connectionString);
 

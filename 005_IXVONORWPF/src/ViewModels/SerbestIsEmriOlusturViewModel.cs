@@ -9,6 +9,7 @@ using IXVONOR.Core.Entities;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
+using IXVONOR.Services.Auth;
 using IXVONOR.WPF.Services;
 using IXVONOR.WPF.Views;
 

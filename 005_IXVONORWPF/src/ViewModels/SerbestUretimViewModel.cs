@@ -712,10 +712,10 @@ namespace IXVONOR.WPF.ViewModels
 
             switch (karar)
             {
-                case IXVONOR.Core.Helpers.GgnSecimSonucu.Secildi:
+                case IXVONOR.Core.Helpers.GgnSecimSonucu.TekGgnSecildi:
                     SeciliGgnLotNo = bulunansa;
                     break;
-                case IXVONOR.Core.Helpers.GgnSecimSonucu.SecimGerekli:
+                case IXVONOR.Core.Helpers.GgnSecimSonucu.CokluGgnSecimBekleniyor:
                     SeciliGgnLotNo = null;
                     StatusMessage = $"{ureticiKodu} üreticisinin {aday.Count} GGN numarası var — lütfen GGN Lot No seçin.";
                     Views.BilgiMesajWindow.Goster("GGN Seçin",
@@ -724,7 +724,7 @@ namespace IXVONOR.WPF.ViewModels
                         $"\n\nDoğru olanı GGN Lot No alanından seçin (listenin en başındadır).",
                         Views.BilgiMesajWindow.BilgiTipi.Uyari);
                     break;
-                case IXVONOR.Core.Helpers.GgnSecimSonucu.EslesmeYokTasinanTemizlendi:
+                case IXVONOR.Core.Helpers.GgnSecimSonucu.BaskaUreticininGgnsiTemizlendi:
                     SeciliGgnLotNo = null;
                     StatusMessage = "Seçili GGN önceki üreticiye aitti ve temizlendi — bu üreticinin kayıtlı GGN'si yok.";
                     break;
@@ -1493,7 +1493,7 @@ namespace IXVONOR.WPF.ViewModels
                     }
 
                     // Sipariş başlık bilgileri
-                    var siparisMasters = context.SiparisMasters.ToList();
+                    var siparisMasters = context.SiparisMaster.ToList();
                     var siparisNoDict = siparisMasters.ToDictionary(m => m.LogicalRef, m => m.FisNo);
                     var siparisTipleri = siparisMasters.ToDictionary(m => m.LogicalRef, m => (int)m.SiparisTipi);
 
@@ -2053,7 +2053,7 @@ namespace IXVONOR.WPF.ViewModels
                         var transpaletler = context.TransPaletler.Where(x => x.Aktif).OrderBy(x => x.Agirlik).ToList();
                         var paletler = context.Paletler.Where(x => x.Aktif).OrderBy(x => x.Agirlik).ToList();
                         var bolgeler = context.Bolgeler.Where(x => x.Aktif).OrderBy(x => x.Kodu).ToList();
-                        var kaliteler = context.Kaliteler.Where(x => x.Aktif).OrderBy(x => x.Kodu).ToList();
+                        var kaliteler = context.KaliteKodlari.Where(x => x.Aktif).OrderBy(x => x.Kodu).ToList();
                         var vardiyalar = context.Vardiyalar.Where(x => x.Aktif).OrderBy(x => x.Kodu).ToList();
                         var cesitler = context.Cesitler.Where(x => x.Aktif && x.SezonId == SeciliSezon.LogicalRef).OrderBy(x => x.Kodu).ToList();
                         var ggnLotNolar = context.GgnLotNolar.Where(x => x.Aktif).OrderBy(x => x.Kodu).ToList();

@@ -423,10 +423,10 @@ namespace IXVONOR.WPF.ViewModels
             if (!Enum.IsDefined(typeof(IsEmriTipi), tip)) return $"{tip}";
             switch ((IsEmriTipi)tip)
             {
-                case IsEmriTipi.SiparisBagli: return "Siparişe Bağlı";
+                case IsEmriTipi.SipariseBagli: return "Siparişe Bağlı";
                 case IsEmriTipi.Serbest: return "Serbest";
-                case IsEmriTipi.LogoMarketEkran: return "LOGO Market Sipariş";
-                case IsEmriTipi.LogoHalEkran: return "LOGO Hal Sipariş";
+                case IsEmriTipi.LOGOMarketSiparis: return "LOGO Market Sipariş";
+                case IsEmriTipi.LOGOHalSiparis: return "LOGO Hal Sipariş";
                 default: return $"{tip}";
             }
         }
