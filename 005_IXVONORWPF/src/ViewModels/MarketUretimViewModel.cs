@@ -259,7 +259,7 @@ namespace IXVONOR.WPF.ViewModels
         private void LoadSiparisler()
         {
             var oncekiRef = SeciliSiparis?.LogicalRef;
-            var liste = SiparisSecimYukleyici.Yukle(SeciliMusteri?.LogicalRef, SiparisTipi.Sezon);
+            var liste = SiparisSecimYukleyici.Yukle(SeciliMusteri?.LogicalRef, SiparisTipi.Market);
             Siparisler.Clear();
             foreach (var item in liste) Siparisler.Add(item);
             // The previous order stays selected if it is still in the new list. Otherwise the
@@ -337,7 +337,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var cmd = new System.Data.SqlClient.SqlCommand(
                         "SELECT TOP 1 MUSTERIEKKRITER FROM IXVONOR_EVRAKTIPIKRITER WHERE EVRAKTIPI=@et AND ISNULL(AKTIF,1)=1 ORDER BY LOGICALREF DESC", conn))
                     {
-                        cmd.Parameters.AddWithValue("@et", (int)EvrakTipi.SezonGiris);
+                        cmd.Parameters.AddWithValue("@et", (int)NorveliaVeLogoEvrakTipi.MarketUretim);
                         var sonuc = cmd.ExecuteScalar();
                         // NULL or a missing row means no extra criterion.
                         musteriEkKriter = sonuc == null || sonuc == DBNull.Value ? null : sonuc.ToString();
@@ -568,7 +568,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var cmd = new SqlCommand("SELECT TOP 1 URETICIEKKRITER FROM IXVONOR_SEZONPARAMETRELERI WHERE LTRIM(RTRIM(KODU)) = @Kodu AND EVRAKTIPI = @Tip AND AKTIF = 1 AND ISNULL(URETICIEKKRITER,'') <> '' ORDER BY LOGICALREF DESC", conn))
                     {
                         cmd.Parameters.AddWithValue("@Kodu", (SeciliSezon.DisplayText ?? "").Trim());
-                        cmd.Parameters.AddWithValue("@Tip", (int)EvrakTipi.SezonGiris);
+                        cmd.Parameters.AddWithValue("@Tip", (int)NorveliaVeLogoEvrakTipi.MarketUretim);
                         return KriterGuvenlik.Temizle(cmd.ExecuteScalar()?.ToString(), "UreticiEkKriter");
                     }
                 }
@@ -596,7 +596,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var cmd = new SqlCommand("SELECT TOP 1 CAST(SELENETHESABADAHIL AS INT) FROM IXVONOR_SEZONPARAMETRELERI WHERE LTRIM(RTRIM(KODU)) = @Kodu AND EVRAKTIPI = @Tip AND AKTIF = 1 ORDER BY LOGICALREF DESC", conn))
                     {
                         cmd.Parameters.AddWithValue("@Kodu", (SeciliSezon.DisplayText ?? "").Trim());
-                        cmd.Parameters.AddWithValue("@Tip", (int)EvrakTipi.SezonGiris);
+                        cmd.Parameters.AddWithValue("@Tip", (int)NorveliaVeLogoEvrakTipi.MarketUretim);
                         var sonuc = cmd.ExecuteScalar();
                         if (sonuc != null && sonuc != DBNull.Value)
                             _seleNetHesabaDahil = Convert.ToInt32(sonuc) == 1;
@@ -915,13 +915,13 @@ namespace IXVONOR.WPF.ViewModels
 
             switch (sonuc)
             {
-                case IXVONOR.Core.Helpers.GgnSecimSonucu.TekEslesme:
+                case IXVONOR.Core.Helpers.GgnSecimSonucu.TekGgnSecildi:
                     // A single GGN owned by the producer is selected automatically.
                     SeciliGgnLotNo = eslesen; // Tek eşleşen otomatik gelir
                     break;
                 // Several candidates clear the selection, so the operator must pick one. The
                 // producer's entries have already been moved to the top.
-                case IXVONOR.Core.Helpers.GgnSecimSonucu.BirdenFazla:
+                case IXVONOR.Core.Helpers.GgnSecimSonucu.CokluGgnSecimBekleniyor:
                     SeciliGgnLotNo = null;
                     StatusMessage = $"{ureticiKodu} üreticisinin {tumSecenekler.Count} GGN numarası var — lütfen GGN Lot No seçin.";
                     BilgiMesajWindow.Goster("GGN Seçin",
@@ -931,7 +931,7 @@ namespace IXVONOR.WPF.ViewModels
                         BilgiMesajWindow.BilgiTipi.Uyari);
                     break;
                 // A GGN belonging to the previous producer is cleared when the new one has none.
-                case IXVONOR.Core.Helpers.GgnSecimSonucu.EskiUreticininGgninDegistir:
+                case IXVONOR.Core.Helpers.GgnSecimSonucu.BaskaUreticininGgnsiTemizlendi:
                     SeciliGgnLotNo = null;
                     StatusMessage = $"Seçili GGN önceki üreticiye aitti ve temizlendi — bu üreticinin kayıtlı GGN'si yok.";
                     break;
@@ -1670,7 +1670,7 @@ namespace IXVONOR.WPF.ViewModels
                 {
                     musteriEkKriter = ctx.Set<IxvonorSezonParametreleri>()
                         .Where(sp => sp.Kodu == "MARKET"
-                            && sp.EvrakTipi == EvrakTipi.SezonGiris
+                            && sp.EvrakTipi == NorveliaVeLogoEvrakTipi.MarketUretim
                             && sp.Aktif)
                         .Select(sp => sp.MusteriEkKriter)
                         .FirstOrDefault();
@@ -1830,7 +1830,7 @@ namespace IXVONOR.WPF.ViewModels
                     var siparisTipleri = siparisler.ToDictionary(m => m.LogicalRef, m => (int)m.SiparisTipi);
                     // Orders with no order link, an unknown order, or an order whose type is not
                     // the season type are dropped.
-                    rows = rows.Where(ie => ie.SiparisId != 0 && siparisTipleri.TryGetValue(ie.SiparisId, out var tip) && tip == (int)IXVONOR.Core.Enums.SiparisTipi.Sezon).ToList();
+                    rows = rows.Where(ie => ie.SiparisId != 0 && siparisTipleri.TryGetValue(ie.SiparisId, out var tip) && tip == (int)IXVONOR.Core.Enums.SiparisTipi.Market).ToList();
 
                     var uretilenTablosu = IXVONOR.WPF.Helpers.UretilenMiktarTablosu.Yukle(connectionString);
 
@@ -2074,7 +2074,7 @@ namespace IXVONOR.WPF.ViewModels
                     {
                         var sezonParam = ctx.Set<IxvonorSezonParametreleri>()
                             .FirstOrDefault(sp => sp.Kodu == SeciliSezon.DisplayText 
-                                && sp.EvrakTipi == EvrakTipi.SezonGiris 
+                                && sp.EvrakTipi == NorveliaVeLogoEvrakTipi.MarketUretim 
                                 && sp.Aktif);
                         
                         if (sezonParam != null && !string.IsNullOrWhiteSpace(sezonParam.StokEkKriter))
@@ -2381,7 +2381,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var ctx = new IXVONOR.Data.Context.IxvonorDbContext(connectionString))
                     {
                         var uretimParametreleri = ctx.Set<IxvonorSezonParametreleri>()
-                            .Where(sp => sp.EvrakTipi == EvrakTipi.SezonGiris && sp.Aktif)
+                            .Where(sp => sp.EvrakTipi == NorveliaVeLogoEvrakTipi.MarketUretim && sp.Aktif)
                             .ToList();
                         // The first active parameter whose trimmed code matches the season
                         // case-insensitively and that carries a depot criterion is used.
