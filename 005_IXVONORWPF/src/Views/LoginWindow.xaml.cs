@@ -71,6 +71,8 @@ namespace IXVONOR.WPF.Views
         {
             // Open main window
             var mainWindow = new MainWindow();
+            // View models reach the main window through Application.Current.MainWindow.
+            Application.Current.MainWindow = mainWindow;
             // Showing the main window before closing this one keeps a window open throughout the
             // switch.
             mainWindow.Show();
