@@ -1,0 +1,79 @@
+using System;
+using System.Windows;
+using System.Windows.Input;
+
+namespace IXVONOR.WPF.Views
+{
+    /// <summary>
+    /// *EditView düzenleme pencerelerinin ortak tabanı. XAML'deki KAYDET düğmesi Save_Click ile
+    /// view model'in SaveCommand'ını çalıştırır; view model kaydı bitirip RequestClose'u
+    /// tetiklediğinde pencere DialogResult = true ile kapanır (liste ekranı yalnız o zaman yenilenir).
+    /// İPTAL (Cancel_Click) pencereyi DialogResult = false ile kapatır.
+    /// </summary>
+    public class BaseEditDialog : Window
+    {
+        private object _bagliViewModel;
+        private Delegate _kapatmaIstegi;
+        private bool _kaydetIstendi;
+
+        public BaseEditDialog()
+        {
+            WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            SizeToContent = SizeToContent.WidthAndHeight;
+            ResizeMode = ResizeMode.NoResize;
+            DataContextChanged += (s, e) => ViewModelBagla(e.NewValue);
+        }
+
+        /// <summary>
+        /// View model'lerin ortak bir arayüzü yok; hepsi "event Action RequestClose" taşır.
+        /// Olay yansıma ile bulunur ve eski view model'in olayından ayrılınır.
+        /// </summary>
+        private void ViewModelBagla(object vm)
+        {
+            if (_bagliViewModel != null && _kapatmaIstegi != null)
+                _bagliViewModel.GetType().GetEvent("RequestClose")?.RemoveEventHandler(_bagliViewModel, _kapatmaIstegi);
+            _bagliViewModel = null;
+            _kapatmaIstegi = null;
+
+            var olay = vm?.GetType().GetEvent("RequestClose");
+            if (olay == null || olay.EventHandlerType != typeof(Action)) return;
+            _kapatmaIstegi = new Action(KapatmaIstendi);
+            olay.AddEventHandler(vm, _kapatmaIstegi);
+            _bagliViewModel = vm;
+        }
+
+        private void KapatmaIstendi()
+        {
+            // RequestClose yalnız Kaydet sırasında (ya da kayıt asenkron bittiğinde) gelirse
+            // kayıt başarılıdır; view model'in kendi İptal komutundan gelirse sonuç false olur.
+            Kapat(_kaydetIstendi);
+        }
+
+        private void Kapat(bool sonuc)
+        {
+            try
+            {
+                // DialogResult yalnız ShowDialog ile açılmış pencerede atanabilir; atama pencereyi kapatır.
+                DialogResult = sonuc;
+            }
+            catch (InvalidOperationException)
+            {
+                Close();
+            }
+        }
+
+        protected void Save_Click(object sender, RoutedEventArgs e)
+        {
+            var komut = DataContext?.GetType().GetProperty("SaveCommand")?.GetValue(DataContext) as ICommand;
+            if (komut == null || !komut.CanExecute(null)) return;
+            _kaydetIstendi = true;
+            komut.Execute(null);
+        }
+
+        protected void Cancel_Click(object sender, RoutedEventArgs e)
+        {
+            _kaydetIstendi = false;
+            Kapat(false);
+        }
+    }
+}
