@@ -25,4 +25,17 @@ namespace IXVONOR.WPF.Helpers
         public List<CariSevkBelgeSatiri> Satirlar { get; set; } = new List<CariSevkBelgeSatiri>();
     }
 
+    /// <summary>Cari sevk belgesindeki bir etiket (kalem) satırı.</summary>
+    public class CariSevkBelgeSatiri
+    {
+        public long EtiketNo { get; set; }
+        public string StokKodu { get; set; }
+        public string StokAdi { get; set; }
+        public double Miktar { get; set; }
+        public string Birim { get; set; }
+        public double NetAgirlik { get; set; }
+        public double BrutAgirlik { get; set; }
+        public string Parti { get; set; }
+    }
+
 }

@@ -6,6 +6,16 @@ using System.Windows.Media;
 namespace IXVONOR.WPF.Helpers
 {
     /// <summary>
+    /// Palet bozmada oluşan yeni etiketin verisi: bitmiş ürün etiketiyle aynı 90×170 mm
+    /// içerik, artı etiketin rolü (ALINAN / KALAN) ve GGN lot kodu.
+    /// </summary>
+    public class PaletBozmaEtiketModel : BitmisUrunEtiketModel
+    {
+        public string Rol { get; set; }
+        public string GgnLot { get; set; }
+    }
+
+    /// <summary>
     /// Palet Bozma etiketi (90×170 mm, barkod + QR).
     /// </summary>
     public static class PaletBozmaEtiketYazici

@@ -402,7 +402,7 @@ namespace IXVONOR.WPF.ViewModels
                             DepoId = x.master.DepoId,
                             EntegrasyonId = x.master.EntegrasyonId,
                             Aciklama = x.detail.Aciklama,
-                            SiparisTipi = x.master.SiparisTipi
+                            SiparisTipi = (int)x.master.SiparisTipi
                         }).ToList();
 
                     foreach (var p in pending)
@@ -448,7 +448,7 @@ namespace IXVONOR.WPF.ViewModels
                             BirimKodu = x.ie.BirimKodu,
                             Tarih = x.ie.KayitZamani,
                             IsEmriTipi = x.ie.IsEmriTipi,
-                            SiparisTipi = x.master.SiparisTipi
+                            SiparisTipi = (int)x.master.SiparisTipi
                         }).ToList();
 
                     var uretimTablosu = UretilenMiktarTablosu.Yukle(CurrentUserSession.ConnectionString);
