@@ -580,8 +580,8 @@ namespace IXVONOR.WPF.ViewModels
             // In Guncelle mode the label shows the current user as editor with the current time.
             // In other modes it shows them as creator, including on reprints.
             string kayitBilgisi = _mod == EtiketIslemModu.Guncelle
-                ? EtiketKayitBilgisi.Olustur(kayitEden: null, kayitTarihi: null, duzenleyen: kullanici, duzenlemeTarihi: DateTime.Now)
-                : EtiketKayitBilgisi.Olustur(kayitEden: kullanici, kayitTarihi: DateTime.Now, duzenleyen: null, duzenlemeTarihi: null);
+                ? EtiketKayitBilgisi.Olustur(kaydeden: null, kayitZamani: null, guncelleyen: kullanici, guncellemeZamani: DateTime.Now)
+                : EtiketKayitBilgisi.Olustur(kaydeden: kullanici, kayitZamani: DateTime.Now, guncelleyen: null, guncellemeZamani: null);
 
             return UretimEtiketGorseli.BuildVisual(new UretimEtiketGorseli.Model
             {

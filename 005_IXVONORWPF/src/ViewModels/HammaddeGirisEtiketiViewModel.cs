@@ -606,7 +606,7 @@ namespace IXVONOR.WPF.ViewModels
             // original author empty. In the other modes the current user is shown as the author,
             // with the current time.
             string kayitMetin = _mod == EtiketIslemModu.Guncelle
-                ? EtiketKayitBilgisi.Olustur(sonKaydeden: null, sonKayitTarihi: null, guncelleyen: kullanici, guncellemeZamani: DateTime.Now)
+                ? EtiketKayitBilgisi.Olustur(kaydeden: null, kayitZamani: null, guncelleyen: kullanici, guncellemeZamani: DateTime.Now)
                 : EtiketKayitBilgisi.Olustur(kaydeden: kullanici, kayitZamani: DateTime.Now);
 
             return UretimEtiketGorseli.BuildVisual(new UretimEtiketGorseli.Model

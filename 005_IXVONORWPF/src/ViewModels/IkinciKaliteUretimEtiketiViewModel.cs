@@ -117,7 +117,7 @@ namespace IXVONOR.WPF.ViewModels
                 if (!_etiketNumarasi.HasValue) return null;
                 // Code39 of the bare label number at 44 mm high with 1.5 mm modules; returns null
                 // before a number exists so the binding shows nothing.
-                return BarkodHelper.Code39(_etiketNumarasi.Value.ToString(), heightMm: 44, moduleWidthMm: 1.5);
+                return BarkodHelper.Code39(_etiketNumarasi.Value.ToString(), 44, 1.5);
             }
         }
 

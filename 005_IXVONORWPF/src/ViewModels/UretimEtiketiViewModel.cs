@@ -662,7 +662,7 @@ namespace IXVONOR.WPF.ViewModels
 
             var model = new UretimEtiketGorseli.Model
             {
-                Baslik        = EtiketBaslikHelper.Baslik(EtiketTipleri.URETIM),
+                Baslik        = EtiketBaslikHelper.Baslik((int)NorveliaVeLogoEvrakTipi.Uretim),
                 IsEmriNo      = this.UretimIsEmriNo,
                 SiparisNo     = this.UretimSiparisNo,
                 MusteriNo     = this.UretimMusteriNo,
