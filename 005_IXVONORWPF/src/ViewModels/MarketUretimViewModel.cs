@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using IXVONOR.WPF.Helpers;
-using IXVONOR.WPF.Core;
+using IXVONOR.Core.Helpers;
 using IXVONOR.Services.Auth;
 using IXVONOR.WPF.Views;
 
@@ -13,7 +13,7 @@ namespace IXVONOR.WPF.ViewModels
     using IXVONOR.Core.Entities;
     using IXVONOR.Core.Enums;
     using IXVONOR.WPF.Helpers;
-    using IXVONOR.WPF.Core;
+    using IXVONOR.Core.Helpers;
     using IXVONOR.WPF.Services;
     using IXVONOR.Data.Context;
     using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using IXVONOR.WPF.Constants;
 using IXVONOR.WPF.ViewModels;
 
 namespace IXVONOR.WPF.Views
