@@ -402,7 +402,7 @@ namespace IXVONOR.WPF.ViewModels
                             DepoId = x.master.DepoId,
                             EntegrasyonId = x.master.EntegrasyonId,
                             Aciklama = x.detail.Aciklama,
-                            SiparisTipi = x.master.SiparisTipi
+                            SiparisTipi = (int)x.master.SiparisTipi
                         }).ToList();
 
                     foreach (var p in pending)
