@@ -30,11 +30,11 @@ namespace IXVONOR.WPF.Helpers
 
         /// <summary>LOGO Market siparişlerini aktarır (Market Üretim, İş Emirleri).</summary>
         public static Sonuc Aktar() =>
-            Aktar(SiparisTipi.Sezon, (int)IsEmriTipi.LogoMarketSipari, "MARKET", "Market");
+            Aktar(SiparisTipi.Market, (int)IsEmriTipi.LOGOMarketSiparis, "MARKET", "Market");
 
         /// <summary>LOGO Hal siparişlerini aktarır (Hal Üretim).</summary>
         public static Sonuc AktarHal() =>
-            Aktar(SiparisTipi.HalSati, (int)IsEmriTipi.LogoHalSipari, "HAL", "Hal");
+            Aktar(SiparisTipi.Hal, (int)IsEmriTipi.LOGOHalSiparis, "HAL", "Hal");
 
         private class LogoSatir
         {
