@@ -88,7 +88,8 @@ namespace IXVONOR.Services.AI
             if (string.IsNullOrWhiteSpace(sql))
                 return (false, "SQL boş olamaz.");
 
-            var sqlUpper = sql.ToUpperInvariant();
+            // Satır sonu/sekme de kelime ayırır: boşluğa indirgenir ki yasak komut aramasından kaçmasın
+            var sqlUpper = System.Text.RegularExpressions.Regex.Replace(sql.ToUpperInvariant(), @"\s+", " ");
 
             // Sadece SELECT/WITH ile başlamalı
             var trimmed = sqlUpper.TrimStart();

@@ -187,7 +187,8 @@ namespace IXVONOR.Services.AI
             var modelAyar = new AiModelAyar
             {
                 Saglayici = model.Saglayici,
-                ApiUrl = model.ApiUrl,
+                // Ollama modelinde adres boşsa yönetim ekranındaki genel Ollama adresi kullanılır
+                ApiUrl = string.IsNullOrWhiteSpace(model.ApiUrl) && model.Saglayici == "Ollama" ? config.OllamaBaseUrl : model.ApiUrl,
                 ApiAnahtari = AiGuvenlikServisi.SifreCoz(model.ApiAnahtarSifreli),
                 ModelKodu = model.ModelKodu,
                 MaxToken = config.MaxTokenPerMesaj,
@@ -204,7 +205,9 @@ namespace IXVONOR.Services.AI
             // 6. Asistan Cevabı Başarılıysa veri sorgusu yürüt ve kaydet
             if (cevap.Basarili)
             {
-                if (config.LogoVeritabaniErisimAktif && baglam.IzinliTablolar.Count > 0)
+                // SQL yalnızca sistem isteminde tablolar verilen (LogoVeriSorgulama yetkili) kullanıcı için çalışır
+                if (config.LogoVeritabaniErisimAktif && baglam.IzinliTablolar.Count > 0
+                    && (await KullaniciYetkisiGetirAsync(baglam.KullaniciId)).LogoVeriSorgulama)
                 {
                     cevap = await SqlAnaliziVeCalistirmaYapAsync(cevap, baglam);
                 }

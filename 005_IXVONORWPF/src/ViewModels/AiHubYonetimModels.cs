@@ -558,7 +558,8 @@ namespace IXVONOR.WPF.ViewModels
             var modelAyar = new AiModelAyar
             {
                 Saglayici = SeciliModel.Saglayici,
-                ApiUrl = SeciliModel.ApiUrl,
+                // Sohbetle aynı adres: Ollama modelinde boşsa genel Ollama adresi
+                ApiUrl = string.IsNullOrWhiteSpace(SeciliModel.ApiUrl) && SeciliModel.Saglayici == "Ollama" ? Yapilandirma?.OllamaBaseUrl : SeciliModel.ApiUrl,
                 ApiAnahtari = HamApiAnahtari,
                 ModelKodu = SeciliModel.ModelKodu,
                 MaxToken = 10,
