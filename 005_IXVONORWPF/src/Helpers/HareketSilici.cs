@@ -36,7 +36,7 @@ namespace IXVONOR.WPF.Helpers
                         // exist or the record was already deleted.
                         if (result == null) return SilmeSonucu.Basarisiz;
                         // Connection or SQL errors are also reported as Basarisiz, not thrown.
-                        return Convert.ToInt32(result) == 1 ? SilmeSonucu.AktarildiIsaretlendi : SilmeSonucu.BasariylaSilindi;
+                        return Convert.ToInt32(result) == 1 ? SilmeSonucu.LogoIptaleIsaretlendi : SilmeSonucu.Silindi;
                     }
                 }
             }

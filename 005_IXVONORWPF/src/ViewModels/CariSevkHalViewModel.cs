@@ -11,7 +11,7 @@ namespace IXVONOR.WPF.ViewModels
         /// Wholesale-market shipment screen. Its parent type is 4 and its branch name is "HAL".
         /// </summary>
         public CariSevkHalViewModel()
-            : base(NorveliaVeLogoEvrakTipi.CariSevkHal, "Cari Sevk - Hal", parentTip: 4, subeAdi: "HAL")
+            : base(NorveliaVeLogoEvrakTipi.CariSevkHal, "Cari Sevk - Hal", isEmriTipi: 4, sabitSezonKodu: "HAL")
         {
         }
     }

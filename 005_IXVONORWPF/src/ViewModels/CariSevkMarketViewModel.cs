@@ -11,7 +11,7 @@ namespace IXVONOR.WPF.ViewModels
         /// Store branch shipment screen. Its parent type is 3 and its branch name is "MARKET".
         /// </summary>
         public CariSevkMarketViewModel()
-            : base(NorveliaVeLogoEvrakTipi.CariSevkMarket, "Cari Sevk - Market", parentTip: 3, subeAdi: "MARKET")
+            : base(NorveliaVeLogoEvrakTipi.CariSevkMarket, "Cari Sevk - Market", isEmriTipi: 3, sabitSezonKodu: "MARKET")
         {
         }
     }

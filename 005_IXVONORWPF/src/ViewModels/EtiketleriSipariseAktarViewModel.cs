@@ -250,7 +250,7 @@ namespace IXVONOR.WPF.ViewModels
                                 AND ISNULL(c.SILINIDIMI, 0) = 0)
                         ORDER BY h.ETIKETNUMARASI DESC", conn))
                     {
-                        cmd.Parameters.AddWithValue("@sezon", SeciliSezon.LogicalRef.Value);
+                        cmd.Parameters.AddWithValue("@sezon", SeciliSezon.LogicalRef);
                         // The type is set explicitly so that a null account is sent as an Int
                         // NULL. The IS NOT NULL test in the query then turns off the
                         // non-free-production branch.

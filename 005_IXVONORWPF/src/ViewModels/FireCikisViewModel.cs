@@ -3239,7 +3239,7 @@ namespace IXVONOR.WPF.ViewModels
 
             // Deletion goes through HareketSilici. Any result other than Tamam is reported as a
             // failure, and the list is not reloaded.
-            if (HareketSilici.Sil(hareket.LogicalRef) == HareketSilici.Sonuc.Tamam)
+            if (HareketSilici.Sil(hareket.LogicalRef) != SilmeSonucu.Basarisiz)
             {
                 StatusMessage = $"Etiket {hareket.EtiketNumarasi} silindi.";
                 LoadHareketOzeti();

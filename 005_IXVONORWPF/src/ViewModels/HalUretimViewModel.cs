@@ -2793,7 +2793,7 @@ namespace IXVONOR.WPF.ViewModels
 
             // Hareketi sil
             var sonuc = IXVONOR.WPF.Helpers.HareketSilici.Sil(hareket.LogicalRef);
-            if (sonuc == IXVONOR.WPF.Helpers.HareketSilici.Sonuc.Basarili)
+            if (sonuc != IXVONOR.WPF.Helpers.SilmeSonucu.Basarisiz)
             {
                 StatusMessage = $"Etiket {hareket.EtiketNumarasi} silindi.";
                 // The list is reloaded only after a successful delete, so the deleted row's flag

@@ -3161,7 +3161,7 @@ namespace IXVONOR.WPF.ViewModels
             // Silme işlemi HareketSilici üzerinden yapılır
             var sonuc = Helpers.HareketSilici.Sil(hareket.LogicalRef);
             // Any result other than Basarisiz counts as success and refreshes the list.
-            if (sonuc != Helpers.HareketSilici.SilmeSonucu.Basarisiz)
+            if (sonuc != Helpers.SilmeSonucu.Basarisiz)
             {
                 StatusMessage = $"Etiket {hareket.EtiketNumarasi} silindi.";
                 LoadHareketOzeti();

@@ -272,7 +272,7 @@ namespace IXVONOR.WPF.ViewModels
 
                 // Printing happens only after the database step returned, so a failed save never
                 // prints; two copies are always sent.
-                EtiketYaziciOrtak.Yazdir(EtiketGorseliOlustur(etiketNo), $"Etiket {etiketNo}", kopyaAdedi: 2);
+                EtiketYaziciOrtak.Yazdir(EtiketGorseliOlustur(etiketNo), $"Etiket {etiketNo}", kopya: 2);
                 StatusMessage = $"Etiket {etiketNo} yazdırıldı.";
 
                 // Fires before the window closes so the caller can refresh its list.

@@ -3265,7 +3265,7 @@ namespace IXVONOR.WPF.ViewModels
 
             // The list is refreshed only on a successful delete. Any other result shows a warning
             // and leaves the grid unchanged.
-            if (silSonuc == Core.Helpers.HareketSilmeKurali.Sonuc.Sildi)
+            if (silSonuc != Helpers.SilmeSonucu.Basarisiz)
             {
                 StatusMessage = "Etiket " + hareket.EtiketNumarasi + " silindi.";
                 LoadHareketler();

@@ -458,7 +458,7 @@ new IslemButonu
 
             // On cancel the highlight is removed and no screen opens. The season is left
             // unchanged.
-            if (sonuc == SezonOnayWindow.Sonuc.Vazgec)
+            if (sonuc == SezonOnayWindow.Sonuc.Iptal)
             {
                 if (secilenButon != null)
                     secilenButon.IsSelected = false;

@@ -2882,7 +2882,7 @@ namespace IXVONOR.WPF.ViewModels
 
             // Any result other than Basarili is shown as a generic failure, and the list is not
             // reloaded.
-            if (HareketSilici.Sil(hareket.LogicalRef) == HareketSilSonucu.Basarili)
+            if (HareketSilici.Sil(hareket.LogicalRef) != SilmeSonucu.Basarisiz)
             {
                 StatusMessage = $"Etiket {hareket.EtiketNumarasi} silindi.";
                 LoadHareketler();

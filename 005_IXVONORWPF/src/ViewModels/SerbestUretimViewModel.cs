@@ -3154,7 +3154,7 @@ namespace IXVONOR.WPF.ViewModels
                 "EVET, SİL"))
                 return;
 
-            bool ok = (Helpers.HareketSilici.Sil(hareket.LogicalRef) == Helpers.HareketSilici.Sonuc.Silindi);
+            bool ok = (Helpers.HareketSilici.Sil(hareket.LogicalRef) != Helpers.SilmeSonucu.Basarisiz);
 
             if (ok)
             {

@@ -402,8 +402,8 @@ namespace IXVONOR.WPF.ViewModels
                     StatusMessage = yeni
                         ? $"{satir.IsEmriNo} sevkiyata onaylandı."
                         : $"{satir.IsEmriNo} sevkiyat onayı kaldırıldı.";
-                    Services.LogServisi.Aksiyon("SevkiyatOnay", yeni ? "Onayla" : "OnayKaldir", "IXVONOR_ISEMIRLERI", satir.IsEmriId,
-                        detay: yeni ? $"{satir.IsEmriNo} sevkiyata onaylandı." : $"{satir.IsEmriNo} sevkiyat onayı kaldırıldı.");
+                    Services.LogServisi.Aksiyon("SevkiyatOnay", yeni ? "Onayla" : "OnayKaldir", "IXVONOR_ISEMIRLERI", satir.IsEmriId, null,
+                        aciklama: yeni ? $"{satir.IsEmriNo} sevkiyata onaylandı." : $"{satir.IsEmriNo} sevkiyat onayı kaldırıldı.");
                 }
                 else
                 {

@@ -464,7 +464,7 @@ namespace IXVONOR.WPF.ViewModels
             {
                 if (Satirlar.Count == 0) { StatusMessage = "Aktarılacak kayıt yok."; return; }
                 var dosya = RaporExporter.PdfDialogKaydet("YuklemeRaporu", "YÜKLEME RAPORU",
-                    _basliklar, ExportSatirlari(), sayisal: _sayisal);
+                    _basliklar, ExportSatirlari(), sayisalMi: _sayisal);
                 if (dosya != null) StatusMessage = "PDF'e aktarıldı: " + dosya;
             }
             catch (Exception ex) { StatusMessage = "PDF export hatası: " + ex.Message; }
