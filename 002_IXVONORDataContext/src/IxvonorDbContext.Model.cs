@@ -52,6 +52,10 @@ namespace IXVONOR.Data.Context
             modelBuilder.Entity<IxvonorAiMesaj>().ToTable("IXVONOR_AI_MESAJLAR")
                 .HasRequired(x => x.Sohbet).WithMany().HasForeignKey(x => x.SohbetId);
 
+            // Projenin SQL'inde başka adla geçen kolonlar
+            modelBuilder.Entity<IxvonorHareketler>().Property(x => x.Satisildi).HasColumnName("SATILDI");
+            modelBuilder.Entity<IxvonorYetki>().Property(x => x.SiparisPartileri).HasColumnName("SIPARISPARTILER");
+
             // Sezon bağlantıları SEZONID kolonu üzerinden (isteğe bağlı)
             modelBuilder.Entity<IxvonorHareketler>().HasOptional(x => x.SezonRef).WithMany().HasForeignKey(x => x.SezonId);
             modelBuilder.Entity<IxvonorBolgeler>().HasOptional(x => x.Sezon).WithMany().HasForeignKey(x => x.SezonId);
