@@ -1,7 +1,10 @@
+using System;
 using System.Data.Entity;
 using System.Data.Entity.Infrastructure;
+using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 using IXVONOR.Data.Context;
@@ -29,13 +32,40 @@ namespace IXVONOR.Tests
             }
         }
 
+        /// <summary>Store model: table name and its column names, for every entity set.</summary>
+        private static (string Tablo, string[] Kolonlar)[] Tablolar()
+        {
+            var ssdl = new ModelKurucu().Edmx().Descendants().First(e => e.Name.LocalName == "StorageModels");
+            var tipler = ssdl.Descendants().Where(e => e.Name.LocalName == "EntityType")
+                .ToDictionary(e => e.Attribute("Name").Value, e => e.Elements().Where(p => p.Name.LocalName == "Property").Select(p => p.Attribute("Name").Value).ToArray());
+            return ssdl.Descendants().Where(e => e.Name.LocalName == "EntitySet")
+                .Select(e => (e.Attribute("Table").Value, tipler[e.Attribute("EntityType").Value.Replace("Self.", "")])).ToArray();
+        }
+
         [Fact]
         public void Model_VeritabanisizKurulur_HerVarlikIxvonorTablosunda()
         {
-            var tablolar = new ModelKurucu().Edmx().Descendants().Where(e => e.Name.LocalName == "EntitySet" && e.Attribute("Table") != null)
-                .Select(e => e.Attribute("Table").Value).ToList();
-            Assert.Equal(35, tablolar.Count);
-            Assert.All(tablolar, t => Assert.StartsWith("IXVONOR_", t));
+            var tablolar = Tablolar();
+            Assert.Equal(35, tablolar.Length);
+            Assert.All(tablolar, t => Assert.StartsWith("IXVONOR_", t.Tablo));
+            Assert.All(tablolar, t => Assert.Contains("LOGICALREF", t.Kolonlar, StringComparer.OrdinalIgnoreCase));
+        }
+
+        [Fact]
+        public void Scriptler_ModelinHerTablosunuVeKolonunuOlusturur()
+        {
+            var kok = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(kok.FullName, "002_IXVONORDataContext"))) kok = kok.Parent;
+            var sql = string.Join("\n", Directory.GetFiles(Path.Combine(kok.FullName, "002_IXVONORDataContext", "SQLScripts"), "*.sql").Select(File.ReadAllText));
+
+            var eksik = Tablolar().SelectMany(t =>
+            {
+                var m = Regex.Match(sql, @"CREATE TABLE " + t.Tablo + @" \((.*?)\n\)", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+                if (!m.Success) return new[] { t.Tablo };
+                return t.Kolonlar.Where(k => !Regex.IsMatch(m.Groups[1].Value, @"^\s*" + k + @"\s", RegexOptions.Multiline | RegexOptions.IgnoreCase))
+                    .Select(k => t.Tablo + "." + k);
+            }).ToList();
+            Assert.Empty(eksik);
         }
     }
 }
