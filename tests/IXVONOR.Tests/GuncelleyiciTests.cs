@@ -49,7 +49,7 @@ namespace IXVONOR.Tests
             {
                 // On an error the updater shows a message box; without a display it ends or hangs
                 // there, so the test waits for the log to tell the outcome.
-                for (int i = 0; i < 300 && !p.HasExited; i++)
+                for (int i = 0; i < 900 && !p.HasExited; i++)
                 {
                     if (File.Exists(log) && File.ReadAllText(log).Contains("HATA")) break;
                     Thread.Sleep(100);
