@@ -49,6 +49,14 @@ namespace IXVONOR.WPF.ViewModels
 
         public LoginViewModel()
         {
+            // Varsayılanlar App.config'teki IxvonorConnection'dan gelir (başarılı girişte oraya yazılır)
+            var ayar = ConfigurationManager.ConnectionStrings["IxvonorConnection"]?.ConnectionString;
+            if (!string.IsNullOrWhiteSpace(ayar))
+            {
+                var b = new SqlConnectionStringBuilder(ayar);
+                _serverIp = b.DataSource; _databaseName = b.InitialCatalog; _userId = b.UserID; _password = b.Password;
+            }
+
             // Bağlantı stringini oluştur
             var connectionString = BuildConnectionString();
 
@@ -650,7 +658,9 @@ namespace IXVONOR.WPF.ViewModels
                 DataSource = ServerIp ?? string.Empty,
                 InitialCatalog = DatabaseName ?? string.Empty,
                 UserID = UserId ?? string.Empty,
-                Password = Password ?? string.Empty
+                Password = Password ?? string.Empty,
+                // SQL kullanıcısı yoksa Windows oturumu (App.config'teki Integrated Security) kullanılır
+                IntegratedSecurity = string.IsNullOrEmpty(UserId)
             };
             return builder.ConnectionString;
         }
