@@ -77,6 +77,7 @@ namespace IXVONOR.WPF.Services
                 case "SahaMustahsil": return yetkiler.SahaMustahsil;
                 case "StokRaporu": return yetkiler.StokRaporu;
                 case "SilinenLogoEtiket": return yetkiler.SilinenLogoEtiket;
+                case "EtiketLogoDuzenle": return yetkiler.EtiketLogoDuzenle;
                 // Misspelled or newly added names fall through to a denial. A new screen needs a
                 // case here, or only admins can open it.
                 default: return false;
