@@ -519,9 +519,8 @@ namespace IXVONOR.WPF.ViewModels
                     IsVisible = true
                 });
 
-                // AI Hub Yönetimi — yalnızca tek bir kullanıcıya açık.
-                if (string.Equals(IXVONOR.Services.Auth.CurrentUserSession.User?.KullaniciAdi?.Trim(), "aihubadmin",
-                                  System.StringComparison.OrdinalIgnoreCase))
+                // AI Hub Yönetimi — yalnızca tek bir kullanıcıya açık (ekranın kendi kontrolüyle aynı kural).
+                if (IXVONOR.Services.AI.AiGuvenlikServisi.IsMiroliaAdmin())
                 {
                     // Two conditions apply here: KullaniciYonetimi from the enclosing block and
                     // the user name comparison above. That comparison trims the name and ignores
