@@ -10,6 +10,7 @@ using Xunit;
 
 namespace IXVONOR.Tests
 {
+    [Collection("CurrentUserSession")]
     public class Core5Tests
     {
         private class Ggn { public string MusteriKodu; public Ggn(string k) { MusteriKodu = k; } }
