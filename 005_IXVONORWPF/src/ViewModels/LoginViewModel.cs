@@ -287,6 +287,8 @@ namespace IXVONOR.WPF.ViewModels
 
                     // TÜM BİLGİLERİ SESSION'A KAYDET
                     CurrentUserSession.ConnectionString = connectionString;
+                    // Giriş/ekran/rapor bekleme süreleri (IXVONOR_SISTEMPARAMETRELERI)
+                    Services.BeklemeAyarlari.Yukle(connectionString);
                     // Seçili firma ve dönem bilgilerini kaydet
                     if (SeciliFirma != null)
                     {

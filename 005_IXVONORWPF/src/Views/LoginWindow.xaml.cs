@@ -79,6 +79,9 @@ namespace IXVONOR.WPF.Views
 
             // Close login window
             this.Close();
+
+            // Ana ekran yüklenirken giriş bekleme süresi (BeklemeAyarlari.GirisSn) kadar bekletilir
+            IXVONOR.WPF.Services.BeklemeAyarlari.Goster(IXVONOR.WPF.Services.BeklemeAyarlari.GirisSn, mainWindow);
         }
 
         private void KapatButton_Click(object sender, RoutedEventArgs e)
