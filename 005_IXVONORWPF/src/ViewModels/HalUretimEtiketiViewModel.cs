@@ -586,6 +586,7 @@ namespace IXVONOR.WPF.ViewModels
             return UretimEtiketGorseli.BuildVisual(new UretimEtiketGorseli.Model
             {
                 Baslik = EtiketBaslikHelper.Baslik(20),
+                SiparisNo = UretimSiparisNo,
                 MusteriNo = UretimMusteriNo,
                 MusteriUnvan = UretimMusteriUnvan,
                 KutuParti = Parti,
