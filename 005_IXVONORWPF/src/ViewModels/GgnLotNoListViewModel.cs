@@ -55,14 +55,16 @@ namespace IXVONOR.WPF.ViewModels
             RefreshCommand = new RelayCommand(async () => await LoadAsync());
         }
 
-        public override async Task LoadAsync()
+        public override Task LoadAsync()
         {
             IsBusy = true;
             try
             {
                 // Arama her tuşta veritabanına gitmez; yüklenen liste bellekte süzülür.
-                _tumu = await Task.Run(() => _repository.GetAll().AsNoTracking()
-                    .OrderBy(g => g.Kodu).ToList());
+                // Sorgu UI iş parçacığında çalışır: menü ve görünümün Loaded olayı LoadAsync'i art arda
+                // çağırır; aynı DbContext iki iş parçacığında aynı anda sorgulanamaz.
+                _tumu = _repository.GetAll().AsNoTracking()
+                    .OrderBy(g => g.Kodu).ToList();
                 Filtrele();
                 StatusMessage = $"{GgnLotNolar.Count} GGN lot no yüklendi";
             }
@@ -74,6 +76,7 @@ namespace IXVONOR.WPF.ViewModels
             {
                 IsBusy = false;
             }
+            return Task.CompletedTask;
         }
 
         private void Filtrele()
