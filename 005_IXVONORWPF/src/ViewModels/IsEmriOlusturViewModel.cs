@@ -190,7 +190,7 @@ namespace IXVONOR.WPF.ViewModels
         public ObservableCollection<IxvonorPartiler> Partiler { get => _partiler; set { _partiler = value; OnPropertyChanged(); } }
         public IxvonorPartiler SeciliParti { get => _seciliParti; set { _seciliParti = value; OnPropertyChanged(); (IsEmriOlusturCommand as RelayCommand)?.RaiseCanExecuteChanged(); (QuickCreatePartiCommand as RelayCommand)?.RaiseCanExecuteChanged(); } }
         public string YeniPartiKodu { get => _yeniPartiKodu; set { _yeniPartiKodu = value; OnPropertyChanged(); } }
-        public string PartiArama { get => _partiArama; set { _partiArama = value; OnPropertyChanged(); } }
+        public string PartiArama { get => _partiArama; set { _partiArama = value; OnPropertyChanged(); SearchPartilerFromDatabase(); } }
         public ObservableCollection<IxvonorPartiler> FiltrelenenPartiler { get => _filtrelenenPartiler; set { _filtrelenenPartiler = value; OnPropertyChanged(); } }
 
         public ICommand ListeleCommand { get; }

@@ -528,7 +528,9 @@ namespace IXVONOR.WPF.ViewModels
         private void Kapat()
         {
             var window = Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.DataContext == this);
-            window?.Close();
+            // Ana pencerenin ortasında açıldığında kapatılacak pencere yok: Dashboard'a dön.
+            if (window != null) window.Close();
+            else (Application.Current.MainWindow?.DataContext as MainWindowViewModel)?.NavigateToDashboard();
         }
     }
 }
