@@ -760,6 +760,7 @@ namespace IXVONOR.WPF.ViewModels
                                         ENTEGRASYONID AS EntegrasyonId, 
                                         STOKID AS StokId, 
                                         PARTIKODU AS PartiKodu, 
+                                        ACIKLAMA AS Aciklama,
                                         ISNULL(AKTIF, 1) AS Aktif 
                                       FROM IXVONOR_PARTILER 
                                       WHERE STOKID = @StokId 
@@ -819,6 +820,7 @@ namespace IXVONOR.WPF.ViewModels
                                         ENTEGRASYONID AS EntegrasyonId, 
                                         STOKID AS StokId, 
                                         PARTIKODU AS PartiKodu, 
+                                        ACIKLAMA AS Aciklama,
                                         ISNULL(AKTIF, 1) AS Aktif 
                                       FROM IXVONOR_PARTILER 
                                       WHERE STOKID = @StokId AND PARTIKODU LIKE @Arama 
@@ -975,6 +977,7 @@ namespace IXVONOR.WPF.ViewModels
                                     ENTEGRASYONID AS EntegrasyonId,
                                     STOKID AS StokId,
                                     PARTIKODU AS PartiKodu,
+                                    ACIKLAMA AS Aciklama,
                                     ISNULL(AKTIF, 1) AS Aktif
                                   FROM IXVONOR_PARTILER
                                   WHERE STOKID = @StokId
