@@ -12,6 +12,7 @@ namespace IXVONOR.Tests
     /// <summary>
     /// RaporExporter'ın dosya yazan yarısı (ExcelKaydet / PdfKaydet); kaydetme diyaloğu WPF ister, o sınanmaz.
     /// </summary>
+    [Collection("PdfYaziTipi")]
     public class RaporTests : IDisposable
     {
         private static readonly string[] Basliklar = { "Etiket No", "Stok Adı", "Net" };
