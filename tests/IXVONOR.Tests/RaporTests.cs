@@ -15,6 +15,7 @@ namespace IXVONOR.Tests
     /// RaporExporter'ın dosya yazan yarısı (ExcelKaydet / PdfKaydet); kaydetme diyaloğu WPF ister, o sınanmaz.
     /// Ayrıca raporların WPF'siz kuralları: kolon şablonu, log farkı, satır durumları.
     /// </summary>
+    [Collection("PdfYaziTipi")]
     public class RaporTests : IDisposable
     {
         private static readonly string[] Basliklar = { "Etiket No", "Stok Adı", "Net" };
