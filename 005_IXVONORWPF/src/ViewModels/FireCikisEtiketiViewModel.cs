@@ -601,7 +601,7 @@ namespace IXVONOR.WPF.ViewModels
                 Depo = Depo, Bolge = Bolge, Kalite = Kalite, Makine = Makine,
                 Vardiya = Vardiya, Cesit = Cesit, GgnLotNo = GgnLotNo, Parti = Parti,
                 Uretici = Uretici, LojistikFirma = LojistikFirma, Plaka = Plaka,
-                Sezon = Sezon, Tarih = Tarih, Aciklama = Aciklama,
+                Sezon = Sezon, Tarih = Tarih, BelgeNo = BelgeNo, Aciklama = Aciklama,
                 KayitBilgisi = kayitSureci, QrImage = QrCodeImage
             };
 

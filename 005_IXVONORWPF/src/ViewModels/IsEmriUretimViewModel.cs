@@ -1216,6 +1216,9 @@ namespace IXVONOR.WPF.ViewModels
             {
                 SiparisSatirlari.Clear();
                 SiparisDetayOzet = "";
+                // Seçim kalkınca iş emri bağlantısı da düşer; sonraki etiket eski iş emrine yazılmaz
+                _uretimIsEmriId = null; _uretimIsEmriNo = null;
+                _uretimSiparisId = null; _uretimSiparisDetayId = null; _uretimMusteriId = null;
                 // The summary is reloaded here too so it returns to all listed work orders.
                 LoadHareketler();  // boş seçimde de özeti yenile
                 return;

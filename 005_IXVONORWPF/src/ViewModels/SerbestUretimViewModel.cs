@@ -1574,6 +1574,9 @@ namespace IXVONOR.WPF.ViewModels
             {
                 SiparisSatirlari.Clear();
                 SiparisDetayOzet = "";
+                // Seçim kalkınca iş emri takibi de düşer; sonraki kayıtta eski iş emri yeniden seçilmez
+                _uretimIsEmriId = null; _uretimIsEmriNo = null;
+                _uretimSiparisId = null; _uretimSiparisDetayId = null; _uretimMusteriId = null;
                 LoadHareketler();
                 return;
             }
