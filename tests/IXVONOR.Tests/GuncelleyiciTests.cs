@@ -44,6 +44,8 @@ namespace IXVONOR.Tests
                 UseShellExecute = false
             };
             psi.EnvironmentVariables.Remove("DISPLAY");
+            // The updater builds its paths with backslashes, as on Windows.
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             var log = Path.Combine(_hedef, "guncelleme.log");
             using (var p = Process.Start(psi))
             {
