@@ -1,17 +1,22 @@
+using System.ComponentModel.DataAnnotations.Schema;
 using System.Data.Entity;
+using System.Reflection;
 using IXVONOR.Core.Entities;
 
 namespace IXVONOR.Data.Context
 {
     /// <summary>
     /// Varlıkların IXVONOR_* tablolarına eşlenmesi (SQLScripts/001_Tablolar.sql ile aynı adlar).
-    /// Her varlığın anahtarı LOGICALREF; diğer kolonlar özellik adlarıyla aynıdır.
+    /// Her varlığın anahtarı LOGICALREF; diğer kolonlar özellik adlarının büyük harflisidir.
     /// </summary>
     public partial class IxvonorDbContext
     {
         protected override void OnModelCreating(DbModelBuilder modelBuilder)
         {
             modelBuilder.Properties<int>().Where(p => p.Name == "LogicalRef").Configure(p => p.IsKey());
+            // Kolonlar scriptlerdeki gibi büyük harfle (Turkish_CI_AS harmanlamasında i ≠ I); [Column] adları kalır
+            modelBuilder.Properties().Where(p => p.GetCustomAttribute<ColumnAttribute>() == null)
+                .Configure(p => p.HasColumnName(p.ClrPropertyInfo.Name.ToUpperInvariant()));
 
             modelBuilder.Entity<IxvonorKullanici>().ToTable("IXVONOR_KULLANICILAR");
             modelBuilder.Entity<IxvonorYetki>().ToTable("IXVONOR_YETKILER");

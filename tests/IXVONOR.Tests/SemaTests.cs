@@ -60,9 +60,9 @@ namespace IXVONOR.Tests
 
             var eksik = Tablolar().SelectMany(t =>
             {
-                var m = Regex.Match(sql, @"CREATE TABLE " + t.Tablo + @" \((.*?)\n\)", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+                var m = Regex.Match(sql, @"CREATE TABLE " + t.Tablo + @" \((.*?)\n\)", RegexOptions.Singleline);
                 if (!m.Success) return new[] { t.Tablo };
-                return t.Kolonlar.Where(k => !Regex.IsMatch(m.Groups[1].Value, @"^\s*" + k + @"\s", RegexOptions.Multiline | RegexOptions.IgnoreCase))
+                return t.Kolonlar.Where(k => !Regex.IsMatch(m.Groups[1].Value, @"^\s*" + k + @"\s", RegexOptions.Multiline))
                     .Select(k => t.Tablo + "." + k);
             }).ToList();
             Assert.Empty(eksik);
