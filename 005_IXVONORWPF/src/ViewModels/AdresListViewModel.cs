@@ -80,12 +80,12 @@ namespace IXVONOR.WPF.ViewModels
                 var firmaNo = IXVONOR.Services.Auth.CurrentUserSession.SeciliFirmaNo ?? 126;
                 var depoMap = _context.Database.SqlQuery<DepoDto>(
                     $"SELECT {SqlQueryHelper.GetSelectColumns<DepoDto>("DisplayText")} FROM VIEW_IXVONOR_DEPOLAR_{firmaNo}").ToList()
-                               .ToDictionary(d => d.LogicalRef, d => d.DepoNo.ToString());
+                               .ToDictionary(d => d.LogicalRef);
                 
                 foreach (var item in list)
                 {
-                    // Rows whose warehouse is not in the view keep their DepoKodu unset.
-                    if (depoMap.TryGetValue(item.DepoId, out var dKodu)) item.DepoKodu = dKodu;
+                    // Rows whose warehouse is not in the view keep DepoNo and DepoAdi unset.
+                    if (depoMap.TryGetValue(item.DepoId, out var depo)) { item.DepoNo = depo.DepoNo; item.DepoAdi = depo.DepoAdi; }
                 }
             }
             catch (Exception)
