@@ -43,6 +43,8 @@ namespace IXVONOR.Data.Repositories
                     : null;
                 if (izlenen != null)
                 {
+                    // İzlenen kopya eski olabilir (başka ekranda değişmiş); önce veritabanından tazelenir.
+                    _context.Entry(izlenen).Reload();
                     _context.Entry(izlenen).CurrentValues.SetValues(entity);
                     _context.SaveChanges();
                     return;
@@ -54,12 +56,14 @@ namespace IXVONOR.Data.Repositories
         }
 
         /// <summary>
-        /// Kaydı silmez: Aktif alanını false yapar, güncelleme damgasını basar ve kaydeder.
+        /// Kaydı silmez: izlenen kopyayı veritabanından tazeler, Aktif alanını false yapar,
+        /// güncelleme damgasını basar ve kaydeder.
         /// </summary>
         public void SoftDelete(int id, int kullaniciId)
         {
             var entity = _set.Find(id);
             if (entity == null) return;
+            _context.Entry(entity).Reload();
             typeof(T).GetProperty("Aktif")?.SetValue(entity, false);
             if (entity is IAuditable denetim)
             {
