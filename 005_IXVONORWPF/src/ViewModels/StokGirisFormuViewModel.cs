@@ -1070,6 +1070,8 @@ namespace IXVONOR.WPF.ViewModels
                             KayitEdenKullanici = kullaniciId,
                             KullaniciId = kullaniciId,
                             KullaniciKodu = kullaniciKodu,
+                            Firmano = FirmaNo,
+                            Donemno = CurrentUserSession.SeciliDonemNo ?? "01",
                             Tarih = DateTime.Now,
                             ManuelKayit = !TeraziOkundu,
                             Satisildi = false,
