@@ -44,6 +44,7 @@ namespace IXVONOR.Services.AI
             {
                 config = new IxvonorAiYapilandirma
                 {
+                    KayitZamani = DateTime.Now,
                     AiAktif = false,
                     SistemPrompt = "Sen IXVONOR asistanısın. Türkçe konuş.",
                     MaxTokenPerMesaj = 2000,
