@@ -2,7 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Net;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
+using IXVONOR.WPF.Services;
 using Xunit;
 
 namespace IXVONOR.Tests
@@ -82,6 +86,43 @@ namespace IXVONOR.Tests
             Assert.Contains("HATA", log);
             Assert.False(File.Exists(Path.Combine(_kok, "disari.txt")));
             Assert.False(File.Exists(Path.Combine(_hedef, "a.txt")));
+        }
+    }
+
+    /// <summary>
+    /// The program's update check against a surum.json that the test serves on 127.0.0.1
+    /// (the test's App.config points GuncellemeUrl there).
+    /// </summary>
+    public class GuncellemeServisiTests
+    {
+        [Fact]
+        public async Task YeniSurumBul_YalnizDahaYeniSurumuDoner()
+        {
+            var surum = "";
+            using (var dinleyici = new HttpListener())
+            {
+                dinleyici.Prefixes.Add("http://127.0.0.1:47391/guncelleme/");
+                dinleyici.Start();
+                _ = Task.Run(async () =>
+                {
+                    while (dinleyici.IsListening)
+                    {
+                        HttpListenerContext c;
+                        try { c = await dinleyici.GetContextAsync(); } catch { return; }
+                        var govde = Encoding.UTF8.GetBytes("{\"surum\":\"" + surum + "\",\"zip\":\"IXVONOR.zip\",\"sha256\":\"ab\"}");
+                        c.Response.OutputStream.Write(govde, 0, govde.Length);
+                        c.Response.Close();
+                    }
+                });
+
+                surum = "9.0.0.0";
+                var yeni = await GuncellemeServisi.YeniSurumBulAsync();
+                Assert.Equal(new Version(9, 0, 0, 0), yeni.Surum);
+                Assert.Equal("http://127.0.0.1:47391/guncelleme/IXVONOR.zip", yeni.ZipUrl);
+
+                surum = "1.0.0.0";
+                Assert.Null(await GuncellemeServisi.YeniSurumBulAsync());
+            }
         }
     }
 }
