@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Configuration;
 using System.Data.SqlClient;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using IXVONOR.Core.Entities;
@@ -414,6 +415,8 @@ namespace IXVONOR.WPF.ViewModels
         /// </summary>
         public async Task LoadFirmaListesiAsync(string connectionString)
         {
+            // Kullanıcının listede seçtiği firma yeniden yüklemeden sonra da seçili kalır.
+            var oncekiFirmaId = SeciliFirma?.FirmaId;
             try
             {
 
@@ -454,9 +457,9 @@ namespace IXVONOR.WPF.ViewModels
                 // Eğer firma bulunmuyorsa, varsayılan firmayı ekle
                 if (firmaListesi.Count > 0)
                 {
-                    // The first active row is chosen automatically. When several are active, it is
-                    // whichever row SQL Server returns first, because the query has no ORDER BY.
-                    SeciliFirma = firmaListesi[0];
+                    // The row the user had chosen stays selected; with none chosen, the first active
+                    // row is taken (whichever SQL Server returns first, because the query has no ORDER BY).
+                    SeciliFirma = firmaListesi.FirstOrDefault(f => f.FirmaId == oncekiFirmaId) ?? firmaListesi[0];
                 }
                 else
                 {
