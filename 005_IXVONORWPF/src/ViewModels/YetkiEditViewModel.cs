@@ -14,8 +14,9 @@ using IXVONOR.Services.Auth;
 namespace IXVONOR.WPF.ViewModels
 {
     /// <summary>
-    /// Edit form for one permission record. Each flag is copied into its own bindable property and
-    /// only written back to the entity on Save, so Cancel leaves the entity's flags untouched.
+    /// Edit form for one permission record. Flags with their own property here are written back to
+    /// the record only on Save; the view binds the others straight to the record (Yetki), so after
+    /// Cancel the list reloads the record as it is saved.
     /// </summary>
     public class YetkiEditViewModel : BaseViewModel
     {

@@ -15,7 +15,7 @@ namespace IXVONOR.WPF.ViewModels
 {
     /// <summary>
     /// List of permission records with resolved user names, search by name, and add, edit and
-    /// deactivate.
+    /// delete.
     /// </summary>
     public class YetkiListViewModel : BaseViewModel
     {
@@ -151,27 +151,28 @@ namespace IXVONOR.WPF.ViewModels
             if (SelectedYetki == null) return;
 
             var view = new YetkiEditView();
-            // The selected list entity is passed in directly, so flag edits inside the form reach
-            // it only on Save.
+            // The selected list entity is passed in directly and the form binds its ticks to it, so
+            // the list reloads whatever the result: after İptal the row shows what is saved.
             var vm = new YetkiEditViewModel(SelectedYetki);
             view.DataContext = vm;
 
-            if (view.ShowDialog() == true)
-            {
-                await LoadAsync();
-            }
+            view.ShowDialog();
+            await LoadAsync();
         }
 
         private void DeleteYetki()
         {
             if (SelectedYetki == null) return;
-            // With no logged-in session user, 0 is recorded as the deactivating user.
-            int? userId = CurrentUserSession.User?.LogicalRef;
-            _repository.SoftDelete(SelectedYetki.LogicalRef, userId ?? 0);
-            Yetkiler.Remove(SelectedYetki);
-            // SelectedYetki is still read after Remove. This works only while the binding has not
-            // cleared it yet.
-            StatusMessage = $"Yetki pasif edildi: Kullanıcı ID {SelectedYetki.KullaniciId}";
+            // The row is removed: a user with no rights row is refused everywhere (PermissionService).
+            var silinen = SelectedYetki;
+            var kayit = _context.Yetkiler.Find(silinen.LogicalRef);
+            if (kayit != null)
+            {
+                _context.Yetkiler.Remove(kayit);
+                _context.SaveChanges();
+            }
+            Yetkiler.Remove(silinen);
+            StatusMessage = $"Yetki silindi: Kullanıcı ID {silinen.KullaniciId}";
         }
 
         private bool CanEditOrDelete() => SelectedYetki != null;
