@@ -348,7 +348,7 @@ namespace IXVONOR.WPF.ViewModels
             if (!PermissionService.HasPermission("YapayZeka")) return;
             if (string.IsNullOrWhiteSpace(YeniMesajMetni) || SeciliSohbet == null) return;
             // This blocks a second send while an answer is pending. Voice input also starts sends
-            // through Task.Run, so without this check two requests could share one conversation.
+            // (through the same command), so without this check two requests could share one conversation.
             if (IsAiThinking) return;
 
             // The text is copied and the box cleared before the await, so that anything typed
@@ -471,7 +471,8 @@ namespace IXVONOR.WPF.ViewModels
                         // RecognizeCompleted also sets IsRecording to false, so whichever way
                         // recognition ends, the flag is cleared.
                         _speechRecognizer.RecognizeAsyncStop();
-                        Task.Run(() => MesajGonderAsync());
+                        // Sent on the UI thread, as the Gönder button does: Mesajlar is bound.
+                        Application.Current.Dispatcher.InvokeAsync(() => MesajGonderCommand.Execute(null));
                     }
                 };
                 _speechRecognizer.RecognizeCompleted += (s, e) =>
