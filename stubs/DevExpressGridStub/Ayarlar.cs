@@ -1,6 +1,6 @@
 // Stand-in for small types of the DevExpress WPF grid family that IXVONOR.WPF names:
 // DevExpress.Xpf.Editors.Settings.TextEditSettings, DevExpress.XtraGrid.ColumnGroupInterval and
-// DevExpress.Data.SummaryItemType. No registry here serves them; only the members the program uses.
+// DevExpress.Data.SummaryItemType. Only the members IXVONOR.WPF uses.
 namespace DevExpress.Xpf.Editors.Settings
 {
     /// <summary>Bir kolonun hücrelerinin gösterim biçimi (ör. "N2", "dd.MM.yyyy HH:mm").</summary>
@@ -26,9 +26,6 @@ namespace DevExpress.Data
     public enum SummaryItemType
     {
         Sum,
-        Min,
-        Max,
-        Count,
-        Average
+        Count
     }
 }

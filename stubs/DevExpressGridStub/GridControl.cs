@@ -1,8 +1,8 @@
 // Stand-in for the DevExpress WPF grid (DevExpress.Xpf.Grid: GridControl, GridColumn, GridSummaryItem
-// and the XAML namespace http://schemas.devexpress.com/winfx/2008/xaml/grid), which no registry here
-// serves. A GridControl is WPF's DataGrid with columns generated from the rows' type and a simple total
-// row under it; only the members IXVONOR.WPF uses. It does not group rows: there are no group rows, a
-// row handle is the row's visible index.
+// and the XAML namespace http://schemas.devexpress.com/winfx/2008/xaml/grid). A GridControl is WPF's
+// DataGrid with columns generated from the rows' type and a simple total row under it; only the members
+// IXVONOR.WPF's views use. It does not group rows: there are no group rows, a row handle is the row's
+// visible index.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -28,10 +28,9 @@ using DevExpress.XtraGrid;
 
 namespace DevExpress.Xpf.Grid
 {
-    /// <summary>None: kolonlar üretilmez; AddNew: satırların türünde olup gridde olmayan alanlar kolon olur.</summary>
+    /// <summary>AddNew: satırların türünde olup gridde olmayan alanlar kolon olur.</summary>
     public enum AutoGenerateColumnsMode
     {
-        None,
         AddNew
     }
 
@@ -70,7 +69,6 @@ namespace DevExpress.Xpf.Grid
                 if (Columns.Count == 0) KolonlariUret();
                 ToplamlariYenile();
             };
-            ((INotifyCollectionChanged)SortInfo).CollectionChanged += (s, e) => SiralamaOklariniYaz();
             View = new TableView();
         }
 
@@ -84,7 +82,7 @@ namespace DevExpress.Xpf.Grid
 
         public GridColumnCollection Columns { get; } = new GridColumnCollection();
         public GridSummaryItemCollection TotalSummary { get; } = new GridSummaryItemCollection();
-        /// <summary>Grup satırlarının toplamları; bu stand-in gruplamadığından yalnız tutulur ve düzenle kaydedilir.</summary>
+        /// <summary>Grup satırlarının toplamları; bu stand-in gruplamadığından yalnız tutulur.</summary>
         public GridSummaryItemCollection GroupSummary { get; } = new GridSummaryItemCollection();
         public SortDescriptionCollection SortInfo => _tablo.Items.SortDescriptions;
 
@@ -119,7 +117,6 @@ namespace DevExpress.Xpf.Grid
 
         private void KolonlariUret()
         {
-            if (AutoGenerateColumns == AutoGenerateColumnsMode.None) return;
             var alanlar = Alanlar();
             if (alanlar == null) return;
             var eklendi = false;
@@ -152,15 +149,6 @@ namespace DevExpress.Xpf.Grid
             if (e.NewItems != null)
                 foreach (GridColumn kolon in e.NewItems) { _tablo.Columns.Add(kolon.Ic); kolon.Sahip = this; }
             ToplamlariYenile();
-        }
-
-        private void SiralamaOklariniYaz()
-        {
-            foreach (var kolon in Columns)
-            {
-                var sira = SortInfo.FirstOrDefault(s => s.PropertyName == kolon.FieldName);
-                kolon.Ic.SortDirection = sira.PropertyName == null ? (ListSortDirection?)null : sira.Direction;
-            }
         }
 
         // ----- Kolon sırası: VisibleIndex görünür kolonlar arasındaki sıradır, gizli kolonda -1 -----
@@ -216,10 +204,7 @@ namespace DevExpress.Xpf.Grid
             switch (toplam.SummaryType)
             {
                 case SummaryItemType.Count: sonuc = VisibleRowCount; break;
-                case SummaryItemType.Sum: sonuc = degerler.Sum(d => Convert.ToDecimal(d)); break;
-                case SummaryItemType.Average: sonuc = degerler.Count == 0 ? 0m : degerler.Average(d => Convert.ToDecimal(d)); break;
-                case SummaryItemType.Min: sonuc = degerler.Min(); break;
-                default: sonuc = degerler.Max(); break;
+                default: sonuc = degerler.Sum(d => Convert.ToDecimal(d)); break;
             }
             return Bicimle(sonuc, toplam.DisplayFormat);
         }
@@ -245,8 +230,7 @@ namespace DevExpress.Xpf.Grid
                     new XAttribute("Gorunur", k.Visible), new XAttribute("Sira", k.VisibleIndex))),
                 SortInfo.Select(s => new XElement("Sirala", new XAttribute("Alan", s.PropertyName),
                     new XAttribute("Yon", s.Direction))),
-                TotalSummary.Select(t => ToplamOgesi("AltToplam", t)),
-                GroupSummary.Select(t => ToplamOgesi("GrupToplam", t)));
+                TotalSummary.Select(t => ToplamOgesi("AltToplam", t)));
             using (var yazici = XmlWriter.Create(stream, new XmlWriterSettings { Encoding = new UTF8Encoding(false) }))
                 kok.Save(yazici);
         }
@@ -268,7 +252,6 @@ namespace DevExpress.Xpf.Grid
                     (ListSortDirection)Enum.Parse(typeof(ListSortDirection), (string)e.Attribute("Yon"))));
 
             ToplamlariOku(TotalSummary, kok.Elements("AltToplam"));
-            ToplamlariOku(GroupSummary, kok.Elements("GrupToplam"));
         }
 
         private static XElement ToplamOgesi(string ad, GridSummaryItem t)

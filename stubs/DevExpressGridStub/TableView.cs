@@ -1,6 +1,6 @@
-// Stand-in for DevExpress.Xpf.Grid.TableView (the DevExpress WPF grid's table view), which no registry
-// here serves. Only what IXVONOR.WPF uses: the top row, a column chooser window and export of the
-// visible columns, rows and totals to Excel (MiniExcel) and PDF (iTextSharp).
+// Stand-in for DevExpress.Xpf.Grid.TableView (the DevExpress WPF grid's table view). Only what
+// IXVONOR.WPF's views use: the top row, a column chooser window and export of the visible columns,
+// rows and totals to Excel (MiniExcel) and PDF (iTextSharp).
 using System;
 using System.IO;
 using System.Linq;

@@ -1,6 +1,6 @@
-// Stand-in for MaterialDesignThemes.Wpf (the PackIcon control and its PackIconKind names), which no
-// package registry here serves. Only what IXVONOR.WPF uses: PackIcon.Kind and the icon names the code
-// and its menus name. No icon shapes are drawn: a PackIcon keeps its size and stays blank.
+// Stand-in for MaterialDesignThemes.Wpf's PackIcon (the control and its PackIconKind names). Only what
+// IXVONOR.WPF's views use: PackIcon.Kind and the icon names the code and its menus name. No icon
+// shapes are drawn: a PackIcon keeps its size and stays blank.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
