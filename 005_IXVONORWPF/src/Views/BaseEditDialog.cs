@@ -14,7 +14,6 @@ namespace IXVONOR.WPF.Views
     {
         private object _bagliViewModel;
         private Delegate _kapatmaIstegi;
-        private bool _kaydetIstendi;
 
         public BaseEditDialog()
         {
@@ -44,36 +43,20 @@ namespace IXVONOR.WPF.Views
 
         private void KapatmaIstendi()
         {
-            // RequestClose yalnız Kaydet sırasında (ya da kayıt asenkron bittiğinde) gelirse
-            // kayıt başarılıdır; view model'in kendi İptal komutundan gelirse sonuç false olur.
-            Kapat(_kaydetIstendi);
-        }
-
-        private void Kapat(bool sonuc)
-        {
-            try
-            {
-                // DialogResult yalnız ShowDialog ile açılmış pencerede atanabilir; atama pencereyi kapatır.
-                DialogResult = sonuc;
-            }
-            catch (InvalidOperationException)
-            {
-                Close();
-            }
+            // RequestClose yalnız kayıt bitince gelir; DialogResult ataması pencereyi kapatır.
+            DialogResult = true;
         }
 
         protected void Save_Click(object sender, RoutedEventArgs e)
         {
             var komut = DataContext?.GetType().GetProperty("SaveCommand")?.GetValue(DataContext) as ICommand;
             if (komut == null || !komut.CanExecute(null)) return;
-            _kaydetIstendi = true;
             komut.Execute(null);
         }
 
         protected void Cancel_Click(object sender, RoutedEventArgs e)
         {
-            _kaydetIstendi = false;
-            Kapat(false);
+            DialogResult = false;
         }
     }
 }
