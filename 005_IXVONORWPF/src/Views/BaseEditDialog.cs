@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 
 namespace IXVONOR.WPF.Views
@@ -49,6 +50,8 @@ namespace IXVONOR.WPF.Views
 
         protected void Save_Click(object sender, RoutedEventArgs e)
         {
+            // Enter (KAYDET IsDefault) odaktaki kutuyu terk ettirmez: son yazılan metin önce view model'e yazılır.
+            if (Keyboard.FocusedElement is TextBox kutu) kutu.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
             var komut = DataContext?.GetType().GetProperty("SaveCommand")?.GetValue(DataContext) as ICommand;
             if (komut == null || !komut.CanExecute(null)) return;
             komut.Execute(null);
