@@ -193,11 +193,11 @@ namespace IXVONOR.WPF.Helpers
                   AND NOT EXISTS (SELECT 1 FROM IXVONOR_SIPARISMASTER sm
                                   WHERE sm.LOGOLOGICALREF = FM.LOGICALREF OR sm.FISNO = FM.FICHENO OR sm.LOGOFISNO = FM.FICHENO)";
             if (musteriKriteri != "")
-                sql += $" AND FM.CLIENTREF IN (SELECT LOGICALREF FROM VIEW_IXVONOR_MUSTERILER_{firmaNo} WHERE {musteriKriteri})";
+                sql += $" AND FM.CLIENTREF IN ({KriterGuvenlik.WhereEkle($"SELECT LOGICALREF FROM VIEW_IXVONOR_MUSTERILER_{firmaNo}", musteriKriteri)})";
             if (stokKriteri != "")
-                sql += $" AND SH.STOCKREF IN (SELECT LOGICALREF FROM VIEW_IXVONOR_STOKLAR_{firmaNo} WHERE {stokKriteri})";
+                sql += $" AND SH.STOCKREF IN ({KriterGuvenlik.WhereEkle($"SELECT LOGICALREF FROM VIEW_IXVONOR_STOKLAR_{firmaNo}", stokKriteri)})";
             if (depoKriteri != "")
-                sql += $" AND FM.SOURCEINDEX IN (SELECT DEPONO FROM VIEW_IXVONOR_DEPOLAR_{firmaNo} WHERE {depoKriteri})";
+                sql += $" AND FM.SOURCEINDEX IN ({KriterGuvenlik.WhereEkle($"SELECT DEPONO FROM VIEW_IXVONOR_DEPOLAR_{firmaNo}", depoKriteri)})";
             sql += " ORDER BY FM.DATE_, FM.LOGICALREF, SH.LINENO_";
 
             var liste = new List<LogoSatir>();
