@@ -23,8 +23,6 @@ namespace IXVONOR.WPF.Helpers
     {
         public class Sonuc
         {
-            public int SiparisSayisi { get; set; }
-            public int IsEmriSayisi { get; set; }
             public string Mesaj { get; set; }
         }
 
@@ -75,7 +73,7 @@ namespace IXVONOR.WPF.Helpers
                                   .Select(s => (int?)s.LogicalRef).FirstOrDefault();
                 int kullanici = CurrentUserSession.User?.LogicalRef ?? 0;
                 string qProduct = $"LG_{firmaNo}_{donem}_QPRODUCT";
-                var sonuc = new Sonuc();
+                int siparisSayisi = 0, isEmriSayisi = 0;
                 var hatalar = new List<string>();
 
                 foreach (var fis in satirlar.GroupBy(s => s.FisRef))
@@ -156,8 +154,8 @@ namespace IXVONOR.WPF.Helpers
                                 acilan++;
                             }
                             tr.Commit();
-                            sonuc.SiparisSayisi++;
-                            sonuc.IsEmriSayisi += acilan;
+                            siparisSayisi++;
+                            isEmriSayisi += acilan;
                         }
                         catch (Exception ex)
                         {
@@ -169,12 +167,14 @@ namespace IXVONOR.WPF.Helpers
                     }
                 }
 
-                if (sonuc.SiparisSayisi > 0)
+                if (siparisSayisi > 0)
                     LogServisi.Aksiyon("LogoSiparisAktarim", ad, "IXVONOR_SIPARISMASTER", null, null,
-                        $"LOGO'dan {sonuc.SiparisSayisi} {ad} siparişi alındı, {sonuc.IsEmriSayisi} iş emri açıldı.");
-                sonuc.Mesaj = $"LOGO {ad}: {sonuc.SiparisSayisi} sipariş aktarıldı, {sonuc.IsEmriSayisi} iş emri açıldı."
-                              + (hatalar.Count > 0 ? $" {hatalar.Count} sipariş aktarılamadı: " + string.Join("; ", hatalar.Take(3)) : "");
-                return sonuc;
+                        $"LOGO'dan {siparisSayisi} {ad} siparişi alındı, {isEmriSayisi} iş emri açıldı.");
+                return new Sonuc
+                {
+                    Mesaj = $"LOGO {ad}: {siparisSayisi} sipariş aktarıldı, {isEmriSayisi} iş emri açıldı."
+                            + (hatalar.Count > 0 ? $" {hatalar.Count} sipariş aktarılamadı: " + string.Join("; ", hatalar.Take(3)) : "")
+                };
             }
         }
 
