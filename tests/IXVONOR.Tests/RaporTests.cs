@@ -130,9 +130,10 @@ namespace IXVONOR.Tests
 
         /// <summary>
         /// PdfKaydet, sistem yazı tipi klasöründeki arial.ttf'i gömer. Onun bulunmadığı makinede (Mono/Linux)
-        /// test süresince DejaVu Sans o adla oraya konur; döndürülen yol test sonunda silinir.
+        /// test süresince DejaVu Sans o adla oraya konur; döndürülen yol test sonunda silinir. SiparisVeSevkTests de
+        /// kullanır; ikisi aynı koleksiyondadır, birbirinin dosyasını silmesinler diye.
         /// </summary>
-        private static string ArialOdunc()
+        internal static string ArialOdunc()
         {
             var klasor = Environment.GetFolderPath(Environment.SpecialFolder.Fonts);
             var arial = Path.Combine(klasor, "arial.ttf");

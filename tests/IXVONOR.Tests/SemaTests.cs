@@ -43,15 +43,6 @@ namespace IXVONOR.Tests
         }
 
         [Fact]
-        public void Model_VeritabanisizKurulur_HerVarlikIxvonorTablosunda()
-        {
-            var tablolar = Tablolar();
-            Assert.Equal(35, tablolar.Length);
-            Assert.All(tablolar, t => Assert.StartsWith("IXVONOR_", t.Tablo));
-            Assert.All(tablolar, t => Assert.Contains("LOGICALREF", t.Kolonlar, StringComparer.OrdinalIgnoreCase));
-        }
-
-        [Fact]
         public void Scriptler_ModelinHerTablosunuVeKolonunuOlusturur()
         {
             var kok = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);

@@ -50,7 +50,7 @@ namespace IXVONOR.Tests
                 }
             };
             var yol = Path.Combine(Path.GetTempPath(), "loadingform_" + Guid.NewGuid().ToString("N") + ".pdf");
-            var odunc = ArialOdunc();
+            var odunc = RaporTests.ArialOdunc();
             try
             {
                 LoadingFormBelge.PdfKaydet(veri, yol);
@@ -68,20 +68,6 @@ namespace IXVONOR.Tests
                 if (odunc != null) File.Delete(odunc);
                 File.Delete(yol);
             }
-        }
-
-        /// <summary>
-        /// PdfKaydet, sistem yazı tipi klasöründeki arial.ttf'i gömer; bulunmadığı makinede test süresince
-        /// DejaVu Sans o adla konur (RaporTests ile aynı koleksiyonda, birbirinin dosyasını silmesinler diye).
-        /// </summary>
-        private static string ArialOdunc()
-        {
-            var klasor = Environment.GetFolderPath(Environment.SpecialFolder.Fonts);
-            var arial = Path.Combine(klasor, "arial.ttf");
-            if (File.Exists(arial)) return null;
-            Directory.CreateDirectory(klasor);
-            File.Copy("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf", arial);
-            return arial;
         }
     }
 }
