@@ -63,7 +63,7 @@ namespace IXVONOR.Core.Enums
         ServisFisi = 32,
 
         /// <summary>
-        /// 100 sits outside the 0–30 range so that new types can be added below it.
+        /// 100 sits outside the 0–32 range so that new types can be added below it.
         /// </summary>
         Yok = 100
     }

@@ -3237,8 +3237,8 @@ namespace IXVONOR.WPF.ViewModels
 
             if (!onay) return;
 
-            // Deletion goes through HareketSilici. Any result other than Tamam is reported as a
-            // failure, and the list is not reloaded.
+            // Deletion goes through HareketSilici. Only Basarisiz is reported as a failure, and then
+            // the list is not reloaded.
             if (HareketSilici.Sil(hareket.LogicalRef) != SilmeSonucu.Basarisiz)
             {
                 StatusMessage = $"Etiket {hareket.EtiketNumarasi} silindi.";

@@ -3,7 +3,7 @@ using System;
 namespace IXVONOR.WPF.ViewModels
 {
     /// <summary>
-    /// Hammadde Döküm ekranında dökülmeyi bekleyen (HammaddePaletSevk) bir etiket. Orijinal
+    /// Hammadde Döküm ekranında dökülmeyi bekleyen (HammaddeGiris) bir etiket. Orijinal
     /// kayıt bilgileri aktarımda yeni hareket kaydına aynen geçirilir.
     /// </summary>
     public class HammaddeDokumEtiketDto

@@ -523,9 +523,9 @@ namespace IXVONOR.WPF.ViewModels
                 if (IXVONOR.Services.AI.AiGuvenlikServisi.IsMiroliaAdmin())
                 {
                     // Two conditions apply here: KullaniciYonetimi from the enclosing block and
-                    // the user name comparison above. That comparison trims the name and ignores
+                    // IsMiroliaAdmin() above. That check trims the session user's name and ignores
                     // case, so surrounding spaces and letter case do not matter. With no session
-                    // user or a null name, the left side is null and the entry is not added.
+                    // user or a null name it is false and the entry is not added.
                     yonetimGroup.Items.Add(new NavigationItem
                     {
                         Title = "AI Hub Yönetimi",

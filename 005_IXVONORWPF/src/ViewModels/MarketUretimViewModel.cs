@@ -255,7 +255,7 @@ namespace IXVONOR.WPF.ViewModels
             }
         }
 
-        /// <summary>Müşteriye göre sezon tipindeki siparişleri doldurur</summary>
+        /// <summary>Müşteriye göre Market tipindeki siparişleri doldurur</summary>
         private void LoadSiparisler()
         {
             var oncekiRef = SeciliSiparis?.LogicalRef;
@@ -1829,7 +1829,7 @@ namespace IXVONOR.WPF.ViewModels
                     var siparisNoDict = siparisler.ToDictionary(m => m.LogicalRef, m => m.FisNo);
                     var siparisTipleri = siparisler.ToDictionary(m => m.LogicalRef, m => (int)m.SiparisTipi);
                     // Orders with no order link, an unknown order, or an order whose type is not
-                    // the season type are dropped.
+                    // Market are dropped.
                     rows = rows.Where(ie => ie.SiparisId != 0 && siparisTipleri.TryGetValue(ie.SiparisId, out var tip) && tip == (int)IXVONOR.Core.Enums.SiparisTipi.Market).ToList();
 
                     var uretilenTablosu = IXVONOR.WPF.Helpers.UretilenMiktarTablosu.Yukle(connectionString);
@@ -2880,8 +2880,7 @@ namespace IXVONOR.WPF.ViewModels
                 "EVET, SİL"))
                 return;
 
-            // Any result other than Basarili is shown as a generic failure, and the list is not
-            // reloaded.
+            // Only Basarisiz is shown as a generic failure, and then the list is not reloaded.
             if (HareketSilici.Sil(hareket.LogicalRef) != SilmeSonucu.Basarisiz)
             {
                 StatusMessage = $"Etiket {hareket.EtiketNumarasi} silindi.";
