@@ -23,8 +23,6 @@ namespace IXVONOR.WPF.Helpers
     {
         public class Sonuc
         {
-            public int SiparisSayisi { get; set; }
-            public int IsEmriSayisi { get; set; }
             public string Mesaj { get; set; }
         }
 
@@ -75,7 +73,7 @@ namespace IXVONOR.WPF.Helpers
                                   .Select(s => (int?)s.LogicalRef).FirstOrDefault();
                 int kullanici = CurrentUserSession.User?.LogicalRef ?? 0;
                 string qProduct = $"LG_{firmaNo}_{donem}_QPRODUCT";
-                var sonuc = new Sonuc();
+                int siparisSayisi = 0, isEmriSayisi = 0;
                 var hatalar = new List<string>();
 
                 foreach (var fis in satirlar.GroupBy(s => s.FisRef))
@@ -156,8 +154,8 @@ namespace IXVONOR.WPF.Helpers
                                 acilan++;
                             }
                             tr.Commit();
-                            sonuc.SiparisSayisi++;
-                            sonuc.IsEmriSayisi += acilan;
+                            siparisSayisi++;
+                            isEmriSayisi += acilan;
                         }
                         catch (Exception ex)
                         {
@@ -169,12 +167,14 @@ namespace IXVONOR.WPF.Helpers
                     }
                 }
 
-                if (sonuc.SiparisSayisi > 0)
+                if (siparisSayisi > 0)
                     LogServisi.Aksiyon("LogoSiparisAktarim", ad, "IXVONOR_SIPARISMASTER", null, null,
-                        $"LOGO'dan {sonuc.SiparisSayisi} {ad} siparişi alındı, {sonuc.IsEmriSayisi} iş emri açıldı.");
-                sonuc.Mesaj = $"LOGO {ad}: {sonuc.SiparisSayisi} sipariş aktarıldı, {sonuc.IsEmriSayisi} iş emri açıldı."
-                              + (hatalar.Count > 0 ? $" {hatalar.Count} sipariş aktarılamadı: " + string.Join("; ", hatalar.Take(3)) : "");
-                return sonuc;
+                        $"LOGO'dan {siparisSayisi} {ad} siparişi alındı, {isEmriSayisi} iş emri açıldı.");
+                return new Sonuc
+                {
+                    Mesaj = $"LOGO {ad}: {siparisSayisi} sipariş aktarıldı, {isEmriSayisi} iş emri açıldı."
+                            + (hatalar.Count > 0 ? $" {hatalar.Count} sipariş aktarılamadı: " + string.Join("; ", hatalar.Take(3)) : "")
+                };
             }
         }
 
@@ -193,11 +193,11 @@ namespace IXVONOR.WPF.Helpers
                   AND NOT EXISTS (SELECT 1 FROM IXVONOR_SIPARISMASTER sm
                                   WHERE sm.LOGOLOGICALREF = FM.LOGICALREF OR sm.FISNO = FM.FICHENO OR sm.LOGOFISNO = FM.FICHENO)";
             if (musteriKriteri != "")
-                sql += $" AND FM.CLIENTREF IN (SELECT LOGICALREF FROM VIEW_IXVONOR_MUSTERILER_{firmaNo} WHERE {musteriKriteri})";
+                sql += $" AND FM.CLIENTREF IN ({KriterGuvenlik.WhereEkle($"SELECT LOGICALREF FROM VIEW_IXVONOR_MUSTERILER_{firmaNo}", musteriKriteri)})";
             if (stokKriteri != "")
-                sql += $" AND SH.STOCKREF IN (SELECT LOGICALREF FROM VIEW_IXVONOR_STOKLAR_{firmaNo} WHERE {stokKriteri})";
+                sql += $" AND SH.STOCKREF IN ({KriterGuvenlik.WhereEkle($"SELECT LOGICALREF FROM VIEW_IXVONOR_STOKLAR_{firmaNo}", stokKriteri)})";
             if (depoKriteri != "")
-                sql += $" AND FM.SOURCEINDEX IN (SELECT DEPONO FROM VIEW_IXVONOR_DEPOLAR_{firmaNo} WHERE {depoKriteri})";
+                sql += $" AND FM.SOURCEINDEX IN ({KriterGuvenlik.WhereEkle($"SELECT DEPONO FROM VIEW_IXVONOR_DEPOLAR_{firmaNo}", depoKriteri)})";
             sql += " ORDER BY FM.DATE_, FM.LOGICALREF, SH.LINENO_";
 
             var liste = new List<LogoSatir>();

@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 
 namespace IXVONOR.WPF.Views
@@ -14,7 +15,6 @@ namespace IXVONOR.WPF.Views
     {
         private object _bagliViewModel;
         private Delegate _kapatmaIstegi;
-        private bool _kaydetIstendi;
 
         public BaseEditDialog()
         {
@@ -44,36 +44,22 @@ namespace IXVONOR.WPF.Views
 
         private void KapatmaIstendi()
         {
-            // RequestClose yalnız Kaydet sırasında (ya da kayıt asenkron bittiğinde) gelirse
-            // kayıt başarılıdır; view model'in kendi İptal komutundan gelirse sonuç false olur.
-            Kapat(_kaydetIstendi);
-        }
-
-        private void Kapat(bool sonuc)
-        {
-            try
-            {
-                // DialogResult yalnız ShowDialog ile açılmış pencerede atanabilir; atama pencereyi kapatır.
-                DialogResult = sonuc;
-            }
-            catch (InvalidOperationException)
-            {
-                Close();
-            }
+            // RequestClose yalnız kayıt bitince gelir; DialogResult ataması pencereyi kapatır.
+            DialogResult = true;
         }
 
         protected void Save_Click(object sender, RoutedEventArgs e)
         {
+            // Enter (KAYDET IsDefault) odaktaki kutuyu terk ettirmez: son yazılan metin önce view model'e yazılır.
+            if (Keyboard.FocusedElement is TextBox kutu) kutu.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
             var komut = DataContext?.GetType().GetProperty("SaveCommand")?.GetValue(DataContext) as ICommand;
             if (komut == null || !komut.CanExecute(null)) return;
-            _kaydetIstendi = true;
             komut.Execute(null);
         }
 
         protected void Cancel_Click(object sender, RoutedEventArgs e)
         {
-            _kaydetIstendi = false;
-            Kapat(false);
+            DialogResult = false;
         }
     }
 }
