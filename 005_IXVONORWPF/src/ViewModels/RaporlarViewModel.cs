@@ -249,6 +249,31 @@ namespace IXVONOR.WPF.ViewModels
         /// <summary>Sekme basligi renk secenekleri.</summary>
         public System.Collections.Generic.IList<RaporTemasi.Tema> Temalar => RaporTemasi.Temalar;
 
+        /// <summary>
+        /// Totals skip deleted rows even when they are shown, so "Silinenler dahil" changes the
+        /// rows listed but not the sums.
+        /// </summary>
+        public double ToplamMiktar => Hareketler?
+            .Where(h => !h.Silindi).Sum(h => h.Miktar) ?? 0;
+        public double ToplamNet => Hareketler?
+            .Where(h => !h.Silindi).Sum(h => h.NetAgirlik) ?? 0;
+        public double ToplamBrut => Hareketler?
+            .Where(h => !h.Silindi).Sum(h => h.BrutAgirlik) ?? 0;
+
+        private int _toplamKayit;
+        public int ToplamKayit
+        {
+            get => _toplamKayit;
+            set { _toplamKayit = value; OnPropertyChanged(nameof(ToplamKayit)); }
+        }
+
+        private void RaiseToplamlar()
+        {
+            OnPropertyChanged(nameof(ToplamMiktar));
+            OnPropertyChanged(nameof(ToplamNet));
+            OnPropertyChanged(nameof(ToplamBrut));
+        }
+
         // ── Evrak Tipi Sekmeleri (B2) ────────────────────
         public ObservableCollection<RaporSekmesi> Sekmeler { get; } =
             new ObservableCollection<RaporSekmesi>();
@@ -337,8 +362,8 @@ namespace IXVONOR.WPF.ViewModels
             };
         }
 
-        /// <summary>Aktif sekmeyi _tumSatirlar'dan Hareketler'e yansitir. TÜMÜ (EvrakTipi == -1)
-        /// tip filtresi uygulamaz.</summary>
+        /// <summary>Aktif sekmeyi _tumSatirlar'dan Hareketler'e yansitir; ToplamKayit ve
+        /// toplamlar burada guncellenir. TÜMÜ (EvrakTipi == -1) tip filtresi uygulamaz.</summary>
         private void SekmeVerisiniUygula()
         {
             Hareketler.Clear();
@@ -352,6 +377,10 @@ namespace IXVONOR.WPF.ViewModels
                 foreach (var s in hedef)
                     Hareketler.Add(s);
             }
+            // The record count includes deleted rows that are shown, while the totals above leave
+            // them out.
+            ToplamKayit = Hareketler.Count;
+            RaiseToplamlar();
         }
 
         public RaporlarViewModel()
