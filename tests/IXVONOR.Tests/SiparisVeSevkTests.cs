@@ -32,6 +32,17 @@ namespace IXVONOR.Tests
         }
 
         [Fact]
+        public void SiparisEkKriteri_BasindakiAndVeyaWhereIleDeAlSorgusunaEklenir()
+        {
+            // LogoSiparisAktarici's sub-queries: a criterion may be written with or without its keyword.
+            const string alt = "SELECT LOGICALREF FROM VIEW_IXVONOR_MUSTERILER_126";
+            Assert.Equal(alt + " WHERE OZELKOD1='X'", KriterGuvenlik.WhereEkle(alt, "AND OZELKOD1='X'"));
+            Assert.Equal(alt + " WHERE OZELKOD1='X'", KriterGuvenlik.WhereEkle(alt, " where OZELKOD1='X'"));
+            Assert.Equal(alt + " WHERE AKTIF=0 AND OZELKOD1='X' ORDER BY KOD", KriterGuvenlik.WhereEkle(alt + " WHERE AKTIF=0 ORDER BY KOD", "OZELKOD1='X'"));
+            Assert.Equal(alt, KriterGuvenlik.WhereEkle(alt, "AND "));
+        }
+
+        [Fact]
         public void LoadingForm_PdfBaslikBilgileriSatirlarVeToplamlariYazar()
         {
             var veri = new LoadingFormData
