@@ -38,9 +38,7 @@ namespace IXVONOR.Data.Repositories
             var giris = _context.Entry(entity);
             if (giris.State == EntityState.Detached)
             {
-                var izlenen = entity is IEntity yeni
-                    ? _set.Local.FirstOrDefault(e => e is IEntity eski && eski.LogicalRef == yeni.LogicalRef)
-                    : null;
+                var izlenen = entity is IEntity yeni ? Izlenen(yeni.LogicalRef) : null;
                 if (izlenen != null)
                 {
                     // İzlenen kopya eski olabilir (başka ekranda değişmiş); önce veritabanından tazelenir.
@@ -55,15 +53,19 @@ namespace IXVONOR.Data.Repositories
             _context.SaveChanges();
         }
 
+        /// <summary>Bu context'in izlediği kopya (varsa).</summary>
+        private T Izlenen(int id) => _set.Local.FirstOrDefault(e => e is IEntity eski && eski.LogicalRef == id);
+
         /// <summary>
-        /// Kaydı silmez: izlenen kopyayı veritabanından tazeler, Aktif alanını false yapar,
-        /// güncelleme damgasını basar ve kaydeder.
+        /// Kaydı silmez: izlenen kopyayı veritabanından tazeler (yoksa kaydı okur), Aktif alanını
+        /// false yapar, güncelleme damgasını basar ve kaydeder.
         /// </summary>
         public void SoftDelete(int id, int kullaniciId)
         {
-            var entity = _set.Find(id);
+            var entity = Izlenen(id);
+            if (entity != null) _context.Entry(entity).Reload();
+            else entity = _set.Find(id);
             if (entity == null) return;
-            _context.Entry(entity).Reload();
             typeof(T).GetProperty("Aktif")?.SetValue(entity, false);
             if (entity is IAuditable denetim)
             {
