@@ -122,14 +122,19 @@ namespace IXVONOR.Services.AI.Providers
                 }
 
                 // SSE stream okuma
+                using (var okumaIptal = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+                using (okumaIptal.Token.Register(() => response.Dispose()))
                 using (var stream = await response.Content.ReadAsStreamAsync())
                 using (var reader = new System.IO.StreamReader(stream, Encoding.UTF8))
                 {
-                    // When cancellation is requested the loop stops quietly, and the partial text
-                    // is still returned as a success.
+                    // When cancellation is requested between reads the loop stops quietly, and the
+                    // partial text is still returned as a success. A read that is cancelled, or gets
+                    // no line within the client timeout, ends when the response is closed.
+                    okumaIptal.CancelAfter(_httpClient.Timeout);
                     while (!reader.EndOfStream && !cancellationToken.IsCancellationRequested)
                     {
                         var line = await reader.ReadLineAsync();
+                        okumaIptal.CancelAfter(_httpClient.Timeout);
                         // Only SSE "data: " lines carry payload; blank lines, comments and other
                         // fields are skipped.
                         if (string.IsNullOrEmpty(line) || !line.StartsWith("data: ")) continue;
