@@ -75,6 +75,7 @@ namespace IXVONOR.Tests
             Assert.Equal("Market Üretim", LogoHataRehberi.EvrakTipiAdi(15));
             Assert.Equal("Tip 99", LogoHataRehberi.EvrakTipiAdi(99));
             Assert.Equal("IXVONOR", LogoHataRehberi.Olustur(Baglam("Hareket bulunamadı")).SorumluKodu);
+            Assert.Equal("Araç yükleme irsaliye grubu çözülemedi", LogoHataRehberi.Olustur(Baglam("İrsaliye grubunda hareket bulunamadı")).Kategori);
             Assert.Equal("YAZILIM", LogoHataRehberi.Olustur(Baglam("Aktif aktarım ayarı yok")).SorumluKodu);
             Assert.Equal("IKISI", LogoHataRehberi.Olustur(Baglam("Hammadde belirlenemedi", stokAdi: "")).SorumluKodu);
             Assert.Equal("IXVONOR", LogoHataRehberi.Olustur(Baglam("Hammadde belirlenemedi", "150.01.003")).SorumluKodu);

@@ -229,7 +229,7 @@ SELECT (SELECT COUNT(*) FROM IXVONOR_LOGOAKTARIM_LOG WHERE SEVIYE = 'HATA' AND A
             }
 
             // 2) SİLİNMİŞ ETİKET — kuyrukta var ama kaynak hareket yok
-            if (Icerir(h, "Hareket bulunamadı") || b.Silinmis)
+            if ((Icerir(h, "Hareket bulunamadı") && !Icerir(h, "İrsaliye grubunda hareket bulunamadı")) || b.Silinmis)
             {
                 EtiketSilinmis(k, b);
                 return k;
