@@ -16,42 +16,38 @@ namespace IXVONOR.WPF.Helpers
         public static UretilenMiktarTablosu Yukle(string connStr)
         {
             var t = new UretilenMiktarTablosu();
-            try
+            using (var conn = new SqlConnection(connStr))
             {
-                using (var conn = new SqlConnection(connStr))
+                conn.Open();
+                // A null order-detail id is grouped as 0, so lookups for detail id 0 match
+                // rows that have no detail.
+                const string sql = @"SELECT ISEMRIID, STOKID, ISNULL(SIPARISDETAYID, 0) AS SDID, SUM(MIKTAR) AS TOPLAM
+                            FROM IXVONOR_HAREKETLER
+                            WHERE ISNULL(SILINIDIMI, 0) = 0 AND ISNULL(ISEMRIID, 0) > 0 AND GIRISCIKISTIPI = 'G'
+                            GROUP BY ISEMRIID, STOKID, ISNULL(SIPARISDETAYID, 0)";
+                using (var cmd = new SqlCommand(sql, conn))
+                using (var r = cmd.ExecuteReader())
                 {
-                    conn.Open();
-                    // A null order-detail id is grouped as 0, so lookups for detail id 0 match
-                    // rows that have no detail.
-                    const string sql = @"SELECT ISEMRIID, STOKID, ISNULL(SIPARISDETAYID, 0) AS SDID, SUM(MIKTAR) AS TOPLAM
-                                FROM IXVONOR_HAREKETLER
-                                WHERE ISNULL(SILINIDIMI, 0) = 0 AND ISNULL(ISEMRIID, 0) > 0 AND GIRISCIKISTIPI = 'G'
-                                GROUP BY ISEMRIID, STOKID, ISNULL(SIPARISDETAYID, 0)";
-                    using (var cmd = new SqlCommand(sql, conn))
-                    using (var r = cmd.ExecuteReader())
+                    while (r.Read())
                     {
-                        while (r.Read())
-                        {
-                            int iseId = Convert.ToInt32(r["ISEMRIID"]);
-                            int stokId = Convert.ToInt32(r["STOKID"]);
-                            int sdId = Convert.ToInt32(r["SDID"]);
-                            double toplam = r["TOPLAM"] == DBNull.Value ? 0 : Convert.ToDouble(r["TOPLAM"]);
+                        int iseId = Convert.ToInt32(r["ISEMRIID"]);
+                        int stokId = Convert.ToInt32(r["STOKID"]);
+                        int sdId = Convert.ToInt32(r["SDID"]);
+                        double toplam = r["TOPLAM"] == DBNull.Value ? 0 : Convert.ToDouble(r["TOPLAM"]);
 
-                            // Every grouped row is also added into a total per work order and
-                            // stock. For example, rows with detail ids 5 (3.0) and 7 (2.0) give
-                            // "10|20" = 5.0.
-                            string kStok = iseId + "|" + stokId;
-                            double cs;
-                            t._byStok[kStok] = (t._byStok.TryGetValue(kStok, out cs) ? cs : 0) + toplam;
+                        // Every grouped row is also added into a total per work order and
+                        // stock. For example, rows with detail ids 5 (3.0) and 7 (2.0) give
+                        // "10|20" = 5.0.
+                        string kStok = iseId + "|" + stokId;
+                        double cs;
+                        t._byStok[kStok] = (t._byStok.TryGetValue(kStok, out cs) ? cs : 0) + toplam;
 
-                            string kSd = iseId + "|" + stokId + "|" + sdId;
-                            double sdT;
-                            t._bySiparis[kSd] = (t._bySiparis.TryGetValue(kSd, out sdT) ? sdT : 0) + toplam;
-                        }
+                        string kSd = iseId + "|" + stokId + "|" + sdId;
+                        double sdT;
+                        t._bySiparis[kSd] = (t._bySiparis.TryGetValue(kSd, out sdT) ? sdT : 0) + toplam;
                     }
                 }
             }
-            catch (Exception) { }
             return t;
         }
 
