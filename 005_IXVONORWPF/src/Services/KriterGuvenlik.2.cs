@@ -67,7 +67,7 @@ namespace IXVONOR.WPF.Services
             if (string.IsNullOrWhiteSpace(colonKriter)) return sql;
 
             string ekleme = whereVar
-                ? " AND " + colonKriter
+                ? " AND (" + colonKriter + ")"
                 : " WHERE " + colonKriter;
 
             return gov.TrimEnd() + ekleme + orderKuyruk;
