@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Threading.Tasks;
@@ -270,7 +271,7 @@ namespace IXVONOR.WPF.ViewModels
                         using (var cmd = new SqlCommand(sql, conn))
                         {
                             cmd.Parameters.AddWithValue("@Bas", bas);
-                            cmd.Parameters.AddWithValue("@Bit", bit);
+                            cmd.Parameters.Add("@Bit", SqlDbType.DateTime2).Value = bit;
                             if (!string.IsNullOrWhiteSpace(musteriKodu))
                                 cmd.Parameters.AddWithValue("@MusteriKodu", musteriKodu);
                             if (!string.IsNullOrWhiteSpace(siparisNo))
