@@ -519,7 +519,7 @@ namespace IXVONOR.WPF.ViewModels
                         using (var cmd = new SqlCommand(sql, conn))
                         {
                             cmd.Parameters.AddWithValue("@bas", bas);
-                            cmd.Parameters.AddWithValue("@bit", bit);
+                            cmd.Parameters.Add("@bit", SqlDbType.DateTime2).Value = bit;
                             cmd.Parameters.AddWithValue("@m", mid);
                             cmd.Parameters.AddWithValue("@tip", tip);
                             cmd.Parameters.AddWithValue("@sezon", sezon);
@@ -648,6 +648,7 @@ namespace IXVONOR.WPF.ViewModels
             await System.Threading.Tasks.Task.Run(() =>
             {
                 using (var ctx = new IxvonorDbContext(ConnStr))
+                using (var tx = ctx.Database.BeginTransaction())
                 {
                     var orjinal = ctx.Set<IxvonorHareketler>().FirstOrDefault(h => h.LogicalRef == etiket.HareketId);
                     if (orjinal == null) throw new Exception("Orijinal etiket bulunamadı.");
@@ -676,6 +677,7 @@ namespace IXVONOR.WPF.ViewModels
                     // The new output line and the changes to the source label are saved in one
                     // SaveChanges call, so either both are written or neither is.
                     ctx.SaveChanges();
+                    tx.Commit();
                 }
             });
 
@@ -757,11 +759,12 @@ namespace IXVONOR.WPF.ViewModels
             if (Satilanlar.Count == 0) { StatusMessage = "Yazdırılacak satılan kalem yok."; return; }
 
             // Evrak/sevk belgesi satın alan cariyi gösterir
-            string belgeMusteriKodu = SeciliSatinAlan?.Kodu ?? Satilanlar.Select(s => s.MusteriKodu).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x));
-            string belgeMusteriUnvan = SeciliSatinAlan?.Unvan ?? Satilanlar.Select(s => s.MusteriUnvan).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x));
-            string belgeMusteriIl = SeciliSatinAlan?.Il;
-            string belgeMusteriVergiNo = SeciliSatinAlan?.VergiNumarasi;
-            string belgeMusteriTelefon = SeciliSatinAlan?.Telefon;
+            var belgeCari = (SeciliSatinAlan?.LogicalRef == _evrakSatinAlanRef ? SeciliSatinAlan : null) ?? _allMusteri?.FirstOrDefault(m => m.LogicalRef == _evrakSatinAlanRef);
+            string belgeMusteriKodu = belgeCari?.Kodu ?? Satilanlar.Select(s => s.MusteriKodu).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x));
+            string belgeMusteriUnvan = belgeCari?.Unvan ?? Satilanlar.Select(s => s.MusteriUnvan).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x));
+            string belgeMusteriIl = belgeCari?.Il;
+            string belgeMusteriVergiNo = belgeCari?.VergiNumarasi;
+            string belgeMusteriTelefon = belgeCari?.Telefon;
             // The warning about several customers is shown only when no customer filter is set; it
             // does not stop the print.
             if (SeciliMusteri == null && Satilanlar.Select(s => s.MusteriId).Distinct().Count() > 1)
