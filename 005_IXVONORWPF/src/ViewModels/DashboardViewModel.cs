@@ -18,6 +18,7 @@ namespace IXVONOR.WPF.ViewModels
     {
         private readonly IxvonorDbContext _context;
         private readonly GenericRepository<IxvonorHareketler> _repository;
+        private readonly System.Threading.SemaphoreSlim _loadLock = new System.Threading.SemaphoreSlim(1, 1);
 
         private string GetViewName(string baseViewName)
         {
@@ -222,6 +223,7 @@ namespace IXVONOR.WPF.ViewModels
 
         public override async Task LoadAsync()
         {
+            await _loadLock.WaitAsync();
             IsBusy = true;
             StatusMessage = "Dashboard yükleniyor...";
             try
@@ -244,6 +246,7 @@ namespace IXVONOR.WPF.ViewModels
             {
                 // This runs on success and on failure alike, so the busy state is always cleared.
                 IsBusy = false;
+                _loadLock.Release();
             }
         }
 
@@ -254,9 +257,9 @@ namespace IXVONOR.WPF.ViewModels
             // date ends are inclusive, and the format keeps only whole seconds, so a range ending
             // on the last tick of a day is sent as 23:59:59.
             string firmaFilter = firmaNo.HasValue ? $"AND FIRMANO = {firmaNo.Value}" : "";
-            // The dates are written as literal strings in yyyy-MM-dd HH:mm:ss form, so the server
-            // has to read that layout as a date for the comparison to hold.
-            string dateFilter = $"AND TARIH >= '{_baslangicTarihi:yyyy-MM-dd HH:mm:ss}' AND TARIH <= '{_bitisTarihi:yyyy-MM-dd HH:mm:ss}'";
+            // The dates are written as literal strings in yyyy-MM-ddTHH:mm:ss form with the
+            // invariant culture, a layout the server reads the same way under any date order.
+            string dateFilter = string.Format(System.Globalization.CultureInfo.InvariantCulture, "AND TARIH >= '{0:yyyy-MM-ddTHH:mm:ss}' AND TARIH <= '{1:yyyy-MM-ddTHH:mm:ss}'", _baslangicTarihi, _bitisTarihi);
 
             // COUNT(*) always returns exactly one row, so FirstOrDefault only takes that value.
             // These counts use the chosen range, despite the "Bugun" names.
