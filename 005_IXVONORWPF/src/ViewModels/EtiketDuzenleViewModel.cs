@@ -798,11 +798,14 @@ namespace IXVONOR.WPF.ViewModels
             w.Owner = System.Windows.Application.Current?.Windows.OfType<System.Windows.Window>().FirstOrDefault(x => x.IsActive);
             w.ShowDialog();
             var kod = vm.PartiKodu?.Trim();
+            var oncekiPartiRef = SeciliParti?.LogicalRef;
             // Parties are reloaded even when the dialog is cancelled. A new code is then matched
             // by name, ignoring case.
             LoadPartiler(SeciliStok.LogicalRef);
             if (!string.IsNullOrWhiteSpace(kod))
                 SeciliParti = Partiler.FirstOrDefault(p => string.Equals(p.Ad, kod, StringComparison.OrdinalIgnoreCase));
+            if (SeciliParti == null)
+                SeciliParti = Partiler.FirstOrDefault(p => p.LogicalRef == (oncekiPartiRef ?? -1));
         }
 
         private async Task KaydetAsync(bool yazdir)
