@@ -234,7 +234,7 @@ namespace IXVONOR.WPF.ViewModels
                 switch (_mod)
                 {
                     case EtiketIslemModu.YeniKayit:
-                        etiketNumarasi = YeniKayitVeYazdir();
+                        etiketNumarasi = _etiketNumarasi ?? YeniKayitVeYazdir();
                         break;
 
                     case EtiketIslemModu.SadeceYazdir:
@@ -384,7 +384,8 @@ namespace IXVONOR.WPF.ViewModels
                 // Add followed by SaveChanges inserts exactly one movement row for this label
                 // number.
                 _context.Set<IxvonorHareketler>().Add(hareket);
-                _context.SaveChanges();
+                try { _context.SaveChanges(); }
+                catch { _context.Set<IxvonorHareketler>().Remove(hareket); throw; }
 
                 transaction.Commit();
 
