@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
+using System.Globalization;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
@@ -1050,6 +1051,12 @@ namespace IXVONOR.WPF.ViewModels
                                 _isSettingStokFromHareket = true;
                                 SeciliStok = stok;
                                 _isSettingStokFromHareket = false;
+                                // Lots were reloaded for this stock, so the saved lot is matched again.
+                                if (hareket.PartiId.HasValue)
+                                {
+                                    var yeniParti = Partiler.FirstOrDefault(p => p.LogicalRef == hareket.PartiId.Value);
+                                    if (yeniParti != null) SeciliParti = yeniParti;
+                                }
                             }));
                     }
                 }
@@ -1151,18 +1158,18 @@ namespace IXVONOR.WPF.ViewModels
                     }
                 }
 
-                if (hareket.PlakaId.HasValue && Plakalar.Any())
-                {
-                    var plaka = Plakalar.FirstOrDefault(p => p.LogicalRef == hareket.PlakaId.Value);
-                    if (plaka != null) SeciliPlaka = plaka;
-                }
-
-                // Setting the logistics firm reloads Plakalar. A plate matched above, against the
-                // previous list, may therefore not be in the rebuilt list.
+                // Setting the logistics firm reloads Plakalar, so the plate is matched afterwards
+                // against the rebuilt list.
                 if (hareket.LojistikFirmaId.HasValue && LojistikFirmalari.Any())
                 {
                     var lojistikFirma = LojistikFirmalari.FirstOrDefault(l => l.LogicalRef == hareket.LojistikFirmaId.Value);
                     if (lojistikFirma != null) SeciliLojistikFirma = lojistikFirma;
+                }
+
+                if (hareket.PlakaId.HasValue && Plakalar.Any())
+                {
+                    var plaka = Plakalar.FirstOrDefault(p => p.LogicalRef == hareket.PlakaId.Value);
+                    if (plaka != null) SeciliPlaka = plaka;
                 }
 
                 if (hareket.PartiId.HasValue && Partiler.Any())
@@ -2225,7 +2232,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (SqlCommand cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@Baslangic", TarihFiltreBaslangic);
-                        cmd.Parameters.AddWithValue("@Bitis", TarihFiltreBitis);
+                        cmd.Parameters.Add("@Bitis", System.Data.SqlDbType.DateTime2).Value = TarihFiltreBitis;
                         // @StokId is added to the command even though the query text never
                         // references it, so the list is not narrowed by stock.
                         if (SeciliStok != null)
@@ -2459,8 +2466,8 @@ namespace IXVONOR.WPF.ViewModels
 
         /// <summary>
         /// Returns the first token of the fourth comma-separated field, or null when the line does
-        /// not have that shape. For "A,B,C, 12.50 kg" it returns 12.50. double.TryParse uses the
-        /// current culture's decimal separator.
+        /// not have that shape. For "A,B,C, 12.50 kg" it returns 12.50. The value is parsed with
+        /// the invariant culture, so the decimal separator is a dot.
         /// </summary>
         private double? ParseTeraziDegeri(string message)
         {
@@ -2469,7 +2476,7 @@ namespace IXVONOR.WPF.ViewModels
                 // Ağırlık virgülle ayrılmış 4. alandadır
                 var parcalar = message.Split(',');
                 if (parcalar.Length >= 4 &&
-                    double.TryParse(parcalar[3].Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[0], out double deger))
+                    double.TryParse(parcalar[3].Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double deger))
                     return deger;
             }
             catch
@@ -3054,7 +3061,8 @@ namespace IXVONOR.WPF.ViewModels
             Miktar = 1;
             SeleSayisi = 1;
             BrutAgirlik = 0;
-            NetAgirlik = 0;
+            _netAgirlik = 0;
+            OnPropertyChanged(nameof(NetAgirlik));
             OrjNet = 0;
             OrjBrut = 0;
             SelectedHareketOzeti = null;
@@ -3134,6 +3142,7 @@ namespace IXVONOR.WPF.ViewModels
                             h.ACIKLAMA,
                             h.AKTARILDI,
                             h.SILINIDIMI,
+                            h.SEZON,
                             s.STOKKODU,
                             s.STOKADI,
                             h.BIRIMKODU AS Birim,
@@ -3143,14 +3152,15 @@ namespace IXVONOR.WPF.ViewModels
                         FROM IXVONOR_HAREKETLER h
                         LEFT JOIN VIEW_IXVONOR_STOKLAR_{0} s ON h.STOKID = s.LOGICALREF
                         WHERE h.EVRAKTIPI = 24
-                        AND h.TARIH >= @Bugun
+                        AND h.TARIH BETWEEN @Baslangic AND @Bitis
                         {1}
                         ORDER BY h.KAYITZAMANI DESC",
                         CurrentUserSession.SeciliFirmaNo ?? 126, sezonFilter);
 
                     using (SqlCommand cmd = new SqlCommand(query, conn))
                     {
-                        cmd.Parameters.AddWithValue("@Bugun", DateTime.Today);
+                        cmd.Parameters.Add("@Baslangic", System.Data.SqlDbType.DateTime2).Value = TarihFiltreBaslangic;
+                        cmd.Parameters.Add("@Bitis", System.Data.SqlDbType.DateTime2).Value = TarihFiltreBitis;
                         if (SeciliSezon != null)
                             cmd.Parameters.AddWithValue("@SezonId", SeciliSezon.LogicalRef);
 
@@ -3190,6 +3200,7 @@ namespace IXVONOR.WPF.ViewModels
                                     NetAgirlik = Convert.ToDouble(reader["NETAGIRLIK"] ?? 0),
                                     Birim = reader["Birim"]?.ToString() ?? "ADET",
                                     BrutAgirlik = Convert.ToDouble(reader["BRUTAGIRLIK"] ?? 0),
+                                    Sezon = reader["SEZON"]?.ToString() ?? "",
                                     SezonId = reader["SEZONID"] as int?,
                                     HareketSayisi = 1
                                 };
