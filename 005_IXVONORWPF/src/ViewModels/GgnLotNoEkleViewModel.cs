@@ -154,7 +154,15 @@ namespace IXVONOR.WPF.ViewModels
                 // SaveChanges fills in entity.LogicalRef from the database, and the line after it
                 // relies on that value.
                 ggnSet.Add(entity);
-                _context.SaveChanges();
+                try
+                {
+                    _context.SaveChanges();
+                }
+                catch
+                {
+                    ggnSet.Remove(entity);
+                    throw;
+                }
                 SecilecekLogicalRef = entity.LogicalRef;
                 StatusMessage = "GGN Lot No başarıyla kaydedildi.";
                 BilgiMesajWindow.Goster("Başarılı",
