@@ -1066,6 +1066,13 @@ namespace IXVONOR.WPF.ViewModels
                                 SeciliStok = stok;
                                 _isSettingStokFromHareket = false;
 
+                                // Hareketin kaydedilmiş partisi yeni stoğun parti listesinden geri yüklenir
+                                if (hareket.PartiId.HasValue)
+                                {
+                                    var kayitliParti = Partiler.FirstOrDefault(p => p.LogicalRef == hareket.PartiId.Value);
+                                    if (kayitliParti != null) SeciliParti = kayitliParti;
+                                }
+
                                 // Hareketin kaydedilmiş birimi ve darası geri yüklenir
                                 if (!string.IsNullOrWhiteSpace(hareket.Birim))
                                 {
@@ -1175,16 +1182,17 @@ namespace IXVONOR.WPF.ViewModels
                     }
                 }
 
-                if (hareket.PlakaId.HasValue && Plakalar.Any())
-                {
-                    var plaka = Plakalar.FirstOrDefault(p => p.LogicalRef == hareket.PlakaId.Value);
-                    if (plaka != null) SeciliPlaka = plaka;
-                }
-
                 if (hareket.LojistikFirmaId.HasValue && LojistikFirmalari.Any())
                 {
                     var lojistik = LojistikFirmalari.FirstOrDefault(l => l.LogicalRef == hareket.LojistikFirmaId.Value);
                     if (lojistik != null) SeciliLojistikFirma = lojistik;
+                }
+
+                // Setting the logistics company reloads Plakalar, so the plate is matched afterwards.
+                if (hareket.PlakaId.HasValue && Plakalar.Any())
+                {
+                    var plaka = Plakalar.FirstOrDefault(p => p.LogicalRef == hareket.PlakaId.Value);
+                    if (plaka != null) SeciliPlaka = plaka;
                 }
 
                 // Lots are loaded for the selected stock. Because the stock is applied later via
@@ -2990,7 +2998,7 @@ namespace IXVONOR.WPF.ViewModels
                 if (parts.Length >= 4)
                 {
                     var weightPart = parts[3].Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[0];
-                    if (double.TryParse(weightPart, out double weight))
+                    if (double.TryParse(weightPart, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double weight))
                     {
                         return weight;
                     }
@@ -3544,7 +3552,8 @@ namespace IXVONOR.WPF.ViewModels
                     // Tartım alanları sonraki palet için sıfırlanır
                     Miktar = 1;
                     BrutAgirlik = 0;
-                    NetAgirlik = 0;
+                    _netAgirlik = 0;
+                    OnPropertyChanged(nameof(NetAgirlik));
                     OrjNet = 0;
                     OrjBrut = 0;
                     SelectedHareketOzeti = null;
@@ -3602,7 +3611,8 @@ namespace IXVONOR.WPF.ViewModels
             Miktar = 1;
             SeleSayisi = 1;
             BrutAgirlik = 0;
-            NetAgirlik = 0;
+            _netAgirlik = 0;
+            OnPropertyChanged(nameof(NetAgirlik));
             OrjNet = 0;
             OrjBrut = 0;
             SelectedHareketOzeti = null;
@@ -3656,6 +3666,7 @@ namespace IXVONOR.WPF.ViewModels
                         ekFiltre += $" AND h.SEZONID = {SeciliSezon.LogicalRef}";
                     if (SeciliMusteri != null)
                         ekFiltre += $" AND h.MUSTERIID = {SeciliMusteri.LogicalRef}";
+                    ekFiltre += " AND h.TARIH BETWEEN @TarihBas AND @TarihBit";
 
 
                     using (var cmd = new SqlCommand($@"
@@ -3705,7 +3716,7 @@ namespace IXVONOR.WPF.ViewModels
                               AND c.GIRISCIKISTIPI = 'C'
                               AND ISNULL(c.SILINIDIMI, 0) = 0)
                         ORDER BY h.KAYITZAMANI DESC", conn))
-                    using (var reader = cmd.ExecuteReader())
+                    using (var reader = TarihParametreleriniEkle(cmd).ExecuteReader())
                     {
                         while (reader.Read())
                         {
@@ -3729,17 +3740,17 @@ namespace IXVONOR.WPF.ViewModels
                                 PlakaId = reader["PLAKAID"] as int?,
                                 LojistikFirmaId = reader["LOJISTIKFIRMAID"] as int?,
                                 PartiId = reader["PARTIID"] as int?,
-                                Miktar = Convert.ToDouble(reader["MIKTAR"] ?? 0),
+                                Miktar = reader["MIKTAR"] != DBNull.Value ? Convert.ToDouble(reader["MIKTAR"]) : 0,
                                 BelgeNo = reader["BELGENO"]?.ToString() ?? "",
                                 Aciklama = reader["ACIKLAMA"]?.ToString() ?? "",
-                                Aktarildi = Convert.ToBoolean(reader["AKTARILDI"] ?? false),
+                                Aktarildi = reader["AKTARILDI"] != DBNull.Value && Convert.ToBoolean(reader["AKTARILDI"]),
                                 Silindi = reader["SILINIDIMI"] != DBNull.Value && Convert.ToBoolean(reader["SILINIDIMI"]),
                                 StokKodu = reader["STOKKODU"]?.ToString() ?? "",
                                 StokAdi = reader["STOKADI"]?.ToString() ?? "",
                                 EtiketNumarasi = reader["ETIKETNUMARASI"]?.ToString() ?? "",
-                                NetAgirlik = Convert.ToDouble(reader["NETAGIRLIK"] ?? 0),
+                                NetAgirlik = reader["NETAGIRLIK"] != DBNull.Value ? Convert.ToDouble(reader["NETAGIRLIK"]) : 0,
                                 Birim = reader["Birim"]?.ToString() ?? "ADET",
-                                BrutAgirlik = Convert.ToDouble(reader["BRUTAGIRLIK"] ?? 0),
+                                BrutAgirlik = reader["BRUTAGIRLIK"] != DBNull.Value ? Convert.ToDouble(reader["BRUTAGIRLIK"]) : 0,
                                 Dara = reader["DARA"] != DBNull.Value ? Convert.ToDouble(reader["DARA"]) : 0,
                                 SezonId = reader["SEZONID"] as int?,
                                 MusteriGosterim = string.Join(" - ", new[] { reader["MusteriKodu"]?.ToString(), reader["MusteriUnvan"]?.ToString() }.Where(x => !string.IsNullOrWhiteSpace(x))),
@@ -3753,10 +3764,18 @@ namespace IXVONOR.WPF.ViewModels
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                StatusMessage = $"Hareket listesi yüklenemedi: {ex.Message}";
                 return;
             }
+        }
+
+        private SqlCommand TarihParametreleriniEkle(SqlCommand cmd)
+        {
+            cmd.Parameters.Add("@TarihBas", SqlDbType.DateTime2).Value = _tarihFiltreBaslangic;
+            cmd.Parameters.Add("@TarihBit", SqlDbType.DateTime2).Value = _tarihFiltreBitis;
+            return cmd;
         }
 
         /// <summary>
