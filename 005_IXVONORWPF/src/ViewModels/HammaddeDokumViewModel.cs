@@ -691,7 +691,7 @@ namespace IXVONOR.WPF.ViewModels
                                     BolgeAdi = reader["BOLGEADI"]?.ToString(),
                                     UreticiAdi = reader["URETICIADI"]?.ToString(),
                                     AktarimZamani = Convert.ToDateTime(reader["KAYITZAMANI"]),
-                                    Silindimi = Convert.ToBoolean(reader["SILINIDIMI"]),
+                                    Silindimi = reader["SILINIDIMI"] != DBNull.Value && Convert.ToBoolean(reader["SILINIDIMI"]),
                                     SeleSayisi = reader["SELESAYISI"] != DBNull.Value ? Convert.ToInt32(reader["SELESAYISI"]) : 0,
                                     PaletId = reader["PALETID"] != DBNull.Value ? Convert.ToInt32(reader["PALETID"]) : (int?)null
                                 });
