@@ -190,9 +190,9 @@ namespace IXVONOR.WPF.ViewModels
                 int firmaNo = CurrentUserSession.SeciliFirmaNo ?? 126;
 
                 var bas = BaslangicTarihi.Date;
-                // The end date is widened to the last tick of that day so BETWEEN includes the
-                // whole selected day; 31.01 becomes 31.01 23:59:59.9999999.
-                var bit = BitisTarihi.Date.AddDays(1).AddTicks(-1);
+                // The end bound is the midnight after the selected end date and is exclusive, so
+                // the whole selected day is included; 31.01 becomes 01.02 00:00.
+                var bit = BitisTarihi.Date.AddDays(1);
                 // "(Tümü)" is the placeholder entry inserted by LoadSezonlar, so it means no
                 // season filter and the @Sezon clause and parameter are both skipped.
                 string sezon = (SeciliSezon != null && SeciliSezon != "(Tümü)") ? SeciliSezon : null;
@@ -230,7 +230,7 @@ namespace IXVONOR.WPF.ViewModels
                         WHERE h.EVRAKTIPI=12 AND h.GIRISCIKISTIPI='G' AND ISNULL(h.SILINIDIMI,0)=0
                           AND ( (h.ADRESKODU IS NULL OR h.ADRESKODU='')
                                 OR EXISTS(SELECT 1 FROM IXVONOR_HAREKETLER c2 WHERE c2.ETIKETNUMARASI=h.ETIKETNUMARASI AND c2.GIRISCIKISTIPI='C' AND ISNULL(c2.SILINIDIMI,0)=0) )
-                          AND h.TARIH BETWEEN @Bas AND @Bit";
+                          AND h.TARIH >= @Bas AND h.TARIH < @Bit";
                     if (sezon != null) sql += " AND h.SEZON = @Sezon";
                     // The status values must match the strings in Durumlar exactly; any other
                     // value, including "(Tümü)", adds no status clause. "Döküm Bekliyor" narrows
