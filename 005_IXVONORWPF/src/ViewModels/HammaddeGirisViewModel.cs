@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Linq;
 using System.Speech.Synthesis;
 using System.Windows;
@@ -892,6 +893,11 @@ namespace IXVONOR.WPF.ViewModels
                         EtiketIslemModu = EtiketIslemModu.Guncelle;
                         MevcutEtiketNumarasi = etNo;
                     }
+                    else
+                    {
+                        EtiketIslemModu = EtiketIslemModu.YeniKayit;
+                        MevcutEtiketNumarasi = null;
+                    }
 
                     // Listeden yüklenen kayıt teraziden okunmuş kabul edilir
                     TeraziOkundu = value.BrutAgirlik > 0;
@@ -1600,9 +1606,13 @@ namespace IXVONOR.WPF.ViewModels
                             // turn select a single plate.
                             if (lojistikFirmalari.Count == 1) SeciliLojistikFirma = lojistikFirmalari[0];
 
-                            Plakalar.Clear();
-                            foreach (var pl in plakalar) Plakalar.Add(pl);
-                            if (plakalar.Count == 1) SeciliPlaka = plakalar[0];
+                            // Firma seçiliyse plakalar o firmaya göre yüklenmiş olur
+                            if (SeciliLojistikFirma == null)
+                            {
+                                Plakalar.Clear();
+                                foreach (var pl in plakalar) Plakalar.Add(pl);
+                                if (plakalar.Count == 1) SeciliPlaka = plakalar[0];
+                            }
 
                             Ureticiler.Clear();
                             foreach (var u in allUreticiler) Ureticiler.Add(u);
@@ -1891,7 +1901,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var cmd = new SqlCommand(query, conn))
                     {
                         cmd.Parameters.AddWithValue("@Baslangic", TarihFiltreBaslangic);
-                        cmd.Parameters.AddWithValue("@Bitis", TarihFiltreBitis);
+                        cmd.Parameters.Add("@Bitis", System.Data.SqlDbType.DateTime2).Value = TarihFiltreBitis;
                         if (SeciliStok != null)
                         {
                             cmd.Parameters.AddWithValue("@StokId", SeciliStok.LogicalRef);
@@ -2006,9 +2016,16 @@ namespace IXVONOR.WPF.ViewModels
                 }
 
                 // 3. STOK YÜKLE
-                if (Stoklar.Any())
+                if (Stoklar.Any() || _cachedStoklar != null)
                 {
                     var stok = Stoklar.FirstOrDefault(s => s.LogicalRef == hareket.StokId);
+                    if (stok == null && _cachedStoklar != null)
+                    {
+                        // Arama filtresi stoğu gizliyorsa tam listeye dön
+                        stok = _cachedStoklar.FirstOrDefault(s => s.LogicalRef == hareket.StokId);
+                        if (stok != null)
+                            StokArama = "";
+                    }
                     if (stok != null)
                     {
                         // Stok seçimi, liste kendi işlerini bitirdikten sonra
@@ -2025,6 +2042,9 @@ namespace IXVONOR.WPF.ViewModels
                                 _isSettingStokFromHareket = true;
                                 SeciliStok = stok;
                                 _isSettingStokFromHareket = false;
+                                var birim = Birimler.FirstOrDefault(b => string.Equals(b.BirimKodu?.Trim(), hareket.Birim?.Trim(), StringComparison.OrdinalIgnoreCase));
+                                if (birim != null)
+                                    SeciliBirim = birim;
                             }));
                     }
                 }
@@ -2154,7 +2174,15 @@ namespace IXVONOR.WPF.ViewModels
                     }
                 }
 
-                // Plaka
+                // Lojistik Firma
+                if (hareket.LojistikFirmaId.HasValue && LojistikFirmalari.Any())
+                {
+                    var lojistik = LojistikFirmalari.FirstOrDefault(l => l.LogicalRef == hareket.LojistikFirmaId.Value);
+                    if (lojistik != null)
+                        SeciliLojistikFirma = lojistik;
+                }
+
+                // Plaka: selecting the firm reloads plates, so the plate is matched afterwards.
                 if (hareket.PlakaId.HasValue && Plakalar.Any())
                 {
                     var plaka = Plakalar.FirstOrDefault(p => p.LogicalRef == hareket.PlakaId.Value);
@@ -2162,22 +2190,18 @@ namespace IXVONOR.WPF.ViewModels
                         SeciliPlaka = plaka;
                 }
 
-                // Lojistik Firma
-                if (hareket.LojistikFirmaId.HasValue && LojistikFirmalari.Any())
-                {
-                    var lojistik = LojistikFirmalari.FirstOrDefault(l => l.LogicalRef == hareket.LojistikFirmaId.Value);
-                    // Selecting the firm reloads plates. A plate set earlier in this method may be
-                    // replaced by a lone plate of that firm.
-                    if (lojistik != null)
-                        SeciliLojistikFirma = lojistik;
-                }
-
                 // Parti
-                if (hareket.PartiId.HasValue && Partiler.Any())
+                if (hareket.PartiId.HasValue)
                 {
-                    var parti = Partiler.FirstOrDefault(p => p.LogicalRef == hareket.PartiId.Value);
-                    if (parti != null)
-                        SeciliParti = parti;
+                    // Partiler stok seçiminden sonra yüklenir; seçim ondan sonra yapılır.
+                    Application.Current.Dispatcher.BeginInvoke(
+                        System.Windows.Threading.DispatcherPriority.Background,
+                        new Action(() =>
+                        {
+                            var parti = Partiler.FirstOrDefault(p => p.LogicalRef == hareket.PartiId.Value);
+                            if (parti != null)
+                                SeciliParti = parti;
+                        }));
                 }
 
                 StatusMessage = $"Hareket yüklendi: {hareket.EtiketNumarasi}";
@@ -2370,7 +2394,7 @@ namespace IXVONOR.WPF.ViewModels
                 // with fewer than four fields returns null. A blank fourth field throws on [0], is
                 // caught, and also returns null.
                 if (parcalar.Length >= 4
-                    && double.TryParse(parcalar[3].Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[0], out double deger))
+                    && double.TryParse(parcalar[3].Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double deger))
                 {
                     return deger;
                 }
@@ -2967,7 +2991,8 @@ namespace IXVONOR.WPF.ViewModels
             Miktar = 1;
             SeleSayisi = 1;
             BrutAgirlik = 0;
-            NetAgirlik = 0;
+            _netAgirlik = 0;
+            OnPropertyChanged(nameof(NetAgirlik));
             OrjNet = 0;
             OrjBrut = 0;
             SelectedHareketOzeti = null;
@@ -3022,7 +3047,7 @@ namespace IXVONOR.WPF.ViewModels
                 {
                     conn.Open();
 
-                    // Seçili sezon yoksa tüm sezonların bugünkü kayıtlarını göster
+                    // Seçili sezon yoksa tüm sezonların seçili tarih aralığındaki kayıtlarını göster
                     string sezonFilter = SeciliSezon != null
                         ? "AND h.SEZONID = @SezonId"
                         : "";
@@ -3064,15 +3089,15 @@ namespace IXVONOR.WPF.ViewModels
                         FROM IXVONOR_HAREKETLER h
                         LEFT JOIN VIEW_IXVONOR_STOKLAR_{CurrentUserSession.SeciliFirmaNo ?? 126} s ON h.STOKID = s.LOGICALREF
                         WHERE h.EVRAKTIPI = 12
-                        AND h.TARIH >= @Bugun
+                        AND h.TARIH BETWEEN @Baslangic AND @Bitis
                         {sezonFilter}
                         ORDER BY h.KAYITZAMANI DESC";
 
                     using (var cmd = new SqlCommand(query, conn))
                     {
-                        // Only records dated from today's midnight onward are returned, whatever
-                        // date range is selected.
-                        cmd.Parameters.AddWithValue("@Bugun", DateTime.Today);
+                        // Only records within the selected date range are returned.
+                        cmd.Parameters.Add("@Baslangic", System.Data.SqlDbType.DateTime2).Value = TarihFiltreBaslangic;
+                        cmd.Parameters.Add("@Bitis", System.Data.SqlDbType.DateTime2).Value = TarihFiltreBitis;
                         if (SeciliSezon != null)
                         {
                             cmd.Parameters.AddWithValue("@SezonId", SeciliSezon.LogicalRef);
