@@ -246,7 +246,7 @@ namespace IXVONOR.WPF.ViewModels
                 switch (_mod)
                 {
                     case EtiketIslemModu.YeniKayit:
-                        etiketNo = YeniKayitVeYazdir();
+                        etiketNo = _etiketNumarasi ?? YeniKayitVeYazdir();
                         break;
                     case EtiketIslemModu.SadeceYazdir:
                         if (!_mevcutEtiketNumarasi.HasValue)
@@ -376,7 +376,8 @@ namespace IXVONOR.WPF.ViewModels
                 };
 
                 _context.Set<IxvonorHareketler>().Add(hareket);
-                _context.SaveChanges();
+                try { _context.SaveChanges(); }
+                catch { _context.Set<IxvonorHareketler>().Remove(hareket); throw; }
                 transaction.Commit();
 
                 // Display state is set only after commit, so the screen never shows a number that
