@@ -17,6 +17,7 @@ using System.Text;
 using IXVONOR.Services.Auth;
 using IXVONOR.Core.Helpers;
 using System.IO.Ports;
+using System.Globalization;
 
 namespace IXVONOR.WPF.ViewModels
 {
@@ -2029,8 +2030,8 @@ namespace IXVONOR.WPF.ViewModels
 
             OnPropertyChanged(nameof(TarihFiltreBaslangic));
             OnPropertyChanged(nameof(TarihFiltreBitis));
-            // The start and end dates are set and announced, but LoadHareketler filters only by
-            // season and customer.
+            // The start and end dates are set and announced, and LoadHareketler filters by them
+            // as well as by season and customer.
             LoadHareketOzeti();
         }
 
@@ -2225,9 +2226,9 @@ namespace IXVONOR.WPF.ViewModels
                 if (parts.Length >= 4)
                 {
                     string agirlik = parts[3].Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[0];
-                    // double.TryParse uses the current culture, so the decimal separator sent by
-                    // the scale must match the machine's culture settings.
-                    if (double.TryParse(agirlik, out double sonuc))
+                    // The value is parsed with the invariant culture, so a dot is always the
+                    // decimal separator whatever the machine's culture settings.
+                    if (double.TryParse(agirlik, NumberStyles.Float, CultureInfo.InvariantCulture, out double sonuc))
                         return sonuc;
                 }
             }
@@ -2712,7 +2713,8 @@ namespace IXVONOR.WPF.ViewModels
                     // Miktar/terazi alanları sıradaki palet için hazır
                     Miktar = 1;
                     BrutAgirlik = 0;
-                    NetAgirlik = 0;
+                    _netAgirlik = 0;
+                    OnPropertyChanged(nameof(NetAgirlik));
                     OrjNet = 0;
                     OrjBrut = 0;
                     SelectedHareketOzeti = null;
@@ -2771,7 +2773,8 @@ namespace IXVONOR.WPF.ViewModels
             Miktar = 1;
             SeleSayisi = 1;
             BrutAgirlik = 0;
-            NetAgirlik = 0;
+            _netAgirlik = 0;
+            OnPropertyChanged(nameof(NetAgirlik));
             OrjNet = 0;
             OrjBrut = 0;
             SelectedHareketOzeti = null;
@@ -2827,6 +2830,7 @@ namespace IXVONOR.WPF.ViewModels
                     {
                         whereClause += $" AND h.MUSTERIID = {SeciliMusteri.LogicalRef}";
                     }
+                    whereClause += " AND h.TARIH BETWEEN @TarihBas AND @TarihBit";
 
                     // İptal (C) kaydı olan etiketler listelenmez
                     using (var cmd = new SqlCommand($@"
@@ -2878,6 +2882,8 @@ namespace IXVONOR.WPF.ViewModels
                               AND ISNULL(c.SILINIDIMI, 0) = 0)
                         ORDER BY h.KAYITZAMANI DESC", con))
                     {
+                        cmd.Parameters.Add("@TarihBas", System.Data.SqlDbType.DateTime2).Value = TarihFiltreBaslangic;
+                        cmd.Parameters.Add("@TarihBit", System.Data.SqlDbType.DateTime2).Value = TarihFiltreBitis;
                         using (var reader = cmd.ExecuteReader())
                         {
                             while (reader.Read())
@@ -2885,7 +2891,7 @@ namespace IXVONOR.WPF.ViewModels
                                 list.Add(new HareketOzeti
                                 {
                                     LogicalRef = Convert.ToInt32(reader["LOGICALREF"] ?? 0),
-                                    StokId = Convert.ToInt32(reader["STOKID"] ?? 0),
+                                    StokId = reader["STOKID"] != DBNull.Value ? Convert.ToInt32(reader["STOKID"]) : 0,
                                     DepoId = reader["DEPOID"] as int?,
                                     AdresId = reader["ADRESID"] as int?,
                                     SeleId = reader["SELEID"] as int?,
@@ -2902,17 +2908,17 @@ namespace IXVONOR.WPF.ViewModels
                                     PlakaId = reader["PLAKAID"] as int?,
                                     LojistikFirmaId = reader["LOJISTIKFIRMAID"] as int?,
                                     PartiId = reader["PARTIID"] as int?,
-                                    Miktar = Convert.ToDouble(reader["MIKTAR"] ?? 0),
+                                    Miktar = reader["MIKTAR"] != DBNull.Value ? Convert.ToDouble(reader["MIKTAR"]) : 0,
                                     BelgeNo = reader["BELGENO"]?.ToString() ?? "",
                                     Aciklama = reader["ACIKLAMA"]?.ToString() ?? "",
-                                    Aktarildi = Convert.ToBoolean(reader["AKTARILDI"] ?? false),
+                                    Aktarildi = reader["AKTARILDI"] != DBNull.Value && Convert.ToBoolean(reader["AKTARILDI"]),
                                     Silindi = reader["SILINIDIMI"] != DBNull.Value && Convert.ToBoolean(reader["SILINIDIMI"]),
                                     StokKodu = reader["STOKKODU"]?.ToString() ?? "",
                                     StokAdi = reader["STOKADI"]?.ToString() ?? "",
                                     EtiketNumarasi = reader["ETIKETNUMARASI"]?.ToString() ?? "",
-                                    NetAgirlik = Convert.ToDouble(reader["NETAGIRLIK"] ?? 0),
+                                    NetAgirlik = reader["NETAGIRLIK"] != DBNull.Value ? Convert.ToDouble(reader["NETAGIRLIK"]) : 0,
                                     Birim = reader["Birim"]?.ToString() ?? "ADET",
-                                    BrutAgirlik = Convert.ToDouble(reader["BRUTAGIRLIK"] ?? 0),
+                                    BrutAgirlik = reader["BRUTAGIRLIK"] != DBNull.Value ? Convert.ToDouble(reader["BRUTAGIRLIK"]) : 0,
                                     Dara = reader["DARA"] != DBNull.Value ? Convert.ToDouble(reader["DARA"]) : 0,
                                     RenkId = reader["RENKID"] as int?,
                                     SezonId = reader["SEZONID"] as int?,
@@ -2929,7 +2935,7 @@ namespace IXVONOR.WPF.ViewModels
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex) { StatusMessage = "Hareket yükleme hatası: " + ex.Message; }
         }
 
         private void HareketSil(HareketOzeti hareket)
@@ -3250,16 +3256,17 @@ namespace IXVONOR.WPF.ViewModels
                     }
                 }
 
-                if (hareket.PlakaId.HasValue && Plakalar.Any())
-                {
-                    var plaka = Plakalar.FirstOrDefault(p => p.LogicalRef == hareket.PlakaId.Value);
-                    if (plaka != null) SeciliPlaka = plaka;
-                }
-
                 if (hareket.LojistikFirmaId.HasValue && LojistikFirmalari.Any())
                 {
                     var lojistik = LojistikFirmalari.FirstOrDefault(l => l.LogicalRef == hareket.LojistikFirmaId.Value);
                     if (lojistik != null) SeciliLojistikFirma = lojistik;
+                }
+
+                // Firma Plakalar'ı yeniden yükler, bu yüzden plaka firmadan sonra eşlenir
+                if (hareket.PlakaId.HasValue && Plakalar.Any())
+                {
+                    var plaka = Plakalar.FirstOrDefault(p => p.LogicalRef == hareket.PlakaId.Value);
+                    if (plaka != null) SeciliPlaka = plaka;
                 }
 
                 // Seçili etiketin müşterisini müşteri listesinden seç
