@@ -233,6 +233,10 @@ namespace IXVONOR.WPF.ViewModels
                         KayitZamani = DateTime.Now,
                         KayitEdenKullanici = currentUserId
                     };
+                    foreach (var entry in _context.ChangeTracker.Entries<IxvonorIsEmirleriEkKriter>().Where(e => e.State == EntityState.Added).ToList())
+                    {
+                        entry.State = EntityState.Detached;
+                    }
                     _repository.Add(entity);
                     StatusMessage = "Kriter eklendi";
                 }
