@@ -364,10 +364,12 @@ namespace IXVONOR.WPF.ViewModels
         /// </summary>
         private void LoadIsEmirleri()
         {
+            IxvonorDbContext context = null;
             try
             {
                 // ✓ Session ConnectionString kullan
                 string connectionString = IXVONOR.Services.Auth.CurrentUserSession.ConnectionString;
+                context = new IxvonorDbContext(connectionString);
                 int firmaNo = IXVONOR.Services.Auth.CurrentUserSession.SeciliFirmaNo ?? 126;
 
                 // Stok isimlerini ayrı bağlantıdan al
@@ -400,7 +402,7 @@ namespace IXVONOR.WPF.ViewModels
                 int sezonIdFiltre = sezonRef ?? 0;
 
                 // Yeni şema: Sezon kolon bazlı geliyor (kod/ref karışıklığı yok).
-                var isEmirleri = _context.Set<IxvonorIsEmri>()
+                var isEmirleri = context.Set<IxvonorIsEmri>()
                     .Where(ie => ie.Aktif &&
                                  (musteriFiltre == null || ie.MusteriId == musteriFiltre.Value) &&
                                  (sezonRef == null || ie.SezonId == sezonIdFiltre))
@@ -412,7 +414,7 @@ namespace IXVONOR.WPF.ViewModels
                 var uretilenlerTablo = WPF.Helpers.UretilenMiktarTablosu.Yukle(connectionString);
 
                 // Sezon adlarını tek seferden al (kod okunabilirliği)
-                var sezonAdiBySezonId = _context.Set<IxvonorSezonlar>()
+                var sezonAdiBySezonId = context.Set<IxvonorSezonlar>()
                     .Where(s => s.Aktif)
                     .ToList()
                     .ToDictionary(s => s.LogicalRef, s => s.Kodu);
@@ -442,7 +444,7 @@ namespace IXVONOR.WPF.ViewModels
                     // This runs one database query per work order to get the order number. A
                     // free-standing work order with SiparisId 0 finds no match and shows an empty
                     // order number.
-                    var siparis = _context.Set<IxvonorSiparisMaster>().FirstOrDefault(sm => sm.LogicalRef == ie.SiparisId);
+                    var siparis = context.Set<IxvonorSiparisMaster>().FirstOrDefault(sm => sm.LogicalRef == ie.SiparisId);
 
                     items.Add(new IsEmriDisplayItem
                     {
@@ -479,6 +481,10 @@ namespace IXVONOR.WPF.ViewModels
             catch (Exception ex)
             {
                 StatusMessage = "Hata: " + ex.Message;
+            }
+            finally
+            {
+                context?.Dispose();
             }
         }
 
