@@ -385,10 +385,11 @@ namespace IXVONOR.WPF.ViewModels
             {
                 await Task.Run(() =>
                 {
+                    using var db = new IxvonorDbContext(System.Configuration.ConfigurationManager.ConnectionStrings["IxvonorConnection"].ConnectionString);
                     var bitisTarihiErtesi = BitisTarihi.Date.AddDays(1);
-                    var pending = _context.SiparisDetay
-                        .Join(_context.SiparisMaster, detail => detail.SiparisId, master => master.LogicalRef, (detail, master) => new { detail, master })
-                        .Where(x => x.master.Onay && x.master.Aktif && x.detail.Aktif && x.master.Tarih >= BaslangicTarihi.Date && x.master.Tarih < bitisTarihiErtesi && (sezonRef == null || x.master.SezonId == sezonIdFiltre || x.master.SezonId == null) && !_context.IsEmirleri.Any(ie => ie.SiparisDetayId == x.detail.LogicalRef && ie.Aktif))
+                    var pending = db.SiparisDetay
+                        .Join(db.SiparisMaster, detail => detail.SiparisId, master => master.LogicalRef, (detail, master) => new { detail, master })
+                        .Where(x => x.master.Onay && x.master.Aktif && x.detail.Aktif && x.master.Tarih >= BaslangicTarihi.Date && x.master.Tarih < bitisTarihiErtesi && (sezonRef == null || x.master.SezonId == sezonIdFiltre || x.master.SezonId == null) && !db.IsEmirleri.Any(ie => ie.SiparisDetayId == x.detail.LogicalRef && ie.Aktif))
                         .Select(x => new SiparisDetayIsEmriItem
                         {
                             LogicalRef = x.detail.LogicalRef,
@@ -430,8 +431,8 @@ namespace IXVONOR.WPF.ViewModels
 
                     // Work orders are filtered by creation date, not by order date, and are listed
                     // newest first.
-                    var localIsEmirleri = _context.IsEmirleri
-                        .Join(_context.SiparisMaster, ie => ie.SiparisId, master => master.LogicalRef, (ie, master) => new { ie, master })
+                    var localIsEmirleri = db.IsEmirleri
+                        .Join(db.SiparisMaster, ie => ie.SiparisId, master => master.LogicalRef, (ie, master) => new { ie, master })
                         .Where(x => x.ie.Aktif && x.ie.KayitZamani >= BaslangicTarihi.Date && x.ie.KayitZamani < bitisTarihiErtesi && (sezonRef == null || x.ie.SezonId == sezonIdFiltre || x.ie.SezonId == null))
                         .OrderByDescending(x => x.ie.LogicalRef)
                         .Select(x => new IsEmriDisplayItem
@@ -453,13 +454,13 @@ namespace IXVONOR.WPF.ViewModels
 
                     var uretimTablosu = UretilenMiktarTablosu.Yukle(CurrentUserSession.ConnectionString);
                     // Üretim/miktar artık iş emri başına: aynı siparişten çoklu (parça/bölme) iş emri açildiginda her birinin kendi uretilenini göstersin
-                    var dictSezon = _context.Set<IxvonorSezonlar>().Where(s => s.Aktif)
+                    var dictSezon = db.Set<IxvonorSezonlar>().Where(s => s.Aktif)
                         .ToList().ToDictionary(s => s.LogicalRef, s => s.Kodu);
                     foreach (var ie in localIsEmirleri)
                     {
                         // The entity is read again for each work order to get its stock and order
                         // ids, because the display projection does not carry those fields.
-                        var localEntity = _context.IsEmirleri.FirstOrDefault(x => x.LogicalRef == ie.LogicalRef);
+                        var localEntity = db.IsEmirleri.FirstOrDefault(x => x.LogicalRef == ie.LogicalRef);
                         if (localEntity != null)
                         {
                             var st = _cachedStoklar?.FirstOrDefault(s => s.LogicalRef == localEntity.StokId);
@@ -1399,6 +1400,11 @@ namespace IXVONOR.WPF.ViewModels
                     catch
                     {
                         GuvenliRollback.Dene(transaction);
+                        // The QPRODUCT row inserted above is removed so it is not left without a local record.
+                        if (aktarildi) try { LogoQProductSil(isEmriNo, SeciliSiparis.StokId); } catch { }
+                        // The unsaved work order is dropped from the context so a later save does not insert it.
+                        foreach (var en in _context.ChangeTracker.Entries<IxvonorIsEmri>().Where(en => en.State == System.Data.Entity.EntityState.Added).ToList())
+                            en.State = System.Data.Entity.EntityState.Detached;
                         throw;
                     }
                 }
