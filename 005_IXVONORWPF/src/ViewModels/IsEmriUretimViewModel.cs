@@ -2298,10 +2298,11 @@ namespace IXVONOR.WPF.ViewModels
                 // Only the fourth comma-separated field is used, cut at its first space. For
                 // example, "A,B,C, 12.50 kg" gives 12.50. Lines with fewer than four fields give
                 // null. A blank fourth field makes the inner split empty, and the resulting index
-                // error is caught as null. TryParse uses the current culture's decimal separator.
+                // error is caught as null. TryParse uses the invariant culture, so a dot is the decimal separator.
                 string[] parcalar = message.Split(',');
                 if (parcalar.Length >= 4 &&
                     double.TryParse(parcalar[3].Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[0],
+                        System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture,
                         out double deger))
                     return deger;
             }
@@ -2741,7 +2742,8 @@ namespace IXVONOR.WPF.ViewModels
                     // Sıradaki palet için tartım değerleri sıfırlanır, miktar 1'e döner
                     Miktar = 1;
                     BrutAgirlik = 0;
-                    NetAgirlik = 0;
+                    _netAgirlik = 0;
+                    OnPropertyChanged(nameof(NetAgirlik));
                     OrjNet = 0;
                     OrjBrut = 0;
                     SelectedHareketOzeti = null;
@@ -2799,7 +2801,8 @@ namespace IXVONOR.WPF.ViewModels
             Miktar = 1;
             SeleSayisi = 1;
             BrutAgirlik = 0;
-            NetAgirlik = 0;
+            _netAgirlik = 0;
+            OnPropertyChanged(nameof(NetAgirlik));
             OrjNet = 0;
             OrjBrut = 0;
             SelectedHareketOzeti = null;
@@ -2908,6 +2911,13 @@ namespace IXVONOR.WPF.ViewModels
                                     // synchronously.
                                     SeciliStok = stok;
                                     _isSettingStokFromHareket = false;
+
+                                    // Partiler yeni stok için yeniden yüklendi, kayıtlı parti yeniden eşlenir
+                                    if (hareket.PartiId.HasValue)
+                                    {
+                                        var kayitliParti = Partiler.FirstOrDefault(p => p.LogicalRef == hareket.PartiId.Value);
+                                        if (kayitliParti != null) SeciliParti = kayitliParti;
+                                    }
 
                                     if (!string.IsNullOrWhiteSpace(hareket.Birim))
                                     {
@@ -3020,16 +3030,17 @@ namespace IXVONOR.WPF.ViewModels
                     }
                 }
 
-                if (hareket.PlakaId.HasValue && Plakalar.Any())
-                {
-                    var plaka = Plakalar.FirstOrDefault(p => p.LogicalRef == hareket.PlakaId.Value);
-                    if (plaka != null) SeciliPlaka = plaka;
-                }
-
                 if (hareket.LojistikFirmaId.HasValue && LojistikFirmalari.Any())
                 {
                     var lojistikFirma = LojistikFirmalari.FirstOrDefault(l => l.LogicalRef == hareket.LojistikFirmaId.Value);
                     if (lojistikFirma != null) SeciliLojistikFirma = lojistikFirma;
+                }
+
+                // Firma Plakalar'ı yeniden yükler, bu yüzden plaka firmadan sonra eşlenir
+                if (hareket.PlakaId.HasValue && Plakalar.Any())
+                {
+                    var plaka = Plakalar.FirstOrDefault(p => p.LogicalRef == hareket.PlakaId.Value);
+                    if (plaka != null) SeciliPlaka = plaka;
                 }
 
                 if (hareket.PartiId.HasValue && Partiler.Any())
@@ -3172,11 +3183,12 @@ namespace IXVONOR.WPF.ViewModels
                         FROM IXVONOR_HAREKETLER h
                         LEFT JOIN VIEW_IXVONOR_STOKLAR_{firmaNo} s ON h.STOKID = s.LOGICALREF
                         WHERE h.EVRAKTIPI = 2
+                        AND h.TARIH >= @Bas AND h.TARIH <= @Bit
                         {isemriFiltre}
                         ORDER BY h.KAYITZAMANI DESC";
 
                     using (var cmd = new SqlCommand(sql, conn2))
-                    using (var reader = cmd.ExecuteReader())
+                    using (var reader = TarihParametreleriniEkle(cmd).ExecuteReader())
                     {
                         while (reader.Read())
                         {
@@ -3225,6 +3237,13 @@ namespace IXVONOR.WPF.ViewModels
             catch (Exception)
             {
             }
+        }
+
+        private SqlCommand TarihParametreleriniEkle(SqlCommand cmd)
+        {
+            cmd.Parameters.Add("@Bas", System.Data.SqlDbType.DateTime2).Value = TarihFiltreBaslangic;
+            cmd.Parameters.Add("@Bit", System.Data.SqlDbType.DateTime2).Value = TarihFiltreBitis;
+            return cmd;
         }
 
         /// <summary>
