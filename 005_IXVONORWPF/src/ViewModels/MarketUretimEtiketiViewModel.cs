@@ -269,7 +269,7 @@ namespace IXVONOR.WPF.ViewModels
                 switch (_mod)
                 {
                     case EtiketIslemModu.YeniKayit:
-                        etiketNo = YeniKayitVeYazdir();
+                        etiketNo = _etiketNumarasi ?? YeniKayitVeYazdir();
                         break;
 
                     case EtiketIslemModu.SadeceYazdir:
@@ -417,7 +417,8 @@ namespace IXVONOR.WPF.ViewModels
                     };
 
                     _context.Set<IxvonorHareketler>().Add(hareket);
-                    _context.SaveChanges();
+                    try { _context.SaveChanges(); }
+                    catch { _context.Set<IxvonorHareketler>().Remove(hareket); throw; }
                     trans.Commit();
 
                     // The label number, QR code and change notifications are set only after
