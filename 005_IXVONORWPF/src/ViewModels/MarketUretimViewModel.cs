@@ -1142,6 +1142,11 @@ namespace IXVONOR.WPF.ViewModels
                         EtiketIslemModu = EtiketIslemModu.Guncelle;
                         MevcutEtiketNumarasi = etiketNo;
                     }
+                    else
+                    {
+                        EtiketIslemModu = EtiketIslemModu.YeniKayit;
+                        MevcutEtiketNumarasi = null;
+                    }
 
                     // Brüt ağırlığı olan kayıt tartılmış kabul edilir
                     TeraziOkundu = value.BrutAgirlik > 0;
@@ -1224,9 +1229,16 @@ namespace IXVONOR.WPF.ViewModels
                     LoadLookupVerileri();
 
                 // Sonra stoku ayarla
-                if (Stoklar.Any())
+                if (Stoklar.Any() || _cachedStoklar != null)
                 {
                     var stok = Stoklar.FirstOrDefault(s => s.LogicalRef == hareket.StokId);
+                    if (stok == null && _cachedStoklar != null)
+                    {
+                        // Arama filtresi stoğu gizliyorsa tam listeye dön
+                        stok = _cachedStoklar.FirstOrDefault(s => s.LogicalRef == hareket.StokId);
+                        if (stok != null)
+                            StokArama = "";
+                    }
                     if (stok != null)
                     {
                         // Stok, birim ve dara ComboBox yeniden çizildikten sonra atanır
@@ -1349,24 +1361,29 @@ namespace IXVONOR.WPF.ViewModels
                     }
                 }
 
+                if (hareket.LojistikFirmaId.HasValue && LojistikFirmalari.Any())
+                {
+                    var lojistik = LojistikFirmalari.FirstOrDefault(l => l.LogicalRef == hareket.LojistikFirmaId.Value);
+                    if (lojistik != null) SeciliLojistikFirma = lojistik;
+                }
+
+                // Setting the logistics firm reloads Plakalar, so the plate is matched afterwards.
                 if (hareket.PlakaId.HasValue && Plakalar.Any())
                 {
                     var plaka = Plakalar.FirstOrDefault(p => p.LogicalRef == hareket.PlakaId.Value);
                     if (plaka != null) SeciliPlaka = plaka;
                 }
 
-                if (hareket.LojistikFirmaId.HasValue && LojistikFirmalari.Any())
+                if (hareket.PartiId.HasValue)
                 {
-                    var lojistik = LojistikFirmalari.FirstOrDefault(l => l.LogicalRef == hareket.LojistikFirmaId.Value);
-                    // Setting the logistics firm reloads plates. Because this runs after the plate
-                    // was restored above, the plate list is rebuilt and may re-select.
-                    if (lojistik != null) SeciliLojistikFirma = lojistik;
-                }
-
-                if (hareket.PartiId.HasValue && Partiler.Any())
-                {
-                    var parti = Partiler.FirstOrDefault(p => p.LogicalRef == hareket.PartiId.Value);
-                    if (parti != null) SeciliParti = parti;
+                    // Partiler stok seçiminden sonra yüklenir; seçim ondan sonra yapılır.
+                    Application.Current.Dispatcher.BeginInvoke(
+                        System.Windows.Threading.DispatcherPriority.Background,
+                        new Action(() =>
+                        {
+                            var parti = Partiler.FirstOrDefault(p => p.LogicalRef == hareket.PartiId.Value);
+                            if (parti != null) SeciliParti = parti;
+                        }));
                 }
 
                 StatusMessage = $"Hareket yüklendi: {hareket.EtiketNumarasi}";
@@ -2582,9 +2599,13 @@ namespace IXVONOR.WPF.ViewModels
                             foreach (var l in lojistikFirmalari) LojistikFirmalari.Add(l);
                             if (lojistikFirmalari.Count == 1) SeciliLojistikFirma = lojistikFirmalari[0];
 
-                            Plakalar.Clear();
-                            foreach (var p in plakalar) Plakalar.Add(p);
-                            if (plakalar.Count == 1) SeciliPlaka = plakalar[0];
+                            // Firma seçiliyse plakalar o firmaya göre yüklenmiş olur
+                            if (SeciliLojistikFirma == null)
+                            {
+                                Plakalar.Clear();
+                                foreach (var p in plakalar) Plakalar.Add(p);
+                                if (plakalar.Count == 1) SeciliPlaka = plakalar[0];
+                            }
 
                             Ureticiler.Clear();
                             foreach (var u in allUreticiler) Ureticiler.Add(u);
@@ -3094,9 +3115,9 @@ namespace IXVONOR.WPF.ViewModels
                     // token. For example, "ST,GS,01, 12.50 kg" yields "12.50". Fewer than four
                     // fields gives null.
                     string degerStr = ayrilmis[3].Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[0];
-                    // double.TryParse uses the current culture, so the decimal separator the scale
-                    // sends must match it.
-                    if (double.TryParse(degerStr, out double deger))
+                    // The scale sends a dot as decimal separator, so the value is parsed with the
+                    // invariant culture.
+                    if (double.TryParse(degerStr, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double deger))
                     {
                         return deger;
                     }
@@ -3559,7 +3580,8 @@ namespace IXVONOR.WPF.ViewModels
                     // Stok ve iş emri seçimi korunur
                     Miktar          = 1;
                     BrutAgirlik     = 0;
-                    NetAgirlik      = 0;
+                    _netAgirlik     = 0;
+                    OnPropertyChanged(nameof(NetAgirlik));
                     OrjNet          = 0;
                     OrjBrut         = 0;
                     SelectedHareketOzeti = null;
@@ -3620,7 +3642,8 @@ namespace IXVONOR.WPF.ViewModels
             // Unlike the save-from-label path, an update also resets the crate count to 1.
             SeleSayisi = 1;
             BrutAgirlik = 0;
-            NetAgirlik = 0;
+            _netAgirlik = 0;
+            OnPropertyChanged(nameof(NetAgirlik));
             OrjNet = 0;
             OrjBrut = 0;
             SelectedHareketOzeti = null;
@@ -3670,7 +3693,8 @@ namespace IXVONOR.WPF.ViewModels
 
                     string filterClause = "";
                     // Season and customer ids are appended as integers from the selected items.
-                    // With neither selected, all EVRAKTIPI 15 movements are listed.
+                    // With neither selected, all EVRAKTIPI 15 movements in the date range are listed.
+                    filterClause += " AND h.TARIH BETWEEN @TarihBas AND @TarihBit";
                     if (SeciliSezon != null)
                     {
                         filterClause += $" AND h.SEZONID = {SeciliSezon.LogicalRef}";
@@ -3723,46 +3747,50 @@ namespace IXVONOR.WPF.ViewModels
                     // Placeholder {0} is the company number in the view name, and {1} is the
                     // optional filter clause.
                     using (var cmd = new System.Data.SqlClient.SqlCommand(string.Format(query, firmaNo, filterClause), conn))
-                    using (var reader = cmd.ExecuteReader())
                     {
-                        while (reader.Read())
+                        cmd.Parameters.Add("@TarihBas", System.Data.SqlDbType.DateTime2).Value = _tarihFiltreBaslangic;
+                        cmd.Parameters.Add("@TarihBit", System.Data.SqlDbType.DateTime2).Value = _tarihFiltreBitis;
+                        using (var reader = cmd.ExecuteReader())
                         {
-                            list.Add(new HareketOzeti
+                            while (reader.Read())
                             {
-                                LogicalRef = Convert.ToInt32(reader["LOGICALREF"] ?? 0),
-                                StokId = Convert.ToInt32(reader["STOKID"] ?? 0),
-                                DepoId = reader["DEPOID"] as int?,
-                                AdresId = reader["ADRESID"] as int?,
-                                SeleId = reader["SELEID"] as int?,
-                                SeleSayisi = reader["SELESAYISI"] as int?,
-                                PaletId = reader["PALETID"] as int?,
-                                TransPaletId = reader["TRANSPALETID"] as int?,
-                                BolgeId = reader["BOLGEID"] as int?,
-                                KaliteId = reader["KALITEID"] as int?,
-                                MakineId = reader["MAKINEID"] as int?,
-                                VardiyaId = reader["VARDIYAID"] as int?,
-                                GgnLotNoId = reader["GGNLOTNOID"] as int?,
-                                CesitId = reader["CESITID"] as int?,
-                                UreticiId = reader["URETICIID"] as int?,
-                                PlakaId = reader["PLAKAID"] as int?,
-                                LojistikFirmaId = reader["LOJISTIKFIRMAID"] as int?,
-                                PartiId = reader["PARTIID"] as int?,
-                                Miktar = Convert.ToDouble(reader["MIKTAR"] ?? 0),
-                                BelgeNo = reader["BELGENO"]?.ToString() ?? "",
-                                Aciklama = reader["ACIKLAMA"]?.ToString() ?? "",
-                                Aktarildi = Convert.ToBoolean(reader["AKTARILDI"] ?? false),
-                                Silindi = reader["SILINIDIMI"] != DBNull.Value && Convert.ToBoolean(reader["SILINIDIMI"]),
-                                StokKodu = reader["STOKKODU"]?.ToString() ?? "",
-                                StokAdi = reader["STOKADI"]?.ToString() ?? "",
-                                EtiketNumarasi = reader["ETIKETNUMARASI"]?.ToString() ?? "",
-                                NetAgirlik = Convert.ToDouble(reader["NETAGIRLIK"] ?? 0),
-                                Birim = reader["Birim"]?.ToString() ?? "ADET",
-                                BrutAgirlik = Convert.ToDouble(reader["BRUTAGIRLIK"] ?? 0),
-                                Dara = reader["DARA"] != DBNull.Value ? Convert.ToDouble(reader["DARA"]) : 0,
-                                SezonId = reader["SEZONID"] as int?,
-                                HareketSayisi = 1
-                            });
-                        }
+                                list.Add(new HareketOzeti
+                                {
+                                    LogicalRef = Convert.ToInt32(reader["LOGICALREF"] ?? 0),
+                                    StokId = Convert.ToInt32(reader["STOKID"] ?? 0),
+                                    DepoId = reader["DEPOID"] as int?,
+                                    AdresId = reader["ADRESID"] as int?,
+                                    SeleId = reader["SELEID"] as int?,
+                                    SeleSayisi = reader["SELESAYISI"] as int?,
+                                    PaletId = reader["PALETID"] as int?,
+                                    TransPaletId = reader["TRANSPALETID"] as int?,
+                                    BolgeId = reader["BOLGEID"] as int?,
+                                    KaliteId = reader["KALITEID"] as int?,
+                                    MakineId = reader["MAKINEID"] as int?,
+                                    VardiyaId = reader["VARDIYAID"] as int?,
+                                    GgnLotNoId = reader["GGNLOTNOID"] as int?,
+                                    CesitId = reader["CESITID"] as int?,
+                                    UreticiId = reader["URETICIID"] as int?,
+                                    PlakaId = reader["PLAKAID"] as int?,
+                                    LojistikFirmaId = reader["LOJISTIKFIRMAID"] as int?,
+                                    PartiId = reader["PARTIID"] as int?,
+                                    Miktar = Convert.ToDouble(reader["MIKTAR"] ?? 0),
+                                    BelgeNo = reader["BELGENO"]?.ToString() ?? "",
+                                    Aciklama = reader["ACIKLAMA"]?.ToString() ?? "",
+                                    Aktarildi = Convert.ToBoolean(reader["AKTARILDI"] ?? false),
+                                    Silindi = reader["SILINIDIMI"] != DBNull.Value && Convert.ToBoolean(reader["SILINIDIMI"]),
+                                    StokKodu = reader["STOKKODU"]?.ToString() ?? "",
+                                    StokAdi = reader["STOKADI"]?.ToString() ?? "",
+                                    EtiketNumarasi = reader["ETIKETNUMARASI"]?.ToString() ?? "",
+                                    NetAgirlik = Convert.ToDouble(reader["NETAGIRLIK"] ?? 0),
+                                    Birim = reader["Birim"]?.ToString() ?? "ADET",
+                                    BrutAgirlik = Convert.ToDouble(reader["BRUTAGIRLIK"] ?? 0),
+                                    Dara = reader["DARA"] != DBNull.Value ? Convert.ToDouble(reader["DARA"]) : 0,
+                                    SezonId = reader["SEZONID"] as int?,
+                                    HareketSayisi = 1
+                                });
+                            }
+                    }
                     }
 
                     // Replaces the whole collection, which also runs CalculateTotals through the
