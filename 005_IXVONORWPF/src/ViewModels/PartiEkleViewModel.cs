@@ -89,7 +89,15 @@ namespace IXVONOR.WPF.ViewModels
                 // Saved directly through the context, with no repository. SaveChanges makes the
                 // row visible before the intake screen reloads.
                 _context.Set<IxvonorPartiler>().Add(parti);
-                _context.SaveChanges();
+                try
+                {
+                    _context.SaveChanges();
+                }
+                catch
+                {
+                    _context.Set<IxvonorPartiler>().Remove(parti);
+                    throw;
+                }
                 StatusMessage = "Parti başarıyla kaydedildi.";
                 BilgiMesajWindow.Goster("Başarılı", "Parti başarıyla kaydedildi.", BilgiMesajWindow.BilgiTipi.Basari);
 
