@@ -76,7 +76,15 @@ namespace IXVONOR.WPF.ViewModels
 
                 _context.Set<IxvonorPlakalar>().Add(yeniPlaka);
                 // SaveChanges fills in the generated LogicalRef, which is read back just below.
-                _context.SaveChanges();
+                try
+                {
+                    _context.SaveChanges();
+                }
+                catch
+                {
+                    _context.Set<IxvonorPlakalar>().Remove(yeniPlaka);
+                    throw;
+                }
                 
                 // Oluşturulan plaka ID'sini kaydet
                 EklenenPlakaId = yeniPlaka.LogicalRef;
