@@ -13,7 +13,7 @@ namespace IXVONOR.WPF.ViewModels
     public class RaporlarViewModel : BaseViewModel
     {
         // Saat/dakika filtreleri: gün sınırları 00:00-23:59. Belirtilirse
-        // bitiş, aralığın sonuna kadar tam dahil (23:59:59,999).
+        // bitiş, aralığın sonuna kadar tam dahil (23:59:59,997).
         private int _baslangicSaat, _baslangicDakika;
 
         // ── Tarih & Saat ─────────────────────────────────
@@ -549,12 +549,12 @@ namespace IXVONOR.WPF.ViewModels
                 // 0, so 14:30 means from 14:30:00.
                 DateTime bas = BaslangicTarihi.Date.Add(new TimeSpan(BaslangicSaat, BaslangicDakika, 0));
                 // The end is built at second 59 of the chosen minute; with the next line it
-                // reaches 23:59:59.999 by default, so the whole last day is included.
+                // reaches 23:59:59.997 by default, so the whole last day is included.
                 DateTime bit = BitisTarihi.Date.Add(new TimeSpan(BitisSaat, BitisDakika, 59));
-                // The 999 ms pads the end to the last instant of the chosen minute.
-                // SqlDbType.DateTime stores time in 1/300 s steps, so the value sent may round to
-                // the next step.
-                DateTime bitAraligi = bit.AddMilliseconds(999);
+                // The 997 ms pads the end to the last instant of the chosen minute.
+                // SqlDbType.DateTime stores time in 1/300 s steps, and .997 is the last step
+                // within the same second, so the value sent does not round up.
+                DateTime bitAraligi = bit.AddMilliseconds(997);
                 // If the end comes before the start, the two bounds are swapped instead of running
                 // a query that can return nothing.
                 if (bitAraligi < bas) { var t = bas; bas = bitAraligi; bitAraligi = t; }
