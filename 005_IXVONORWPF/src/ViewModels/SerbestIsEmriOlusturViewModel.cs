@@ -597,61 +597,63 @@ namespace IXVONOR.WPF.ViewModels
             {
                 await Task.Run(() =>
                 {
-                    // The end date is taken as exclusive next midnight so records saved at any
-                    // time on BitisTarihi are included. Example: 10.03 becomes < 11.03 00:00.
-                    var bitisTarihiErtesi = BitisTarihi.Date.AddDays(1);
-
-                    // Serbest iş emri = IsEmriTipi == 2
-                    // Sezonu olmayan serbest iş emirleri de listelenir
-                    var localIsEmirleri = _context.IsEmirleri
-                        .Where(ie => ie.Aktif
-                            && ie.IsEmriTipi == 2
-                            && ie.KayitZamani >= BaslangicTarihi.Date 
-                            && ie.KayitZamani < bitisTarihiErtesi
-                            && ((sezonRef == null || ie.SezonId == sezonIdFiltre) || ie.SezonId == null))
-                        .OrderByDescending(ie => ie.LogicalRef)
-                        .Select(ie => new IsEmriDisplayItem
-                        {
-                            LogicalRef = ie.LogicalRef,
-                            IsEmriNo = ie.IsEmriNo,
-                            UretimNoktasi = ie.UretimNoktasi,
-                            PartiNo = ie.PartiNo,
-                            SiparisNo = "Serbest İş Emri", // Sipariş yok, bu alan Serbest İş Emri göster
-                            BelgeNumarasi = ie.BelgeNumarasi,
-                            StokKodu = "", // Doldurulacak
-                            StokAdi = "",  // Doldurulacak
-                            Miktar = ie.Miktar,
-                            BirimKodu = ie.BirimKodu,
-                            Tarih = ie.KayitZamani,
-                            LogoFisNo = ie.LogoFisNo,
-                            Aktarildi = ie.Aktarildi
-                        })
-                        .ToList();
-
-                    var uretimTablo = IXVONOR.WPF.Helpers.UretilenMiktarTablosu.Yukle(IXVONOR.Services.Auth.CurrentUserSession.ConnectionString);
-
-                    // Önbellek (cache) kullanarak stok ve sezon adlarını oku
-                    var sezonDict = _context.Set<IxvonorSezonlar>()
-                        .Where(s => s.Aktif)
-                        .ToList()
-                        .ToDictionary(s => s.LogicalRef, s => s.Kodu);
-
-                    // Each row is reloaded from the context to get StokId and the order
-                    // references, which the projection does not carry. This costs one query per
-                    // listed row.
-                    foreach (var ie in localIsEmirleri)
+                    using (var context = new IxvonorDbContext(CurrentUserSession.ConnectionString))
                     {
-                        var localEntity = _context.IsEmirleri.FirstOrDefault(x => x.LogicalRef == ie.LogicalRef);
-                        if (localEntity != null)
+                        // The end date is taken as exclusive next midnight so records saved at any
+                        // time on BitisTarihi are included. Example: 10.03 becomes < 11.03 00:00.
+                        var bitisTarihiErtesi = BitisTarihi.Date.AddDays(1);
+
+                        // Serbest iş emri = IsEmriTipi == 2
+                        // Sezonu olmayan serbest iş emirleri de listelenir
+                        var localIsEmirleri = context.IsEmirleri
+                            .Where(ie => ie.Aktif
+                                && ie.IsEmriTipi == 2
+                                && ie.KayitZamani >= BaslangicTarihi.Date 
+                                && ie.KayitZamani < bitisTarihiErtesi
+                                && ((sezonRef == null || ie.SezonId == sezonIdFiltre) || ie.SezonId == null))
+                            .OrderByDescending(ie => ie.LogicalRef)
+                            .Select(ie => new IsEmriDisplayItem
+                            {
+                                LogicalRef = ie.LogicalRef,
+                                IsEmriNo = ie.IsEmriNo,
+                                UretimNoktasi = ie.UretimNoktasi,
+                                PartiNo = ie.PartiNo,
+                                SiparisNo = "Serbest İş Emri", // Sipariş yok, bu alan Serbest İş Emri göster
+                                BelgeNumarasi = ie.BelgeNumarasi,
+                                StokKodu = "", // Doldurulacak
+                                StokAdi = "",  // Doldurulacak
+                                Miktar = ie.Miktar,
+                                BirimKodu = ie.BirimKodu,
+                                Tarih = ie.KayitZamani,
+                                LogoFisNo = ie.LogoFisNo,
+                                Aktarildi = ie.Aktarildi
+                            })
+                            .ToList();
+
+                        var uretimTablo = IXVONOR.WPF.Helpers.UretilenMiktarTablosu.Yukle(IXVONOR.Services.Auth.CurrentUserSession.ConnectionString);
+
+                        // Önbellek (cache) kullanarak stok ve sezon adlarını oku
+                        var sezonDict = context.Set<IxvonorSezonlar>()
+                            .Where(s => s.Aktif)
+                            .ToList()
+                            .ToDictionary(s => s.LogicalRef, s => s.Kodu);
+
+                        // Each row is reloaded from the context to get StokId and the order
+                        // references, which the projection does not carry. This costs one query per
+                        // listed row.
+                        foreach (var ie in localIsEmirleri)
                         {
-                            // Stock names come from the in-memory cache; stocks filtered out of
-                            // the cache show empty code and name.
-                            var stok = _cachedStoklar?.FirstOrDefault(s => s.LogicalRef == localEntity.StokId);
-                            ie.StokKodu = stok?.StokKodu ?? "";
-                            ie.StokAdi = stok?.StokAdi ?? "";
-                            ie.UretilenMiktar = uretimTablo.Getir(localEntity.LogicalRef, localEntity.StokId, localEntity.SiparisId, localEntity.SiparisDetayId);
-                            ie.SezonAdi = localEntity.SezonId.HasValue && sezonDict.TryGetValue(localEntity.SezonId.Value, out var k) ? k : "";
-                        }
+                            var localEntity = context.IsEmirleri.FirstOrDefault(x => x.LogicalRef == ie.LogicalRef);
+                            if (localEntity != null)
+                            {
+                                // Stock names come from the in-memory cache; stocks filtered out of
+                                // the cache show empty code and name.
+                                var stok = _cachedStoklar?.FirstOrDefault(s => s.LogicalRef == localEntity.StokId);
+                                ie.StokKodu = stok?.StokKodu ?? "";
+                                ie.StokAdi = stok?.StokAdi ?? "";
+                                ie.UretilenMiktar = uretimTablo.Getir(localEntity.LogicalRef, localEntity.StokId, localEntity.SiparisId, localEntity.SiparisDetayId);
+                                ie.SezonAdi = localEntity.SezonId.HasValue && sezonDict.TryGetValue(localEntity.SezonId.Value, out var k) ? k : "";
+                            }
                     }
 
                     // The ObservableCollection is bound to the grid, so it is replaced on the UI
@@ -664,6 +666,7 @@ namespace IXVONOR.WPF.ViewModels
                             IsEmirleri.Add(item);
                         }
                     });
+                    }
                 });
 
                 StatusMessage = "Hazır";
@@ -1492,6 +1495,11 @@ namespace IXVONOR.WPF.ViewModels
                     catch
                     {
                         IXVONOR.WPF.Helpers.GuvenliRollback.Dene(transaction);
+                        // Remove the ERP production row inserted above so it is not left without a local record.
+                        try { LogoQProductSil(ficheNo); } catch { }
+                        // The unsaved work order is dropped from the context so a later save does not insert it.
+                        foreach (var en in _context.ChangeTracker.Entries<IxvonorIsEmri>().Where(en => en.State == System.Data.Entity.EntityState.Added).ToList())
+                            en.State = System.Data.Entity.EntityState.Detached;
                         throw;
                     }
                 }
