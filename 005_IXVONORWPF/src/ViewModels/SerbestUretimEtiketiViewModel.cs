@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using System.Windows.Media;
 using IXVONOR.WPF.Helpers;
+using System.Data.Entity;
 
 namespace IXVONOR.WPF.ViewModels
 {
@@ -202,7 +203,7 @@ namespace IXVONOR.WPF.ViewModels
                 switch (_mod)
                 {
                     case EtiketIslemModu.YeniKayit:
-                        kaydedilenEtiket = YeniKayitVeYazdir();
+                        kaydedilenEtiket = _etiketNumarasi ?? YeniKayitVeYazdir();
                         break;
 
                     case EtiketIslemModu.SadeceYazdir:
@@ -270,6 +271,7 @@ namespace IXVONOR.WPF.ViewModels
         {
                 using (var transaction = _context.Database.BeginTransaction())
                 {
+                    IxvonorHareketler hareket = null;
                     try
                     {
                         // The label number is taken inside the same transaction as the insert and
@@ -277,7 +279,7 @@ namespace IXVONOR.WPF.ViewModels
                         // carrying that number.
                         var uretilenEtiketNumarasi = EtiketNoUretici.YeniNumara(_context);
 
-                        var hareket = new IxvonorHareketler
+                        hareket = new IxvonorHareketler
                         {
                             KayitZamani = DateTime.Now,
                             KayitEdenKullanici = CurrentUserSession.User?.LogicalRef ?? 0,
@@ -365,6 +367,8 @@ namespace IXVONOR.WPF.ViewModels
                     catch
                     {
                         IXVONOR.WPF.Helpers.GuvenliRollback.Dene(transaction);
+                        if (hareket != null)
+                            _context.Entry(hareket).State = EntityState.Detached;
                         throw;
                     }
                 }
