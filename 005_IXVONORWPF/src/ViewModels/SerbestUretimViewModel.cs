@@ -931,6 +931,11 @@ namespace IXVONOR.WPF.ViewModels
                         EtiketIslemModu = EtiketIslemModu.Guncelle;
                         MevcutEtiketNumarasi = etiketNo;
                     }
+                    else
+                    {
+                        EtiketIslemModu = EtiketIslemModu.YeniKayit;
+                        MevcutEtiketNumarasi = null;
+                    }
 
                     // A loaded row counts as weighed only if it has a stored gross above 0.
                     TeraziOkundu = value.BrutAgirlik > 0;
@@ -1004,9 +1009,11 @@ namespace IXVONOR.WPF.ViewModels
                 // the same lists.
                 if (sezonDegisti) LoadLookupVerileri();
 
-                if (Stoklar.Any())
+                if (Stoklar.Any() || (_cachedStoklar?.Any() ?? false))
                 {
-                    var stok = Stoklar.FirstOrDefault(s => s.LogicalRef == hareket.StokId);
+                    var stok = (_cachedStoklar ?? Stoklar.ToList()).FirstOrDefault(s => s.LogicalRef == hareket.StokId);
+                    // Arama filtresi stoğu gizliyorsa tam listeye dön
+                    if (stok != null && !Stoklar.Contains(stok)) StokArama = "";
                     if (stok != null)
                     {
                         // Stok ve birim, birimler yüklendikten sonra arka planda ayarlanır
@@ -1132,25 +1139,30 @@ namespace IXVONOR.WPF.ViewModels
                     }
                 }
 
-                if (hareket.PlakaId.HasValue && Plakalar.Any())
-                {
-                    var plaka = Plakalar.FirstOrDefault(p => p.LogicalRef == hareket.PlakaId.Value);
-                    if (plaka != null) SeciliPlaka = plaka;
-                }
-
-                // Setting the logistics company reloads Plakalar from the database, which happens
-                // after the plate lookup above, so the plate chosen from the previous list may no
-                // longer be in Plakalar.
                 if (hareket.LojistikFirmaId.HasValue && LojistikFirmalari.Any())
                 {
                     var lojistik = LojistikFirmalari.FirstOrDefault(l => l.LogicalRef == hareket.LojistikFirmaId.Value);
                     if (lojistik != null) SeciliLojistikFirma = lojistik;
                 }
 
-                if (hareket.PartiId.HasValue && Partiler.Any())
+                // Setting the logistics company reloads Plakalar from the database, so the plate
+                // is matched afterwards.
+                if (hareket.PlakaId.HasValue && Plakalar.Any())
                 {
-                    var parti = Partiler.FirstOrDefault(p => p.LogicalRef == hareket.PartiId.Value);
-                    if (parti != null) SeciliParti = parti;
+                    var plaka = Plakalar.FirstOrDefault(p => p.LogicalRef == hareket.PlakaId.Value);
+                    if (plaka != null) SeciliPlaka = plaka;
+                }
+
+                if (hareket.PartiId.HasValue)
+                {
+                    // Partiler stok seçiminden sonra yüklenir; seçim ondan sonra yapılır.
+                    Application.Current.Dispatcher.BeginInvoke(
+                        System.Windows.Threading.DispatcherPriority.Background,
+                        new Action(() =>
+                        {
+                            var parti = Partiler.FirstOrDefault(p => p.LogicalRef == hareket.PartiId.Value);
+                            if (parti != null) SeciliParti = parti;
+                        }));
                 }
 
                 // Hareketteki müşteriyi listede seç
@@ -2114,12 +2126,15 @@ namespace IXVONOR.WPF.ViewModels
                             GgnLotNolar.Clear(); foreach (var g in ggnLotNolar) GgnLotNolar.Add(g);
                             if (ggnLotNolar.Count == 1) SeciliGgnLotNo = ggnLotNolar[0];
                             LojistikFirmalari.Clear(); foreach (var l in lojistikFirmalari) LojistikFirmalari.Add(l);
-                            // Selecting the only logistics company runs LoadPlakalar, which may
-                            // already fill Plakalar. The plate list is then replaced just below
-                            // with all active plates, not only that company's.
+                            // Selecting the only logistics company runs LoadPlakalar, which
+                            // fills Plakalar with that company's plates. All active plates are
+                            // listed only when no company is selected.
                             if (lojistikFirmalari.Count == 1) SeciliLojistikFirma = lojistikFirmalari[0];
-                            Plakalar.Clear(); foreach (var p in plakalar) Plakalar.Add(p);
-                            if (plakalar.Count == 1) SeciliPlaka = plakalar[0];
+                            if (SeciliLojistikFirma == null)
+                            {
+                                Plakalar.Clear(); foreach (var p in plakalar) Plakalar.Add(p);
+                                if (plakalar.Count == 1) SeciliPlaka = plakalar[0];
+                            }
                             Ureticiler.Clear(); foreach (var u in allUreticiler) Ureticiler.Add(u);
                             if (allUreticiler.Count == 1) SeciliUretici = allUreticiler[0];
                         });
@@ -2492,7 +2507,7 @@ namespace IXVONOR.WPF.ViewModels
         /// <summary>
         /// Takes the first space-separated token of the fourth comma-separated field. For example
         /// "ST,GS,01, 12.34 kg" gives 12.34. Fewer than four fields, or a token that is not a
-        /// number in the current culture, gives null.
+        /// dot-decimal number, gives null.
         /// </summary>
         private double? ParseTeraziDegeri(string message)
         {
@@ -2503,7 +2518,7 @@ namespace IXVONOR.WPF.ViewModels
                 {
                     string durum = parts[3].Trim();
                     string[] subParts = durum.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (double.TryParse(subParts[0], out var agirlik))
+                    if (double.TryParse(subParts[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var agirlik))
                         return agirlik;
                 }
             }
@@ -2893,7 +2908,8 @@ namespace IXVONOR.WPF.ViewModels
 
                         Miktar = 1;
                         BrutAgirlik = 0;
-                        NetAgirlik = 0;
+                        _netAgirlik = 0;
+                        OnPropertyChanged("NetAgirlik");
                         OrjNet = 0;
                         OrjBrut = 0;
                         SelectedHareketOzeti = null;
@@ -2961,7 +2977,8 @@ namespace IXVONOR.WPF.ViewModels
             Miktar = 1;
             SeleSayisi = 1;
             BrutAgirlik = 0;
-            NetAgirlik = 0;
+            _netAgirlik = 0;
+            OnPropertyChanged("NetAgirlik");
             OrjNet = 0;
             OrjBrut = 0;
             SelectedHareketOzeti = null;
@@ -3004,7 +3021,7 @@ namespace IXVONOR.WPF.ViewModels
 
         #region LoadHareketler
         /// <summary>
-        /// Lists evrak type 17 movements for the selected season and customer, newest first. Labels
+        /// Lists evrak type 17 movements for the selected season, customer and date range, newest first. Labels
         /// that already have a non-deleted movement of type 'C' with the same label number are left
         /// out. Deleted rows are kept and flagged. Errors are swallowed and leave the old list.
         /// </summary>
@@ -3071,6 +3088,7 @@ namespace IXVONOR.WPF.ViewModels
                         LEFT JOIN VIEW_IXVONOR_MUSTERILER_{IXVONOR.Services.Auth.CurrentUserSession.SeciliFirmaNo ?? 126} m ON h.MUSTERIID = m.LOGICALREF
                         WHERE h.EVRAKTIPI = 17
                         {sezonFiltre}
+                        AND h.TARIH BETWEEN @TarihBas AND @TarihBit
                         AND NOT EXISTS (
                             SELECT 1 FROM IXVONOR_HAREKETLER c
                             WHERE c.ETIKETNUMARASI = h.ETIKETNUMARASI
@@ -3079,52 +3097,56 @@ namespace IXVONOR.WPF.ViewModels
                         ORDER BY h.KAYITZAMANI DESC";
 
                     using (var cmd = new SqlCommand(sorgu, conn))
-                    using (var rdr = cmd.ExecuteReader())
                     {
-                        while (rdr.Read())
+                        cmd.Parameters.Add("@TarihBas", System.Data.SqlDbType.DateTime2).Value = TarihFiltreBaslangic;
+                        cmd.Parameters.Add("@TarihBit", System.Data.SqlDbType.DateTime2).Value = TarihFiltreBitis;
+                        using (var rdr = cmd.ExecuteReader())
                         {
-                            liste.Add(new HareketOzeti
+                            while (rdr.Read())
                             {
-                                LogicalRef = Convert.ToInt32(rdr["LOGICALREF"] ?? 0),
-                                StokId = Convert.ToInt32(rdr["STOKID"] ?? 0),
-                                DepoId = rdr["DEPOID"] as int?,
-                                AdresId = rdr["ADRESID"] as int?,
-                                SeleId = rdr["SELEID"] as int?,
-                                SeleSayisi = rdr["SELESAYISI"] as int?,
-                                PaletId = rdr["PALETID"] as int?,
-                                TransPaletId = rdr["TRANSPALETID"] as int?,
-                                BolgeId = rdr["BOLGEID"] as int?,
-                                KaliteId = rdr["KALITEID"] as int?,
-                                MakineId = rdr["MAKINEID"] as int?,
-                                VardiyaId = rdr["VARDIYAID"] as int?,
-                                GgnLotNoId = rdr["GGNLOTNOID"] as int?,
-                                CesitId = rdr["CESITID"] as int?,
-                                UreticiId = rdr["URETICIID"] as int?,
-                                PlakaId = rdr["PLAKAID"] as int?,
-                                LojistikFirmaId = rdr["LOJISTIKFIRMAID"] as int?,
-                                PartiId = rdr["PARTIID"] as int?,
-                                Miktar = Convert.ToDouble(rdr["MIKTAR"] ?? 0),
-                                BelgeNo = rdr["BELGENO"]?.ToString() ?? "",
-                                Aciklama = rdr["ACIKLAMA"]?.ToString() ?? "",
-                                Aktarildi = Convert.ToBoolean(rdr["AKTARILDI"] ?? false),
-                                Silindi = rdr["SILINIDIMI"] != DBNull.Value && Convert.ToBoolean(rdr["SILINIDIMI"]),
-                                StokKodu = rdr["STOKKODU"]?.ToString() ?? "",
-                                StokAdi = rdr["STOKADI"]?.ToString() ?? "",
-                                EtiketNumarasi = rdr["ETIKETNUMARASI"]?.ToString() ?? "",
-                                NetAgirlik = Convert.ToDouble(rdr["NETAGIRLIK"] ?? 0),
-                                Birim = rdr["Birim"]?.ToString() ?? "ADET",
-                                BrutAgirlik = Convert.ToDouble(rdr["BRUTAGIRLIK"] ?? 0),
-                                Dara = rdr["DARA"] != DBNull.Value ? Convert.ToDouble(rdr["DARA"]) : 0,
-                                SezonId = rdr["SEZONID"] as int?,
-                                MusteriGosterim = string.Join(" - ", new[] { rdr["MusteriKodu"]?.ToString(), rdr["MusteriUnvan"]?.ToString() }
-                                    .Where(x => !string.IsNullOrWhiteSpace(x))),
-                                MusteriId = rdr["MUSTERIID"] as int?,
-                                HareketSayisi = 1
-                            });
-                        }
-                        // The whole collection is replaced, not cleared, so the setter runs and
-                        // CalculateTotals recomputes the totals.
-                        HareketOzetiListesi = new ObservableCollection<HareketOzeti>(liste);
+                                liste.Add(new HareketOzeti
+                                {
+                                    LogicalRef = Convert.ToInt32(rdr["LOGICALREF"] ?? 0),
+                                    StokId = Convert.ToInt32(rdr["STOKID"] ?? 0),
+                                    DepoId = rdr["DEPOID"] as int?,
+                                    AdresId = rdr["ADRESID"] as int?,
+                                    SeleId = rdr["SELEID"] as int?,
+                                    SeleSayisi = rdr["SELESAYISI"] as int?,
+                                    PaletId = rdr["PALETID"] as int?,
+                                    TransPaletId = rdr["TRANSPALETID"] as int?,
+                                    BolgeId = rdr["BOLGEID"] as int?,
+                                    KaliteId = rdr["KALITEID"] as int?,
+                                    MakineId = rdr["MAKINEID"] as int?,
+                                    VardiyaId = rdr["VARDIYAID"] as int?,
+                                    GgnLotNoId = rdr["GGNLOTNOID"] as int?,
+                                    CesitId = rdr["CESITID"] as int?,
+                                    UreticiId = rdr["URETICIID"] as int?,
+                                    PlakaId = rdr["PLAKAID"] as int?,
+                                    LojistikFirmaId = rdr["LOJISTIKFIRMAID"] as int?,
+                                    PartiId = rdr["PARTIID"] as int?,
+                                    Miktar = Convert.ToDouble(rdr["MIKTAR"] ?? 0),
+                                    BelgeNo = rdr["BELGENO"]?.ToString() ?? "",
+                                    Aciklama = rdr["ACIKLAMA"]?.ToString() ?? "",
+                                    Aktarildi = Convert.ToBoolean(rdr["AKTARILDI"] ?? false),
+                                    Silindi = rdr["SILINIDIMI"] != DBNull.Value && Convert.ToBoolean(rdr["SILINIDIMI"]),
+                                    StokKodu = rdr["STOKKODU"]?.ToString() ?? "",
+                                    StokAdi = rdr["STOKADI"]?.ToString() ?? "",
+                                    EtiketNumarasi = rdr["ETIKETNUMARASI"]?.ToString() ?? "",
+                                    NetAgirlik = Convert.ToDouble(rdr["NETAGIRLIK"] ?? 0),
+                                    Birim = rdr["Birim"]?.ToString() ?? "ADET",
+                                    BrutAgirlik = Convert.ToDouble(rdr["BRUTAGIRLIK"] ?? 0),
+                                    Dara = rdr["DARA"] != DBNull.Value ? Convert.ToDouble(rdr["DARA"]) : 0,
+                                    SezonId = rdr["SEZONID"] as int?,
+                                    MusteriGosterim = string.Join(" - ", new[] { rdr["MusteriKodu"]?.ToString(), rdr["MusteriUnvan"]?.ToString() }
+                                        .Where(x => !string.IsNullOrWhiteSpace(x))),
+                                    MusteriId = rdr["MUSTERIID"] as int?,
+                                    HareketSayisi = 1
+                                });
+                            }
+                            // The whole collection is replaced, not cleared, so the setter runs and
+                            // CalculateTotals recomputes the totals.
+                            HareketOzetiListesi = new ObservableCollection<HareketOzeti>(liste);
+                    }
                     }
                 }
             }
