@@ -318,10 +318,9 @@ namespace IXVONOR.WPF.ViewModels
             try
             {
                 var bas = BaslangicTarihi.Date;
-                // Makes the end date inclusive through its last tick. For example, 2 → 2
-                // 23:59:59.9999999. SQL datetime rounds this to the next midnight, so that instant
-                // may also match.
-                var bit = BitisTarihi.Date.AddDays(1).AddTicks(-1);
+                // Makes the end date inclusive by comparing strictly below the next day's
+                // midnight. For example, 2 → everything before 3 00:00.
+                var bit = BitisTarihi.Date.AddDays(1);
                 int? tip = SeciliSiparisTipi?.Tipi;
                 int? sezonId = SeciliSezon?.LogicalRef;
                 int? musteriId = SeciliMusteri?.LogicalRef;
@@ -350,7 +349,7 @@ namespace IXVONOR.WPF.ViewModels
                         LEFT JOIN IXVONOR_SIPARISPARTILER sp ON m.SIPARISPARTIID = sp.LOGICALREF
                         LEFT JOIN IXVONOR_SEZONLAR szm ON m.SEZONID = szm.LOGICALREF
                         WHERE ISNULL(m.AKTIF,1) = 1
-                          AND m.TARIH BETWEEN @Bas AND @Bit";
+                          AND m.TARIH >= @Bas AND m.TARIH < @Bit";
 
                     if (tip.HasValue) sql += " AND m.SIPARISTIPI = @Tip";
                     // An order with no season of its own matches a season if an active work order
