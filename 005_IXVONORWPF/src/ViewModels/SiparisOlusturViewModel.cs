@@ -1476,6 +1476,7 @@ namespace IXVONOR.WPF.ViewModels
             // Header and all line changes are written in one transaction. Several SaveChanges
             // calls happen inside it because later steps need generated keys, such as the master
             // LogicalRef and the parti LogicalRefs. Any exception rolls all of them back together.
+            bool yeniKayit = !_mevcutSiparisLogicalRef.HasValue;
             using (var transaction = _context.Database.BeginTransaction())
             {
                 try
@@ -1504,14 +1505,14 @@ namespace IXVONOR.WPF.ViewModels
                         _context.Set<IxvonorSiparisMaster>().Add(master);
                         _context.SaveChanges();
                         // From here on the order counts as existing. If a later step throws and
-                        // the transaction rolls back, this field still holds the discarded key.
-                        // The next save will then go down the update branch, and that branch
-                        // throws because no master row is found.
+                        // the transaction rolls back, the catch below clears this field again,
+                        // so the next save inserts a new master.
                         _mevcutSiparisLogicalRef = master.LogicalRef;
 
                         // Parti önceden SiparisId=0 ile oluşturuldu, şimdi ID ile güncelle
+                        var seciliPartiRef = SeciliSiparisParti.LogicalRef;
                         var orphanPartiler = _context.Set<IXVONOR.Core.Entities.IxvonorSiparisPartiler>()
-                            .Where(p => p.SiparisId == 0 && p.Aktif).ToList();
+                            .Where(p => p.SiparisId == 0 && p.Aktif && p.LogicalRef == seciliPartiRef).ToList();
                         foreach (var p in orphanPartiler)
                             p.SiparisId = master.LogicalRef;
                         if (orphanPartiler.Any()) _context.SaveChanges();
@@ -1602,6 +1603,7 @@ namespace IXVONOR.WPF.ViewModels
                     // Lines with LogicalRef 0 exist only in the UI and are still unsaved. Only
                     // saved ids take part in the diff against the database rows.
                     var uiLogicalRefs = SiparisDetaylar.Where(d => d.LogicalRef > 0).Select(d => d.LogicalRef).ToHashSet();
+                    var yeniSatirlar = new List<Tuple<SiparisDetayDisplayItem, IxvonorSiparisDetay>>();
 
                     // A database line that no longer appears in the grid is soft-deleted by
                     // setting Aktif to false. The row itself is never removed.
@@ -1651,6 +1653,7 @@ namespace IXVONOR.WPF.ViewModels
                                 KayitEdenKullanici = IXVONOR.Services.Auth.CurrentUserSession.User?.LogicalRef ?? 0
                             };
                             _context.Set<IxvonorSiparisDetay>().Add(newDetail);
+                            yeniSatirlar.Add(Tuple.Create(d, newDetail));
                         }
                     }
 
@@ -1659,6 +1662,8 @@ namespace IXVONOR.WPF.ViewModels
                     // back the earlier inserts.
                     _context.SaveChanges();
                     transaction.Commit();
+                    foreach (var ys in yeniSatirlar)
+                        ys.Item1.LogicalRef = ys.Item2.LogicalRef;
                     // The lock and approval flags are re-read through a separate context after the
                     // commit, so they reflect what the database now holds.
                     RefreshLockedState();
@@ -1677,6 +1682,10 @@ namespace IXVONOR.WPF.ViewModels
                     // The rollback goes through a helper so that a rollback failure does not
                     // replace the original error message shown below.
                     IXVONOR.WPF.Helpers.GuvenliRollback.Dene(transaction);
+                    if (yeniKayit)
+                        _mevcutSiparisLogicalRef = null;
+                    foreach (var entry in _context.ChangeTracker.Entries().Where(en => en.State == EntityState.Added).ToList())
+                        entry.State = EntityState.Detached;
                     StatusMessage = $"Kayıt Hatası: {ex.Message}";
                     IXVONOR.WPF.Views.BilgiMesajWindow.Goster("Hata", $"Sipariş kaydedilirken bir hata oluştu: {ex.Message}", IXVONOR.WPF.Views.BilgiMesajWindow.BilgiTipi.Uyari);
                 }
