@@ -386,9 +386,10 @@ namespace IXVONOR.WPF.ViewModels
             {
                 using (var transaction = _context.Database.BeginTransaction())
                 {
+                    IxvonorSiparisPartiler yeniParti = null;
                     try
                     {
-                        var yeniParti = new IxvonorSiparisPartiler
+                        yeniParti = new IxvonorSiparisPartiler
                         {
                             SiparisId = SeciliSiparis.LogicalRef,
                             PartiKodu = YeniPartiKodu.Trim(),
@@ -413,7 +414,9 @@ namespace IXVONOR.WPF.ViewModels
                         foreach (var detay in siparisDetaylari)
                         {
                                 // Bu siparis için parti giriliş olacağında otomatik deponun da parti kartını giriyorum
-                                var mevcutParti = _context.Set<IxvonorPartiler>()
+                                var mevcutParti = _context.Set<IxvonorPartiler>().Local
+                                    .FirstOrDefault(p => p.StokId == detay.StokId && p.PartiKodu == YeniPartiKodu.Trim())
+                                    ?? _context.Set<IxvonorPartiler>()
                                     .FirstOrDefault(p => p.StokId == detay.StokId && p.PartiKodu == YeniPartiKodu.Trim());
 
                                 if (mevcutParti == null)
@@ -453,6 +456,14 @@ namespace IXVONOR.WPF.ViewModels
                     catch
                     {
                         Helpers.GuvenliRollback.Dene(transaction);
+                        foreach (var entry in _context.ChangeTracker.Entries().Where(e => e.State == EntityState.Added || e.Entity is IxvonorPartiler).ToList())
+                        {
+                            entry.State = EntityState.Detached;
+                        }
+                        if (yeniParti != null)
+                        {
+                            _context.Entry(yeniParti).State = EntityState.Detached;
+                        }
                         // The exception is rethrown so the outer catch reports it to the user
                         // after the rollback.
                         throw;
