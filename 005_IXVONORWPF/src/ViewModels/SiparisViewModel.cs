@@ -95,8 +95,8 @@ namespace IXVONOR.WPF.ViewModels
         }
 
         /// <summary>
-        /// Unlike the order list, lines are not filtered on Aktif here, so lines soft-deleted
-        /// elsewhere still appear after a reload.
+        /// Like the order list, lines are filtered on Aktif here, so soft-deleted lines do not
+        /// appear after a reload.
         /// </summary>
         private void LoadDetaylar()
         {
@@ -106,7 +106,7 @@ namespace IXVONOR.WPF.ViewModels
                 return;
             }
 
-            var detaylar = _detayRepo.GetAll().Where(d => d.SiparisId == SelectedMaster.LogicalRef).ToList();
+            var detaylar = _detayRepo.GetAll().Where(d => d.SiparisId == SelectedMaster.LogicalRef && d.Aktif).ToList();
 
             SiparisDetayList.Clear();
             foreach (var d in detaylar)
