@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -888,9 +889,9 @@ namespace IXVONOR.WPF.ViewModels
                     // token. For example, "ST,GS,01,  12.50 kg" yields 12.50. Lines with fewer
                     // than four fields, or a token that does not parse, give null and are skipped.
                     var valueStr = parts[3].Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[0];
-                    // TryParse uses the current culture, so the decimal separator the scale sends
-                    // must match the machine's culture settings.
-                    if (double.TryParse(valueStr, out double value)) return value;
+                    // TryParse uses the invariant culture, so the scale's dot decimal separator is
+                    // read the same whatever the machine's culture settings are.
+                    if (double.TryParse(valueStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double value)) return value;
                 }
             }
             catch { }
