@@ -256,10 +256,10 @@ namespace IXVONOR.WPF.ViewModels
                     // Raised above the default to allow for the aggregation over the whole
                     // movement table.
                     cmd.CommandTimeout = 120;
-                    // Typed as DateTime, so milliseconds are rounded to that type's precision on
-                    // the server side.
-                    cmd.Parameters.Add("@Bas", System.Data.SqlDbType.DateTime).Value = bas;
-                    cmd.Parameters.Add("@Bit", System.Data.SqlDbType.DateTime).Value = bit;
+                    // Typed as DateTime2, so milliseconds are kept as given instead of being
+                    // rounded to the classic datetime precision on the server side.
+                    cmd.Parameters.Add("@Bas", System.Data.SqlDbType.DateTime2).Value = bas;
+                    cmd.Parameters.Add("@Bit", System.Data.SqlDbType.DateTime2).Value = bit;
                     using var r = cmd.ExecuteReader();
                     while (r.Read())
                     {
