@@ -398,8 +398,9 @@ namespace IXVONOR.WPF.ViewModels
                             }
                             catch (Exception ex)
                             {
-                                // If SaveChanges fails, the entity stays tracked by this context,
-                                // and the next SaveChanges tries to write it again.
+                                // If SaveChanges fails, the unsaved entity is dropped from this
+                                // context, so the next SaveChanges does not try to write it again.
+                                BekleyenEklemeleriAyir(targetDb);
                                 LogError($"Hata (Sezon Param - {kayit.Sezon}/{kayit.IsEmriTipi}): {ex.Message}", ex);
                                 ProgressValue++; ProcessedRecords++;
                             }
@@ -551,6 +552,7 @@ namespace IXVONOR.WPF.ViewModels
                                 string msg = $"Hata (Renkler - {record.Kodu}): {ex.Message}";
                                 ErrorMessage = msg;
                                 LogError(msg, ex);
+                                BekleyenEklemeleriAyir(targetDb);
                             }
                         }
                     }
@@ -606,6 +608,7 @@ namespace IXVONOR.WPF.ViewModels
                                 string msg = $"Hata (Kalite Kodları - {record.Kodu}): {ex.Message}";
                                 ErrorMessage = msg;
                                 LogError(msg, ex);
+                                BekleyenEklemeleriAyir(targetDb);
                             }
                         }
                     }
@@ -657,6 +660,7 @@ namespace IXVONOR.WPF.ViewModels
                                 string msg = $"Hata (Vardiyalar - {record.Kodu}): {ex.Message}";
                                 ErrorMessage = msg;
                                 LogError(msg, ex);
+                                BekleyenEklemeleriAyir(targetDb);
                             }
                         }
                     }
@@ -712,6 +716,7 @@ namespace IXVONOR.WPF.ViewModels
                                 string msg = $"Hata (Çeşitler - {record.Kodu}): {ex.Message}";
                                 ErrorMessage = msg;
                                 LogError(msg, ex);
+                                BekleyenEklemeleriAyir(targetDb);
                             }
                         }
                     }
@@ -764,6 +769,7 @@ namespace IXVONOR.WPF.ViewModels
                                 string msg = $"Hata (Makineler - {record.Kodu}): {ex.Message}";
                                 ErrorMessage = msg;
                                 LogError(msg, ex);
+                                BekleyenEklemeleriAyir(targetDb);
                             }
                         }
                     }
@@ -784,7 +790,7 @@ namespace IXVONOR.WPF.ViewModels
                 using (var reader = await command.ExecuteReaderAsync())
                 {
                     var records = new List<(double Agirlik, int Aktif)>();
-                    while (await reader.ReadAsync()) records.Add((Convert.ToDouble(reader["PaletAgirlik"] ?? 0), Convert.ToInt32(reader["AKTIF"] ?? 0)));
+                    while (await reader.ReadAsync()) records.Add((reader["PaletAgirlik"] is DBNull ? 0 : Convert.ToDouble(reader["PaletAgirlik"]), Convert.ToInt32(reader["AKTIF"] ?? 0)));
 
                     ProgressMaximum = records.Count;
                     ProgressValue = 0;
@@ -795,9 +801,8 @@ namespace IXVONOR.WPF.ViewModels
                         {
                             try
                             {
-                                // Pallet types are keyed by exact weight. A NULL weight makes
-                                // Convert throw, because DBNull is not null and ?? does not apply
-                                // to it.
+                                // Pallet types are keyed by exact weight. A NULL weight is read
+                                // as 0.
                                 if (!targetDb.Paletler.Any(x => x.Agirlik == record.Agirlik))
                                 {
                                     targetDb.Paletler.Add(new IXVONOR.Core.Entities.IxvonorPaletler
@@ -816,6 +821,7 @@ namespace IXVONOR.WPF.ViewModels
                                 string msg = $"Hata (Paletler - {record.Agirlik:N2}): {ex.Message}";
                                 ErrorMessage = msg;
                                 LogError(msg, ex);
+                                BekleyenEklemeleriAyir(targetDb);
                             }
                         }
                     }
@@ -836,7 +842,7 @@ namespace IXVONOR.WPF.ViewModels
                 using (var reader = await command.ExecuteReaderAsync())
                 {
                     var records = new List<(double Agirlik, int Aktif)>();
-                    while (await reader.ReadAsync()) records.Add((Convert.ToDouble(reader["TranspaletAgirlik"] ?? 0), Convert.ToInt32(reader["AKTIF"] ?? 0)));
+                    while (await reader.ReadAsync()) records.Add((reader["TranspaletAgirlik"] is DBNull ? 0 : Convert.ToDouble(reader["TranspaletAgirlik"]), Convert.ToInt32(reader["AKTIF"] ?? 0)));
 
                     ProgressMaximum = records.Count;
                     ProgressValue = 0;
@@ -865,6 +871,7 @@ namespace IXVONOR.WPF.ViewModels
                                 string msg = $"Hata (Transpaletler - {record.Agirlik:N2}): {ex.Message}";
                                 ErrorMessage = msg;
                                 LogError(msg, ex);
+                                BekleyenEklemeleriAyir(targetDb);
                             }
                         }
                     }
@@ -885,7 +892,7 @@ namespace IXVONOR.WPF.ViewModels
                 using (var reader = await command.ExecuteReaderAsync())
                 {
                     var records = new List<(double Agirlik, int Aktif)>();
-                    while (await reader.ReadAsync()) records.Add((Convert.ToDouble(reader["SeleAgirlik"] ?? 0), Convert.ToInt32(reader["AKTIF"] ?? 0)));
+                    while (await reader.ReadAsync()) records.Add((reader["SeleAgirlik"] is DBNull ? 0 : Convert.ToDouble(reader["SeleAgirlik"]), Convert.ToInt32(reader["AKTIF"] ?? 0)));
 
                     ProgressMaximum = records.Count;
                     ProgressValue = 0;
@@ -914,6 +921,7 @@ namespace IXVONOR.WPF.ViewModels
                                 string msg = $"Hata (Seleler - {record.Agirlik:N2}): {ex.Message}";
                                 ErrorMessage = msg;
                                 LogError(msg, ex);
+                                BekleyenEklemeleriAyir(targetDb);
                             }
                         }
                     }
@@ -967,6 +975,7 @@ namespace IXVONOR.WPF.ViewModels
                                 string msg = $"Hata (Plakalar - {record}): {ex.Message}";
                                 ErrorMessage = msg;
                                 LogError(msg, ex);
+                                BekleyenEklemeleriAyir(targetDb);
                             }
                         }
                     }
@@ -1020,6 +1029,7 @@ namespace IXVONOR.WPF.ViewModels
                                 string msg = $"Hata (Kullanıcılar - {record.KullaniciAdi}): {ex.Message}";
                                 ErrorMessage = msg;
                                 LogError(msg, ex);
+                                BekleyenEklemeleriAyir(targetDb);
                             }
                         }
                     }
@@ -1078,6 +1088,7 @@ namespace IXVONOR.WPF.ViewModels
                                 string msg = $"Hata (Partiler - {record.PartiNo}): {ex.Message}";
                                 ErrorMessage = msg;
                                 LogError(msg, ex);
+                                BekleyenEklemeleriAyir(context);
                             }
                         }
                     }
@@ -1098,7 +1109,7 @@ namespace IXVONOR.WPF.ViewModels
                 using (var reader = await command.ExecuteReaderAsync())
                 {
                     var records = new List<(int DepoId, string? AdresKodu, int Aktif)>();
-                    while (await reader.ReadAsync()) records.Add((Convert.ToInt32(reader["DEPOKODU"] ?? 0), reader["ADRESKODU"]?.ToString(), Convert.ToInt32(reader["AKTIF"] ?? 0)));
+                    while (await reader.ReadAsync()) records.Add((reader["DEPOKODU"] is DBNull ? 0 : Convert.ToInt32(reader["DEPOKODU"]), reader["ADRESKODU"]?.ToString(), Convert.ToInt32(reader["AKTIF"] ?? 0)));
 
                     ProgressMaximum = records.Count;
                     ProgressValue = 0;
@@ -1134,6 +1145,7 @@ namespace IXVONOR.WPF.ViewModels
                                 string msg = $"Hata (Adresler - {record.AdresKodu}): {ex.Message}";
                                 ErrorMessage = msg;
                                 LogError(msg, ex);
+                                BekleyenEklemeleriAyir(context);
                             }
                         }
                     }
@@ -1336,9 +1348,9 @@ namespace IXVONOR.WPF.ViewModels
                         UpdateUI(() => StatusMessage = $"Üretici müşteri kodu: {mkGuncel} güncellendi, {mkYeni} eklendi. Aktarım sürüyor...");
                     }
                     catch (Exception exMk) { UpdateUI(() => StatusMessage = "Üretici müşteri kodu senkron UYARISI: " + exMk.Message); }
-                    // The customer lookup is loaded after the sync, but the producer lookup was
-                    // filled before it. Producers inserted by the sync are missing from
-                    // ureticiDict, so a movement that names one creates another producer row.
+                    // The producer lookup is filled again after the sync, so producers inserted
+                    // by it are found too. The customer lookup is also loaded after the sync.
+                    await FillLookupAsync("SELECT ADI, LOGICALREF FROM IXVONOR_URETICILER WHERE ADI IS NOT NULL", r => { string u = r["ADI"]?.ToString(); if (!string.IsNullOrEmpty(u) && !ureticiDict.ContainsKey(u)) ureticiDict[u] = Convert.ToInt32(r["LOGICALREF"]); });
                     await FillLookupAsync($"SELECT KODU, LOGICALREF FROM {FirmaViewAdi("VIEW_IXVONOR_MUSTERILER")} WHERE KODU IS NOT NULL", r => { string s = r["KODU"]?.ToString(); if (!string.IsNullOrEmpty(s) && !musteriDict.ContainsKey(s)) musteriDict[s] = Convert.ToInt32(r["LOGICALREF"]); });
                     // Warehouses are keyed by DEPONO as an integer. A NULL DEPONO would make
                     // Convert throw and stop the whole lookup load.
@@ -1783,8 +1795,8 @@ namespace IXVONOR.WPF.ViewModels
                             // Pending inserts are written every 1000 rows counted by batchChecker.
                             // That counter includes skipped and failed rows, so a batch can hold
                             // fewer than 1000 new rows. If this save throws, the catch below
-                            // counts the failure against the current row, and the unsaved entities
-                            // stay tracked by the context.
+                            // counts the failure against the current row, and the failing entities
+                            // are dropped from the context.
                             if (batchChecker % 1000 == 0)
                             {
                                 targetDb.SaveChanges();
@@ -1800,6 +1812,8 @@ namespace IXVONOR.WPF.ViewModels
                             string errorMsg = $"Hata (Hareketler - SrcId={(row["ID"] != DBNull.Value ? row["ID"] : 0)}): {ex.Message}";
                             UpdateUI(() => ErrorMessage = errorMsg);
                             LogError(errorMsg, ex);
+                            if (ex is System.Data.Entity.Infrastructure.DbUpdateException || ex is System.Data.Entity.Validation.DbEntityValidationException)
+                                BekleyenEklemeleriAyir(targetDb, ex);
                             errors++;
                             batchChecker++;
                         }
@@ -1826,6 +1840,21 @@ namespace IXVONOR.WPF.ViewModels
                 });
                 LogError("ImportHareketlerInternalAsync genel hata", ex);
             }
+        }
+
+        /// <summary>
+        /// Drops unsaved inserts from the context after a failed save. When the exception names the
+        /// failing entries, only those and pending non-movement rows are dropped, so the other
+        /// pending movement rows stay queued for the next save.
+        /// </summary>
+        private static void BekleyenEklemeleriAyir(System.Data.Entity.DbContext db, Exception hata = null)
+        {
+            var hatali = ((hata as System.Data.Entity.Validation.DbEntityValidationException)?.EntityValidationErrors.Select(r => r.Entry)
+                ?? (hata as System.Data.Entity.Infrastructure.DbUpdateException)?.Entries
+                ?? Enumerable.Empty<System.Data.Entity.Infrastructure.DbEntityEntry>()).Select(e => e.Entity).ToList();
+            foreach (var entry in db.ChangeTracker.Entries().Where(e => e.State == System.Data.Entity.EntityState.Added
+                && (hatali.Count == 0 || hatali.Contains(e.Entity) || !(e.Entity is IxvonorHareketler))).ToList())
+                entry.State = System.Data.Entity.EntityState.Detached;
         }
 
         /// <summary>
