@@ -82,14 +82,19 @@ namespace IXVONOR.Services.AI.Providers
                         return AiCevap.Hata(ExtractError(errText));
                     }
 
+                    using (var okumaIptal = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+                    using (okumaIptal.Token.Register(() => response.Dispose()))
                     using (var stream = await response.Content.ReadAsStreamAsync())
                     using (var reader = new System.IO.StreamReader(stream, Encoding.UTF8))
                     {
                         // EndOfStream can block on the network read. The cancellation check only
-                        // runs between lines.
+                        // runs between lines; a read that is cancelled, or gets no line within the
+                        // client timeout, ends when the response is closed.
+                        okumaIptal.CancelAfter(_httpClient.Timeout);
                         while (!reader.EndOfStream && !cancellationToken.IsCancellationRequested)
                         {
                             var line = await reader.ReadLineAsync();
+                            okumaIptal.CancelAfter(_httpClient.Timeout);
                             // Only server-sent-event "data: " lines carry payload. Event-name
                             // lines and blank separators are skipped.
                             if (string.IsNullOrEmpty(line) || !line.StartsWith("data: ")) continue;

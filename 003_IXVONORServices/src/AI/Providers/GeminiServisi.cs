@@ -84,13 +84,17 @@ namespace IXVONOR.Services.AI.Providers
                             return AiCevap.Hata(ExtractError(errText));
                         }
 
+                        using (var okumaIptal = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+                        using (okumaIptal.Token.Register(() => response.Dispose()))
                         using (var stream = await response.Content.ReadAsStreamAsync())
                         using (var reader = new System.IO.StreamReader(stream, Encoding.UTF8))
                         {
                             // Satır satır oku, "text" alanı içeren satırları parse et
+                            okumaIptal.CancelAfter(_httpClient.Timeout);
                             while (!reader.EndOfStream && !cancellationToken.IsCancellationRequested)
                             {
                                 var line = await reader.ReadLineAsync();
+                                okumaIptal.CancelAfter(_httpClient.Timeout);
                                 if (string.IsNullOrEmpty(line)) continue;
 
                                 var trimLine = line.Trim();
