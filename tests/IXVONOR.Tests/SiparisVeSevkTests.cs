@@ -38,7 +38,7 @@ namespace IXVONOR.Tests
             const string alt = "SELECT LOGICALREF FROM VIEW_IXVONOR_MUSTERILER_126";
             Assert.Equal(alt + " WHERE OZELKOD1='X'", KriterGuvenlik.WhereEkle(alt, "AND OZELKOD1='X'"));
             Assert.Equal(alt + " WHERE OZELKOD1='X'", KriterGuvenlik.WhereEkle(alt, " where OZELKOD1='X'"));
-            Assert.Equal(alt + " WHERE AKTIF=0 AND OZELKOD1='X' ORDER BY KOD", KriterGuvenlik.WhereEkle(alt + " WHERE AKTIF=0 ORDER BY KOD", "OZELKOD1='X'"));
+            Assert.Equal(alt + " WHERE AKTIF=0 AND (OZELKOD1='X' OR OZELKOD1='Y') ORDER BY KOD", KriterGuvenlik.WhereEkle(alt + " WHERE AKTIF=0 ORDER BY KOD", "OZELKOD1='X' OR OZELKOD1='Y'"));
             Assert.Equal(alt, KriterGuvenlik.WhereEkle(alt, "AND "));
         }
 

@@ -48,8 +48,8 @@ namespace IXVONOR.WPF.Services
             else if (Regex.IsMatch(temiz, @"^AND\b", RegexOptions.IgnoreCase)) temiz = temiz.Substring(3).Trim();
             else if (Regex.IsMatch(temiz, @"^OR\b", RegexOptions.IgnoreCase)) temiz = temiz.Substring(2).Trim();
             if (string.IsNullOrWhiteSpace(temiz)) return sql;
-            var onek = whereVar ? " AND " : " WHERE ";
-            return tabanSql.TrimEnd() + onek + temiz + orderBy;
+            var ekleme = whereVar ? " AND (" + temiz + ")" : " WHERE " + temiz;
+            return tabanSql.TrimEnd() + ekleme + orderBy;
         }
     }
 }
