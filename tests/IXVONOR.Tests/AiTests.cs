@@ -220,6 +220,23 @@ namespace IXVONOR.Tests
         [InlineData("OpenAI")]
         [InlineData("Claude")]
         [InlineData("Gemini")]
+        public async Task AkisCevabi_IptalBekleyenOkumayiBitirir(string saglayici)
+        {
+            // The listener holds the next piece for 5 s; a cancel while the read waits ends the call at once.
+            using (var s = new YerelSunucu(saglayici))
+            using (var iptal = new CancellationTokenSource())
+            {
+                var sure = System.Diagnostics.Stopwatch.StartNew();
+                var cevap = await Servis(saglayici).MesajGonderStreamAsync(Mesajlar("bir iki"), Ayar(s, saglayici),
+                    p => iptal.CancelAfter(300), iptal.Token);
+                Assert.True(sure.ElapsedMilliseconds < 3000, sure.ElapsedMilliseconds + " ms");
+            }
+        }
+
+        [Theory]
+        [InlineData("OpenAI")]
+        [InlineData("Claude")]
+        [InlineData("Gemini")]
         public async Task HttpHatasi_HataCevabiDoner(string saglayici)
         {
             using (var s = new YerelSunucu(saglayici))
