@@ -243,7 +243,7 @@ namespace IXVONOR.WPF.ViewModels
                 switch (_mod)
                 {
                     case EtiketIslemModu.YeniKayit:
-                        etiketNumarasi = YeniKayitVeYazdir();
+                        etiketNumarasi = _etiketNumarasi ?? YeniKayitVeYazdir();
                         break;
 
                     // SadeceYazdir reprints the given number without touching the database.
@@ -374,7 +374,8 @@ namespace IXVONOR.WPF.ViewModels
                 };
 
                 _context.Set<IxvonorHareketler>().Add(hareket);
-                _context.SaveChanges();
+                try { _context.SaveChanges(); }
+                catch { _context.Set<IxvonorHareketler>().Remove(hareket); throw; }
                 transaction.Commit();
 
                 // The view state changes only after Commit. A failed save leaves the barcode
