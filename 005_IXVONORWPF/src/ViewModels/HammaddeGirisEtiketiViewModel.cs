@@ -262,7 +262,7 @@ namespace IXVONOR.WPF.ViewModels
                 switch (_mod)
                 {
                     case EtiketIslemModu.YeniKayit:
-                        etiketNo = YeniKayitVeYazdir();
+                        etiketNo = _etiketNumarasi ?? YeniKayitVeYazdir();
                         break;
 
                     case EtiketIslemModu.SadeceYazdir:
@@ -412,7 +412,8 @@ namespace IXVONOR.WPF.ViewModels
                 // SaveChanges must run before Commit. The UI fields further down are set only
                 // after the commit succeeds, so the screen never shows a label number that was not
                 // stored.
-                _context.SaveChanges();
+                try { _context.SaveChanges(); }
+                catch { _context.Set<IxvonorHareketler>().Remove(hareket); throw; }
                 transaction.Commit();
 
                 // Etiket numarası atandığı için barkod görünür hale gelsin
