@@ -292,7 +292,7 @@ namespace IXVONOR.WPF.ViewModels
                 switch (_mod)
                 {
                     case EtiketIslemModu.YeniKayit:
-                        etiketNo = YeniKayitVeYazdir();
+                        etiketNo = _etiketNumarasi ?? YeniKayitVeYazdir();
                         break;
                     case EtiketIslemModu.SadeceYazdir:
                         // Reprinting needs an existing label number; without one the method
@@ -437,7 +437,8 @@ namespace IXVONOR.WPF.ViewModels
                     };
 
                     _context.Set<IxvonorHareketler>().Add(yeniHareket);
-                    _context.SaveChanges();
+                    try { _context.SaveChanges(); }
+                    catch { _context.Set<IxvonorHareketler>().Remove(yeniHareket); throw; }
                     transaction.Commit();
 
                     // The label number is set only after Commit, so a failed insert leaves the
