@@ -78,7 +78,15 @@ namespace IXVONOR.WPF.ViewModels
 
                 // Saved through the context directly, with no duplicate-code check of its own.
                 _context.Set<IxvonorLojistikFirmasi>().Add(firma);
-                _context.SaveChanges();
+                try
+                {
+                    _context.SaveChanges();
+                }
+                catch
+                {
+                    _context.Set<IxvonorLojistikFirmasi>().Remove(firma);
+                    throw;
+                }
 
                 StatusMessage = "Lojistik Firma başarıyla kaydedildi.";
                 BilgiMesajWindow.Goster("Başarılı", "Lojistik Firma başarıyla kaydedildi.", BilgiMesajWindow.BilgiTipi.Basari);
