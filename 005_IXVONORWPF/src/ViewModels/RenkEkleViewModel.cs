@@ -91,7 +91,15 @@ namespace IXVONOR.WPF.ViewModels
                 };
 
                 _context.Set<IxvonorRenkler>().Add(yeniRenk);
-                _context.SaveChanges();
+                try
+                {
+                    _context.SaveChanges();
+                }
+                catch
+                {
+                    _context.Set<IxvonorRenkler>().Remove(yeniRenk);
+                    throw;
+                }
 
                 SonEklenenKodu = yeniRenk.Kodu;
                 var win = Application.Current.Windows.OfType<RenkEkleWindow>().FirstOrDefault();
