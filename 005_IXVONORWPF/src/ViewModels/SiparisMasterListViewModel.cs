@@ -99,7 +99,7 @@ namespace IXVONOR.WPF.ViewModels
                 try
                 {
                     var rawDetaylar = _context.Set<IxvonorSiparisDetay>()
-                        .Where(d => d.SiparisId == siparis.LogicalRef)
+                        .Where(d => d.SiparisId == siparis.LogicalRef && d.Aktif)
                         .ToList();
 
                     ErrorLogger.Info($"ToggleDetay: {rawDetaylar.Count} detay bulundu", "ToggleDetay");
