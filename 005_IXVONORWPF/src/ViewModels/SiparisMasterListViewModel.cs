@@ -98,7 +98,7 @@ namespace IXVONOR.WPF.ViewModels
             {
                 try
                 {
-                    var rawDetaylar = _context.Set<IxvonorSiparisDetay>()
+                    var rawDetaylar = _context.Set<IxvonorSiparisDetay>().AsNoTracking()
                         .Where(d => d.SiparisId == siparis.LogicalRef && d.Aktif)
                         .ToList();
 
