@@ -321,7 +321,7 @@ namespace IXVONOR.WPF.ViewModels
                         using (var cmd = new SqlCommand(sql, conn))
                         {
                             cmd.Parameters.AddWithValue("@bas", bas);
-                            cmd.Parameters.AddWithValue("@bit", bit);
+                            cmd.Parameters.Add("@bit", System.Data.SqlDbType.DateTime2).Value = bit;
                             if (!string.IsNullOrWhiteSpace(stok))
                                 cmd.Parameters.AddWithValue("@stok", "%" + stok + "%");
                             using (var r = cmd.ExecuteReader())
