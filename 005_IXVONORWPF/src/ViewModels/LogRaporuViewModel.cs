@@ -146,7 +146,7 @@ namespace IXVONOR.WPF.ViewModels
                         using (var cmd = new SqlCommand(sb.ToString(), conn))
                         {
                             cmd.Parameters.AddWithValue("@bas", bas);
-                            cmd.Parameters.AddWithValue("@bit", bit);
+                            cmd.Parameters.Add("@bit", System.Data.SqlDbType.DateTime2).Value = bit;
                             // The user filter is a substring match, so "ali" also matches "kalip".
                             // Wildcards typed by the user are not escaped.
                             if (!string.IsNullOrWhiteSpace(kullanici)) cmd.Parameters.AddWithValue("@kul", "%" + kullanici + "%");
