@@ -127,7 +127,7 @@ namespace IXVONOR.WPF.ViewModels
                 using (var cmd = new SqlCommand(sql, conn))
                 {
                     cmd.Parameters.AddWithValue("@bas", bas);
-                    cmd.Parameters.AddWithValue("@bit", bit);
+                    cmd.Parameters.Add("@bit", System.Data.SqlDbType.DateTime2).Value = bit;
                     using (var reader = cmd.ExecuteReader())
                     {
                         while (reader.Read())
