@@ -998,10 +998,10 @@ namespace IXVONOR.WPF.ViewModels
         {
             try
             {
-                var conn = CurrentUserSession.ConnectionString;
+                var connStr = CurrentUserSession.ConnectionString;
                 var sezonlar = new List<SezonDisplayItem>();
 
-                using (var context = new IxvonorDbContext(conn))
+                using (var context = new IxvonorDbContext(connStr))
                 {
                     var dbSezonlar = context.Set<IxvonorSezonlar>()
                         .Where(s => s.Aktif && s.Gorunsun)
@@ -1068,7 +1068,7 @@ namespace IXVONOR.WPF.ViewModels
         {
             try
             {
-                var conn = CurrentUserSession.ConnectionString;
+                var connStr = CurrentUserSession.ConnectionString;
                 int firmaNo = CurrentUserSession.SeciliFirmaNo ?? 126;
 
                 var sezonId = SeciliSezon?.LogicalRef;
@@ -1083,7 +1083,7 @@ namespace IXVONOR.WPF.ViewModels
                 }
                 else
                 {
-                    using (var context = new IxvonorDbContext(conn))
+                    using (var context = new IxvonorDbContext(connStr))
                     {
                         var isEmriler = context.Set<IxvonorIsEmri>()
                             .Where(x => x.Aktif
@@ -1095,11 +1095,11 @@ namespace IXVONOR.WPF.ViewModels
 
                         var stokIdMap = new Dictionary<int, KeyValuePair<string, string>>();
                         var musteriMap = new Dictionary<int, KeyValuePair<string, string>>();
-                        using (var conn2 = new SqlConnection(conn))
+                        using (var conn = new SqlConnection(connStr))
                         {
-                            conn2.Open();
+                            conn.Open();
                             string sqlStok = $"SELECT LOGICALREF, STOKKODU, STOKADI FROM VIEW_IXVONOR_STOKLAR_{firmaNo}";
-                            using (var cmd = new SqlCommand(sqlStok, conn2))
+                            using (var cmd = new SqlCommand(sqlStok, conn))
                             using (var rd = cmd.ExecuteReader())
                                 while (rd.Read())
                                     stokIdMap[Convert.ToInt32(rd["LOGICALREF"])] = new KeyValuePair<string, string>(
@@ -1107,12 +1107,12 @@ namespace IXVONOR.WPF.ViewModels
 
                             // Müşteri kodu/ünvanı üretici listesiyle aynı view'dan
                             string sqlMusteri = $"SELECT LOGICALREF, KODU, UNVAN FROM VIEW_IXVONOR_MUSTERILER_{firmaNo}";
-                            using (var cmd = new SqlCommand(sqlMusteri, conn2))
+                            using (var cmd = new SqlCommand(sqlMusteri, conn))
                             using (var rd = cmd.ExecuteReader())
                                 while (rd.Read())
                                     musteriMap[Convert.ToInt32(rd["LOGICALREF"])] = new KeyValuePair<string, string>(
                                         rd["KODU"]?.ToString(), rd["UNVAN"]?.ToString());
-                        } // conn2 closes
+                        } // conn closes
 
                         var siparisler = context.Set<IxvonorSiparisMaster>().ToList();
                         var siparisNoMap = siparisler.ToDictionary(m => m.LogicalRef, m => m.FisNo);
@@ -1126,7 +1126,7 @@ namespace IXVONOR.WPF.ViewModels
                             tip == 1 /* SevkiyatSiparisTipi.MusteriSiparisi */).ToList();
 
                         // İş emri bazında üretilen miktarlar
-                        var uretilenTablo = Helpers.UretilenMiktarTablosu.Yukle(conn);
+                        var uretilenTablo = Helpers.UretilenMiktarTablosu.Yukle(connStr);
 
                         var list = new List<UretimIsEmriSatiri>();
                         foreach (var ie in isEmriler)
@@ -1291,7 +1291,7 @@ namespace IXVONOR.WPF.ViewModels
 {
     try
     {
-        var conn = CurrentUserSession.ConnectionString;
+        var connStr = CurrentUserSession.ConnectionString;
         int firmaNo = CurrentUserSession.SeciliFirmaNo ?? 126;
         var stoklar = new List<StokDto>();
         string ekKriter = null;
@@ -1300,7 +1300,7 @@ namespace IXVONOR.WPF.ViewModels
         {
             // Sezonun üretim parametresindeki StokEkKriter stok listesini süzer.
             // Kriter güvenlik denetiminden geçmezse null döner ve yok sayılır.
-            using (var context = new IxvonorDbContext(conn))
+            using (var context = new IxvonorDbContext(connStr))
             {
                 // The stock criterion is matched on the exact season code and document type 2. A
                 // criterion that fails the check is dropped, and then all stocks are listed.
@@ -1312,13 +1312,13 @@ namespace IXVONOR.WPF.ViewModels
                     ekKriter = Services.KriterGuvenlik.Temizle(sezonParam.StokEkKriter, "IsEmriUretim.StokEkKriter");
             }
 
-            using (var conn2 = new SqlConnection(conn))
+            using (var conn = new SqlConnection(connStr))
             {
-                conn2.Open();
+                conn.Open();
                 string sql = Services.KriterGuvenlik.WhereEkle(
                     $"SELECT LOGICALREF, STOKKODU, STOKADI FROM VIEW_IXVONOR_STOKLAR_{firmaNo} ORDER BY STOKADI",
                     ekKriter);
-                using (var cmd = new SqlCommand(sql, conn2))
+                using (var cmd = new SqlCommand(sql, conn))
                 using (var reader = cmd.ExecuteReader())
                 {
                     while (reader.Read())
@@ -1526,7 +1526,7 @@ namespace IXVONOR.WPF.ViewModels
                 // Nothing is loaded when neither an order nor a detail id is positive.
                 if (row == null || (row.SiparisId <= 0 && row.SiparisDetayId <= 0)) return;
 
-                var conn = CurrentUserSession.ConnectionString;
+                var connStr = CurrentUserSession.ConnectionString;
                 int firmaNo = CurrentUserSession.SeciliFirmaNo ?? 126;
 
                 var satirlar = new List<SiparisSatirDetay>();
@@ -1547,10 +1547,10 @@ namespace IXVONOR.WPF.ViewModels
                     WHERE d.SIPARISID = {siparisFilter} AND ISNULL(d.AKTIF,0) = 1
                     ORDER BY d.LOGICALREF";
 
-                using (var conn2 = new SqlConnection(conn))
+                using (var conn = new SqlConnection(connStr))
                 {
-                    conn2.Open();
-                    using (var cmd = new SqlCommand(sql, conn2))
+                    conn.Open();
+                    using (var cmd = new SqlCommand(sql, conn))
                     {
                         cmd.Parameters.AddWithValue("@s", row.SiparisId);
                         cmd.Parameters.AddWithValue("@detay", row.SiparisDetayId);
@@ -1574,7 +1574,7 @@ namespace IXVONOR.WPF.ViewModels
                             }
                         }
                     }
-                } // conn2 closes
+                } // conn closes
 
                 foreach (var s in satirlar) SiparisSatirlari.Add(s);
 
@@ -1592,8 +1592,8 @@ namespace IXVONOR.WPF.ViewModels
         {
             try
             {
-                var conn = CurrentUserSession.ConnectionString;
-                if (string.IsNullOrWhiteSpace(conn))
+                var connStr = CurrentUserSession.ConnectionString;
+                if (string.IsNullOrWhiteSpace(connStr))
                 {
                     StatusMessage = "Hata: Connection string boş";
                     return;
@@ -1605,10 +1605,10 @@ namespace IXVONOR.WPF.ViewModels
                     $"SELECT LOGICALREF, KODU, UNVAN FROM VIEW_IXVONOR_MUSTERILER_{firmaNo} ORDER BY UNVAN", ureticiEkKriter);
 
                 var ureticiler = new List<MusteriDisplayItem>();
-                using (var conn2 = new SqlConnection(conn))
+                using (var conn = new SqlConnection(connStr))
                 {
-                    conn2.Open();
-                    using (var cmd = new SqlCommand(sql, conn2))
+                    conn.Open();
+                    using (var cmd = new SqlCommand(sql, conn))
                     using (var reader = cmd.ExecuteReader())
                     {
                         while (reader.Read())
@@ -1656,8 +1656,8 @@ namespace IXVONOR.WPF.ViewModels
         {
             try
             {
-                var conn = CurrentUserSession.ConnectionString;
-                if (string.IsNullOrWhiteSpace(conn))
+                var connStr = CurrentUserSession.ConnectionString;
+                if (string.IsNullOrWhiteSpace(connStr))
                 {
                     StatusMessage = "Hata: Connection string boş";
                     return;
@@ -1671,7 +1671,7 @@ namespace IXVONOR.WPF.ViewModels
                 if (SeciliSezon != null)
                 {
                     string sezonKodu = (SeciliSezon.DisplayText ?? "").Trim();
-                    using (var context = new IxvonorDbContext(conn))
+                    using (var context = new IxvonorDbContext(connStr))
                     {
                         var allUretimParams = context.Set<IxvonorSezonParametreleri>()
                             .Where(sp => (int)sp.EvrakTipi == 2 /* Uretim */ && sp.Aktif)
@@ -1694,7 +1694,7 @@ namespace IXVONOR.WPF.ViewModels
                 // üretim için en son tanımlananı kullan
                 if (string.IsNullOrWhiteSpace(depoKriter))
                 {
-                    using (var context = new IxvonorDbContext(conn))
+                    using (var context = new IxvonorDbContext(connStr))
                     {
                         var anyDepoKriter = context.EvrakTipiKriterler
                             .Where(x => x.EvrakTipi == 2 /* Uretim */ && x.Aktif)
@@ -1709,13 +1709,13 @@ namespace IXVONOR.WPF.ViewModels
 
                 // DEPOLAR — depo view'ından, kriterle süzülerek
                 var depolar = new List<IxvonorAdresler>();
-                using (var conn2 = new SqlConnection(conn))
+                using (var conn = new SqlConnection(connStr))
                 {
-                    conn2.Open();
+                    conn.Open();
                     string sqlDepo = Services.KriterGuvenlik.WhereEkle(
                         $"SELECT LOGICALREF, DEPONO, DEPOADI FROM VIEW_IXVONOR_DEPOLAR_{firmaNo}" + " ORDER BY DEPOADI ASC", depoKriter);
 
-                    using (var cmd = new SqlCommand(sqlDepo, conn2))
+                    using (var cmd = new SqlCommand(sqlDepo, conn))
                     using (var rdr = cmd.ExecuteReader())
                     {
                         while (rdr.Read())
@@ -1731,13 +1731,13 @@ namespace IXVONOR.WPF.ViewModels
                             });
                         }
                     }
-                } // conn2 closes
+                } // conn closes
 
                 // All other lookups load only when a season is selected. Without one, only depots
                 // are refreshed.
                 if (SeciliSezon != null)
                 {
-                    using (var context = new IxvonorDbContext(conn))
+                    using (var context = new IxvonorDbContext(connStr))
                     {
                         var seleler = context.Set<IxvonorSeleler>()
                             .Where(x => x.Aktif)
@@ -1794,12 +1794,12 @@ namespace IXVONOR.WPF.ViewModels
                         var firmaNoForMusteri = CurrentUserSession.SeciliFirmaNo ?? 126;
                         var allUreticiler = new List<MusteriDisplayItem>();
                         string ureticiEkKriter = UreticiEkKriteriOku();
-                        using (var conn2 = new SqlConnection(conn))
+                        using (var conn = new SqlConnection(connStr))
                         {
-                            conn2.Open();
+                            conn.Open();
                             string sqlMusteri = Services.KriterGuvenlik.WhereEkle(
                                 $"SELECT LOGICALREF, KODU, UNVAN FROM VIEW_IXVONOR_MUSTERILER_{firmaNoForMusteri} ORDER BY UNVAN", ureticiEkKriter);
-                            using (var cmdMusteri = new SqlCommand(sqlMusteri, conn2))
+                            using (var cmdMusteri = new SqlCommand(sqlMusteri, conn))
                             using (var rdrMusteri = cmdMusteri.ExecuteReader())
                             {
                                 while (rdrMusteri.Read())
@@ -1891,10 +1891,10 @@ namespace IXVONOR.WPF.ViewModels
         {
             try
             {
-                var conn = CurrentUserSession.ConnectionString;
-                if (string.IsNullOrWhiteSpace(conn)) return;
+                var connStr = CurrentUserSession.ConnectionString;
+                if (string.IsNullOrWhiteSpace(connStr)) return;
 
-                using (var context = new IxvonorDbContext(conn))
+                using (var context = new IxvonorDbContext(connStr))
                 {
                     var lojistikFirmalari = context.Set<IxvonorLojistikFirmasi>()
                         .Where(x => x.Aktif)
@@ -1918,10 +1918,10 @@ namespace IXVONOR.WPF.ViewModels
         {
             try
             {
-                var conn = CurrentUserSession.ConnectionString;
-                if (string.IsNullOrWhiteSpace(conn)) return;
+                var connStr = CurrentUserSession.ConnectionString;
+                if (string.IsNullOrWhiteSpace(connStr)) return;
 
-                using (var context = new IxvonorDbContext(conn))
+                using (var context = new IxvonorDbContext(connStr))
                 {
                     var ggnLotNolar = context.Set<IxvonorGgnLotNolar>()
                         .Where(x => x.Aktif)
@@ -1980,19 +1980,19 @@ namespace IXVONOR.WPF.ViewModels
                     return;
                 }
 
-                var conn = CurrentUserSession.ConnectionString;
+                var connStr = CurrentUserSession.ConnectionString;
                 int firmaNo = CurrentUserSession.SeciliFirmaNo ?? 126;
                 var birimler = new List<StokBirimDto>();
-                using (var conn2 = new SqlConnection(conn))
+                using (var conn = new SqlConnection(connStr))
                 {
-                    conn2.Open();
+                    conn.Open();
                     string sql = $@"
                         SELECT LOGICALREF, STOKID, STOKKODU, STOKADI, BIRIMKODU, PAY, PAYDA, SIRANO
                         FROM VIEW_IXVONOR_STOKBIRIMLERI_{firmaNo}
                         WHERE STOKID = @StokRef
                         ORDER BY SIRANO ASC";
 
-                    using (var cmd = new SqlCommand(sql, conn2))
+                    using (var cmd = new SqlCommand(sql, conn))
                     {
                         cmd.Parameters.AddWithValue("@StokRef", SeciliStok.LogicalRef);
                         using (var reader = cmd.ExecuteReader())
@@ -3142,12 +3142,12 @@ namespace IXVONOR.WPF.ViewModels
         {
             try
             {
-                var conn = CurrentUserSession.ConnectionString;
+                var connStr = CurrentUserSession.ConnectionString;
                 var liste = new List<HareketOzeti>();
 
-                using (var conn2 = new SqlConnection(conn))
+                using (var conn = new SqlConnection(connStr))
                 {
-                    conn2.Open();
+                    conn.Open();
 
                     // İŞ EMRİ FİLTRESİ:
                     // Seçili iş emri varsa yalnız onun hareketleri; yoksa listedeki
@@ -3187,7 +3187,7 @@ namespace IXVONOR.WPF.ViewModels
                         {isemriFiltre}
                         ORDER BY h.KAYITZAMANI DESC";
 
-                    using (var cmd = new SqlCommand(sql, conn2))
+                    using (var cmd = new SqlCommand(sql, conn))
                     using (var reader = TarihParametreleriniEkle(cmd).ExecuteReader())
                     {
                         while (reader.Read())
