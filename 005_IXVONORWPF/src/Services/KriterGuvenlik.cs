@@ -18,19 +18,19 @@ namespace IXVONOR.WPF.Services
         public static string Temizle(string kriter, string kaynak = null)
         {
             if (string.IsNullOrWhiteSpace(kriter)) return "";
-            var modelinKriteri = kriter.Trim();
-            if (Tehlikeli.IsMatch(modelinKriteri))
+            var k = kriter.Trim();
+            if (Tehlikeli.IsMatch(k))
             {
                 try
                 {
-                    ErrorLogger.Warning("Tehlikeli SQL kriteri engellendi (" + kaynak + "): " + modelinKriteri);
+                    ErrorLogger.Warning("Tehlikeli SQL kriteri engellendi (" + kaynak + "): " + k);
                     LogServisi.Aksiyon("Guvenlik", "KriterEngellendi", kaynak ?? "EkKriter", null, null,
-                        "Tehlikeli kriter uygulanmadı (" + kaynak + "): " + modelinKriteri);
+                        "Tehlikeli kriter uygulanmadı (" + kaynak + "): " + k);
                 }
                 catch { }
                 return ""; // tehlikeli kriter yok sayılır
             }
-            return modelinKriteri;
+            return k;
         }
 
         /// <summary>Kriteri SELECT metnine WHERE veya AND ile ekler; ORDER BY sonda korunur.</summary>

@@ -2573,7 +2573,7 @@ namespace IXVONOR.WPF.ViewModels
                     {
                         hareket.VardiyaKodu = SeciliVardiya.Kodu;
                         // Sayısal VARDIYA alanı: kod sayıysa o, değilse 0
-                        hareket.Vardiya = int.TryParse(SeciliVardiya.Kodu, out int vvv) ? vvv : 0;
+                        hareket.Vardiya = int.TryParse(SeciliVardiya.Kodu, out int vardiyaKodu) ? vardiyaKodu : 0;
                     }
 
                     hareket.TransPaletId = SeciliTranspalet?.LogicalRef;
