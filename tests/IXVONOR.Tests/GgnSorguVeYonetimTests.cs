@@ -11,7 +11,7 @@ using Xunit;
 namespace IXVONOR.Tests
 {
     [Collection("CurrentUserSession")]
-    public class Core5Tests
+    public class GgnSorguVeYonetimTests
     {
         private class Ggn { public string MusteriKodu; public Ggn(string k) { MusteriKodu = k; } }
 

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace IXVONOR.Tests
 {
-    public class Wpf6Tests
+    public class EtiketVeBelgeYardimcilariTests
     {
         private static T Kulturde<T>(Func<T> f)
         {
