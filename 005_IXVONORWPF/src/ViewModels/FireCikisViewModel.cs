@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using IXVONOR.Core.Entities;
+using IXVONOR.Core.Enums;
 using IXVONOR.Data.Context;
 using IXVONOR.Services.Auth;
 using IXVONOR.WPF.Views;
@@ -1388,7 +1389,7 @@ namespace IXVONOR.WPF.ViewModels
                         // Only the first active season parameter row for document type 24 is used.
                         var sezonParametre = context.Set<IxvonorSezonParametreleri>()
                             .FirstOrDefault(sp => sp.Kodu == SeciliSezon.DisplayText &&
-                                                   (int)sp.EvrakTipi == 24 &&
+                                                   sp.EvrakTipi == NorveliaVeLogoEvrakTipi.Fire &&
                                                    sp.Aktif);
                         // The criterion is passed through KriterGuvenlik.Temizle before being
                         // appended to the query, because the text comes from a table rather than
@@ -1741,7 +1742,7 @@ namespace IXVONOR.WPF.ViewModels
                     {
                         var sezonParametre = context.Set<IxvonorSezonParametreleri>()
                             .FirstOrDefault(sp => sp.Kodu == SeciliSezon.DisplayText &&
-                                                   (int)sp.EvrakTipi == 24 &&
+                                                   sp.EvrakTipi == NorveliaVeLogoEvrakTipi.Fire &&
                                                    sp.Aktif);
                         if (sezonParametre != null && !string.IsNullOrWhiteSpace(sezonParametre.DepoEkKriter))
                             depoEkKriter = IXVONOR.WPF.Services.KriterGuvenlik.Temizle(sezonParametre.DepoEkKriter, "DepoEkKriter");

@@ -14,6 +14,7 @@ using System.Text;
 using System.Threading.Tasks;
 using IXVONOR.Data.Context;
 using IXVONOR.Core.Entities;
+using IXVONOR.Core.Enums;
 using IXVONOR.Services.Auth;
 using IXVONOR.WPF.Helpers;
 using IXVONOR.WPF.Views;
@@ -1513,7 +1514,7 @@ namespace IXVONOR.WPF.ViewModels
                     // The criterion comes from the active HAL season parameters for this document
                     // type. If there are none, the list is unfiltered.
                     ekKriter = context.Set<IxvonorSezonParametreleri>()
-                        .Where(sp => sp.Kodu == "HAL" && (int)sp.EvrakTipi == 20 && sp.Aktif)
+                        .Where(sp => sp.Kodu == "HAL" && sp.EvrakTipi == NorveliaVeLogoEvrakTipi.HalUretim && sp.Aktif)
                         .Select(sp => sp.MusteriEkKriter)
                         .FirstOrDefault();
                 }
@@ -1906,7 +1907,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var context = new IxvonorDbContext(connectionString))
                     {
                         var sp = context.Set<IxvonorSezonParametreleri>()
-                            .FirstOrDefault(p => p.Kodu == SeciliSezon.DisplayText && (int)p.EvrakTipi == 20 && p.Aktif);
+                            .FirstOrDefault(p => p.Kodu == SeciliSezon.DisplayText && p.EvrakTipi == NorveliaVeLogoEvrakTipi.HalUretim && p.Aktif);
                         if (sp != null && !string.IsNullOrWhiteSpace(sp.StokEkKriter))
                         {
                             ekKriter = IXVONOR.WPF.Services.KriterGuvenlik.Temizle(sp.StokEkKriter, "HalUretim.StokEkKriter");
@@ -2243,7 +2244,7 @@ namespace IXVONOR.WPF.ViewModels
                     {
                         // Eşleşme boşluk ve büyük/küçük harf bağımsız
                         var parametreler = context.Set<IxvonorSezonParametreleri>()
-                            .Where(sp => (int)sp.EvrakTipi == 20 && sp.Aktif)
+                            .Where(sp => sp.EvrakTipi == NorveliaVeLogoEvrakTipi.HalUretim && sp.Aktif)
                             .ToList();
                         var sezonPar = parametreler
                             .Where(sp => string.Equals((sp.Kodu ?? "").Trim(), sezonKodu, StringComparison.OrdinalIgnoreCase))

@@ -478,7 +478,7 @@ namespace IXVONOR.WPF.ViewModels
                 // the one with the highest LogicalRef is updated. Any older rows keep their
                 // values.
                 var hareket = _context.Set<IxvonorHareketler>()
-                    .Where(h => h.EtiketNumarasi == etiketNumarasi && (int)h.EvrakTipi == 12 && !h.Silindimi)
+                    .Where(h => h.EtiketNumarasi == etiketNumarasi && h.EvrakTipi == NorveliaVeLogoEvrakTipi.HammaddeGiris && !h.Silindimi)
                     .OrderByDescending(h => h.LogicalRef)
                     .FirstOrDefault();
 

@@ -12,6 +12,7 @@ using IXVONOR.Data.Context;
 using IXVONOR.Services.Auth;
 using IXVONOR.WPF.Views;
 using IXVONOR.Core.Entities;
+using IXVONOR.Core.Enums;
 using IXVONOR.WPF.Services;
 using IXVONOR.WPF.Helpers;
 using System.IO;
@@ -1149,7 +1150,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var ctx = new IxvonorDbContext(connectionString))
                     {
                         var parametreler = ctx.Set<IxvonorSezonParametreleri>()
-                            .FirstOrDefault(sp => sp.Kodu == SeciliSezon.DisplayText && (int)sp.EvrakTipi == 12 && sp.Aktif);
+                            .FirstOrDefault(sp => sp.Kodu == SeciliSezon.DisplayText && sp.EvrakTipi == NorveliaVeLogoEvrakTipi.HammaddeGiris && sp.Aktif);
                         if (parametreler != null && !string.IsNullOrWhiteSpace(parametreler.StokEkKriter))
                             ekKriter = KriterGuvenlik.Temizle(parametreler.StokEkKriter, "HammaddeGiris.StokEkKriter");
                     }
@@ -1471,7 +1472,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var contextTemp = new IxvonorDbContext(connectionString))
                     {
                         var parametreler = contextTemp.Set<IxvonorSezonParametreleri>()
-                            .FirstOrDefault(sp => sp.Kodu == SeciliSezon.DisplayText && (int)sp.EvrakTipi == 12 && sp.Aktif);
+                            .FirstOrDefault(sp => sp.Kodu == SeciliSezon.DisplayText && sp.EvrakTipi == NorveliaVeLogoEvrakTipi.HammaddeGiris && sp.Aktif);
                         if (parametreler != null && !string.IsNullOrWhiteSpace(parametreler.DepoEkKriter))
                             depoEkKriter = KriterGuvenlik.Temizle(parametreler.DepoEkKriter, "DepoEkKriter");
                     }

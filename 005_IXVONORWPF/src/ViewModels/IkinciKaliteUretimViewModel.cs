@@ -12,6 +12,7 @@ using IXVONOR.Data.Context;
 using IXVONOR.WPF.Views;
 using IXVONOR.WPF.Services;
 using IXVONOR.Core.Entities;
+using IXVONOR.Core.Enums;
 using System.Data.SqlClient;
 using System.Text;
 using IXVONOR.Services.Auth;
@@ -1306,7 +1307,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var ctxP = new IxvonorDbContext(connectionString))
                     {
                         var sparamLoad = ctxP.Set<IxvonorSezonParametreleri>().FirstOrDefault(sp =>
-                            sp.Kodu == SeciliSezon.DisplayText && (int)sp.EvrakTipi == 14 && sp.Aktif);
+                            sp.Kodu == SeciliSezon.DisplayText && sp.EvrakTipi == NorveliaVeLogoEvrakTipi.IkinciKaliteUretim && sp.Aktif);
                         if (sparamLoad != null && !string.IsNullOrWhiteSpace(sparamLoad.StokEkKriter))
                             stokEk = KriterGuvenlik.Temizle(sparamLoad.StokEkKriter, "IkinciKaliteUretim.StokEkKriter"); // 3. taraf ham değer
                     }
@@ -1592,7 +1593,7 @@ namespace IXVONOR.WPF.ViewModels
                     {
                         // Tüm parametreleri çek, C# tarafında TRIM + case-insensitive eşleştir
                         var sezUrtParams = ctxP.Set<IxvonorSezonParametreleri>()
-                            .Where(sp => (int)sp.EvrakTipi == 14 && sp.Aktif)
+                            .Where(sp => sp.EvrakTipi == NorveliaVeLogoEvrakTipi.IkinciKaliteUretim && sp.Aktif)
                             .ToList();
 
                         var sezUrt = sezUrtParams

@@ -9,6 +9,7 @@ using System.Windows.Input;
 using IXVONOR.WPF.Helpers;
 using IXVONOR.WPF.Views;
 using IXVONOR.Core.Entities;
+using IXVONOR.Core.Enums;
 using System.Data.Entity;
 using IXVONOR.Data.Context;
 using IXVONOR.Services.Auth;
@@ -263,7 +264,7 @@ namespace IXVONOR.WPF.ViewModels
                 using (var ctx = new IxvonorDbContext(connectionString))
                 {
                     ekKriter = ctx.Set<IXVONOR.Core.Entities.IxvonorSezonParametreleri>()
-                        .Where(sp => sp.Kodu == "MARKET" && (int)sp.EvrakTipi == 15 && sp.Aktif)
+                        .Where(sp => sp.Kodu == "MARKET" && sp.EvrakTipi == NorveliaVeLogoEvrakTipi.MarketUretim && sp.Aktif)
                         .Select(sp => sp.MusteriEkKriter)
                         .FirstOrDefault();
                 }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using IXVONOR.Core.Entities;
+using IXVONOR.Core.Enums;
 using IXVONOR.Data.Context;
 using IXVONOR.Services;
 using IXVONOR.Services.Auth;
@@ -1306,7 +1307,7 @@ namespace IXVONOR.WPF.ViewModels
                 // criterion that fails the check is dropped, and then all stocks are listed.
                 var sezonParam = context.Set<IxvonorSezonParametreleri>()
                     .FirstOrDefault(sp => sp.Kodu == SeciliSezon.DisplayText
-                        && (int)sp.EvrakTipi == 2  // Uretim
+                        && sp.EvrakTipi == NorveliaVeLogoEvrakTipi.Uretim
                         && sp.Aktif);
                 if (sezonParam != null && !string.IsNullOrWhiteSpace(sezonParam.StokEkKriter))
                     ekKriter = Services.KriterGuvenlik.Temizle(sezonParam.StokEkKriter, "IsEmriUretim.StokEkKriter");
@@ -1674,7 +1675,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var context = new IxvonorDbContext(connStr))
                     {
                         var allUretimParams = context.Set<IxvonorSezonParametreleri>()
-                            .Where(sp => (int)sp.EvrakTipi == 2 /* Uretim */ && sp.Aktif)
+                            .Where(sp => sp.EvrakTipi == NorveliaVeLogoEvrakTipi.Uretim && sp.Aktif)
                             .ToList();
                         // The season match is trimmed and case-insensitive. The first active
                         // production parameter with a non-empty depot criterion wins.

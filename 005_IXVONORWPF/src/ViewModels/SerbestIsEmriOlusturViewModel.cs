@@ -6,6 +6,7 @@ using IXVONOR.Data.Context;
 using System.Collections.ObjectModel;
 using System.Configuration;
 using IXVONOR.Core.Entities;
+using IXVONOR.Core.Enums;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
@@ -428,7 +429,7 @@ namespace IXVONOR.WPF.ViewModels
                 using (var context = new IxvonorDbContext(CurrentUserSession.ConnectionString))
                 {
                     var param = context.Set<IxvonorSezonParametreleri>()
-                        .FirstOrDefault(x => x.Kodu == _seciliSezon.DisplayText && (int)x.EvrakTipi == 2 && x.Aktif);
+                        .FirstOrDefault(x => x.Kodu == _seciliSezon.DisplayText && x.EvrakTipi == NorveliaVeLogoEvrakTipi.Uretim && x.Aktif);
 
                     if (param != null && !string.IsNullOrWhiteSpace(param.StokEkKriter))
                         _stokEkKriter = KriterGuvenlik.Temizle(param.StokEkKriter, "SezonParametreleri.StokEkKriter");

@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using IXVONOR.Data.Context;
 using IXVONOR.Core.Entities;
+using IXVONOR.Core.Enums;
 using System.Data.SqlClient;
 
 namespace IXVONOR.WPF.ViewModels
@@ -1745,7 +1746,7 @@ namespace IXVONOR.WPF.ViewModels
                 {
                     using (var ctx = new IxvonorDbContext(connectionString))
                     {
-                        var sezonParam = ctx.SezonParametreleri.FirstOrDefault(sp => sp.Kodu == SeciliSezon.DisplayText && (int)sp.EvrakTipi == 17 && sp.Aktif);
+                        var sezonParam = ctx.SezonParametreleri.FirstOrDefault(sp => sp.Kodu == SeciliSezon.DisplayText && sp.EvrakTipi == NorveliaVeLogoEvrakTipi.SerbestUretim && sp.Aktif);
                         if (sezonParam != null && !string.IsNullOrWhiteSpace(sezonParam.StokEkKriter))
                             stokEkKriter = IXVONOR.WPF.Services.KriterGuvenlik.Temizle(sezonParam.StokEkKriter, "SerbestUretim.StokEkKriter");
                     }
@@ -2009,7 +2010,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var ctx = new IxvonorDbContext(connectionString))
                     {
                         var uretimParams = ctx.SezonParametreleri
-                            .Where(sp => (int)sp.EvrakTipi == 17 && sp.Aktif)
+                            .Where(sp => sp.EvrakTipi == NorveliaVeLogoEvrakTipi.SerbestUretim && sp.Aktif)
                             .ToList();
                         // The season code is matched trimmed and case-insensitively in memory,
                         // because Kodu may carry spaces or differ in case.
