@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using IXVONOR.Core.Enums;
 
 namespace IXVONOR.Core.Helpers
 {
@@ -363,7 +364,7 @@ SELECT (SELECT COUNT(*) FROM IXVONOR_LOGOAKTARIM_LOG WHERE SEVIYE = 'HATA' AND A
         {
             // Document type 24 (fire) picks the step that points to the fire stock card instead of
             // a regular product.
-            var fire = b.EvrakTipi == 24;
+            var fire = b.EvrakTipi == (int)NorveliaVeLogoEvrakTipi.Fire;
             k.Kategori = "Yanlış ürün: etiket adı boş (kukla) Logo kartına basılmış";
             k.SorumluKodu = "IKISI"; k.Sorumlu = SorumluIkisi;
             k.Neden = "Etiket, Logo'da adı boş olan " + StokMetni(b) + " stok kartına basılmış. Bu kart gerçek "
@@ -410,7 +411,7 @@ SELECT (SELECT COUNT(*) FROM IXVONOR_LOGOAKTARIM_LOG WHERE SEVIYE = 'HATA' AND A
             // More than one raw-material recipe line makes the choice ambiguous. This changes the
             // category text and drops the recipe alternative step.
             var coklu = b.ReceteHammaddeSayisi > 1;
-            var fire = b.EvrakTipi == 24;
+            var fire = b.EvrakTipi == (int)NorveliaVeLogoEvrakTipi.Fire;
             k.Kategori = coklu
                 ? "Logo kartı eksik: MARKA boş ve reçetede birden fazla hammadde var"
                 : "Logo kartı eksik: ürünün hammadde eşleşmesi (MARKA) yok";

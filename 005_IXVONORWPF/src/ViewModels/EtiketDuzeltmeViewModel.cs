@@ -10,6 +10,7 @@ using IXVONOR.Services.Auth;
 using IXVONOR.WPF.Helpers;
 using IXVONOR.WPF.Services;
 using IXVONOR.WPF.Views;
+using IXVONOR.Core.Enums;
 
 namespace IXVONOR.WPF.ViewModels
 {
@@ -233,7 +234,7 @@ namespace IXVONOR.WPF.ViewModels
                 }),
                 baslik,
                 $"Etiket {s.EtiketNumarasi}",
-                s.EvrakTipi == 14 ? 2 : 1);
+                s.EvrakTipi == (int)NorveliaVeLogoEvrakTipi.IkinciKaliteUretim ? 2 : 1);
             StatusMessage = $"Etiket {s.EtiketNumarasi} ({baslik}) önizlemesi açıldı.";
         }
 

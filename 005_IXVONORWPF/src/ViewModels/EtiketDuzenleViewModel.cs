@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using IXVONOR.Core.Entities;
+using IXVONOR.Core.Enums;
 using IXVONOR.Data.Context;
 using IXVONOR.Core.Helpers;
 using IXVONOR.WPF.Helpers;
@@ -1106,7 +1107,7 @@ namespace IXVONOR.WPF.ViewModels
                 },
                 baslik,
                 $"Etiket {EtiketNumarasi}",
-                EvrakTipi == 14 ? 2 : 1);
+                EvrakTipi == (int)NorveliaVeLogoEvrakTipi.IkinciKaliteUretim ? 2 : 1);
             // The print action is logged each time the preview opens, whether or not a field
             // changed.
             LogServisi.Aksiyon("EtiketDuzeltme", "Yazdirma", "IXVONOR_HAREKETLER", _hareketId, EtiketNumarasi, "Düzenlenmiş etiket önizlendi/yazdırıldı.");

@@ -1727,7 +1727,7 @@ namespace IXVONOR.WPF.ViewModels
                     // Among the active operation criteria for document type 24, the most recently
                     // added row wins.
                     var opKriter = context.EvrakTipiKriterler
-                        .Where(x => x.EvrakTipi == 24 && x.Aktif)
+                        .Where(x => x.EvrakTipi == (int)NorveliaVeLogoEvrakTipi.Fire && x.Aktif)
                         .OrderByDescending(x => x.LogicalRef)
                         .FirstOrDefault();
 
@@ -2520,7 +2520,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (SqlCommand cmd = new SqlCommand("SELECT TOP 1 CAST(SELENETHESABADAHIL AS INT) FROM IXVONOR_SEZONPARAMETRELERI WHERE LTRIM(RTRIM(KODU)) = @Kodu AND EVRAKTIPI = @Tip AND AKTIF = 1 ORDER BY LOGICALREF DESC", conn))
                     {
                         cmd.Parameters.AddWithValue("@Kodu", (SeciliSezon.DisplayText ?? "").Trim());
-                        cmd.Parameters.AddWithValue("@Tip", 24);
+                        cmd.Parameters.AddWithValue("@Tip", (int)NorveliaVeLogoEvrakTipi.Fire);
                         object sonuc = cmd.ExecuteScalar();
                         if (sonuc != null && sonuc != DBNull.Value)
                             _seleNetHesabaDahil = Convert.ToInt32(sonuc) == 1;
@@ -2556,7 +2556,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (SqlCommand cmd = new SqlCommand("SELECT TOP 1 URETICIEKKRITER FROM IXVONOR_SEZONPARAMETRELERI WHERE LTRIM(RTRIM(KODU)) = @Kodu AND EVRAKTIPI = @Tip AND AKTIF = 1 AND ISNULL(URETICIEKKRITER,'') <> '' ORDER BY LOGICALREF DESC", conn))
                     {
                         cmd.Parameters.AddWithValue("@Kodu", (SeciliSezon.DisplayText ?? "").Trim());
-                        cmd.Parameters.AddWithValue("@Tip", 24);
+                        cmd.Parameters.AddWithValue("@Tip", (int)NorveliaVeLogoEvrakTipi.Fire);
                         // Null when there is no row. Any failure returns null too, which loads
                         // every producer.
                         return IXVONOR.WPF.Services.KriterGuvenlik.Temizle(cmd.ExecuteScalar()?.ToString(), "UreticiEkKriter");

@@ -710,7 +710,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var kriterCmd = new SqlCommand(
                         "SELECT TOP 1 MUSTERIEKKRITER FROM IXVONOR_EVRAKTIPIKRITER WHERE EVRAKTIPI=@et AND ISNULL(AKTIF,1)=1 ORDER BY LOGICALREF DESC", conn))
                     {
-                        kriterCmd.Parameters.AddWithValue("@et", 20);
+                        kriterCmd.Parameters.AddWithValue("@et", (int)NorveliaVeLogoEvrakTipi.HalUretim);
                         var o = kriterCmd.ExecuteScalar();
                         // A missing row and a DB NULL both mean that no extra criterion is
                         // applied.
@@ -2264,7 +2264,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var context = new IxvonorDbContext(connectionString))
                     {
                         var t = context.EvrakTipiKriterler
-                            .Where(x => x.EvrakTipi == 20 && x.Aktif)
+                            .Where(x => x.EvrakTipi == (int)NorveliaVeLogoEvrakTipi.HalUretim && x.Aktif)
                             .OrderByDescending(x => x.LogicalRef)
                             .FirstOrDefault();
                         if (t != null && !string.IsNullOrWhiteSpace(t.DepoEkKriter)) ekKriter = IXVONOR.WPF.Services.KriterGuvenlik.Temizle(t.DepoEkKriter, "DepoEkKriter");
@@ -3032,7 +3032,7 @@ namespace IXVONOR.WPF.ViewModels
                         "WHERE LTRIM(RTRIM(KODU)) = @Kodu AND EVRAKTIPI = @Tip AND AKTIF = 1 ORDER BY LOGICALREF DESC", conn))
                     {
                         cmd.Parameters.AddWithValue("@Kodu", (SeciliSezon.DisplayText ?? "").Trim());
-                        cmd.Parameters.AddWithValue("@Tip", 20);
+                        cmd.Parameters.AddWithValue("@Tip", (int)NorveliaVeLogoEvrakTipi.HalUretim);
                         var o = cmd.ExecuteScalar();
                         if (o != null && o != DBNull.Value)
                             _seleNetHesabaDahil = Convert.ToInt32(o) == 1;
@@ -3065,7 +3065,7 @@ namespace IXVONOR.WPF.ViewModels
                         "AND ISNULL(URETICIEKKRITER,'') <> '' ORDER BY LOGICALREF DESC", conn))
                     {
                         cmd.Parameters.AddWithValue("@Kodu", (SeciliSezon.DisplayText ?? "").Trim());
-                        cmd.Parameters.AddWithValue("@Tip", 20);
+                        cmd.Parameters.AddWithValue("@Tip", (int)NorveliaVeLogoEvrakTipi.HalUretim);
                         return IXVONOR.WPF.Services.KriterGuvenlik.Temizle(cmd.ExecuteScalar()?.ToString(), "UreticiEkKriter");
                     }
                 }

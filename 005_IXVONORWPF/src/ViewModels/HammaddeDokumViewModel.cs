@@ -372,7 +372,7 @@ namespace IXVONOR.WPF.ViewModels
                 {
                     // Evrak tipi 13 için kriterleri al
                     var kriter = _context.EvrakTipiKriterler
-                        .Where(x => x.EvrakTipi == 13 && x.Aktif)
+                        .Where(x => x.EvrakTipi == (int)NorveliaVeLogoEvrakTipi.HammaddeDokum && x.Aktif)
                         .OrderByDescending(x => x.LogicalRef)
                         .FirstOrDefault();
 

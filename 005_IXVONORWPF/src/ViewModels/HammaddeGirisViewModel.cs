@@ -1461,7 +1461,7 @@ namespace IXVONOR.WPF.ViewModels
                     // this document type. Only when that row gives nothing is the season parameter
                     // used.
                     var kriter = contextTemp.EvrakTipiKriterler
-                        .Where(x => (int)x.EvrakTipi == 12 && x.Aktif)
+                        .Where(x => x.EvrakTipi == (int)NorveliaVeLogoEvrakTipi.HammaddeGiris && x.Aktif)
                         .OrderByDescending(x => x.LogicalRef)
                         .FirstOrDefault();
                     if (kriter != null && !string.IsNullOrWhiteSpace(kriter.DepoEkKriter))
@@ -2436,7 +2436,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var cmd = new SqlCommand("SELECT TOP 1 CAST(SELENETHESABADAHIL AS INT) FROM IXVONOR_SEZONPARAMETRELERI WHERE LTRIM(RTRIM(KODU)) = @Kodu AND EVRAKTIPI = @Tip AND AKTIF = 1 ORDER BY LOGICALREF DESC", conn))
                     {
                         cmd.Parameters.AddWithValue("@Kodu", (SeciliSezon.DisplayText ?? "").Trim());
-                        cmd.Parameters.AddWithValue("@Tip", 12);
+                        cmd.Parameters.AddWithValue("@Tip", (int)NorveliaVeLogoEvrakTipi.HammaddeGiris);
                         object sonuc = cmd.ExecuteScalar();
                         if (sonuc != null && sonuc != DBNull.Value)
                             _seleNetHesabaDahil = Convert.ToInt32(sonuc) == 1;
@@ -2473,7 +2473,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var cmd = new SqlCommand("SELECT TOP 1 URETICIEKKRITER FROM IXVONOR_SEZONPARAMETRELERI WHERE LTRIM(RTRIM(KODU)) = @Kodu AND EVRAKTIPI = @Tip AND AKTIF = 1 AND ISNULL(URETICIEKKRITER,'') <> '' ORDER BY LOGICALREF DESC", conn))
                     {
                         cmd.Parameters.AddWithValue("@Kodu", (SeciliSezon.DisplayText ?? "").Trim());
-                        cmd.Parameters.AddWithValue("@Tip", 12);
+                        cmd.Parameters.AddWithValue("@Tip", (int)NorveliaVeLogoEvrakTipi.HammaddeGiris);
                         return KriterGuvenlik.Temizle(cmd.ExecuteScalar()?.ToString(), "UreticiEkKriter");
                     }
                 }

@@ -647,7 +647,7 @@ namespace IXVONOR.WPF.ViewModels
                         // Customers are limited by the newest active customer criterion for
                         // document type 14. It is passed through KriterGuvenlik.Temizle; with no
                         // criterion, all customers are listed.
-                        cmdP.Parameters.AddWithValue("@et", 14);
+                        cmdP.Parameters.AddWithValue("@et", (int)NorveliaVeLogoEvrakTipi.IkinciKaliteUretim);
                         var o = cmdP.ExecuteScalar();
                         musEk = o == null || o == DBNull.Value ? null : o.ToString();
                     }
@@ -1611,7 +1611,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var ctxP = new IxvonorDbContext(connectionString))
                     {
                         var kriter = ctxP.EvrakTipiKriterler
-                            .Where(x => x.EvrakTipi == 14 && x.Aktif)
+                            .Where(x => x.EvrakTipi == (int)NorveliaVeLogoEvrakTipi.IkinciKaliteUretim && x.Aktif)
                             .OrderByDescending(x => x.LogicalRef)
                             .FirstOrDefault();
                         if (kriter != null && !string.IsNullOrWhiteSpace(kriter.DepoEkKriter)) depoEk = KriterGuvenlik.Temizle(kriter.DepoEkKriter, "DepoEkKriter"); // 3. taraf ham değer
@@ -2260,7 +2260,7 @@ namespace IXVONOR.WPF.ViewModels
                         "WHERE LTRIM(RTRIM(KODU)) = @Kodu AND EVRAKTIPI = @Tip AND AKTIF = 1 ORDER BY LOGICALREF DESC", con))
                     {
                         cmd.Parameters.AddWithValue("@Kodu", (SeciliSezon.DisplayText ?? "").Trim());
-                        cmd.Parameters.AddWithValue("@Tip", 14);
+                        cmd.Parameters.AddWithValue("@Tip", (int)NorveliaVeLogoEvrakTipi.IkinciKaliteUretim);
                         object ret = cmd.ExecuteScalar();
                         // Only a stored value of exactly 1 counts as included. Any other non-null
                         // value excludes sele; NULL leaves the default of true.
@@ -2291,7 +2291,7 @@ namespace IXVONOR.WPF.ViewModels
                         "WHERE LTRIM(RTRIM(KODU)) = @Kodu AND EVRAKTIPI = @Tip AND AKTIF = 1 AND ISNULL(URETICIEKKRITER,'') <> '' ORDER BY LOGICALREF DESC", con))
                     {
                         cmd.Parameters.AddWithValue("@Kodu", (SeciliSezon.DisplayText ?? "").Trim());
-                        cmd.Parameters.AddWithValue("@Tip", 14);
+                        cmd.Parameters.AddWithValue("@Tip", (int)NorveliaVeLogoEvrakTipi.IkinciKaliteUretim);
                         // Returns the newest active, non-empty producer criterion for the trimmed
                         // season code and document type 14. It is passed through
                         // KriterGuvenlik.Temizle before use.

@@ -311,7 +311,7 @@ namespace IXVONOR.WPF.ViewModels
                         "WHERE LTRIM(RTRIM(KODU)) = @Kodu AND EVRAKTIPI = @Tip AND AKTIF = 1 ORDER BY LOGICALREF DESC", conn))
                     {
                         cmd.Parameters.AddWithValue("@Kodu", (SeciliSezon.DisplayText ?? "").Trim());
-                        cmd.Parameters.AddWithValue("@Tip", 2);
+                        cmd.Parameters.AddWithValue("@Tip", (int)NorveliaVeLogoEvrakTipi.Uretim);
                         var o = cmd.ExecuteScalar();
                         if (o != null && o != DBNull.Value)
                             _seleNetHesabaDahil = Convert.ToInt32(o) == 1;
@@ -348,7 +348,7 @@ namespace IXVONOR.WPF.ViewModels
                         "AND ISNULL(URETICIEKKRITER,'') <> '' ORDER BY LOGICALREF DESC", conn))
                     {
                         cmd.Parameters.AddWithValue("@Kodu", (SeciliSezon.DisplayText ?? "").Trim());
-                        cmd.Parameters.AddWithValue("@Tip", 2);
+                        cmd.Parameters.AddWithValue("@Tip", (int)NorveliaVeLogoEvrakTipi.Uretim);
                         // The stored criterion is passed through KriterGuvenlik before use. A null
                         // result leaves the producer list unfiltered.
                         return Services.KriterGuvenlik.Temizle(cmd.ExecuteScalar()?.ToString(), "UreticiEkKriter");
@@ -1698,7 +1698,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var context = new IxvonorDbContext(connStr))
                     {
                         var anyDepoKriter = context.EvrakTipiKriterler
-                            .Where(x => x.EvrakTipi == 2 /* Uretim */ && x.Aktif)
+                            .Where(x => x.EvrakTipi == (int)NorveliaVeLogoEvrakTipi.Uretim && x.Aktif)
                             .OrderByDescending(x => x.LogicalRef)
                             .FirstOrDefault();
                         if (anyDepoKriter != null && !string.IsNullOrWhiteSpace(anyDepoKriter.DepoEkKriter))

@@ -2419,7 +2419,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var ctx = new IXVONOR.Data.Context.IxvonorDbContext(connectionString))
                     {
                         var globalKriter = ctx.EvrakTipiKriterler
-                            .Where(x => x.EvrakTipi == 15 && x.Aktif)
+                            .Where(x => x.EvrakTipi == (int)NorveliaVeLogoEvrakTipi.MarketUretim && x.Aktif)
                             .OrderByDescending(x => x.LogicalRef)
                             .FirstOrDefault();
                         if (globalKriter != null && !string.IsNullOrWhiteSpace(globalKriter.DepoEkKriter))

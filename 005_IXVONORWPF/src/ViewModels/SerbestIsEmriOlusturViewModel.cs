@@ -525,7 +525,7 @@ namespace IXVONOR.WPF.ViewModels
                         "SELECT TOP 1 DEPOEKKRITER FROM IXVONOR_SEZONPARAMETRELERI WHERE LTRIM(RTRIM(KODU)) = @Kodu AND EVRAKTIPI = @Tip AND AKTIF = 1 AND ISNULL(DEPOEKKRITER,'') <> '' ORDER BY LOGICALREF DESC", conn))
                     {
                         cmd.Parameters.AddWithValue("@Kodu", (SeciliSezon.DisplayText ?? "").Trim());
-                        cmd.Parameters.AddWithValue("@Tip", 17);
+                        cmd.Parameters.AddWithValue("@Tip", (int)NorveliaVeLogoEvrakTipi.SerbestUretim);
                         var sonuc = cmd.ExecuteScalar();
                         return IXVONOR.WPF.Services.KriterGuvenlik.Temizle(sonuc?.ToString(), "SerbestIsEmri.DepoEkKriter");
                     }

@@ -659,7 +659,7 @@ namespace IXVONOR.WPF.ViewModels
                         "SELECT TOP 1 MUSTERIEKKRITER FROM IXVONOR_EVRAKTIPIKRITER " +
                         "WHERE EVRAKTIPI=@et AND ISNULL(AKTIF,1)=1 ORDER BY LOGICALREF DESC", conn))
                     {
-                        kc.Parameters.AddWithValue("@et", 17);
+                        kc.Parameters.AddWithValue("@et", (int)NorveliaVeLogoEvrakTipi.SerbestUretim);
                         object kobj = kc.ExecuteScalar();
                         musteriEkKriter = kobj == null || kobj == DBNull.Value ? null : kobj.ToString();
                     }
@@ -1263,7 +1263,7 @@ namespace IXVONOR.WPF.ViewModels
                 conn.Open();
                 using var cmd = new SqlCommand("SELECT TOP 1 CAST(SELENETHESABADAHIL AS INT) FROM IXVONOR_SEZONPARAMETRELERI WHERE LTRIM(RTRIM(KODU)) = @Kodu AND EVRAKTIPI = @Tip AND AKTIF = 1 ORDER BY LOGICALREF DESC", conn);
                 cmd.Parameters.AddWithValue("@Kodu", (SeciliSezon.DisplayText ?? "").Trim());
-                cmd.Parameters.AddWithValue("@Tip", 17);
+                cmd.Parameters.AddWithValue("@Tip", (int)NorveliaVeLogoEvrakTipi.SerbestUretim);
                 var deger = cmd.ExecuteScalar();
                 if (deger != null && deger != DBNull.Value)
                     _seleNetHesabaDahil = Convert.ToInt32(deger) == 1;
@@ -1286,7 +1286,7 @@ namespace IXVONOR.WPF.ViewModels
                 conn.Open();
                 using var cmd = new SqlCommand("SELECT TOP 1 URETICIEKKRITER FROM IXVONOR_SEZONPARAMETRELERI WHERE LTRIM(RTRIM(KODU)) = @Kodu AND EVRAKTIPI = @Tip AND AKTIF = 1 AND ISNULL(URETICIEKKRITER,'') <> '' ORDER BY LOGICALREF DESC", conn);
                 cmd.Parameters.AddWithValue("@Kodu", (SeciliSezon.DisplayText ?? "").Trim());
-                cmd.Parameters.AddWithValue("@Tip", 17);
+                cmd.Parameters.AddWithValue("@Tip", (int)NorveliaVeLogoEvrakTipi.SerbestUretim);
                 return IXVONOR.WPF.Services.KriterGuvenlik.Temizle(cmd.ExecuteScalar()?.ToString(), "UreticiEkKriter");
             }
             catch (Exception) { return null; }
@@ -2030,7 +2030,7 @@ namespace IXVONOR.WPF.ViewModels
                     using (var ctx = new IxvonorDbContext(connectionString))
                     {
                         var evrakTipiKriter = ctx.EvrakTipiKriterler
-                            .Where(x => x.EvrakTipi == 17 && x.Aktif)
+                            .Where(x => x.EvrakTipi == (int)NorveliaVeLogoEvrakTipi.SerbestUretim && x.Aktif)
                             .OrderByDescending(x => x.LogicalRef)
                             .FirstOrDefault();
                         if (evrakTipiKriter != null && !string.IsNullOrWhiteSpace(evrakTipiKriter.DepoEkKriter))
