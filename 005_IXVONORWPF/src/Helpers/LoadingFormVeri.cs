@@ -1,3 +1,4 @@
+using IXVONOR.Core.Enums;
 using IXVONOR.Services;
 using IXVONOR.Services.Auth;
 using System;
@@ -17,7 +18,7 @@ namespace IXVONOR.WPF.Helpers
         /// Rows are read only when EVRAKTIPI equals this value, so it must match the document type
         /// stored for vehicle loading movements.
         /// </summary>
-        private const int AracYuklemeTipi = 9;
+        private const int AracYuklemeTipi = (int)NorveliaVeLogoEvrakTipi.AracYerlestirme1;
 
         public static LoadingFormData AlByIsEmri(string connStr, int firmaNo, int isEmriId)
         {

@@ -19,7 +19,7 @@ namespace IXVONOR.WPF.ViewModels
         /// EVRAKTIPI value that, together with GIRISCIKISTIPI 'C', marks a pallet-on-truck row in
         /// every query here.
         /// </summary>
-        private const int AracYuklemeTipi = 9;
+        private const int AracYuklemeTipi = (int)NorveliaVeLogoEvrakTipi.AracYerlestirme1;
         /// <summary>
         /// Serialises loads so that position numbers are handed out one at a time.
         /// </summary>

@@ -21,8 +21,8 @@ namespace IXVONOR.WPF.ViewModels
         private FdTransferEtiketDto _seciliAktarilacakEtiket;
         private FdTransferKayitDto _seciliAktarilanKayit;
 
-        private const int KaynakEvrakTipi = 25;
-        private const int TransferEvrakTipi = 26;
+        private const int KaynakEvrakTipi = (int)NorveliaVeLogoEvrakTipi.HammddeGirisiFreezeDry;
+        private const int TransferEvrakTipi = (int)NorveliaVeLogoEvrakTipi.UretimSonrasiTransferFreezeDry;
 
         public ObservableCollection<SezonDisplayItem> Sezonlar { get; } = new ObservableCollection<SezonDisplayItem>();
         public ObservableCollection<DepoDto> Depolar { get; } = new ObservableCollection<DepoDto>();

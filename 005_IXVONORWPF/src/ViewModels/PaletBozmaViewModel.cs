@@ -25,7 +25,7 @@ namespace IXVONOR.WPF.ViewModels
     public class PaletBozmaViewModel : BaseViewModel
     {
         /// <summary>Hareket evrak tipi: 19 = Palet Bozma.</summary>
-        private const int PaletBozmaTipi = 19;
+        private const int PaletBozmaTipi = (int)NorveliaVeLogoEvrakTipi.PaletBozma;
 
         #region Filtreler
 

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using IXVONOR.Core.Entities;
+using IXVONOR.Core.Enums;
 using IXVONOR.Data.Context;
 using IXVONOR.Services.Auth;
 using IXVONOR.WPF.Helpers;
@@ -19,7 +20,7 @@ namespace IXVONOR.WPF.ViewModels
     /// </summary>
     public class YuklemeRaporuViewModel : BaseViewModel
     {
-        private const int AracYuklemeTipi = 9;
+        private const int AracYuklemeTipi = (int)NorveliaVeLogoEvrakTipi.AracYerlestirme1;
         private bool _isFilteringMusteri = false;
         /// <summary>
         /// The headers, _sayisal and the columns in ExportSatirlari line up by index and must keep
