@@ -374,9 +374,9 @@ namespace IXVONOR.WPF.ViewModels
 
                     // İş emri tipi: 1 = siparişe bağlı · 3 = LOGO Market Sipariş ile üretim.
                     // Filtre: Tümü → 1,3 · Siparişe Bağlı → 1 · LOGO Market Sipariş → 3.
-                    var izinliTipler = new HashSet<int> { 1, 3 };
-                    if (SeciliTipFiltre == "Siparişe Bağlı") izinliTipler = new HashSet<int> { 1 };
-                    else if (SeciliTipFiltre == "LOGO Market Sipariş") izinliTipler = new HashSet<int> { 3 };
+                    var izinliTipler = new HashSet<int> { (int)IXVONOR.Core.Enums.IsEmriTipi.SipariseBagli, (int)IXVONOR.Core.Enums.IsEmriTipi.LOGOMarketSiparis };
+                    if (SeciliTipFiltre == "Siparişe Bağlı") izinliTipler = new HashSet<int> { (int)IXVONOR.Core.Enums.IsEmriTipi.SipariseBagli };
+                    else if (SeciliTipFiltre == "LOGO Market Sipariş") izinliTipler = new HashSet<int> { (int)IXVONOR.Core.Enums.IsEmriTipi.LOGOMarketSiparis };
                     // The type filter is applied in memory after the query, so it covers only the
                     // orders already loaded for this season.
                     emirler = emirler.Where(ie => izinliTipler.Contains(ie.IsEmriTipi)).ToList();
@@ -487,7 +487,7 @@ namespace IXVONOR.WPF.ViewModels
                 // Work order type 3 turns the labels into MarketUretim; every other type,
                 // including 1, makes them Uretim. The name written to EvrakTipiAdi is derived from
                 // the same choice so the two fields stay consistent.
-                var evrakTipi = emir.IsEmriTipi == 3
+                var evrakTipi = emir.IsEmriTipi == (int)IXVONOR.Core.Enums.IsEmriTipi.LOGOMarketSiparis
                     ? IXVONOR.Core.Enums.NorveliaVeLogoEvrakTipi.MarketUretim
                     : IXVONOR.Core.Enums.NorveliaVeLogoEvrakTipi.Uretim;
                 var evrakTipiAdi = evrakTipi == IXVONOR.Core.Enums.NorveliaVeLogoEvrakTipi.MarketUretim

@@ -285,7 +285,7 @@ namespace IXVONOR.WPF.ViewModels
 
                         // IsEmriTipiAdi - tipi sayısal kodla göster
                         string tipAdi = System.Enum.IsDefined(typeof(IXVONOR.Core.Enums.IsEmriTipi), isEmri.IsEmriTipi)
-                            ? (isEmri.IsEmriTipi == 1 ? "Siparişe Bağlı" : "Serbest")
+                            ? (isEmri.IsEmriTipi == (int)IXVONOR.Core.Enums.IsEmriTipi.SipariseBagli ? "Siparişe Bağlı" : "Serbest")
                             : "Bilinmiyor";
                         // For example, type 1 shows as "1 - Siparişe Bağlı".
                         IsEmriTipiAdi = $"{isEmri.IsEmriTipi} - {tipAdi}";

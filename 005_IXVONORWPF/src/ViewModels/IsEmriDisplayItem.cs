@@ -50,7 +50,7 @@ namespace IXVONOR.WPF.ViewModels
                 // Any defined enum value other than 1 reads as "Serbest"; values not in the enum
                 // read as "Bilinmiyor".
                 string isEmriTipiAdi = Enum.IsDefined(typeof(IXVONOR.Core.Enums.IsEmriTipi), IsEmriTipi) 
-                    ? (IsEmriTipi == 1 ? "Siparişe Bağlı" : "Serbest")
+                    ? (IsEmriTipi == (int)IXVONOR.Core.Enums.IsEmriTipi.SipariseBagli ? "Siparişe Bağlı" : "Serbest")
                     : "Bilinmiyor";
                 // Prefixes the raw number, so 1 shows as "1 - Siparişe Bağlı". This is recomputed
                 // on each read but raises no change notification when IsEmriTipi changes.

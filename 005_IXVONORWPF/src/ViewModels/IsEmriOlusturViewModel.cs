@@ -1382,7 +1382,7 @@ namespace IXVONOR.WPF.ViewModels
                             FabrikaKodu = fabrikaKodu,
                             FirmaNo = CurrentUserSession.SeciliFirmaNo,
                             DonemNo = int.TryParse(CurrentUserSession.SeciliDonemNo, out var dnIeEdit) ? dnIeEdit : (int?)null,
-                            IsEmriTipi = 1,
+                            IsEmriTipi = (int)IXVONOR.Core.Enums.IsEmriTipi.SipariseBagli,
                             SevkiyatOnay = false,
                             BeyannameOnay = false,
                             YuklemeTamamlandimi = false,

@@ -608,7 +608,7 @@ namespace IXVONOR.WPF.ViewModels
                         // Sezonu olmayan serbest iş emirleri de listelenir
                         var localIsEmirleri = context.IsEmirleri
                             .Where(ie => ie.Aktif
-                                && ie.IsEmriTipi == 2
+                                && ie.IsEmriTipi == (int)IsEmriTipi.Serbest
                                 && ie.KayitZamani >= BaslangicTarihi.Date 
                                 && ie.KayitZamani < bitisTarihiErtesi
                                 && ((sezonRef == null || ie.SezonId == sezonIdFiltre) || ie.SezonId == null))
@@ -1477,7 +1477,7 @@ namespace IXVONOR.WPF.ViewModels
                             FirmaNo = IXVONOR.Services.Auth.CurrentUserSession.SeciliFirmaNo,
                             DonemNo = int.TryParse(IXVONOR.Services.Auth.CurrentUserSession.SeciliDonemNo, out int dn2) ? dn2 : (int?)null,
                             // Serbest iş emri işareti: IsEmriTipi = 2
-                            IsEmriTipi = 2,
+                            IsEmriTipi = (int)IsEmriTipi.Serbest,
                             SevkiyatOnay = false,
                             BeyannameOnay = false,
                             YuklemeTamamlandimi = false,
