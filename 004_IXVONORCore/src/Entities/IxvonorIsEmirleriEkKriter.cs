@@ -26,10 +26,10 @@ namespace IXVONOR.Core.Entities
                 // "Bilinmiyor".
                 switch (SiparisTipi)
                 {
-                    case 0: return "Stok";
-                    case 1: return "İhracat";
-                    case 2: return "Market";
-                    case 3: return "Hal";
+                    case (int)IXVONOR.Core.Enums.SiparisTipi.Stok: return "Stok";
+                    case (int)IXVONOR.Core.Enums.SiparisTipi.Ihracat: return "İhracat";
+                    case (int)IXVONOR.Core.Enums.SiparisTipi.Market: return "Market";
+                    case (int)IXVONOR.Core.Enums.SiparisTipi.Hal: return "Hal";
                     default: return "Bilinmiyor";
                 }
             }

@@ -89,7 +89,7 @@ namespace IXVONOR.WPF.ViewModels
             // and active, so a saved new row is visible in the list, which shows only active rows.
             _id = null;
             IsEdit = false;
-            SiparisTipi = 0;
+            SiparisTipi = (int)IXVONOR.Core.Enums.SiparisTipi.Stok;
             SiparisDepoEkKriter = "";
             StokEkKriter = "";
             MusteriEkKriter = "";
@@ -153,10 +153,10 @@ namespace IXVONOR.WPF.ViewModels
             // of throwing.
             switch (tip)
             {
-                case 0: return "Stok";
-                case 1: return "İhracat";
-                case 2: return "Market";
-                case 3: return "Hal";
+                case (int)IXVONOR.Core.Enums.SiparisTipi.Stok: return "Stok";
+                case (int)IXVONOR.Core.Enums.SiparisTipi.Ihracat: return "İhracat";
+                case (int)IXVONOR.Core.Enums.SiparisTipi.Market: return "Market";
+                case (int)IXVONOR.Core.Enums.SiparisTipi.Hal: return "Hal";
                 default: return "Bilinmiyor";
             }
         }

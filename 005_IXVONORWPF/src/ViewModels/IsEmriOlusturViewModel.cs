@@ -78,10 +78,10 @@ namespace IXVONOR.WPF.ViewModels
         public System.Collections.ObjectModel.ObservableCollection<SiparisTipiFiltreItem> SiparisTipiFiltreListesi { get; } = new()
         {
             new SiparisTipiFiltreItem { Ad = "Tümü", Tipi = null },
-            new SiparisTipiFiltreItem { Ad = "Stok", Tipi = 0 },
-            new SiparisTipiFiltreItem { Ad = "İhracat", Tipi = 1 },
-            new SiparisTipiFiltreItem { Ad = "Market", Tipi = 2 },
-            new SiparisTipiFiltreItem { Ad = "Hal", Tipi = 3 }
+            new SiparisTipiFiltreItem { Ad = "Stok", Tipi = (int)IXVONOR.Core.Enums.SiparisTipi.Stok },
+            new SiparisTipiFiltreItem { Ad = "İhracat", Tipi = (int)IXVONOR.Core.Enums.SiparisTipi.Ihracat },
+            new SiparisTipiFiltreItem { Ad = "Market", Tipi = (int)IXVONOR.Core.Enums.SiparisTipi.Market },
+            new SiparisTipiFiltreItem { Ad = "Hal", Tipi = (int)IXVONOR.Core.Enums.SiparisTipi.Hal }
         };
         private bool _ayniSiparisAyniNo = true;
         private DateTime _baslangicTarihi, _bitisTarihi;

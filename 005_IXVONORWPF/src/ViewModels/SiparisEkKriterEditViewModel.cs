@@ -91,7 +91,7 @@ namespace IXVONOR.WPF.ViewModels
             IsEdit = false;
 
             // Default değerler
-            SiparisTipi = 0;           // Stok
+            SiparisTipi = (int)IXVONOR.Core.Enums.SiparisTipi.Stok;
             SiparisDepoEkKriter = "";
             StokEkKriter = "";
             MusteriEkKriter = "";
@@ -155,10 +155,10 @@ namespace IXVONOR.WPF.ViewModels
             // Names are fixed here for 0 to 3 only; any other enum value shows as "Bilinmiyor".
             switch (tip)
             {
-                case 0:  return "Stok";
-                case 1:  return "İhracat";
-                case 2:  return "Market";
-                case 3:  return "Hal";
+                case (int)IXVONOR.Core.Enums.SiparisTipi.Stok:  return "Stok";
+                case (int)IXVONOR.Core.Enums.SiparisTipi.Ihracat:  return "İhracat";
+                case (int)IXVONOR.Core.Enums.SiparisTipi.Market:  return "Market";
+                case (int)IXVONOR.Core.Enums.SiparisTipi.Hal:  return "Hal";
                 default: return "Bilinmiyor";
             }
         }
