@@ -358,7 +358,7 @@ namespace IXVONOR.WPF.ViewModels
                     Sezon = _sezon,
 
                     GirisCikisTipi = "C",
-                    NormalIade = 0,
+                    NormalIade = (int)Core.Enums.NormalIade.Normal,
                     EvrakTipi = Core.Enums.NorveliaVeLogoEvrakTipi.Fire,
                     EvrakTipiAdi = "Fire",
 

@@ -352,7 +352,7 @@ namespace IXVONOR.WPF.ViewModels
                     SezonId = ResolveSezonId(),
                     Sezon = _sezon,
                     GirisCikisTipi = "G",
-                    NormalIade = 0,
+                    NormalIade = (int)IXVONOR.Core.Enums.NormalIade.Normal,
                     EvrakTipi = IXVONOR.Core.Enums.NorveliaVeLogoEvrakTipi.HalUretim,
                     EvrakTipiAdi = "HalUretim",
                     ManuelKayit = _isManuelKayit,

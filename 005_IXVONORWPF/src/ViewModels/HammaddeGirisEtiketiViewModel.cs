@@ -386,7 +386,7 @@ namespace IXVONOR.WPF.ViewModels
 
                     // Evrak Bilgileri
                     GirisCikisTipi = "G",
-                    NormalIade = 0,
+                    NormalIade = (int)NormalIade.Normal,
                     EvrakTipi = NorveliaVeLogoEvrakTipi.HammaddeGiris,
                     EvrakTipiAdi = "HammaddeGiris",
                     ManuelKayit = _isManuelKayit,

@@ -353,7 +353,7 @@ namespace IXVONOR.WPF.ViewModels
                     SezonId = ResolveSezonId(),
                     Sezon = _sezon,
                     GirisCikisTipi = "G",
-                    NormalIade = 0,
+                    NormalIade = (int)NormalIade.Normal,
                     EvrakTipi = NorveliaVeLogoEvrakTipi.IkinciKaliteUretim, // 14 Üretim
                     EvrakTipiAdi = "IkinciKaliteUretim",
                     ManuelKayit = _isManuelKayit,

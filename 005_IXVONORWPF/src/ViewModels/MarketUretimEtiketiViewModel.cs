@@ -395,7 +395,7 @@ namespace IXVONOR.WPF.ViewModels
                         Sezon = _sezon,
 
                         GirisCikisTipi = "G",
-                        NormalIade = 0,
+                        NormalIade = (int)IXVONOR.Core.Enums.NormalIade.Normal,
                         EvrakTipi = IXVONOR.Core.Enums.NorveliaVeLogoEvrakTipi.MarketUretim,
                         EvrakTipiAdi = "MarketUretim",
                         ManuelKayit = _isManuelKayit,

@@ -321,7 +321,7 @@ namespace IXVONOR.WPF.ViewModels
                             SezonId = ResolveSezonId(),
                             Sezon = _sezon,
                             GirisCikisTipi = "G",
-                            NormalIade = 0,
+                            NormalIade = (int)IXVONOR.Core.Enums.NormalIade.Normal,
                             EvrakTipi = IXVONOR.Core.Enums.NorveliaVeLogoEvrakTipi.SerbestUretim, // 17 - Serbest Üretim
                             EvrakTipiAdi = "SerbestUretim",
                             ManuelKayit = _isManuelKayit,

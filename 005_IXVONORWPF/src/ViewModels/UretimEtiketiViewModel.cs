@@ -409,7 +409,7 @@ namespace IXVONOR.WPF.ViewModels
                         Sezon = _sezon,
 
                         GirisCikisTipi = "G",
-                        NormalIade = 0,
+                        NormalIade = (int)NormalIade.Normal,
                         EvrakTipi = NorveliaVeLogoEvrakTipi.Uretim,
                         EvrakTipiAdi = "Uretim",
 

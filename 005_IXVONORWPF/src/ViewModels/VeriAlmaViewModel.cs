@@ -1749,7 +1749,7 @@ namespace IXVONOR.WPF.ViewModels
                                 BirimKodu = birimKodu,
                                 Miktar = miktar,
                                 GirisCikisTipi = girisCikisTipi,
-                                NormalIade = 0,
+                                NormalIade = (int)IXVONOR.Core.Enums.NormalIade.Normal,
                                 EvrakTipi = evrakTipi,
                                 EvrakTipiAdi = evrakTipText,
                                 EntegrasyonId = 1,
