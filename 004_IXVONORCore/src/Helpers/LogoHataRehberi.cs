@@ -76,7 +76,7 @@ SELECT (SELECT COUNT(*) FROM IXVONOR_LOGOAKTARIM_LOG WHERE SEVIYE = 'HATA' AND A
         internal static DateTime? Zaman(IDataRecord r, string ad)
         {
             var o = r[ad];
-            return o == null || o is DBNull ? (DateTime?)null : Convert.ToDateTime(o, CultureInfo.InvariantCulture);
+            return o == null || o is DBNull ? null : Convert.ToDateTime(o, CultureInfo.InvariantCulture);
         }
         /// <summary>
         /// Formats with Turkish group and decimal separators and at most two decimals. Example:

@@ -223,7 +223,7 @@ namespace IXVONOR.WPF.Helpers
                             StokRef = dr["STOCKREF"] != DBNull.Value ? Convert.ToInt32(dr["STOCKREF"]) : 0,
                             BirimRef = dr["UOMREF"] != DBNull.Value ? Convert.ToInt32(dr["UOMREF"]) : 0,
                             BirimKodu = dr["BIRIMKODU"]?.ToString(),
-                            Termin = dr["DUEDATE"] != DBNull.Value ? Convert.ToDateTime(dr["DUEDATE"]) : (DateTime?)null,
+                            Termin = dr["DUEDATE"] != DBNull.Value ? Convert.ToDateTime(dr["DUEDATE"]) : null,
                             Aciklama = dr["LINEEXP"]?.ToString(),
                             Miktar = miktar,
                             Kalan = miktar - sevk

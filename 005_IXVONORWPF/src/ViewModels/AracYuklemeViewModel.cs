@@ -206,7 +206,7 @@ namespace IXVONOR.WPF.ViewModels
                 int firmaNo = IXVONOR.Services.Auth.CurrentUserSession.SeciliFirmaNo ?? 126;
 
                 // Eğer tamamlanmış yükleme görüntüleniyorsa esas alınacak iş emri:
-                int? isEmriId = (TamamlanmisGoruntuluyor && _seciliIsEmri != null) ? _seciliIsEmri.IsEmriId : (int?)null;
+                int? isEmriId = (TamamlanmisGoruntuluyor && _seciliIsEmri != null) ? _seciliIsEmri.IsEmriId : null;
 
                 // The title falls back to the code when the carrier has no title.
                 string lojistik = _seciliLojistikFirma?.Unvan ?? _seciliLojistikFirma?.Kodu;
@@ -311,7 +311,7 @@ namespace IXVONOR.WPF.ViewModels
             string arama = MusteriArama?.Trim().ToLower();
             var filtered = !string.IsNullOrWhiteSpace(arama)
                 ? _allMusteriList.Where(m => (m.Kodu ?? "").ToLower().Contains(arama) || (m.Unvan ?? "").ToLower().Contains(arama))
-                : (IEnumerable<MusteriDisplayItem>)_allMusteriList;
+                : _allMusteriList;
             MusteriList.Clear(); foreach (var m in filtered) MusteriList.Add(m);
         }
 
@@ -497,9 +497,9 @@ namespace IXVONOR.WPF.ViewModels
                         {
                             if (r.Read())
                             {
-                                lfId = r["LOJISTIKFIRMAID"] != DBNull.Value ? Convert.ToInt32(r["LOJISTIKFIRMAID"]) : (int?)null;
-                                plakaId = r["PLAKAID"] != DBNull.Value ? Convert.ToInt32(r["PLAKAID"]) : (int?)null;
-                                soforId = r["SOFORID"] != DBNull.Value ? Convert.ToInt32(r["SOFORID"]) : (int?)null;
+                                lfId = r["LOJISTIKFIRMAID"] != DBNull.Value ? Convert.ToInt32(r["LOJISTIKFIRMAID"]) : null;
+                                plakaId = r["PLAKAID"] != DBNull.Value ? Convert.ToInt32(r["PLAKAID"]) : null;
+                                soforId = r["SOFORID"] != DBNull.Value ? Convert.ToInt32(r["SOFORID"]) : null;
                             }
                         }
                     }
@@ -677,7 +677,7 @@ namespace IXVONOR.WPF.ViewModels
                                         NetAgirlik = r["NETAGIRLIK"] != DBNull.Value ? Convert.ToDouble(r["NETAGIRLIK"]) : 0,
                                         BrutAgirlik = r["BRUTAGIRLIK"] != DBNull.Value ? Convert.ToDouble(r["BRUTAGIRLIK"]) : 0,
                                         PartiNo = r["PARTINO"]?.ToString(),
-                                        Tarih = r["TARIH"] != DBNull.Value ? Convert.ToDateTime(r["TARIH"]) : (DateTime?)null
+                                        Tarih = r["TARIH"] != DBNull.Value ? Convert.ToDateTime(r["TARIH"]) : null
                                     });
                         }
                     }

@@ -288,14 +288,14 @@ namespace IXVONOR.WPF.ViewModels
                                     {
                                         SiparisNo = dr["FICHENO"]?.ToString(),
                                         BelgeNo = dr["DOCODE"]?.ToString(),
-                                        Tarih = dr["DATE_"] != DBNull.Value ? Convert.ToDateTime(dr["DATE_"]) : (DateTime?)null,
+                                        Tarih = dr["DATE_"] != DBNull.Value ? Convert.ToDateTime(dr["DATE_"]) : null,
                                         MusteriKodu = dr["CODE"]?.ToString(),
                                         MusteriUnvan = dr["DEFINITION_"]?.ToString(),
                                         StokKodu = dr["STOCKCODE"]?.ToString(),
                                         StokAdi = dr["STOCKNAME"]?.ToString(),
                                         Miktar = amt,
                                         Birim = dr["UNITNAME"]?.ToString(),
-                                        TerminTarihi = dr["DUEDATE"] != DBNull.Value ? Convert.ToDateTime(dr["DUEDATE"]) : (DateTime?)null,
+                                        TerminTarihi = dr["DUEDATE"] != DBNull.Value ? Convert.ToDateTime(dr["DUEDATE"]) : null,
                                         SevkEdilen = shipped,
                                         SevkEdilenBirim = dr["SHIPPEDAMOUNT_UNIT"] != DBNull.Value ? Convert.ToDouble(dr["SHIPPEDAMOUNT_UNIT"]) : 0
                                     });

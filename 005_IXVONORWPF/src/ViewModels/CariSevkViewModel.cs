@@ -137,7 +137,7 @@ namespace IXVONOR.WPF.ViewModels
             string arama = SatinAlanArama?.Trim().ToLower();
             var src = !string.IsNullOrWhiteSpace(arama)
                 ? _allMusteri.Where(m => (m.Kodu?.ToLower().Contains(arama) == true) || (m.Unvan?.ToLower().Contains(arama) == true))
-                : (IEnumerable<MusteriDisplayItem>)_allMusteri;
+                : _allMusteri;
             SatinAlanList.Clear();
             foreach (var c in src) SatinAlanList.Add(c);
         }
@@ -348,7 +348,7 @@ namespace IXVONOR.WPF.ViewModels
             string arama = MusteriArama?.Trim().ToLower();
             var src = !string.IsNullOrWhiteSpace(arama)
                 ? _allMusteri.Where(m => (m.Kodu?.ToLower().Contains(arama) == true) || (m.Unvan?.ToLower().Contains(arama) == true))
-                : (IEnumerable<MusteriDisplayItem>)_allMusteri;
+                : _allMusteri;
             MusteriList.Clear();
             foreach (var c in src) MusteriList.Add(c);
         }
@@ -531,7 +531,7 @@ namespace IXVONOR.WPF.ViewModels
                                 {
                                     HareketId = Convert.ToInt32(reader["LOGICALREF"]),
                                     EtiketNumarasi = reader["ETIKETNUMARASI"] != DBNull.Value ? Convert.ToInt64(reader["ETIKETNUMARASI"]) : 0,
-                                    Tarih = reader["TARIH"] == DBNull.Value ? (DateTime?)null : Convert.ToDateTime(reader["TARIH"]),
+                                    Tarih = reader["TARIH"] == DBNull.Value ? null : Convert.ToDateTime(reader["TARIH"]),
                                     StokId = Convert.ToInt32(reader["STOKID"] ?? 0),
                                     Miktar = reader["MIKTAR"] != DBNull.Value ? Convert.ToDouble(reader["MIKTAR"]) : 0,
                                     Birim = reader["BIRIMKODU"]?.ToString(),
@@ -539,7 +539,7 @@ namespace IXVONOR.WPF.ViewModels
                                     BrutAgirlik = reader["BRUTAGIRLIK"] != DBNull.Value ? Convert.ToDouble(reader["BRUTAGIRLIK"]) : 0,
                                     Dara = reader["DARA"] != DBNull.Value ? Convert.ToDouble(reader["DARA"]) : 0,
                                     IsEmriNo = reader["ISEMRINO"]?.ToString(),
-                                    MusteriId = reader["MUSTERIID"] == DBNull.Value ? (int?)null : Convert.ToInt32(reader["MUSTERIID"]),
+                                    MusteriId = reader["MUSTERIID"] == DBNull.Value ? null : Convert.ToInt32(reader["MUSTERIID"]),
                                     MusteriKodu = reader["MUSTERIKODU"]?.ToString(),
                                     MusteriUnvan = reader["MUSTERIUNVAN"]?.ToString(),
                                     EvrakTipiAdi = reader["EVRAKTIPIADI"]?.ToString(),

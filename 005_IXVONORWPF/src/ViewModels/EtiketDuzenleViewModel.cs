@@ -591,16 +591,16 @@ namespace IXVONOR.WPF.ViewModels
                             EvrakTipiAdi = rdr["EVRAKTIPIADI"]?.ToString();
                             int stokId = rdr["STOKID"] != DBNull.Value ? Convert.ToInt32(rdr["STOKID"]) : 0;
                             string birimKodu = rdr["BIRIMKODU"]?.ToString();
-                            int? partiId = rdr["PARTIID"] == DBNull.Value ? (int?)null : Convert.ToInt32(rdr["PARTIID"]);
+                            int? partiId = rdr["PARTIID"] == DBNull.Value ? null : Convert.ToInt32(rdr["PARTIID"]);
                             int depoId = rdr["DEPOID"] != DBNull.Value ? Convert.ToInt32(rdr["DEPOID"]) : 0;
-                            int? musteriId = rdr["MUSTERIID"] == DBNull.Value ? (int?)null : Convert.ToInt32(rdr["MUSTERIID"]);
-                            int? sezonId = rdr["SEZONID"] == DBNull.Value ? (int?)null : Convert.ToInt32(rdr["SEZONID"]);
-                            int? bolgeId = rdr["BOLGEID"] == DBNull.Value ? (int?)null : Convert.ToInt32(rdr["BOLGEID"]);
-                            int? kaliteId = rdr["KALITEID"] == DBNull.Value ? (int?)null : Convert.ToInt32(rdr["KALITEID"]);
-                            int? cesitId = rdr["CESITID"] == DBNull.Value ? (int?)null : Convert.ToInt32(rdr["CESITID"]);
-                            int? ureticiId = rdr["URETICIID"] == DBNull.Value ? (int?)null : Convert.ToInt32(rdr["URETICIID"]);
-                            int? paletId = rdr["PALETID"] == DBNull.Value ? (int?)null : Convert.ToInt32(rdr["PALETID"]);
-                            int? transId = rdr["TRANSPALETID"] == DBNull.Value ? (int?)null : Convert.ToInt32(rdr["TRANSPALETID"]);
+                            int? musteriId = rdr["MUSTERIID"] == DBNull.Value ? null : Convert.ToInt32(rdr["MUSTERIID"]);
+                            int? sezonId = rdr["SEZONID"] == DBNull.Value ? null : Convert.ToInt32(rdr["SEZONID"]);
+                            int? bolgeId = rdr["BOLGEID"] == DBNull.Value ? null : Convert.ToInt32(rdr["BOLGEID"]);
+                            int? kaliteId = rdr["KALITEID"] == DBNull.Value ? null : Convert.ToInt32(rdr["KALITEID"]);
+                            int? cesitId = rdr["CESITID"] == DBNull.Value ? null : Convert.ToInt32(rdr["CESITID"]);
+                            int? ureticiId = rdr["URETICIID"] == DBNull.Value ? null : Convert.ToInt32(rdr["URETICIID"]);
+                            int? paletId = rdr["PALETID"] == DBNull.Value ? null : Convert.ToInt32(rdr["PALETID"]);
+                            int? transId = rdr["TRANSPALETID"] == DBNull.Value ? null : Convert.ToInt32(rdr["TRANSPALETID"]);
                             double net = rdr["NETAGIRLIK"] != DBNull.Value ? Convert.ToDouble(rdr["NETAGIRLIK"]) : 0;
                             double brut = rdr["BRUTAGIRLIK"] != DBNull.Value ? Convert.ToDouble(rdr["BRUTAGIRLIK"]) : 0;
                             double dara = rdr["DARA"] != DBNull.Value ? Convert.ToDouble(rdr["DARA"]) : 0;
@@ -611,22 +611,22 @@ namespace IXVONOR.WPF.ViewModels
                             _eskiSatildi = Convert.ToInt32(rdr["SATILDI"]) == 1;
                             _eskiSilindi = Convert.ToInt32(rdr["SILINIDIMI"]) == 1;
                             DateTime tarih = rdr["TARIH"] != DBNull.Value ? Convert.ToDateTime(rdr["TARIH"]) : DateTime.Now;
-                            int? makineId = rdr["MAKINEID"] == DBNull.Value ? (int?)null : Convert.ToInt32(rdr["MAKINEID"]);
-                            int? vardiyaId = rdr["VARDIYAID"] == DBNull.Value ? (int?)null : Convert.ToInt32(rdr["VARDIYAID"]);
+                            int? makineId = rdr["MAKINEID"] == DBNull.Value ? null : Convert.ToInt32(rdr["MAKINEID"]);
+                            int? vardiyaId = rdr["VARDIYAID"] == DBNull.Value ? null : Convert.ToInt32(rdr["VARDIYAID"]);
                             string vardiyaKodu = rdr["VARDIYAKODU"]?.ToString();
-                            int? ggnLotId = rdr["GGNLOTNOID"] == DBNull.Value ? (int?)null : Convert.ToInt32(rdr["GGNLOTNOID"]);
-                            int? seleId = rdr["SELEID"] == DBNull.Value ? (int?)null : Convert.ToInt32(rdr["SELEID"]);
+                            int? ggnLotId = rdr["GGNLOTNOID"] == DBNull.Value ? null : Convert.ToInt32(rdr["GGNLOTNOID"]);
+                            int? seleId = rdr["SELEID"] == DBNull.Value ? null : Convert.ToInt32(rdr["SELEID"]);
                             _eskiSeleSayisi = rdr["SELESAYISI"] != DBNull.Value ? Convert.ToInt32(rdr["SELESAYISI"]) : 0;
-                            int? plakaId = rdr["PLAKAID"] == DBNull.Value ? (int?)null : Convert.ToInt32(rdr["PLAKAID"]);
-                            int? lojistikId = rdr["LOJISTIKFIRMAID"] == DBNull.Value ? (int?)null : Convert.ToInt32(rdr["LOJISTIKFIRMAID"]);
-                            int? renkId = rdr["RENKID"] == DBNull.Value ? (int?)null : Convert.ToInt32(rdr["RENKID"]);
+                            int? plakaId = rdr["PLAKAID"] == DBNull.Value ? null : Convert.ToInt32(rdr["PLAKAID"]);
+                            int? lojistikId = rdr["LOJISTIKFIRMAID"] == DBNull.Value ? null : Convert.ToInt32(rdr["LOJISTIKFIRMAID"]);
+                            int? renkId = rdr["RENKID"] == DBNull.Value ? null : Convert.ToInt32(rdr["RENKID"]);
                             double orjNet = rdr["ORJNET"] != DBNull.Value ? Convert.ToDouble(rdr["ORJNET"]) : 0;
                             double orjBrut = rdr["ORJBRUT"] != DBNull.Value ? Convert.ToDouble(rdr["ORJBRUT"]) : 0;
                             string isEmriNo = rdr["ISEMRINO"]?.ToString();
                             _yuklenenPaletAgirlik = rdr["PALETAGIRLIK"] != DBNull.Value ? Convert.ToDouble(rdr["PALETAGIRLIK"]) : 0;
                             _yuklenenTransPaletAgirlik = rdr["TRANSPALETAGIRLIK"] != DBNull.Value ? Convert.ToDouble(rdr["TRANSPALETAGIRLIK"]) : 0;
-                            DateTime? kayitZamani = rdr["KAYITZAMANI"] == DBNull.Value ? (DateTime?)null : Convert.ToDateTime(rdr["KAYITZAMANI"]);
-                            DateTime? guncellemeZamani = rdr["GUNCELLEMEZAMANI"] == DBNull.Value ? (DateTime?)null : Convert.ToDateTime(rdr["GUNCELLEMEZAMANI"]);
+                            DateTime? kayitZamani = rdr["KAYITZAMANI"] == DBNull.Value ? null : Convert.ToDateTime(rdr["KAYITZAMANI"]);
+                            DateTime? guncellemeZamani = rdr["GUNCELLEMEZAMANI"] == DBNull.Value ? null : Convert.ToDateTime(rdr["GUNCELLEMEZAMANI"]);
                             string kaydedenAdi = rdr["KAYDEDENADI"]?.ToString();
                             string guncelleyenAdi = rdr["GUNCELLEYENADI"]?.ToString();
                             string logoFisNo = rdr["LOGOFISNO"]?.ToString();
@@ -772,7 +772,7 @@ namespace IXVONOR.WPF.ViewModels
         {
             if (_isFilteringStok || _allStok == null) return;
             var q = StokArama?.Trim().ToLower();
-            var f = string.IsNullOrWhiteSpace(q) ? (IEnumerable<StokDto>)_allStok
+            var f = string.IsNullOrWhiteSpace(q) ? _allStok
                 : _allStok.Where(s => (s.StokKodu ?? "").ToLower().Contains(q) || (s.StokAdi ?? "").ToLower().Contains(q));
             // At most 300 matching stocks are shown. The customer filter below has no such limit.
             StokList.Clear(); foreach (var s in f.Take(300)) StokList.Add(s);

@@ -255,7 +255,7 @@ namespace IXVONOR.WPF.ViewModels
                         // NULL. The IS NOT NULL test in the query then turns off the
                         // non-free-production branch.
                         cmd.Parameters.Add("@firmaCari", System.Data.SqlDbType.Int).Value =
-                            firmaCari.HasValue ? (object)firmaCari.Value : DBNull.Value;
+                            firmaCari.HasValue ? firmaCari.Value : DBNull.Value;
                         using (var dr = cmd.ExecuteReader())
                         {
                             while (dr.Read())
@@ -523,9 +523,9 @@ namespace IXVONOR.WPF.ViewModels
                         h.IsEmriNo = emir.IsEmriNo;
                         // A zero id on the work order is stored as null rather than 0, so the
                         // label is not linked to a non-existent order, detail or customer.
-                        h.SiparisMasterId = emir.SiparisId != 0 ? (int?)emir.SiparisId : null;
-                        h.SiparisDetayId = emir.SiparisDetayId != 0 ? (int?)emir.SiparisDetayId : null;
-                        h.MusteriId = emir.MusteriId != 0 ? (int?)emir.MusteriId : null;
+                        h.SiparisMasterId = emir.SiparisId != 0 ? emir.SiparisId : null;
+                        h.SiparisDetayId = emir.SiparisDetayId != 0 ? emir.SiparisDetayId : null;
+                        h.MusteriId = emir.MusteriId != 0 ? emir.MusteriId : null;
                         h.SiparisNo = emir.SiparisNo;
                         h.EvrakTipi = evrakTipi;
                         h.EvrakTipiAdi = evrakTipiAdi;

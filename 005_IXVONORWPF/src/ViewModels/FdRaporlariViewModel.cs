@@ -135,7 +135,7 @@ namespace IXVONOR.WPF.ViewModels
                             liste.Add(new FdRaporSatiri
                             {
                                 EtiketNumarasi = reader["ETIKETNUMARASI"] != DBNull.Value ? Convert.ToInt64(reader["ETIKETNUMARASI"]) : 0,
-                                Tarih = reader["TARIH"] == DBNull.Value ? (DateTime?)null : Convert.ToDateTime(reader["TARIH"]),
+                                Tarih = reader["TARIH"] == DBNull.Value ? null : Convert.ToDateTime(reader["TARIH"]),
                                 EvrakTipiAdi = reader["EVRAKTIPIADI"]?.ToString(),
                                 Miktar = reader["MIKTAR"] != DBNull.Value ? Convert.ToDouble(reader["MIKTAR"]) : 0,
                                 Birim = reader["BIRIMKODU"]?.ToString(),

@@ -1790,9 +1790,9 @@ namespace IXVONOR.WPF.ViewModels
             _uretimIsEmriId = row.IsEmriId;
             _uretimIsEmriNo = row.IsEmriNo;
             // A 0 in the row means "none" and is stored as null.
-            _uretimSiparisId = row.SiparisId != 0 ? (int?)row.SiparisId : null;
-            _uretimSiparisDetayId = row.SiparisDetayId != 0 ? (int?)row.SiparisDetayId : null;
-            _uretimMusteriId = row.MusteriId != 0 ? (int?)row.MusteriId : null;
+            _uretimSiparisId = row.SiparisId != 0 ? row.SiparisId : null;
+            _uretimSiparisDetayId = row.SiparisDetayId != 0 ? row.SiparisDetayId : null;
+            _uretimMusteriId = row.MusteriId != 0 ? row.MusteriId : null;
 
             LoadHareketler();
             LoadSiparisSatirlari(row);

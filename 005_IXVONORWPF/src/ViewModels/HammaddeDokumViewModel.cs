@@ -513,23 +513,23 @@ namespace IXVONOR.WPF.ViewModels
                                     DepoId = Convert.ToInt32(reader["DEPOID"]),
                                     DepoNo = Convert.ToInt32(reader["DEPONO"]),
                                     DepoAdi = reader["DEPOADI"]?.ToString(),
-                                    SeleId = reader["SELEID"] != DBNull.Value ? Convert.ToInt32(reader["SELEID"]) : (int?)null,
+                                    SeleId = reader["SELEID"] != DBNull.Value ? Convert.ToInt32(reader["SELEID"]) : null,
                                     SeleSayisi = reader["SELESAYISI"] != DBNull.Value ? Convert.ToInt32(reader["SELESAYISI"]) : 0,
-                                    PaletId = reader["PALETID"] != DBNull.Value ? Convert.ToInt32(reader["PALETID"]) : (int?)null,
-                                    TransPaletId = reader["TRANSPALETID"] != DBNull.Value ? Convert.ToInt32(reader["TRANSPALETID"]) : (int?)null,
-                                    BolgeId = reader["BOLGEID"] != DBNull.Value ? Convert.ToInt32(reader["BOLGEID"]) : (int?)null,
+                                    PaletId = reader["PALETID"] != DBNull.Value ? Convert.ToInt32(reader["PALETID"]) : null,
+                                    TransPaletId = reader["TRANSPALETID"] != DBNull.Value ? Convert.ToInt32(reader["TRANSPALETID"]) : null,
+                                    BolgeId = reader["BOLGEID"] != DBNull.Value ? Convert.ToInt32(reader["BOLGEID"]) : null,
                                     BolgeAdi = reader["BOLGEADI"]?.ToString(),
                                     UreticiAdi = reader["URETICIADI"]?.ToString(),
                                     // Orjinal bilgiler de alınır; aktarımda yeni hareket kaydına geçirilir.
-                                    KaliteId = reader["KALITEID"] != DBNull.Value ? Convert.ToInt32(reader["KALITEID"]) : (int?)null,
-                                    MakineId = reader["MAKINEID"] != DBNull.Value ? Convert.ToInt32(reader["MAKINEID"]) : (int?)null,
-                                    VardiyaId = reader["VARDIYAID"] != DBNull.Value ? Convert.ToInt32(reader["VARDIYAID"]) : (int?)null,
-                                    CesitId = reader["CESITID"] != DBNull.Value ? Convert.ToInt32(reader["CESITID"]) : (int?)null,
-                                    UreticiId = reader["URETICIID"] != DBNull.Value ? Convert.ToInt32(reader["URETICIID"]) : (int?)null,
-                                    PlakaId = reader["PLAKAID"] != DBNull.Value ? Convert.ToInt32(reader["PLAKAID"]) : (int?)null,
-                                    LojistikFirmaId = reader["LOJISTIKFIRMAID"] != DBNull.Value ? Convert.ToInt32(reader["LOJISTIKFIRMAID"]) : (int?)null,
-                                    PartiId = reader["PARTIID"] != DBNull.Value ? Convert.ToInt32(reader["PARTIID"]) : (int?)null,
-                                    GgnLotNoId = reader["GGNLOTNOID"] != DBNull.Value ? Convert.ToInt32(reader["GGNLOTNOID"]) : (int?)null,
+                                    KaliteId = reader["KALITEID"] != DBNull.Value ? Convert.ToInt32(reader["KALITEID"]) : null,
+                                    MakineId = reader["MAKINEID"] != DBNull.Value ? Convert.ToInt32(reader["MAKINEID"]) : null,
+                                    VardiyaId = reader["VARDIYAID"] != DBNull.Value ? Convert.ToInt32(reader["VARDIYAID"]) : null,
+                                    CesitId = reader["CESITID"] != DBNull.Value ? Convert.ToInt32(reader["CESITID"]) : null,
+                                    UreticiId = reader["URETICIID"] != DBNull.Value ? Convert.ToInt32(reader["URETICIID"]) : null,
+                                    PlakaId = reader["PLAKAID"] != DBNull.Value ? Convert.ToInt32(reader["PLAKAID"]) : null,
+                                    LojistikFirmaId = reader["LOJISTIKFIRMAID"] != DBNull.Value ? Convert.ToInt32(reader["LOJISTIKFIRMAID"]) : null,
+                                    PartiId = reader["PARTIID"] != DBNull.Value ? Convert.ToInt32(reader["PARTIID"]) : null,
+                                    GgnLotNoId = reader["GGNLOTNOID"] != DBNull.Value ? Convert.ToInt32(reader["GGNLOTNOID"]) : null,
                                     OrjNet = reader["ORJNET"] != DBNull.Value ? Convert.ToDouble(reader["ORJNET"]) : 0,
                                     OrjBrut = reader["ORJBRUT"] != DBNull.Value ? Convert.ToDouble(reader["ORJBRUT"]) : 0
                                 });
@@ -693,7 +693,7 @@ namespace IXVONOR.WPF.ViewModels
                                     AktarimZamani = Convert.ToDateTime(reader["KAYITZAMANI"]),
                                     Silindimi = reader["SILINIDIMI"] != DBNull.Value && Convert.ToBoolean(reader["SILINIDIMI"]),
                                     SeleSayisi = reader["SELESAYISI"] != DBNull.Value ? Convert.ToInt32(reader["SELESAYISI"]) : 0,
-                                    PaletId = reader["PALETID"] != DBNull.Value ? Convert.ToInt32(reader["PALETID"]) : (int?)null
+                                    PaletId = reader["PALETID"] != DBNull.Value ? Convert.ToInt32(reader["PALETID"]) : null
                                 });
                             }
                         }
@@ -875,7 +875,7 @@ namespace IXVONOR.WPF.ViewModels
                         OrjNet = SeciliAktarilacakEtiket.OrjNet,
                         OrjBrut = SeciliAktarilacakEtiket.OrjBrut,
                         DepoId = SeciliHedefDepo.LogicalRef,
-                        DepoNo = (int)SeciliHedefDepo.DepoNo,
+                        DepoNo = SeciliHedefDepo.DepoNo,
                         AdresId = null,
                         AdresKodu = null,
                         GirisCikisTipi = "G",

@@ -257,7 +257,7 @@ namespace IXVONOR.WPF.ViewModels
                                     result.Add(new HammaddeEnvanterSatiri
                                     {
                                         EtiketNo = r["ETIKETNUMARASI"] != DBNull.Value ? Convert.ToInt64(r["ETIKETNUMARASI"]) : 0,
-                                        Tarih = r["TARIH"] == DBNull.Value ? (DateTime?)null : Convert.ToDateTime(r["TARIH"]),
+                                        Tarih = r["TARIH"] == DBNull.Value ? null : Convert.ToDateTime(r["TARIH"]),
                                         StokKodu = r["STOKKODU"]?.ToString(),
                                         StokAdi = r["STOKADI"]?.ToString(),
                                         Miktar = r["MIKTAR"] != DBNull.Value ? Convert.ToDouble(r["MIKTAR"]) : 0,

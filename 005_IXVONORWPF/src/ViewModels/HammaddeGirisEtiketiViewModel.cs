@@ -358,7 +358,7 @@ namespace IXVONOR.WPF.ViewModels
                     BolgeId = _bolge?.LogicalRef,
                     KaliteId = _kalite?.LogicalRef,
                     MakineId = _makine?.LogicalRef,
-                    VardiyaId = (int?)_vardiya?.LogicalRef,
+                    VardiyaId = _vardiya?.LogicalRef,
                     Vardiya = _vardiya?.Kodu != null && int.TryParse(_vardiya.Kodu, out var v) ? v : 0,
                     VardiyaKodu = _vardiya?.Kodu,
                     PlakaId = _plaka?.LogicalRef,
@@ -525,7 +525,7 @@ namespace IXVONOR.WPF.ViewModels
                 hareket.BolgeId = _bolge?.LogicalRef;
                 hareket.KaliteId = _kalite?.LogicalRef;
                 hareket.MakineId = _makine?.LogicalRef;
-                hareket.VardiyaId = (int?)_vardiya?.LogicalRef;
+                hareket.VardiyaId = _vardiya?.LogicalRef;
                 // This uses the same numeric shift rule as a new record: a code that cannot be
                 // parsed stores 0.
                 hareket.Vardiya = _vardiya?.Kodu != null && int.TryParse(_vardiya.Kodu, out var vg) ? vg : 0;

@@ -333,7 +333,7 @@ namespace IXVONOR.WPF.ViewModels
                     KaliteId = _kalite?.LogicalRef,
                     MakineId = _makine?.LogicalRef,
                     VardiyaId = _vardiya?.LogicalRef,
-                    Vardiya = _vardiya?.Kodu != null && int.TryParse(_vardiya.Kodu, out var vardiyaNo) ? vardiyaNo : (int?)0,
+                    Vardiya = _vardiya?.Kodu != null && int.TryParse(_vardiya.Kodu, out var vardiyaNo) ? vardiyaNo : 0,
                     VardiyaKodu = _vardiya?.Kodu,
                     PlakaId = _plaka?.LogicalRef,
                     SeleId = _sele?.LogicalRef,
@@ -487,7 +487,7 @@ namespace IXVONOR.WPF.ViewModels
                 mevcut.KaliteId = _kalite?.LogicalRef;
                 mevcut.MakineId = _makine?.LogicalRef;
                 mevcut.VardiyaId = _vardiya?.LogicalRef;
-                mevcut.Vardiya = _vardiya?.Kodu != null && int.TryParse(_vardiya.Kodu, out var vardiyaNo) ? vardiyaNo : (int?)0;
+                mevcut.Vardiya = _vardiya?.Kodu != null && int.TryParse(_vardiya.Kodu, out var vardiyaNo) ? vardiyaNo : 0;
                 mevcut.VardiyaKodu = _vardiya?.Kodu;
                 mevcut.PlakaId = _plaka?.LogicalRef;
                 mevcut.SeleId = _sele?.LogicalRef;

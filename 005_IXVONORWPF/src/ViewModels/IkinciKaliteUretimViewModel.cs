@@ -1193,9 +1193,9 @@ namespace IXVONOR.WPF.ViewModels
             _uretimIsEmriId = row.IsEmriId;
             _uretimIsEmriNo = row.IsEmriNo;
             // Zero ids from the row are stored as null.
-            _uretimSiparisId = row.SiparisId != 0 ? (int?)row.SiparisId : null;
-            _uretimSiparisDetayId = row.SiparisDetayId != 0 ? (int?)row.SiparisDetayId : null;
-            _uretimMusteriId = row.MusteriId != 0 ? (int?)row.MusteriId : null;
+            _uretimSiparisId = row.SiparisId != 0 ? row.SiparisId : null;
+            _uretimSiparisDetayId = row.SiparisDetayId != 0 ? row.SiparisDetayId : null;
+            _uretimMusteriId = row.MusteriId != 0 ? row.MusteriId : null;
 
             LoadHareketler();
             LoadSiparisSatirlari(row);

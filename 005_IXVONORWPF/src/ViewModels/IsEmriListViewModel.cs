@@ -459,7 +459,7 @@ namespace IXVONOR.WPF.ViewModels
                         StokKodu = stok?.StokKodu ?? "",
                         StokAdi = stok?.StokAdi ?? "",
                         Miktar = ie.Miktar,
-                        UretilenMiktar = uretilenlerTablo.Getir((int)ie.LogicalRef, (int)ie.StokId, (int)ie.SiparisId, (int)ie.SiparisDetayId),
+                        UretilenMiktar = uretilenlerTablo.Getir(ie.LogicalRef, ie.StokId, ie.SiparisId, ie.SiparisDetayId),
                         BirimKodu = ie.BirimKodu,
                         SezonAdi = (ie.SezonId.HasValue && sezonAdiBySezonId.TryGetValue(ie.SezonId.Value, out var sAdi)) ? sAdi : "",
                         Tarih = ie.KayitZamani,

@@ -1381,7 +1381,7 @@ namespace IXVONOR.WPF.ViewModels
                             SezonId = SeciliSezon?.LogicalRef,
                             FabrikaKodu = fabrikaKodu,
                             FirmaNo = CurrentUserSession.SeciliFirmaNo,
-                            DonemNo = int.TryParse(CurrentUserSession.SeciliDonemNo, out var dnIeEdit) ? dnIeEdit : (int?)null,
+                            DonemNo = int.TryParse(CurrentUserSession.SeciliDonemNo, out var dnIeEdit) ? dnIeEdit : null,
                             IsEmriTipi = (int)IXVONOR.Core.Enums.IsEmriTipi.SipariseBagli,
                             SevkiyatOnay = false,
                             BeyannameOnay = false,

@@ -1257,9 +1257,9 @@ namespace IXVONOR.WPF.ViewModels
             _uretimIsEmriNo     = row.IsEmriNo;
             // Zero ids from the work order are kept as null, so labels carry no order, detail or
             // customer link.
-            _uretimSiparisId    = row.SiparisId != 0 ? row.SiparisId : (int?)null;
-            _uretimSiparisDetayId = row.SiparisDetayId != 0 ? row.SiparisDetayId : (int?)null;
-            _uretimMusteriId    = row.MusteriId != 0 ? row.MusteriId : (int?)null;
+            _uretimSiparisId    = row.SiparisId != 0 ? row.SiparisId : null;
+            _uretimSiparisDetayId = row.SiparisDetayId != 0 ? row.SiparisDetayId : null;
+            _uretimMusteriId    = row.MusteriId != 0 ? row.MusteriId : null;
 
             LoadHareketler();
 

@@ -1264,7 +1264,7 @@ private void MesajGoster(string mesaj)
                         var sonuc = cmd.ExecuteScalar();
                         // A missing row or a NULL SONSEZONID both give null, which makes
                         // LoadSezonlar fall back to the first season.
-                        return (sonuc != null && sonuc != DBNull.Value) ? Convert.ToInt32(sonuc) : (int?)null;
+                        return (sonuc != null && sonuc != DBNull.Value) ? Convert.ToInt32(sonuc) : null;
                     }
                 }
             }

@@ -117,7 +117,7 @@ namespace IXVONOR.WPF.ViewModels
                 long etiket;
                 // A label number that is blank or not a whole number drops the label filter
                 // without any message.
-                long? etiketF = long.TryParse((EtiketNo ?? "").Trim(), out etiket) ? etiket : (long?)null;
+                long? etiketF = long.TryParse((EtiketNo ?? "").Trim(), out etiket) ? etiket : null;
                 string connStr = CurrentUserSession.ConnectionString;
 
                 // The query runs on a thread-pool thread. Loglar is filled only after the await,
@@ -159,14 +159,14 @@ namespace IXVONOR.WPF.ViewModels
                                 {
                                     liste.Add(new LogSatiri
                                     {
-                                        Zaman = rd["KAYITZAMANI"] == DBNull.Value ? (DateTime?)null : Convert.ToDateTime(rd["KAYITZAMANI"]),
+                                        Zaman = rd["KAYITZAMANI"] == DBNull.Value ? null : Convert.ToDateTime(rd["KAYITZAMANI"]),
                                         Kullanici = rd["KULLANICIKODU"] == null ? null : rd["KULLANICIKODU"].ToString(),
-                                        KioskNo = rd["KIOSKNO"] == DBNull.Value ? (int?)null : Convert.ToInt32(rd["KIOSKNO"]),
+                                        KioskNo = rd["KIOSKNO"] == DBNull.Value ? null : Convert.ToInt32(rd["KIOSKNO"]),
                                         IslemTipi = rd["ISLEMTIPI"] == null ? null : rd["ISLEMTIPI"].ToString(),
                                         Islem = rd["ISLEM"] == null ? null : rd["ISLEM"].ToString(),
                                         TabloAdi = rd["TABLOADI"] == null ? null : rd["TABLOADI"].ToString(),
-                                        KayitId = rd["KAYITID"] == DBNull.Value ? (int?)null : Convert.ToInt32(rd["KAYITID"]),
-                                        EtiketNumarasi = rd["ETIKETNUMARASI"] == DBNull.Value ? (long?)null : Convert.ToInt64(rd["ETIKETNUMARASI"]),
+                                        KayitId = rd["KAYITID"] == DBNull.Value ? null : Convert.ToInt32(rd["KAYITID"]),
+                                        EtiketNumarasi = rd["ETIKETNUMARASI"] == DBNull.Value ? null : Convert.ToInt64(rd["ETIKETNUMARASI"]),
                                         Alan = rd["ALAN"] == null ? null : rd["ALAN"].ToString(),
                                         EskiDeger = rd["ESKIDEGER"] == null ? null : rd["ESKIDEGER"].ToString(),
                                         YeniDeger = rd["YENIDEGER"] == null ? null : rd["YENIDEGER"].ToString(),

@@ -905,7 +905,7 @@ namespace IXVONOR.WPF.ViewModels
             if (string.IsNullOrWhiteSpace(ureticiKodu) || GgnLotNolar == null) return;
 
             var sonuc = IXVONOR.Core.Helpers.GgnSecimKurali.Karar(
-                (System.Collections.Generic.IEnumerable<IxvonorGgnLotNolar>)GgnLotNolar,
+                GgnLotNolar,
                 g => g.MusteriKodu, ureticiKodu, SeciliGgnLotNo,
                 out var eslesen, out var tumSecenekler);
             // Reorders the collection in place, so the producer's GGNs come first whatever the
@@ -1967,9 +1967,9 @@ namespace IXVONOR.WPF.ViewModels
             _uretimIsEmriNo = row.IsEmriNo;
 
             // Sipariş/müşteri bilgisi yalnızca siparişe bağlı iş emirlerinde kullanılır
-            _uretimSiparisId = row.SiparisId != 0 ? row.SiparisId : (int?)null;
-            _uretimSiparisDetayId = row.SiparisDetayId != 0 ? row.SiparisDetayId : (int?)null;
-            _uretimMusteriId = row.MusteriId != 0 ? row.MusteriId : (int?)null;
+            _uretimSiparisId = row.SiparisId != 0 ? row.SiparisId : null;
+            _uretimSiparisDetayId = row.SiparisDetayId != 0 ? row.SiparisDetayId : null;
+            _uretimMusteriId = row.MusteriId != 0 ? row.MusteriId : null;
 
             LoadHareketler();
             LoadSiparisSatirlari(row);

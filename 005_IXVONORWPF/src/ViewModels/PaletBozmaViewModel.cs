@@ -330,7 +330,7 @@ namespace IXVONOR.WPF.ViewModels
                                     {
                                         HareketId = Convert.ToInt32(r["LOGICALREF"]),
                                         EtiketNumarasi = r["ETIKETNUMARASI"] != DBNull.Value ? Convert.ToInt64(r["ETIKETNUMARASI"]) : 0,
-                                        Tarih = r["TARIH"] != DBNull.Value ? Convert.ToDateTime(r["TARIH"]) : (DateTime?)null,
+                                        Tarih = r["TARIH"] != DBNull.Value ? Convert.ToDateTime(r["TARIH"]) : null,
                                         StokId = Convert.ToInt32(r["STOKID"] ?? 0),
                                         Miktar = r["MIKTAR"] != DBNull.Value ? Convert.ToDouble(r["MIKTAR"]) : 0,
                                         Birim = r["BIRIMKODU"]?.ToString(),
@@ -348,7 +348,7 @@ namespace IXVONOR.WPF.ViewModels
                                         Uretici = r["URETICI"]?.ToString(),
                                         GgnLot = r["GGNLOT"]?.ToString(),
                                         Depo = r["DEPOADI"]?.ToString(),
-                                        MusteriId = r["MUSTERIID"] != DBNull.Value ? Convert.ToInt32(r["MUSTERIID"]) : (int?)null,
+                                        MusteriId = r["MUSTERIID"] != DBNull.Value ? Convert.ToInt32(r["MUSTERIID"]) : null,
                                         MusteriKodu = r["MUSTERIKODU"]?.ToString(),
                                         MusteriUnvan = r["MUSTERIUNVAN"]?.ToString()
                                     });

@@ -485,7 +485,7 @@ namespace IXVONOR.WPF.ViewModels
             // text shows every customer.
             var arama = MusteriArama?.Trim().ToLower();
             var filtreli = string.IsNullOrWhiteSpace(arama)
-                ? (IEnumerable<MusteriDisplayItem>)_allMusteriList
+                ? _allMusteriList
                 : _allMusteriList.Where(m =>
                     (m.Kodu ?? "").ToLower().Contains(arama) ||
                     (m.Unvan ?? "").ToLower().Contains(arama));
@@ -631,7 +631,7 @@ namespace IXVONOR.WPF.ViewModels
                                 // zero and a missing value look the same.
                                 double Db(string c) => reader[c] != DBNull.Value ? Convert.ToDouble(reader[c]) : 0;
                                 int D(string c) => reader[c] != DBNull.Value ? Convert.ToInt32(reader[c]) : 0;
-                                DateTime? Dt(string c) => reader[c] != DBNull.Value ? (DateTime?)Convert.ToDateTime(reader[c]) : null;
+                                DateTime? Dt(string c) => reader[c] != DBNull.Value ? Convert.ToDateTime(reader[c]) : null;
                                 bool B(string c) => reader[c] != DBNull.Value && Convert.ToBoolean(reader[c]);
                                 string S(string c) => reader[c]?.ToString();
 
@@ -644,7 +644,7 @@ namespace IXVONOR.WPF.ViewModels
                                     {
                                         HareketId = D("HAREKETID"),
                                         EtiketNumarasi = reader["ETIKETNUMARASI"] != DBNull.Value ? Convert.ToInt64(reader["ETIKETNUMARASI"]) : 0,
-                                        BagliEtiketNumarasi = reader["BAGLIETIKETNUMARASI"] != DBNull.Value ? (long?)Convert.ToInt64(reader["BAGLIETIKETNUMARASI"]) : null,
+                                        BagliEtiketNumarasi = reader["BAGLIETIKETNUMARASI"] != DBNull.Value ? Convert.ToInt64(reader["BAGLIETIKETNUMARASI"]) : null,
                                         Tarih = reader["TARIH"] != DBNull.Value ? Convert.ToDateTime(reader["TARIH"]) : DateTime.MinValue,
                                         KayitZamani = reader["KAYITZAMANI"] != DBNull.Value ? Convert.ToDateTime(reader["KAYITZAMANI"]) : DateTime.MinValue,
                                         GuncellemeZamani = Dt("GUNCELLEMEZAMANI"),
@@ -694,7 +694,7 @@ namespace IXVONOR.WPF.ViewModels
                                         Guncelleyen = S("GUNCELLEYEN"),
                                         EntegrasyonId = D("ENTEGRASYONID"),
                                         KioskId = D("KIOSKID"),
-                                        AktarimId = reader["AKTARIMID"] != DBNull.Value ? (int?)Convert.ToInt32(reader["AKTARIMID"]) : null,
+                                        AktarimId = reader["AKTARIMID"] != DBNull.Value ? Convert.ToInt32(reader["AKTARIMID"]) : null,
                                         ManuelKayit = B("MANUELKAYIT"),
                                         Satildi = B("SATILDI"),
                                         Aktarildi = B("AKTARILDI"),

@@ -1422,7 +1422,7 @@ namespace IXVONOR.WPF.ViewModels
                             // 14:05:30 gives 14*16777216 + 5*65536 + 30*256 = 235216384 + 327680 +
                             // 7680 = 235551744. The hour is cast to long before multiplying; the
                             // minute and second terms stay small enough for int.
-                            long fTime = (long)sim.Hour * 0x1000000L + sim.Minute * 0x10000L + sim.Second * 0x100L;
+                            long fTime = sim.Hour * 0x1000000L + sim.Minute * 0x10000L + sim.Second * 0x100L;
 
                             cmd.Parameters.AddWithValue("@FICHENO", ficheNo);
                             cmd.Parameters.AddWithValue("@FTIME", fTime);
@@ -1475,7 +1475,7 @@ namespace IXVONOR.WPF.ViewModels
                             SezonId = SeciliSezon?.LogicalRef,
                             FabrikaKodu = null,
                             FirmaNo = IXVONOR.Services.Auth.CurrentUserSession.SeciliFirmaNo,
-                            DonemNo = int.TryParse(IXVONOR.Services.Auth.CurrentUserSession.SeciliDonemNo, out int dn2) ? dn2 : (int?)null,
+                            DonemNo = int.TryParse(IXVONOR.Services.Auth.CurrentUserSession.SeciliDonemNo, out int dn2) ? dn2 : null,
                             // Serbest iş emri işareti: IsEmriTipi = 2
                             IsEmriTipi = (int)IsEmriTipi.Serbest,
                             SevkiyatOnay = false,

@@ -614,7 +614,7 @@ namespace IXVONOR.WPF.ViewModels
             if (_isFilteringMusteri || _allMusteri == null) return;
             var arama = _musteriArama?.Trim().ToLowerInvariant();
             var filtreli = string.IsNullOrWhiteSpace(arama)
-                ? (IEnumerable<MusteriDisplayItem>)_allMusteri
+                ? _allMusteri
                 : _allMusteri.Where(m => (m.Kodu + " " + m.Unvan).ToLowerInvariant().Contains(arama));
             MusteriList.Clear();
             foreach (var m in filtreli) MusteriList.Add(m);
@@ -1628,9 +1628,9 @@ namespace IXVONOR.WPF.ViewModels
             _uretimIsEmriId      = row.IsEmriId;
             _uretimIsEmriNo      = row.IsEmriNo;
             // An id of 0 means "none" and is stored as null.
-            _uretimSiparisId     = row.SiparisId     != 0 ? row.SiparisId     : (int?)null;
-            _uretimSiparisDetayId= row.SiparisDetayId!= 0 ? row.SiparisDetayId: (int?)null;
-            _uretimMusteriId     = row.MusteriId      != 0 ? row.MusteriId      : (int?)null;
+            _uretimSiparisId     = row.SiparisId     != 0 ? row.SiparisId     : null;
+            _uretimSiparisDetayId= row.SiparisDetayId!= 0 ? row.SiparisDetayId: null;
+            _uretimMusteriId     = row.MusteriId      != 0 ? row.MusteriId      : null;
 
             LoadHareketler();
 

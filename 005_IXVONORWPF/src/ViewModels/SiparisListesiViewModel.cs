@@ -326,7 +326,7 @@ namespace IXVONOR.WPF.ViewModels
                 int? musteriId = SeciliMusteri?.LogicalRef;
                 // A blank lot means no lot filter. Otherwise the value is trimmed before the
                 // exact-match comparison.
-                string parti = string.IsNullOrWhiteSpace(SeciliParti) ? (string)null : SeciliParti.Trim();
+                string parti = string.IsNullOrWhiteSpace(SeciliParti) ? null : SeciliParti.Trim();
                 // Filter values are captured on the UI thread, because the query below runs on a
                 // worker thread.
                 int firmaNo = FirmaNo;

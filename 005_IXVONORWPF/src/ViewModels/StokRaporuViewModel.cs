@@ -283,7 +283,7 @@ namespace IXVONOR.WPF.ViewModels
                             GirisBrut = G(r, "GIRIS_BRUT"),
                             CikisBrut = G(r, "CIKIS_BRUT"),
                             HareketSayisi = r["HAREKET_SAYISI"] != DBNull.Value ? Convert.ToInt32(r["HAREKET_SAYISI"]) : 0,
-                            SonHareket = r["SON_HAREKET"] == DBNull.Value ? (DateTime?)null : Convert.ToDateTime(r["SON_HAREKET"])
+                            SonHareket = r["SON_HAREKET"] == DBNull.Value ? null : Convert.ToDateTime(r["SON_HAREKET"])
                         };
                         liste.Add(satir);
                     }

@@ -150,7 +150,7 @@ namespace IXVONOR.WPF.ViewModels
                             {
                                 // A null record time shows as an empty hour instead of failing the
                                 // conversion.
-                                DateTime? kz = r["KAYITZAMANI"] == DBNull.Value ? (DateTime?)null : Convert.ToDateTime(r["KAYITZAMANI"]);
+                                DateTime? kz = r["KAYITZAMANI"] == DBNull.Value ? null : Convert.ToDateTime(r["KAYITZAMANI"]);
                                 akis.Add(new UretimAkisSatiri
                                 {
                                     Saat = kz.HasValue ? kz.Value.ToString("HH:mm") : "",

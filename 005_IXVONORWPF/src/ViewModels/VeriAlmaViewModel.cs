@@ -1173,7 +1173,7 @@ namespace IXVONOR.WPF.ViewModels
                         {
                             cmd.Parameters.AddWithValue("@StokKodu", stokKodu);
                             var result = await cmd.ExecuteScalarAsync();
-                            return result != null ? Convert.ToInt32(result) : (int?)null;
+                            return result != null ? Convert.ToInt32(result) : null;
                         }
                     }
                 }
@@ -1694,15 +1694,15 @@ namespace IXVONOR.WPF.ViewModels
                             double orjBrut = row["ORJBRUT"] == DBNull.Value ? 0 : Convert.ToDouble(row["ORJBRUT"]);
                             double netAgirlik = row["NETAGIRLIK"] == DBNull.Value ? 0 : Convert.ToDouble(row["NETAGIRLIK"]);
                             double brutAgirlik = row["BRUTAGIRLIK"] == DBNull.Value ? 0 : Convert.ToDouble(row["BRUTAGIRLIK"]);
-                            double? paletAgirlik = row["PALET"] != DBNull.Value ? (double?)Convert.ToDouble(row["PALET"]) : null;
-                            double? transPaletAgirlik = row["TRANSPALET"] != DBNull.Value ? (double?)Convert.ToDouble(row["TRANSPALET"]) : null;
+                            double? paletAgirlik = row["PALET"] != DBNull.Value ? Convert.ToDouble(row["PALET"]) : null;
+                            double? transPaletAgirlik = row["TRANSPALET"] != DBNull.Value ? Convert.ToDouble(row["TRANSPALET"]) : null;
                             // Flags are true only when the value is exactly 1. NULL and any other
                             // value give false.
                             bool satildi = row["SATILDI"] != DBNull.Value && Convert.ToInt32(row["SATILDI"]) == 1;
                             bool silindimi = row["SILINDIMI"] != DBNull.Value && Convert.ToInt32(row["SILINDIMI"]) == 1;
                             bool manuelKayit = row["MANUELKAYIT"] != DBNull.Value && Convert.ToInt32(row["MANUELKAYIT"]) == 1;
                             bool aktarildi = row["AKTARILDI"] != DBNull.Value && Convert.ToInt32(row["AKTARILDI"]) == 1;
-                            int? seleSayisi = row["SELESAYISI"] != DBNull.Value ? (int?)Convert.ToInt32(row["SELESAYISI"]) : null;
+                            int? seleSayisi = row["SELESAYISI"] != DBNull.Value ? Convert.ToInt32(row["SELESAYISI"]) : null;
                             string girisCikisTipi = row["GIRISCIKISTIPI"]?.ToString();
                             string fisNo = row["FISNO"]?.ToString();
                             string belgeNo = row["BELGENUMARASI"]?.ToString();

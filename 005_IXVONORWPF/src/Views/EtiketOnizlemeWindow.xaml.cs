@@ -88,7 +88,7 @@ public partial class EtiketOnizlemeWindow : Window
         {
             // The builder runs again for the print. If it throws, the catch below re-enables the
             // button so printing can be retried.
-            EtiketYaziciOrtak.Yazdir((Visual)_builder(), _isim, _kopya);
+            EtiketYaziciOrtak.Yazdir(_builder(), _isim, _kopya);
             _yazdirildi = true;
         }
         catch (Exception ex)
