@@ -1054,7 +1054,7 @@ namespace IXVONOR.WPF.ViewModels
                         // Stock and unit are applied later at Background priority, so this runs
                         // after the finally below has already cleared _isLoadingHareketToForm.
                         // That is why the lambda sets the flag again itself.
-                        Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)(() =>
+                        Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background, () =>
                         {
                             // Stok ataması sonrası otomatik birim/dara ayarları hareketin
                             // kaydedilmiş değerlerini ezmesin
@@ -1092,7 +1092,7 @@ namespace IXVONOR.WPF.ViewModels
                             {
                                 _isLoadingHareketToForm = false;
                             }
-                        }));
+                        });
                     }
                 }
 

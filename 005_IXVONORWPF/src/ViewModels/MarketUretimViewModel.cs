@@ -1243,7 +1243,7 @@ namespace IXVONOR.WPF.ViewModels
                     {
                         // Stok, birim ve dara ComboBox yeniden çizildikten sonra atanır
                         Application.Current.Dispatcher.BeginInvoke(
-                            System.Windows.Threading.DispatcherPriority.Background, (System.Action)(() =>
+                            System.Windows.Threading.DispatcherPriority.Background, () =>
                         {
                             // The deferred block runs after the outer finally has cleared the
                             // flag, so it sets the flag again for its own duration.
@@ -1269,7 +1269,7 @@ namespace IXVONOR.WPF.ViewModels
                             {
                                 _isLoadingHareketToForm = false;
                             }
-                        }));
+                        });
                     }
                 }
 
@@ -2298,10 +2298,10 @@ namespace IXVONOR.WPF.ViewModels
                 if (filtrelenmis.Count == 1)
                 {
                     LogToFile($"[FiltreleStoklar] Tek sonuç bulundu, SeciliStok set edilecek: " + filtrelenmis[0].StokKodu);
-                    Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, (System.Action)(() =>
+                    Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, () =>
                     {
                         SeciliStok = filtrelenmis[0];
-                    }));
+                    });
                 }
             });
             // The flag is already false when the deferred selection runs, so a null pushed then

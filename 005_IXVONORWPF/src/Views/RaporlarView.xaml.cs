@@ -141,7 +141,7 @@ namespace IXVONOR.WPF.Views
         {
             // Görünüm geri yüklemesi ContextIdle önceliğinde daha sonra çalışabiliyor;
             // gruplar geri yüklemeden sonra yeniden açılır.
-            Dispatcher.BeginInvoke((Action)(() =>
+            Dispatcher.BeginInvoke(() =>
             {
                 try
                 {
@@ -163,7 +163,7 @@ namespace IXVONOR.WPF.Views
                     if (_kayitliTopRow > 0) HareketTableView.TopRowIndex = _kayitliTopRow;
                 }
                 catch { }
-            }), DispatcherPriority.ContextIdle);
+            }, DispatcherPriority.ContextIdle);
         }
 
         /// <summary>
