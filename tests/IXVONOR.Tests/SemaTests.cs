@@ -46,8 +46,8 @@ namespace IXVONOR.Tests
         public void Scriptler_ModelinHerTablosunuVeKolonunuOlusturur()
         {
             var kok = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(kok.FullName, "002_IXVONORDataContext"))) kok = kok.Parent;
-            var sql = string.Join("\n", Directory.GetFiles(Path.Combine(kok.FullName, "002_IXVONORDataContext", "SQLScripts"), "*.sql").Select(File.ReadAllText));
+            while (!Directory.Exists(Path.Combine(kok.FullName, "IXVONOR.Data"))) kok = kok.Parent;
+            var sql = string.Join("\n", Directory.GetFiles(Path.Combine(kok.FullName, "IXVONOR.Data", "SQLScripts"), "*.sql").Select(File.ReadAllText));
 
             var eksik = Tablolar().SelectMany(t =>
             {
