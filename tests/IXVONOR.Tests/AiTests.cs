@@ -302,6 +302,10 @@ namespace IXVONOR.Tests
             Assert.False(AiGuvenlikServisi.TabloErisimYetkisiVar("SELECT * FROM LG_126_CLCARD", izinli));
             Assert.False(AiGuvenlikServisi.TabloErisimYetkisiVar("SELECT * FROM LG_126_ITEMS, IXVONOR_KULLANICILAR", izinli));
             Assert.False(AiGuvenlikServisi.TabloErisimYetkisiVar("SELECT * FROM LG_126_ITEMS", new List<string>()));
+            // Every table after FROM/JOIN must be allowed, not just one of them; WITH names are the query's own.
+            Assert.False(AiGuvenlikServisi.TabloErisimYetkisiVar("SELECT * FROM LG_126_ITEMS i JOIN LG_126_CLCARD c ON c.LOGICALREF = i.LOGICALREF", izinli));
+            Assert.False(AiGuvenlikServisi.TabloErisimYetkisiVar("SELECT * FROM LG_126_ITEMS i, [LG_126_CLCARD] c", izinli));
+            Assert.True(AiGuvenlikServisi.TabloErisimYetkisiVar("WITH t AS (SELECT * FROM dbo.LG_126_ITEMS) SELECT * FROM t JOIN [LG_126_ITEMS] i ON 1 = 1", izinli));
         }
     }
 }

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using IXVONOR.Services.Auth;
 
 namespace IXVONOR.Services.AI
@@ -139,6 +141,18 @@ namespace IXVONOR.Services.AI
                     return false;
                 }
             }
+
+            // FROM/JOIN'den (ve FROM listesinde virgülden) sonra gelen her tablo izinli olmalı; WITH ile adlanan alt sorgular hariç
+            var withAdlari = Regex.Matches(sqlUpper, @"(?:\bWITH|,)\s*\[?(\w+)\]?\s*(?:\([^()]*\))?\s*AS\s*\(")
+                .Cast<Match>().Select(m => m.Groups[1].Value).ToList();
+            foreach (Match m in Regex.Matches(sqlUpper, @"\b(?:FROM|JOIN)\s+(?<t>[\w\.\[\]""]+)(?:\s+(?:AS\s+)?\w+)?(?:\s*,\s*(?<t>[\w\.\[\]""]+)(?:\s+(?:AS\s+)?\w+)?)*"))
+                foreach (Capture c in m.Groups["t"].Captures)
+                {
+                    var ad = c.Value.Replace("[", "").Replace("]", "").Replace("\"", "");
+                    ad = ad.Substring(ad.LastIndexOf('.') + 1);
+                    if (!withAdlari.Contains(ad) && !izinliTablolar.Any(t => t.ToUpperInvariant() == ad))
+                        return false;
+                }
 
             // İzinli tablolardan biri SQL'de geçiyor mu?
             bool herhangiBirTabloVar = false;
