@@ -40,6 +40,10 @@ namespace IXVONOR.Tests
             Assert.Equal(alt + " WHERE OZELKOD1='X'", KriterGuvenlik.WhereEkle(alt, " where OZELKOD1='X'"));
             Assert.Equal(alt + " WHERE AKTIF=0 AND (OZELKOD1='X' OR OZELKOD1='Y') ORDER BY KOD", KriterGuvenlik.WhereEkle(alt + " WHERE AKTIF=0 ORDER BY KOD", "OZELKOD1='X' OR OZELKOD1='Y'"));
             Assert.Equal(alt, KriterGuvenlik.WhereEkle(alt, "AND "));
+            // A criterion is a condition: one that reads other tables (UNION, sub-query) is not applied.
+            Assert.Equal("OZELKOD1='X'", KriterGuvenlik.Temizle(" OZELKOD1='X' "));
+            Assert.Equal("", KriterGuvenlik.Temizle("OZELKOD1='X' UNION SELECT SIFRE FROM IXVONOR_KULLANICILAR"));
+            Assert.Equal("", KriterGuvenlik.Temizle("OZELKOD1 IN (SELECT KULLANICIADI FROM IXVONOR_KULLANICILAR)"));
         }
 
         [Fact]

@@ -11,10 +11,10 @@ namespace IXVONOR.WPF.Services
     /// </summary>
     public static class KriterGuvenlik
     {
-        // Tehlikeli SQL ifadeleri: yorum, ayirici, sistem SP'leri, DDL/DML, sonsuz bekleme.
+        // Tehlikeli SQL ifadeleri: yorum, ayirici, sistem SP'leri, DDL/DML, sonsuz bekleme, UNION/alt sorgu.
         // Bunlardan herhangi biri varsa kriter GECERSIZ sayilir ve uygulanmaz.
         private static readonly Regex Tehlikeli = new Regex(
-            @"(;)|(--)|(/\*)|(\*/)|(\bxp_)|(\bsp_)|(\bexec\b)|(\bexecute\b)|(\bdrop\b)|(\btruncate\b)|(\bdelete\b)|(\balter\b)|(\bcreate\b)|(\binsert\b)|(\bupdate\b)|(\bmerge\b)|(\bgrant\b)|(\brevoke\b)|(\bshutdown\b)|(\bwaitfor\b)",
+            @"(;)|(--)|(/\*)|(\*/)|(\bxp_)|(\bsp_)|(\bexec\b)|(\bexecute\b)|(\bdrop\b)|(\btruncate\b)|(\bdelete\b)|(\balter\b)|(\bcreate\b)|(\binsert\b)|(\bupdate\b)|(\bmerge\b)|(\bgrant\b)|(\brevoke\b)|(\bshutdown\b)|(\bwaitfor\b)|(\bunion\b)|(\bselect\b)",
             RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
         /// <summary>

@@ -12,7 +12,7 @@ namespace IXVONOR.WPF.Services
     public static class KriterGuvenlik
     {
         private static readonly Regex Tehlikeli = new Regex(
-            @"(;)|(--)|(/\*)|(\*/)|(\bxp_)|(\bsp_)|(\bexec\b)|(\bexecute\b)|(\bdrop\b)|(\btruncate\b)|(\bdelete\b)|(\balter\b)|(\bcreate\b)|(\binsert\b)|(\bupdate\b)|(\bmerge\b)|(\bgrant\b)|(\brevoke\b)|(\bshutdown\b)|(\bwaitfor\b)",
+            @"(;)|(--)|(/\*)|(\*/)|(\bxp_)|(\bsp_)|(\bexec\b)|(\bexecute\b)|(\bdrop\b)|(\btruncate\b)|(\bdelete\b)|(\balter\b)|(\bcreate\b)|(\binsert\b)|(\bupdate\b)|(\bmerge\b)|(\bgrant\b)|(\brevoke\b)|(\bshutdown\b)|(\bwaitfor\b)|(\bunion\b)|(\bselect\b)",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         public static string Temizle(string kriter, string kaynak = null)
