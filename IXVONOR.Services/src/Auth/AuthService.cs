@@ -118,6 +118,9 @@ namespace IXVONOR.Services.Auth
                 case "SahaMustahsil": return perms.SahaMustahsil;
                 case "StokRaporu": return perms.StokRaporu;
                 case "SilinenLogoEtiket": return perms.SilinenLogoEtiket;
+                case "DuzeltilenLogoEtiket": return perms.DuzeltilenLogoEtiket;
+                case "LogoHataRehberi": return perms.LogoHataRehberi;
+                case "EtiketLogoDuzenle": return perms.EtiketLogoDuzenle;
                 default: return false;
             }
         }
