@@ -683,6 +683,8 @@ namespace IXVONOR.WPF.ViewModels
                     }
                     return result;
                 });
+                // Another order selected while the query ran loads its own labels.
+                if (ie != _seciliIsEmri) return;
                 // The list is cleared again because a load or undo may have changed it while the
                 // query ran.
                 Etiketler.Clear();
@@ -764,6 +766,8 @@ namespace IXVONOR.WPF.ViewModels
                 {
                     int secId = ie.IsEmriId;
                     var list = await Task.Run(() => LoadIsEmriPaletleriSql(connStr, firmaNo, secId));
+                    // A selection made while the query ran has its own refresh.
+                    if (ie != _seciliIsEmri) return;
                     TamamlanmisGoruntuluyor = true;
                     YuklenenPaletleriDoldur(list);
                     StatusMessage = $"{ie.IsEmriNo}: tamamlanmış yükleme detayı (görüntüleme) — {YuklenenSayisi} palet.";
@@ -771,6 +775,7 @@ namespace IXVONOR.WPF.ViewModels
                 else if (TamamlanmisGoruntuluyor)
                 {
                     var list = await Task.Run(() => LoadYuklenenPaletlerSql(connStr, firmaNo));
+                    if (ie != _seciliIsEmri) return;
                     TamamlanmisGoruntuluyor = false;
                     YuklenenPaletleriDoldur(list);
                 }
