@@ -15,6 +15,7 @@ namespace IXVONOR.Core.Entities
         public string Adi { get; set; }
         public int? SezonId { get; set; }
         public bool Aktif { get; set; }
+        public int? RenkId { get; set; }
 
         /// <summary>
         /// Shows only the code, so two varieties with the same code look identical in lists.

@@ -142,6 +142,7 @@ namespace IXVONOR.WPF.ViewModels
                 Adi = Cesit.Adi;
                 SezonId = Cesit.SezonId;
                 Aktif = Cesit.Aktif;
+                RenkId = Cesit.RenkId;
             }
         }
 
@@ -215,6 +216,7 @@ namespace IXVONOR.WPF.ViewModels
                         existing.Adi = Adi;
                         existing.SezonId = SezonId;
                         existing.Aktif = Aktif;
+                        existing.RenkId = RenkId;
                         existing.GuncellemeZamani = DateTime.Now;
                         existing.GuncelleyenKullanici = IXVONOR.Services.Auth.CurrentUserSession.User?.LogicalRef ?? 0;
 
@@ -237,6 +239,7 @@ namespace IXVONOR.WPF.ViewModels
             Cesit.Adi = Adi;
             Cesit.SezonId = SezonId;
             Cesit.Aktif = Aktif;
+            Cesit.RenkId = RenkId;
 
             // LogicalRef 0 marks a record never saved: it gets creation stamps and an insert;
             // otherwise only the update stamps change.
