@@ -107,7 +107,8 @@ namespace IXVONOR.WPF.ViewModels
                 {
                     // Messages load off the calling thread. The collection itself is refilled on
                     // the dispatcher inside SohbetMesajlariniYukleAsync.
-                    Task.Run(() => SohbetMesajlariniYukleAsync(_seciliSohbet.LogicalRef));
+                    var sohbetId = _seciliSohbet.LogicalRef;
+                    Task.Run(() => SohbetMesajlariniYukleAsync(sohbetId));
                 }
             }
         }
@@ -287,15 +288,21 @@ namespace IXVONOR.WPF.ViewModels
             try
             {
                 var dbMesajlar = await Task.Run(() =>
-                    _context.AiMesajlar
-                        .Where(m => m.SohbetId == sohbetId)
-                        .OrderBy(m => m.MesajZamani)
-                        .ToList());
+                {
+                    // The context is shared: one load queries it at a time.
+                    lock (_context)
+                        return _context.AiMesajlar
+                            .Where(m => m.SohbetId == sohbetId)
+                            .OrderBy(m => m.MesajZamani)
+                            .ToList();
+                });
 
                 // Mesajlar is bound to the view, so it may only be changed on the UI thread. That
                 // is why the query runs on a worker and the refill is dispatched.
                 await Application.Current.Dispatcher.InvokeAsync(() =>
                 {
+                    // A conversation selected meanwhile shows its own messages.
+                    if (SeciliSohbet?.LogicalRef != sohbetId) return;
                     Mesajlar.Clear();
                     foreach (var m in dbMesajlar)
                     {
@@ -417,7 +424,7 @@ namespace IXVONOR.WPF.ViewModels
                     // Answers are read aloud only when voice is enabled in the configuration, the
                     // user has voice rights, and the answer is plain text. Tables and charts are
                     // never spoken.
-                    if (yapilandirma.VoiceChatAktif && yetki.VoiceChatYetkisi && cevap.SonucTipi == "metin")
+                    if (yapilandirma.VoiceChatAktif && yetki?.VoiceChatYetkisi == true && cevap.SonucTipi == "metin")
                     {
                         SesiOku(cevap.MetinIcerik);
                     }
