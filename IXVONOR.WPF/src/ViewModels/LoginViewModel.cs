@@ -321,7 +321,7 @@ namespace IXVONOR.WPF.ViewModels
                                         // held.
                                         CurrentUserSession.KioskId = Convert.ToInt32(reader["LOGICALREF"]);
                                         // Veritabanındaki COM Port değerini kullan
-                                        CurrentUserSession.ComPortNumarasi = reader["COMPORTNUMARASI"]?.ToString() ?? _comPortNumarasi;
+                                        CurrentUserSession.ComPortNumarasi = reader["COMPORTNUMARASI"] as string ?? _comPortNumarasi;
                                         _comPortNumarasi = CurrentUserSession.ComPortNumarasi;
                                     }
                                 }
