@@ -226,16 +226,14 @@ namespace IXVONOR.WPF.ViewModels
                 if (Yetki.LogicalRef == 0)
                 {
                     Yetki.KayitZamani = DateTime.Now;
-                    // The creating user is always stored as 1 here, not taken from the session.
-                    Yetki.KayitEdenKullanici = 1;
+                    Yetki.KayitEdenKullanici = CurrentUserSession.User?.LogicalRef ?? 0;
                     _repository.Add(Yetki);
                     StatusMessage = "Yetki başarıyla eklendi";
                 }
                 else
                 {
                     Yetki.GuncellemeZamani = DateTime.Now;
-                    // The updating user is always stored as 1 here as well.
-                    Yetki.GuncelleyenKullanici = 1;
+                    Yetki.GuncelleyenKullanici = CurrentUserSession.User?.LogicalRef ?? 0;
                     _repository.Update(Yetki);
                     StatusMessage = "Yetki başarıyla güncellendi";
                 }

@@ -106,30 +106,37 @@ namespace IXVONOR.WPF.ViewModels
         /// </summary>
         private async void FilterYetkiler()
         {
-            if (string.IsNullOrWhiteSpace(SearchText))
+            try
             {
-                await LoadAsync();
-                return;
-            }
-
-            var lower = SearchText.Trim().ToLowerInvariant();
-            var allYetkiler = _repository.GetAll().AsNoTracking().ToList();
-            var userLookup = _context.Kullanicilar
-                .Select(k => new { k.LogicalRef, k.AdiSoyadi, k.KullaniciAdi })
-                .ToList();
-            var kullaniciNames = userLookup.ToDictionary(k => k.LogicalRef, k => string.IsNullOrWhiteSpace(k.AdiSoyadi) ? k.KullaniciAdi : k.AdiSoyadi);
-
-            Yetkiler.Clear();
-            foreach (var y in allYetkiler)
-            {
-                y.KullaniciAdi = kullaniciNames.TryGetValue(y.KullaniciId, out var name) ? name : $"ID {y.KullaniciId}";
-
-                // Only the resolved name is matched, case-insensitively. The "ID n" fallback can
-                // also match, so searching "id" lists orphaned records.
-                if ((y.KullaniciAdi ?? "").ToLowerInvariant().Contains(lower))
+                if (string.IsNullOrWhiteSpace(SearchText))
                 {
-                    Yetkiler.Add(y);
+                    await LoadAsync();
+                    return;
                 }
+
+                var lower = SearchText.Trim().ToLowerInvariant();
+                var allYetkiler = _repository.GetAll().AsNoTracking().ToList();
+                var userLookup = _context.Kullanicilar
+                    .Select(k => new { k.LogicalRef, k.AdiSoyadi, k.KullaniciAdi })
+                    .ToList();
+                var kullaniciNames = userLookup.ToDictionary(k => k.LogicalRef, k => string.IsNullOrWhiteSpace(k.AdiSoyadi) ? k.KullaniciAdi : k.AdiSoyadi);
+
+                Yetkiler.Clear();
+                foreach (var y in allYetkiler)
+                {
+                    y.KullaniciAdi = kullaniciNames.TryGetValue(y.KullaniciId, out var name) ? name : $"ID {y.KullaniciId}";
+
+                    // Only the resolved name is matched, case-insensitively. The "ID n" fallback can
+                    // also match, so searching "id" lists orphaned records.
+                    if ((y.KullaniciAdi ?? "").ToLowerInvariant().Contains(lower))
+                    {
+                        Yetkiler.Add(y);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                StatusMessage = "Hata: " + ex.Message;
             }
         }
 
