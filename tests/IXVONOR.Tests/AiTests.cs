@@ -20,6 +20,7 @@ namespace IXVONOR.Tests
     /// format from the request: the reply echoes the user's last message, a wrong key gets the provider's
     /// HTTP error body.
     /// </summary>
+    [Collection("AiSaglayici")]
     public class AiSaglayiciTests
     {
         private const string Anahtar = "anahtar-123";
@@ -308,4 +309,8 @@ namespace IXVONOR.Tests
             Assert.True(AiGuvenlikServisi.TabloErisimYetkisiVar("WITH t AS (SELECT * FROM dbo.LG_126_ITEMS) SELECT * FROM t JOIN [LG_126_ITEMS] i ON 1 = 1", izinli));
         }
     }
+
+    /// <summary>The provider tests time a cancel; under Mono an aborted read ends about 2 s after it, so they run alone.</summary>
+    [CollectionDefinition("AiSaglayici", DisableParallelization = true)]
+    public class AiSaglayiciKoleksiyonu { }
 }
